@@ -1,0 +1,7 @@
+namespace RalvoVo
+{
+    /// <summary>
+    /// Save callback with no arguments and no result.
+    /// </summary>
+    public delegate void SaveFunction();
+}

@@ -1,0 +1,12 @@
+using RalvoVo.Models;
+
+namespace RalvoVo.ViewModels
+{
+    /// <summary>
+    /// Declares no members, so instances carry no state or behaviour.
+    /// </summary>
+    public class GatherHistoryRepository
+    {
+       
+    }
+}

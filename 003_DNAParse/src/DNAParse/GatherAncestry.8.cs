@@ -1,0 +1,6 @@
+namespace DNAParse
+{
+    public partial class GatherAncestry : GatherBase
+    {
+    }
+}
