@@ -1,5 +1,4 @@
 using System;
-using GeneGenie.GedcomF;
 
 namespace DatabaseCore
 {

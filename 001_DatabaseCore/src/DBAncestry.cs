@@ -47,7 +47,7 @@ namespace DatabaseCore
 
                 dbConnection.CreateTable<Ancestry_matchTrees>(CreateFlags.None);
                 dbConnection.CreateIndex("IDX_Ancestry_matchTrees", "Ancestry_matchTrees", new string[] { "matchid", "relid" }, false);
-                dbConnection.CreateIndex("IDX_Ancestry_matchTrees", "Ancestry_matchTrees", new string[] { "matchid", "personid" }, true);
+                dbConnection.CreateIndex("IDX_Ancestry_matchTrees2", "Ancestry_matchTrees", new string[] { "matchid", "personid" }, true);
 
                 dbConnection.CreateTable<Ancestry_matchEthnicity>(CreateFlags.None);
                 dbConnection.CreateIndex("IDX_Ancestry_matchEthnicity", "Ancestry_matchEthnicity", new string[] { "matchGuid" }, true);

@@ -30,10 +30,12 @@ namespace DatabaseCore
 
         public void StartTransaction()
         {
+            if (!dbConnection.IsInTransaction) dbConnection.BeginTransaction();
         }
 
         public void EndTransaction()
         {
+            if (dbConnection.IsInTransaction) dbConnection.Commit();
         }
 
         public void RefreshDB()
@@ -142,7 +144,7 @@ namespace DatabaseCore
 
         public bool StartDB(string strPath)
         {
-            dbName = dbName;
+            dbName = strPath;
             try
             {
                 dbConnection = new SQLite.SQLiteConnection(strPath, SQLite.SQLiteOpenFlags.ReadWrite | SQLite.SQLiteOpenFlags.Create | SQLite.SQLiteOpenFlags.FullMutex, true);
@@ -284,7 +286,7 @@ namespace DatabaseCore
                         dbConnection.CreateIndex("IDX_FTDNA_ICW3", "FTDNA_ICW", new string[] { "icw_resultId2" }, false);
 
                         dbConnection.CreateTable<FTDNA_Matches2>();
-                        dbConnection.CreateIndex("IDX_FTDNA_Matches", "FTDNA_Matches2", new string[] { "eKit1" }, false);
+                        dbConnection.CreateIndex("IDX_FTDNA_Matches2", "FTDNA_Matches2", new string[] { "eKit1" }, false);
 
                         dbConnection.CreateTable<FTDNA_Chromo2>();
                         dbConnection.CreateIndex("IDX_FTDNA_Chromo12", "FTDNA_Chromo2", new string[] { "eKit1" }, false);
