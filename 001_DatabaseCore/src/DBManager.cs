@@ -28,6 +28,16 @@ namespace DatabaseCore
 
         public string ExportDir { get; set; } = null!;
 
+        /// <summary>
+        /// The SQL here quotes text values with double quotes; the bundled SQLite turns that off by
+        /// default, so it is turned back on for each connection (DQS_DML and DQS_DDL).
+        /// </summary>
+        static void AllowQuotedStrings(SQLite.SQLiteConnection conn)
+        {
+            SQLitePCL.raw.sqlite3_db_config(conn.Handle, 1013, 1, out _);
+            SQLitePCL.raw.sqlite3_db_config(conn.Handle, 1014, 1, out _);
+        }
+
         public void StartTransaction()
         {
             if (!dbConnection.IsInTransaction) dbConnection.BeginTransaction();
@@ -75,6 +85,7 @@ namespace DatabaseCore
             path = path.Replace("file://", "");
 
             dbConnection = new SQLite.SQLiteConnection(path, SQLite.SQLiteOpenFlags.ReadWrite|SQLite.SQLiteOpenFlags.Create|SQLite.SQLiteOpenFlags.FullMutex, true);
+            AllowQuotedStrings(dbConnection);
             dbConnection.BusyTimeout = new TimeSpan(0, 2, 0);
             dbConnection.TimeExecution = false;
 
@@ -125,6 +136,7 @@ namespace DatabaseCore
                 if (dbConnection == null) return false;
 
 
+                AllowQuotedStrings(dbConnection);
                 dbConnection.BusyTimeout = new TimeSpan(0, 2, 0);
                 dbConnection.TimeExecution = false;
 
@@ -152,6 +164,7 @@ namespace DatabaseCore
                 if (dbConnection == null) return false;
 
 
+                AllowQuotedStrings(dbConnection);
                 dbConnection.BusyTimeout = new TimeSpan(0, 2, 0);
                 dbConnection.TimeExecution = false;
 
@@ -184,6 +197,7 @@ namespace DatabaseCore
                 if (dbConnection == null) return false;
 
 
+                AllowQuotedStrings(dbConnection);
                 dbConnection.BusyTimeout = new TimeSpan(0, 2, 0);
                 dbConnection.TimeExecution = false;
 
