@@ -11,7 +11,7 @@ namespace ElvoNo.CLM3D
 	[Controller]
 	public class GFController : Controller
 	{
-		protected static string baseUrl = "https://service.example/";
+		protected static string baseUrl = ServiceAddress.Resolve("https://service.example/");
 
 		/// <summary>
 		/// Ping method
@@ -37,7 +37,7 @@ namespace ElvoNo.CLM3D
 			data.ClientOS = "WebService";
 			data.ClientVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 			var result = PostAsJsonAsync(baseUrl + "Auth/Authenticate", data);
-			return result.Value.Token.ToString();
+			return result.Token.ToString();
 		}
 
 		/// <summary>
@@ -49,7 +49,7 @@ namespace ElvoNo.CLM3D
 			dynamic data = new ExpandoObject();
 			data.Token = System.Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
 			dynamic result = PostAsJsonAsync(baseUrl + "Auth/Renew", data);
-			string token = result.Value.Token.ToString();
+			string token = result.Token.ToString();
 			Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
 			return Ok(token);
 		}
@@ -69,6 +69,16 @@ namespace ElvoNo.CLM3D
 			resp.Wait();
 			var result = resp.Result.Content.ReadAsStringAsync().Result;
 			return JsonConvert.DeserializeObject(result);
+		}
+
+		/// <summary>
+		/// Reply for a failed remote call: no tags, names or data, so the caller carries on
+		/// </summary>
+		/// <param name="e">The failure</param>
+		/// <returns>Result</returns>
+		protected JsonResult Failed(Exception e)
+		{
+			return Json(new { Status = "Error", Message = e.Message, Data = new object[0] });
 		}
 	}
 }

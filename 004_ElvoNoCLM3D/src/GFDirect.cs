@@ -142,7 +142,7 @@ namespace ElvoNo.CLM3D
             var request = new StringContent(JsonConvert.SerializeObject(data));
             request.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-            var response = client.PostAsync(url, request);
+            var response = client.PostAsync(ServiceAddress.Resolve(url), request);
 
             // A non-success status does not throw; its body is still read and parsed.
             response.Wait();

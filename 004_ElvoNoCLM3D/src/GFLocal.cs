@@ -51,9 +51,8 @@ namespace ElvoNo.CLM3D
 
         public void Stop()
         {
-            // Throws if Start was never called, since host is still null; the stop is not awaited
-            // either.
-            host.StopAsync(new CancellationToken());
+            // Does nothing if Start was never called; the stop is not awaited.
+            host?.StopAsync(new CancellationToken());
             this._active = false;
         }
 

@@ -23,7 +23,7 @@ namespace ElvoNo.CLM3D
             }
             catch (Exception ex)
             {
-                return null;
+                return Failed(ex);
             }
         }
 
@@ -42,7 +42,7 @@ namespace ElvoNo.CLM3D
             }
             catch (Exception ex)
             {
-                return null;
+                return Failed(ex);
             }
         }
     }

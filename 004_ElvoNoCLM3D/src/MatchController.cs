@@ -28,9 +28,9 @@ namespace ElvoNo.CLM3D
 				Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
 				return Json(result);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				return null;
+				return Failed(ex);
 			}
 		}
 
@@ -51,9 +51,9 @@ namespace ElvoNo.CLM3D
 				Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
 				return Json(result);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				return null;
+				return Failed(ex);
 			}
 		}
 	}

@@ -15,14 +15,14 @@ namespace ElvoNo.CLM3D
             dynamic data = new System.Dynamic.ExpandoObject();
             data.Token = System.Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
 
-            var response = PostAsJsonAsync(GFController.baseUrl + "Person/Mine", data);
+            var response = PostAsJsonAsync(GFController.baseUrl + ControllerContext.ActionDescriptor.ControllerName + "/Mine", data);
             System.Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", response.Token.Value.ToString());
 
             return Json(response);
          }
          catch (Exception e)
          {
-            return null;
+            return Failed(e);
          }
       }
       [HttpPost]
@@ -42,7 +42,7 @@ namespace ElvoNo.CLM3D
          }
          catch (Exception e)
          {
-            return null;
+            return Failed(e);
          }
       }
    }

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using AlnoTroService;
+using ElvoNo.CLM3D;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace AlnoTro.Tests
+{
+    /// <summary>
+    /// One maker's-service stand-in for every test that talks to the maker's service (the bridge
+    /// reads ALNOTRO_SERVICE_URL once): such tests join [Collection("MakerService")].
+    /// </summary>
+    public class MakerServiceFixture : IDisposable
+    {
+        public readonly MakerService Service = new MakerService();
+
+        public MakerServiceFixture()
+        {
+            Service.Start();
+            Environment.SetEnvironmentVariable(ServiceAddress.Variable, Service.Url);
+        }
+
+        public void Dispose() => Service.Stop();
+
+        public static string Post(string url, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return new HttpClient().PostAsync(url, content).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>Signs in as the start page does and returns the token.</summary>
+        public string SignIn(string username) =>
+            (string)JObject.Parse(Post(Service.Url + "Auth/Authenticate", new { username, password = "secret" }))["Token"];
+    }
+
+    [CollectionDefinition("MakerService")]
+    public class MakerServiceCollection : ICollectionFixture<MakerServiceFixture> { }
+
+    [Collection("MakerService")]
+    public class BridgeTests
+    {
+        readonly MakerServiceFixture maker;
+
+        public BridgeTests(MakerServiceFixture maker) { this.maker = maker; }
+
+        static GFLocal StartBridge(string token, out string url)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            listener.Stop();
+            var bridge = new GFLocal(port);
+            bridge.Start(token, port);
+            url = "http://localhost:" + port + "/";
+            for (int i = 0; i < 50 && !bridge.Active(null, null); i++) Thread.Sleep(100);
+            Assert.True(bridge.Active(null, null));
+            return bridge;
+        }
+
+        [Fact]
+        public void BridgeServesTagsAndAnonymousNames()
+        {
+            GFLocal bridge = StartBridge(maker.SignIn("bridge"), out string url);
+            try
+            {
+                MakerServiceFixture.Post(url + "Match/AssociateTag", new { Kit1Identifier = "K1", Kit2Identifier = "M1", TagText = "Smith line", TagColor = "red" });
+                MakerServiceFixture.Post(url + "Match/AssociateTag", new { Kit1Identifier = "K1", KitIdentifierList = "[\"M1\",\"M2\"]", TagText = "Jones line" });
+                MakerServiceFixture.Post(url + "GF/RenewToken", new { });
+
+                Assert.Equal(new[] { "Jones line", "Smith line" }, bridge.MyTags());
+                JObject tags = bridge.MatchTags("K1", new List<string> { "M1", "M2", "M3" });
+                var byMatch = tags["Data"].ToDictionary(t => (string)t["KitIdentifier"], t => string.Join(",", t["Tags"].Select(x => (string)x["TagText"]).OrderBy(x => x)));
+                Assert.Equal(new Dictionary<string, string> { ["M1"] = "Jones line,Smith line", ["M2"] = "Jones line" }, byMatch);
+
+                var anon = bridge.AnonNames(new List<string> { "Jane Doe", "John Roe" });
+                Assert.Equal(2, anon.Values.Except(new[] { "Jane Doe", "John Roe" }).Distinct().Count());
+            }
+            finally
+            {
+                bridge.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailedServiceReplyGivesNoTags()
+        {
+            new GFLocal().Stop();
+            GFLocal bridge = StartBridge("expired", out _);
+            JObject tags = bridge.MatchTags("K1", new List<string> { "M1" });
+            bridge.Stop();
+            Assert.Empty(tags["Data"]);
+        }
+    }
+}
