@@ -37,12 +37,8 @@ namespace DNAParse
         public string LoadFile(string file)
         {
             GedcomRecordReader reader = GedcomRecordReader.CreateReader(file);
-            // On a parse error the method waits for a key press at the console before it returns,
-            // so it blocks when no console input is available.
             if (reader.Parser.ErrorState != GedcomErrorState.NoError)
             {
-                Console.WriteLine(string.Format("Could not read file, encountered error {0} press a key to continue.", reader.Parser.ErrorState));
-                Console.ReadKey();
                 return String.Format("Could not read file, encountered error {0}", reader.Parser.ErrorState);
             }
             gd = reader.Database;

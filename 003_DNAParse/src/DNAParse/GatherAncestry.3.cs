@@ -6,8 +6,6 @@ namespace DNAParse
 {
 	public partial class GatherAncestry : GatherBase
 	{
-		public bool RunEthnicity;
-
 		/// <summary>
 		/// Has no await, so the whole gather runs synchronously on the caller's thread and any
 		/// exception is swallowed inside GatherAdditional.

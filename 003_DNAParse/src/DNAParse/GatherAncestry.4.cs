@@ -3,7 +3,7 @@ using System.IO;
 
 namespace DNAParse
 {
-    public class GatherAncestry : GatherBase
+    public partial class GatherAncestry : GatherBase
     {
         public void GatherEthnicity(string testGuid, string matchGuid)
         {

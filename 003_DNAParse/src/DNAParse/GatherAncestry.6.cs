@@ -8,7 +8,7 @@ using DNAParse;
 
 namespace DNAParse
 {
-    public class GatherAncestry : GatherBase
+    public partial class GatherAncestry : GatherBase
     {
         public void GatherTree(string testGuid, string matchGuid)
         {

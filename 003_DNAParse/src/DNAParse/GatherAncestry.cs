@@ -13,7 +13,7 @@ namespace DNAParse
 {
     public partial class GatherAncestry : GatherBase
     {
-        AlnoTro.DGCFactory DGFactory;
+        DGCFactory DGFactory;
         Dictionary<string, string> Tags = new Dictionary<string, string>();
         string Company = "ANCESTRY";
         public bool RunEthnicity = false;

@@ -15,18 +15,6 @@ namespace DNAParse
 {
     public partial class GatherFTDNA : GatherBase
     {
-        private bool treeProblem;
-        private string strRVT;
-        private string Company;
-        private string m_kitNumber;
-        private string m_resultId1;
-        private string m_eKit;
-        private string m_profileName;
-        public string resultId1;
-        private string Bearer;
-        private bool doRedirect;
-        private string Username;
-        private string Password;
 
         /// <summary>
         /// Returns true only when a kit row is attempted; any exception leads to false.

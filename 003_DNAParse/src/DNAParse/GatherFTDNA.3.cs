@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
 
-using GeneGenie.GedcomF;
 
 namespace DNAParse
 {

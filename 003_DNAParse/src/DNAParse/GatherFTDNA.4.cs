@@ -5,8 +5,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
-using AlnoTro;
-using AlnoTro.Classes;
 
 using CsvHelper;
 
@@ -21,10 +19,6 @@ namespace DNAParse
     public partial class GatherFTDNA: GatherBase
     {
  
-
-        private bool treeProblem = false;
-        private List<string> personList;
-
         /// <summary>
         /// Creates a progress entry for each enabled kind only if one is missing, so existing
         /// counts are kept across calls.

@@ -4,7 +4,6 @@ using HtmlAgilityPack;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using CsvHelper;
-using GFWeb;
 using Newtonsoft.Json;
 using DatabaseCore;
 

@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CsvHelper;
-using GeneGenie.DGC;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 
@@ -19,26 +18,6 @@ namespace DNAParse
 {
     public partial class GatherFTDNA : GatherBase
     {
-        string strRVT = null;
-        private string Company = "FTDNA";
-
-        private int KitID { get; set; }
-
-        string m_kitNumber = null;
-
-        string m_resultId1 = null;
-
-        string m_eKit = null;
-
-        public float ChromocM { get; set; }
-
-        string m_profileName = null;
-
-        string Bearer = null;
-        bool doBearer = false;
-
-        bool doRedirect = false;
-
         /// <summary>
         /// Clears one kind of stored data for the given kit. An unknown clearType clears nothing,
         /// and any failure is swallowed.

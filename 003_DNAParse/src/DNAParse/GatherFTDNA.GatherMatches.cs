@@ -4,7 +4,6 @@ using GeneGenie.Gedcom.Parser;
 using GeneGenie.Gedcom.Parser.Enums;
 using HtmlAgilityPack;
 using Newtonsoft.Json.Serialization;
-using ServiceReference2;
 using System;
 using System.Collections.Generic;
 using System.IO;

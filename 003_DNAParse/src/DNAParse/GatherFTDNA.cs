@@ -1,15 +1,10 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using CsvHelper;
-using AlnoTro;
-using GeneCore;
-using GeneCore.GeneClasses;
 using GeneGenie.Gedcom;
-using GFWeb;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DGC = AlnoTro.DNAGeneClasses;
 
 namespace DNAParse
 {

@@ -1208,7 +1208,7 @@ namespace DNAParse
         {
             public override Type BindToType(string assemblyName, string typeName)
             {
-                if (typeName.StartsWith("System.Net.") || typeName.StartsWith("System.Collections.") || typeName == "System.Uri" || typeName == "System.Version" || typeName == "System.String" || typeName == "System.DateTime")
+                if (typeName.StartsWith("System.Net.") || typeName.StartsWith("System.Collections.") || typeName == "System.Uri" || typeName == "System.Version" || typeName == "System.Globalization.CompareInfo" || typeName == "System.String" || typeName == "System.DateTime")
                     return null;
                 throw new SerializationException("Unexpected type in cookie file: " + typeName);
             }

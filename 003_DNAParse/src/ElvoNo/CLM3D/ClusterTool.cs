@@ -1457,7 +1457,8 @@ body {
                                 workingClusterList = Clusters.Where(x => x.Count > 1);
                             // SortByInclusion fills SuperClusterNumbers with one entry per member,
                             // in the order the clusters come back, so entry i belongs to the i-th
-                            // match written. The other sorts leave the list empty.
+                            // match written. The other sorts leave the list empty and the HTML and
+                            // CSV then show supercluster 0.
                             sortedClusterList = SortByInclusion(workingClusterList, ref SuperClusterNumbers);
                             break;
                     }
@@ -1605,7 +1606,7 @@ body {
                     // for markup.
                     for (int i = 0; i < MatchKeys.Count; i++)
                         jscode += "{\"KitID\":\"" + HttpUtility.JavaScriptStringEncode(Matches[MatchKeys[i]].MatchID) + "\", \"Cluster\":" + ClusterNumbers[i].ToString()
-                            + ",\"SuperCluster\":" + SuperClusterNumbers[i].ToString() + ",\"Name\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(Matches[MatchKeys[i]].AdminName)) + "\",\"TreeURL\":\""
+                            + ",\"SuperCluster\":" + (i < SuperClusterNumbers.Count ? SuperClusterNumbers[i] : 0).ToString() + ",\"Name\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(Matches[MatchKeys[i]].AdminName)) + "\",\"TreeURL\":\""
                             + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(Matches[MatchKeys[i]].TreeURL)) + "\",\"MatchURL\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(Matches[MatchKeys[i]].MatchURL))
                             + "\",\"SharedcM\":\"" + HttpUtility.HtmlEncode(Matches[MatchKeys[i]].SharedCM.ToString("0.0")) + "\"}, ";
                     // When segment data is present, the kit array is closed here and a chromoData
@@ -1889,7 +1890,7 @@ body {
 
                             // The name is quoted, with its own double quotes removed so it cannot
                             // break the quoting. cM uses two decimals here and one in the chart.
-                            csv.WriteLine("\"" + m.AdminName.Replace("\"", "") + "\"," + m.SharedCM.ToString("0.00") + "," + ClusterNumbers[x].ToString() + "," + SuperClusterNumbers[x].ToString() + "," + matchlink + "," + treelink);
+                            csv.WriteLine("\"" + m.AdminName.Replace("\"", "") + "\"," + m.SharedCM.ToString("0.00") + "," + ClusterNumbers[x].ToString() + "," + (x < SuperClusterNumbers.Count ? SuperClusterNumbers[x] : 0).ToString() + "," + matchlink + "," + treelink);
                             UpdateStatus(x, MatchKeys.Count, "Lines Written");
                         }
                     }
@@ -2430,7 +2431,7 @@ body {
         /// <summary>
         /// True only for absolute http or https URLs. Null or relative values give false.
         /// </summary>
-        private static bool IsWebLink(string url)
+        internal static bool IsWebLink(string url)
         {
             Uri uri;
             return Uri.TryCreate(url, UriKind.Absolute, out uri)
@@ -2439,7 +2440,7 @@ body {
 
         /// <summary>
         /// The share of the other group members a match must share matches with to stay in a
-        /// cluster. Standard is 0.5, Easy 0.33 and Difficult 0.65; any other value falls back to
+        /// cluster. Standard is 0.5, Easy 0.33 and Strict 0.65; any other value falls back to
         /// 0.65.
         /// </summary>
         private double ThresholdWeight(InclusionThreshold Threshold)
@@ -2450,7 +2451,7 @@ body {
                     return 0.5;
                 case InclusionThreshold.Easy:
                     return 0.33;
-                case InclusionThreshold.Difficult:
+                case InclusionThreshold.Strict:
                     return 0.65;
                 default:
                     return 0.65;
