@@ -1413,7 +1413,7 @@ namespace DatabaseCore
         }
         public List<Ancestry_matchGroups> getAncestryMatchDataForGuid(string guid)
         {
-            sqlCmd.CommandText = "select * from Ancestry_matchGroups where testGuid = '" + guid + "' and GF_Sync is null or cast(GF_Sync as date) < cast(created_date as date) order by sharedCentimorgans desc";
+            sqlCmd.CommandText = "select * from Ancestry_matchGroups where testGuid = '" + guid + "' and (GF_Sync is null or cast(GF_Sync as date) < cast(created_date as date)) order by sharedCentimorgans desc";
 
             List<Ancestry_matchGroups> lAncestry_matchGroups = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
 
@@ -1464,7 +1464,7 @@ namespace DatabaseCore
                                             where a3.matchid is null) 
                                             icw on mgm.matchguid = icw.matchid
                                             INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid  and mgi.testguid = mgm.testguid 
-                                            where mgm.testguid = '" + guid + @"' and icw.GF_Sync is null or cast(icw.GF_Sync as date) < cast(icw.created_date as date)";
+                                            where mgm.testguid = '" + guid + @"' and (icw.GF_Sync is null or cast(icw.GF_Sync as date) < cast(icw.created_date as date))";
 
             List<Ancestry_ICW> lAncestry_ICW = sqlCmd.ExecuteQuery<Ancestry_ICW>();
 
@@ -1888,11 +1888,7 @@ namespace DatabaseCore
         {
             try
             {
-                sqlCmd.CommandText = "update FTDNA_MATCHES2 set icw_date=null";
-
-                List<FTDNA_Kit> l = sqlCmd.ExecuteQuery<FTDNA_Kit>();
-
-                if (l.Count > 0) return;
+                dbConnection.Execute("update FTDNA_Matches set icw_date=null where resultId1 in (select id3 from DNA_Kits where company='FTDNA' and id2=?)", kit);
             }
             catch (Exception) { }
         }
@@ -2960,7 +2956,7 @@ namespace DatabaseCore
         }
 
 
-        public void exportToCSVfile<T>(string fileOut, string sqlQuery)
+        public void exportToCSVfile<T>(string fileOut, string sqlQuery, params object[] args)
         {
             try
             {
@@ -2987,6 +2983,7 @@ namespace DatabaseCore
                     sw.WriteLine();
 
                     sqlCmd.CommandText = sqlQuery;
+                    foreach (object arg in args) sqlCmd.Bind(arg);
                     dynamic List = sqlCmd.ExecuteDeferredQuery<T>();
 
                     foreach (T CC in List)

@@ -75,6 +75,7 @@ namespace DatabaseCore
         public string eKit2 { get; set; }
         public string KitEncrypted { get; set; }
         public string resultId2 { get; set; }
+        public string userSurnames { get; set; }
         public string Name { get; set; }
         public string MatchPersonName { get; set; }
         public string Prefix { get; set; }

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Resources;
 using System.Windows;
-using System.Windows.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.WPF;
-using GalveTra.Renderer;
 using GalveTra.Properties;
 using Newtonsoft.Json;
 using RalvoVo;
@@ -40,7 +38,7 @@ namespace GalveTra
             // never left empty here.
             if(RalvoVo.AppSettings.DBFolder.Length == 0)
             {
-                RalvoVo.AppSettings.DBFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                RalvoVo.AppSettings.DBFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify);
             }
 
             try
@@ -67,8 +65,8 @@ namespace GalveTra
                     {
                         // If decryption throws, the user and password for this site are left as
                         // they were before this block.
-                        RalvoVo.AppSettings.DGUser = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.DGUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.DGPass = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.DGPassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.DGUser = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.DGUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.DGPass = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.DGPassword, Crypto.Passphrase);
                     }
                     catch { }
                 }
@@ -83,8 +81,8 @@ namespace GalveTra
                 {
                     try
                     {
-                        RalvoVo.AppSettings.AUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.AUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.APassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.APassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.AUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.AUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.APassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.APassword, Crypto.Passphrase);
                     }
                     catch { }
                 }
@@ -99,8 +97,8 @@ namespace GalveTra
                 {
                     try
                     {
-                        RalvoVo.AppSettings.GUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.GUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.GPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.GPassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.GUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.GUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.GPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.GPassword, Crypto.Passphrase);
                         // The kit value is copied only when both decryptions succeed, because it
                         // sits inside the same try.
                         RalvoVo.AppSettings.GKit = GalveTra.Properties.Settings.Default.GKit;
@@ -118,8 +116,8 @@ namespace GalveTra
                 {
                     try
                     {
-                        RalvoVo.AppSettings.TUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.TUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.TPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.TPassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.TUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.TUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.TPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.TPassword, Crypto.Passphrase);
                     }
                     catch { }
                 }
@@ -134,8 +132,8 @@ namespace GalveTra
                 {
                     try
                     {
-                        RalvoVo.AppSettings.FUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.FUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.FPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.FPassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.FUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.FUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.FPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.FPassword, Crypto.Passphrase);
                     }
                     catch { }
                 }
@@ -149,8 +147,8 @@ namespace GalveTra
                 {
                     try
                     {
-                        RalvoVo.AppSettings.MUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.MUsername, "CHANGE_ME_PASSPHRASE");
-                        RalvoVo.AppSettings.MPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.MPassword, "CHANGE_ME_PASSPHRASE");
+                        RalvoVo.AppSettings.MUsername = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.MUsername, Crypto.Passphrase);
+                        RalvoVo.AppSettings.MPassword = Crypto.DecryptStringAES(GalveTra.Properties.Settings.Default.MPassword, Crypto.Passphrase);
                     }
                     catch { }
                 }

@@ -52,8 +52,8 @@ namespace GalveTra
                 Properties.Settings.Default.DGRemember = AppSettings.RememberMe;
                 if(AppSettings.RememberMe)
                 {
-                    Properties.Settings.Default.DGUsername = Crypto.EncryptStringAES(AppSettings.DGUser, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.DGPassword = Crypto.EncryptStringAES(AppSettings.DGPass, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.DGUsername = Crypto.EncryptStringAES(AppSettings.DGUser, Crypto.Passphrase);
+                    Properties.Settings.Default.DGPassword = Crypto.EncryptStringAES(AppSettings.DGPass, Crypto.Passphrase);
                 }
                 else
                 {
@@ -70,8 +70,8 @@ namespace GalveTra
                 Properties.Settings.Default.ARemember = AppSettings.ARememberMe;
                 if (AppSettings.ARememberMe)
                 {
-                    Properties.Settings.Default.AUsername = Crypto.EncryptStringAES(AppSettings.AUsername, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.APassword = Crypto.EncryptStringAES(AppSettings.APassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.AUsername = Crypto.EncryptStringAES(AppSettings.AUsername, Crypto.Passphrase);
+                    Properties.Settings.Default.APassword = Crypto.EncryptStringAES(AppSettings.APassword, Crypto.Passphrase);
                 }
                 else
                 {
@@ -82,8 +82,8 @@ namespace GalveTra
                 Properties.Settings.Default.FRemember = AppSettings.FRememberMe;
                 if (AppSettings.FRememberMe)
                 {
-                    Properties.Settings.Default.FUsername = Crypto.EncryptStringAES(AppSettings.FUsername, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.FPassword = Crypto.EncryptStringAES(AppSettings.FPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.FUsername = Crypto.EncryptStringAES(AppSettings.FUsername, Crypto.Passphrase);
+                    Properties.Settings.Default.FPassword = Crypto.EncryptStringAES(AppSettings.FPassword, Crypto.Passphrase);
                 }
                 else
                 {
@@ -94,8 +94,8 @@ namespace GalveTra
                 Properties.Settings.Default.GRemember = AppSettings.GRememberMe;
                 if (AppSettings.GRememberMe)
                 {
-                    Properties.Settings.Default.GUsername = Crypto.EncryptStringAES(AppSettings.GUsername, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.GPassword = Crypto.EncryptStringAES(AppSettings.GPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.GUsername = Crypto.EncryptStringAES(AppSettings.GUsername, Crypto.Passphrase);
+                    Properties.Settings.Default.GPassword = Crypto.EncryptStringAES(AppSettings.GPassword, Crypto.Passphrase);
                     // GKit is written only when remembering, and the else branch leaves any
                     // earlier kit value in place.
                     Properties.Settings.Default.GKit = AppSettings.GKit;
@@ -109,8 +109,8 @@ namespace GalveTra
                 Properties.Settings.Default.MRemember = AppSettings.MRememberMe;
                 if (AppSettings.MRememberMe)
                 {
-                    Properties.Settings.Default.MUsername = Crypto.EncryptStringAES(AppSettings.MUsername, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.MPassword = Crypto.EncryptStringAES(AppSettings.MPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.MUsername = Crypto.EncryptStringAES(AppSettings.MUsername, Crypto.Passphrase);
+                    Properties.Settings.Default.MPassword = Crypto.EncryptStringAES(AppSettings.MPassword, Crypto.Passphrase);
                 }
                 else
                 {
@@ -121,8 +121,8 @@ namespace GalveTra
                 Properties.Settings.Default.TRemember = AppSettings.TRememberMe;
                 if (AppSettings.TRememberMe)
                 {
-                    Properties.Settings.Default.TUsername = Crypto.EncryptStringAES(AppSettings.TUsername, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
-                    Properties.Settings.Default.TPassword = Crypto.EncryptStringAES(AppSettings.TPassword, "ENCRYPTION_PASSPHRASE_PLACEHOLDER");
+                    Properties.Settings.Default.TUsername = Crypto.EncryptStringAES(AppSettings.TUsername, Crypto.Passphrase);
+                    Properties.Settings.Default.TPassword = Crypto.EncryptStringAES(AppSettings.TPassword, Crypto.Passphrase);
                 }
                 else
                 {

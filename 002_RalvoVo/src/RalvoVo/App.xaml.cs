@@ -1,4 +1,3 @@
-using FenveNia;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

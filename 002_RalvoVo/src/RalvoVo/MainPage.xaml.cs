@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Web.WebView2.WinForms;
 
 using Xamarin.Forms;
 using RalvoVo.Views;

@@ -32,7 +32,7 @@ namespace DGC
             using (HttpClientHandler handler = new HttpClientHandler() { CookieContainer = cookies, UseCookies = true, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
             using (HttpClient http = new HttpClient(handler))
             {
-                return http.GetStringAsync(url).GetAwaiter().GetResult();
+                return http.GetStringAsync(DNAParse.SiteAddress.Resolve(url)).GetAwaiter().GetResult();
             }
         }
 

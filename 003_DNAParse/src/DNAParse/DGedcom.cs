@@ -286,6 +286,7 @@ namespace DNAParse
                         t.basePersonId = i.personId;
                         treeidnum = eh.Add_DGTree(t); }
                     i.treeid = treeidnum;
+                    i.source = t.source;
                     try
                     {
                         GedcomName gn0 = ind.Names[0];
@@ -669,7 +670,7 @@ namespace DNAParse
                 sw.Write(DGHelper.FixCSVField(i.personId, true));
                 sw.Write(DGHelper.FixCSVField(i.fatherId, true));
                 sw.Write(DGHelper.FixCSVField(i.motherId, true));
-                sw.WriteLine(DGHelper.FixCSVField(i.matchid, true), false);
+                sw.WriteLine(DGHelper.FixCSVField(i.matchid, false));
                 fid = i.fatherId;
                 mid = i.motherId;
                 // When the mother id begins with the father id's text, that prefix is cut off

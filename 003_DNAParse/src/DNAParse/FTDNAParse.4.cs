@@ -349,7 +349,7 @@ namespace DNAParse
                 ServicePointManager.Expect100Continue = false;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(SiteAddress.Resolve(url));
                 webRequest.Method = method;
                 webRequest.AllowAutoRedirect = true;
                 webRequest.Timeout = 100000;

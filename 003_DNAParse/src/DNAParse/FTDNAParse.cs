@@ -103,6 +103,8 @@ namespace DNAParse
 
         public void Reset()
         {
+            // A finished gather's export closes the connection, so it is opened again first.
+            dbAdmin.ResetDB();
             dbAdmin.ResetFTDNA(m_kitNumber);
         }
 
@@ -142,6 +144,9 @@ namespace DNAParse
                 // instead of an error.
                 dynamic ob = JsonConvert.DeserializeObject(kitProfile);
                 m_profileName = ob.trimmedKitName;
+                // The sign-in name is the kit number; the encrypted kit names the kit in requests.
+                m_kitNumber = userName;
+                ekit = ob.kitEncrypted;
 
                 var mataches = FTDNAResource.Match;
                 try

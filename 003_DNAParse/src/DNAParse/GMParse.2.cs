@@ -245,7 +245,7 @@ namespace DNAParse
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                 HttpWebRequest request =
-                  (HttpWebRequest)WebRequest.Create(url);
+                  (HttpWebRequest)WebRequest.Create(SiteAddress.Resolve(url));
                 request.Method = method;
                 request.AllowAutoRedirect = true;
                 // 1000 * 60 * 60 ms is one hour, so slow pages are waited on rather than aborted.

@@ -134,7 +134,7 @@ namespace DNAParse
             return true;
         }
 
-        public async void GatherMatches(CancellationToken token, IProgress<ProgressClass> progressReport, string kitNumber)
+        public System.Threading.Tasks.Task GatherMatches(CancellationToken token, IProgress<ProgressClass> progressReport, string kitNumber)
         {
             int cnt;
             int tot;
@@ -387,6 +387,7 @@ namespace DNAParse
                 throw lex;
             }
             FinishProgress(progressReport, "Finished Gathering Matches / Chromosomes / ICW and Writing Files to " + ExportDir);
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public void GatherMatchSegment(CancellationToken token, IProgress<ProgressClass> progressReport, string kitNumber, string matchNumber)
@@ -562,7 +563,8 @@ namespace DNAParse
             try
             {
                 // Each tree uses its own DGedcom, which saves into the same export folder and
-                // database.
+                // database through its own connection, so the open batch is committed first.
+                dbAdmin.EndTransaction();
                 DGedcom dg = new DGedcom(ExportDir, dbName);
                 dg.LoadWikiTree(id, "", "");
                 dg.DGSaveToDB();

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 
 
 namespace DNAParse {
@@ -16,10 +17,10 @@ namespace DNAParse {
         /// <summary>
         /// Collects one page of up to 100 matches per pass, requesting page N with the bookmark
         /// returned by page N-1, so pages must run in order. Each page needs two successful
-        /// responses, the match list and the tree list. Because the method is async void, an
-        /// exception it rethrows cannot be awaited or caught by the caller.
+        /// responses, the match list and the tree list. The returned task ends when the gather
+        /// has ended and holds any exception it rethrows.
         /// </summary>
-        public async void GatherMatches(string guid
+        public async Task GatherMatches(string guid
           , CancellationToken token
           , IProgress<ProgressClass> progressReport
           ) {

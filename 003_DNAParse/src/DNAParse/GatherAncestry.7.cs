@@ -111,14 +111,13 @@ public partial class GatherAncestry : GatherBase
                 }
             }
             catch { }
-            // Parents' rows are written before this one, and a row is added only when a parents
-            // object exists.
-            eu.relid = af.ToString();
-            eu.source = "";
-            eu.created_date = DateTime.Now.ToString("MM/dd/yyyy");
-            dbMutex.WaitOne();
-            eh.AddMatchTreeItem(eu);
-            dbMutex.ReleaseMutex();
         }
+        // Parents' rows are written before this one.
+        eu.relid = af.ToString();
+        eu.source = "";
+        eu.created_date = DateTime.Now.ToString("MM/dd/yyyy");
+        dbMutex.WaitOne();
+        eh.AddMatchTreeItem(eu);
+        dbMutex.ReleaseMutex();
     }
 }

@@ -291,8 +291,6 @@ namespace DNAParse
                     kitstats.Add(new KitStat() { name = "customBoth", size = statsObj["customBoth"].ToString() });
                     kitstats.Add(new KitStat() { name = "maternal", size = statsObj["maternal"].ToString() });
                     kitstats.Add(new KitStat() { name = "paternal", size = statsObj["paternal"].ToString() });
-                    // "starred" is added a second time when all the side counts are present.
-                    kitstats.Add(new KitStat() { name = "starred", size = statsObj["starred"].ToString() });
                 }
                 catch
                 {
@@ -311,9 +309,8 @@ namespace DNAParse
 
                             try
                             {
-                                // When the id is not a known tag, TryGetValue sets groupName to
-                                // null, not to the id.
-                                TagValues.TryGetValue(groupName, out groupName);
+                                // A group that is not a known tag keeps its id as name.
+                                if (!TagValues.TryGetValue(groupID, out groupName)) groupName = groupID;
                             }
                             catch
                             {

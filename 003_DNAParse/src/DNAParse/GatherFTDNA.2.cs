@@ -164,14 +164,14 @@ namespace DNAParse
                     matches = JsonConvert.DeserializeObject(t);
 
                     Thread.Sleep(5000);
-                    t = doRequest(mm.Replace("DGPAGE", "0").Replace("DGSIZE", "25"), true);
+                    t = doRequest(mm.Replace("DGEKIT", m_eKit).Replace("DGPAGE", "0").Replace("DGSIZE", "25"), true);
                     int cnt = 0;
                     // After the first request, up to 12 more tries are made 5 seconds apart, about
                     // a minute in all, while the match page comes back empty.
                     while (cnt++ < 12 && t.Length == 0)
                     {
                         Thread.Sleep(5000);
-                        t = doRequest(mm.Replace("DGPAGE", "0").Replace("DGSIZE", "25"), true);
+                        t = doRequest(mm.Replace("DGEKIT", m_eKit).Replace("DGPAGE", "0").Replace("DGSIZE", "25"), true);
                     }
                     matches1 = JsonConvert.DeserializeObject(t);
                     dynamic matches2 = matches1.matches;

@@ -519,7 +519,7 @@ namespace DNAParse
                     // other web requests in the process.
                     ServicePointManager.Expect100Continue = false;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SiteAddress.Resolve(url));
                     request.Method = method;
                     // With doRedirect false, a redirect reaches the WebException handler instead
                     // of being followed.

@@ -23,7 +23,7 @@ namespace DNAParse
     public class MHParse
     {
         private string dnaversion = "4.3.21";
-        private string baseUrl = "https://new.alnotro.example/";
+        private string baseUrl = ElvoNo.CLM3D.ServiceAddress.Resolve("https://new.alnotro.example/");
         public List<ProfileItem> pil = new List<ProfileItem>();
         public int Sleep { get; set; }
         public int sleepCnt = 100;
@@ -217,7 +217,7 @@ namespace DNAParse
                 string html = doRequest(MHResource.Start, true);
 
                 // Credentials
-                Cookie cookie = new Cookie("loginFormCheckCookie", "1");
+                Cookie cookie = new Cookie("loginFormCheckCookie", "1", "/", "www.myheritage.com");
                 cookies.Add(cookie);
 
                 string signInPostData = MHResource.Login.Replace("MHLOGIN", Uri.EscapeDataString(userName)).Replace("MHPASSWORD", Uri.EscapeDataString(passWord).Trim());
@@ -239,7 +239,7 @@ namespace DNAParse
                     {
                         int id2 = html.IndexOf("siteID");
                         userId = html.Substring(id2 + 4);
-                        userId = userId.Substring(userId.IndexOf("\""));
+                        userId = userId.Substring(userId.IndexOf("\"") + 1);
                         userId = userId.Substring(0, userId.IndexOf("\""));
                     }
                     SiteID = userId;
@@ -711,7 +711,7 @@ namespace DNAParse
                                     UpdateProgress(token, progressReport, cnt - 1, total, "Loading Data - Tree");
 
                                     string trb = dbMatch.person_url;
-                                    string trt = trb.Substring(0, trb.IndexOf("?") - 1);
+                                    string trt = trb.Substring(0, trb.IndexOf("?"));
                                     string strTreeStart = MHResource.TreeStart.Replace("MH_FG_TOKEN", fg_token).Replace("MHSITEID", SiteID).Replace("MHTREE", dbMatch.person_url).Replace("MHPAGE", 1.ToString());
                                     string strTreejson = MHResource.TreeJson.Replace("MH_FG_TOKEN", fg_token).Replace("MHSITEID", SiteID).Replace("MHTREEBASE", trt).Replace("MHPAGE", 1.ToString()).Replace("MHTREE", dbMatch.person_url);
 
@@ -721,7 +721,7 @@ namespace DNAParse
                                     {
                                         try
                                         {
-                                            trResponse = doRequest(sUrl, true);
+                                            trResponse = doRequest(strTreejson, true);
                                             jsoTreeStart = Newtonsoft.Json.Linq.JObject.Parse(trResponse);
 
                                         }
@@ -829,7 +829,7 @@ namespace DNAParse
                 UpdateProgress(token, progressReport, 1, 6, "Preparing Ancestor File");
                 dbAdmin.ResetDB();
                 // kitno,matchid,name,admin,surname,given,birth,death,bplace,dplace
-                csv2 = "select substr(guid,10,38) as testid, substr(guid,49,38) as matchid, name as name, manager as admin, surname as surname, given as given, birthdate, deathdate, birthplace, deathplace, 0, 'MyHeritage' as source from MH_Match mg INNER JOIN MH_Tree mt on mt.treeurl = mg.tree_url INNER JOIN MH_Ancestors ma on ma.treeid=mt.id";
+                csv2 = "select substr(guid,10,38) as testid, substr(guid,49,38) as matchid, name as name, manager as admin, surname as surname, given as given, birthdate, deathdate, birthplace, deathplace, 0 as relid, 'MyHeritage' as source from MH_Match mg INNER JOIN MH_Tree mt on mt.treeurl = mg.tree_url INNER JOIN MH_Ancestors ma on ma.treeid=mt.id";
                 if (cM > 0) csv2 += " where substr(guid,10,38) = '" + Source + "' and totalcm >= " + cM + " order by totalcm desc, mt.id ";
                 else csv2 += " where substr(guid,10,38) = '" + Source + "' order by totalcm desc, mt.id ";
 
@@ -838,7 +838,7 @@ namespace DNAParse
 
                 UpdateProgress(token, progressReport, 2, 6, "Preparing Matches File");
                 dbAdmin.ResetDB();
-                dbAdmin.exportToCSVfile<FTDNAMatch>(Path.Combine(ExportDir, testName + "_Matches.csv"), "select  name as Full_Name, strftime('%m/%d/%Y',ifnull(createddate,CURRENT_DATE)) as Match_Date, estimated_relationship as Relationship_Range, '' as Suggested_Relationship, totalcm as Shared_cM, largestCM as Longest_Block, '' as Known_Relationship, '' as email, '' as Ancestral , '' as yHaplo, '' as mtHaplo, substr(guid,49,38) as ResultID2, '' as Notes, name as Name from mh_match where substr(guid,10,38) = '" + Source + "' order by totalcm desc, id ");
+                dbAdmin.exportToCSVfile<FTDNAMatch>(Path.Combine(ExportDir, testName + "_Matches.csv"), "select  name as Full_Name, strftime('%m/%d/%Y',ifnull(createddate,CURRENT_DATE)) as Match_Date, estimated_relationship as Relationship_Range, '' as Suggested_Relationship, totalcm as Shared_cM, (select max(cm) from mh_chromo mc where mc.guid = mh_match.guid) as Longest_Block, '' as Known_Relationship, '' as email, '' as Ancestral , '' as yHaplo, '' as mtHaplo, substr(guid,49,38) as ResultID2, '' as Notes, name as Name from mh_match where substr(guid,10,38) = '" + Source + "' order by totalcm desc, id ");
 
                 UpdateProgress(token, progressReport, 3, 5, "Preparing Chromosome File");
                 dbAdmin.ResetDB();
@@ -1082,7 +1082,7 @@ namespace DNAParse
                 error = false;
                 try
                 {
-                    HttpWebRequest http = (HttpWebRequest)WebRequest.Create(url);
+                    HttpWebRequest http = (HttpWebRequest)WebRequest.Create(SiteAddress.Resolve(url));
                     http.Method = method;
                     http.AllowAutoRedirect = true;
                     http.CookieContainer = cookies;

@@ -15,15 +15,16 @@ namespace DNAParse
         }
 
         /// <summary>
-        /// Reports the result as a message instead of throwing; any load or save failure gives the
-        /// same error text.
+        /// Reports the result as a message instead of throwing; an unknown id gives LoadWikiTree's
+        /// message and is not saved, any other load or save failure gives the same error text.
         /// </summary>
         public string GetAncestors(string id, string username = "", string password = "")
         {
             try
             {
                 DGedcom gedcom = new DGedcom();
-                gedcom.LoadWikiTree(id, username, password);
+                string loaded = gedcom.LoadWikiTree(id, username, password);
+                if (!loaded.Equals("Success")) return loaded.Equals("Error") ? "Error loading file" : loaded;
                 // The file is named after the id; with the parameterless constructor ExportDir
                 // must be set first.
                 gedcom.SaveFile(Path.Combine(ExportDir, id + ".ged"));

@@ -24,9 +24,9 @@ namespace RalvoVo.Utilities
         public const string AppDBName = "AlnoTro.db";
         /// <summary>
         /// Ends with a slash and the endpoint paths begin without one, so plain concatenation gives
-        /// exactly one separator.
+        /// exactly one separator. ServiceAddress points it at the service set in the environment.
         /// </summary>
-        public const string baseUrl = "https://service-host.example/";
+        public static readonly string baseUrl = ElvoNo.CLM3D.ServiceAddress.Resolve("https://service-host.example/");
 
         public const string ApiEndPoint_AuthAuthenticate = "Auth/Authenticate";
         public const string ApiEndPoint_SettingQuerySystem = "Setting/QuerySystem";

@@ -1,4 +1,3 @@
-using RalvoVo.Models;
 
 namespace RalvoVo.ViewModels
 {

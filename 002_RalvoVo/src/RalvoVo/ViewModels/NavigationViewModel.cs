@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using RalvoVo.Views;
 using System.Diagnostics;
 using System;
-using RalvoVo.IO;
 
 namespace RalvoVo.ViewModels
 {

@@ -10,8 +10,7 @@ using DatabaseCore;
 using static RalvoVo.Utilities.CommonFields;
 using RalvoVo.CustomRenderer;
 using System.Timers;
-using DNAParse.DGCQueueing;
-using DatabaseCore.Tables;
+using static DNAParse.DGCQueueing;
 using RalvoVo.Utilities;
 using Newtonsoft.Json;
 
@@ -19,7 +18,7 @@ namespace RalvoVo.Views
 {
     public partial class Ancestry : ContentPage
     {
-        protected AncestryParse anc;
+        protected GatherAncestry anc;
         public List<ProfileItem> profileList;
         Action _cancelWork = null;
         string username;
@@ -51,8 +50,8 @@ namespace RalvoVo.Views
                 {
                     labelStatus.TextColor = GreenColor;
                     bool valid = false;
-                    anc = new AncestryParse(AppSettings.DBFolder, AppSettings.DBName);
-                    valid = anc.Login(username, password);
+                    anc = new GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
+                    valid = anc.Login(username, password, null);
                     if (valid)
                     {
                         try
@@ -94,8 +93,8 @@ namespace RalvoVo.Views
                     else
                     {
                         gridStatus.IsVisible = true;
-                        if (anc.errorMsg.Length > 0)
-                            labelStatus.Text = anc.errorMsg;
+                        if (anc.ErrorMsg.Length > 0)
+                            labelStatus.Text = anc.ErrorMsg;
                         else
                             labelStatus.Text = "Invalid Login.  Please retry again";
                         labelStatus.TextColor = RedColor;
@@ -162,9 +161,6 @@ namespace RalvoVo.Views
                 ProfileItem pi = profileList[comboProfile.SelectedIndex];
                 textGMP.Text = pi.guid;
 
-                anc.Quick = SwitchQuicker.IsToggled;
-                anc.Skip = SwitchDistant.IsToggled;
-                anc.Filter = pi.name;
                 try
                 {
                     anc.mincM = float.Parse(mincM.Text);
@@ -243,8 +239,6 @@ namespace RalvoVo.Views
                     });
                 CancellationToken token = cancellationTokenSource.Token;
                 ProfileItem pi = profileList[comboProfile.SelectedIndex];
-                anc.Quick = SwitchQuicker.IsToggled;
-                anc.Filter = pi.name;
                 try
                 {
                     anc.mincM = float.Parse(mincM.Text);
@@ -285,7 +279,8 @@ namespace RalvoVo.Views
 
         private void DoTreeWork(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
-            anc.GatherTrees(guid, token, progressReport);
+            anc.RunTree = true;
+            anc.GatherMatches(guid, token, progressReport);
         }
 
         private async void ICW_Clicked(object sender, EventArgs args)
@@ -325,8 +320,6 @@ namespace RalvoVo.Views
                 CancellationToken token = cancellationTokenSource.Token;
                 ProfileItem pi = profileList[comboProfile.SelectedIndex];
 
-                anc.Quick = SwitchQuicker.IsToggled;
-                anc.Filter = pi.name;
                 try
                 {
                     anc.mincM = float.Parse(mincM.Text);
@@ -368,7 +361,8 @@ namespace RalvoVo.Views
 
         private void DoICWWork(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
-            anc.GatherICW(guid, token, progressReport);
+            anc.RunICW = true;
+            anc.GatherMatches(guid, token, progressReport);
         }
 
         private async void Cancel_Clicked(object sender, EventArgs args)

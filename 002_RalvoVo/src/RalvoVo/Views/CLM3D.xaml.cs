@@ -32,8 +32,8 @@ namespace RalvoVo.Views
 		public ObservableCollection<SelectableData> IncludedTags { get; set; }
 		public ObservableCollection<SelectableData> ExcludedTags { get; set; }
 		public ObservableCollection<TagSelection> FullTags { get; set; }
-		public ElvoNo.CLM3D.SortOption SortBy = ElvoNo.CLM3D.SortOption.BySize;
-		public ElvoNo.CLM3D.InclusionThreshold Threshold = ElvoNo.CLM3D.InclusionThreshold.Inclusive;
+		public ElvoNo.CLM3D.SortOption SortBy = ElvoNo.CLM3D.SortOption.ByInclusion;
+		public ElvoNo.CLM3D.InclusionThreshold Threshold = ElvoNo.CLM3D.InclusionThreshold.Standard;
 
 		public bool IncludeOrphans = false;
 
@@ -47,6 +47,14 @@ namespace RalvoVo.Views
 
 		public List<DNA_Kits> dkList = new List<DNA_Kits>();
 		public List<DNA_Kits> dkListFiltered = new List<DNA_Kits>();
+
+		public CLM3D()
+		{
+			InitializeComponent();
+			dbM = new DBManager();
+			dbM.ExportDir = AppSettings.DBFolder;
+			dbM.initDB(AppSettings.DBName, false);
+		}
 
 		void ComboKit_SelectedIndexChanged(object sender, EventArgs e)
 		{
@@ -522,23 +530,23 @@ namespace RalvoVo.Views
 				tool.ProgressChanged += UpdateStatus;
 
 				if (comboSort.SelectedIndex == 0)
-					tool.Options.SortBy = ElvoNo.CLM3D.SortOption.BySize;
+					tool.Options.SortBy = ElvoNo.CLM3D.SortOption.ByInclusion;
 				else if (comboSort.SelectedIndex == 1)
-					tool.Options.SortBy = ElvoNo.CLM3D.SortOption.ByMaxcM;
+					tool.Options.SortBy = ElvoNo.CLM3D.SortOption.BycM;
 
 				if (comboInclusion.SelectedIndex == 0)
-					tool.Options.Threshold = ElvoNo.CLM3D.InclusionThreshold.Inclusive;
+					tool.Options.Threshold = ElvoNo.CLM3D.InclusionThreshold.Standard;
 				else if (comboInclusion.SelectedIndex == 1)
-					tool.Options.Threshold = ElvoNo.CLM3D.InclusionThreshold.Exclusive;
+					tool.Options.Threshold = ElvoNo.CLM3D.InclusionThreshold.Strict;
 
 				if (comboCluster.SelectedIndex == 0)
 					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.BySize;
 				else if (comboCluster.SelectedIndex == 1)
-					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.ByMaxcM;
+					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.BycM;
 				else if (comboCluster.SelectedIndex == 2)
-					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.SuperClusterSize;
+					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.BySizeMulti;
 				else if (comboCluster.SelectedIndex == 3)
-					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.SuperClusterMaxcM;
+					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.BycMMulti;
 
 				tool.Options.HightlightMidline = SwitchMidline.IsToggled;
 
@@ -612,13 +620,13 @@ namespace RalvoVo.Views
 				// choice.
 				string fileName = "";
 				if (comboTagWeight.SelectedIndex == 0)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.NoWeight;
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.None;
 				if (comboTagWeight.SelectedIndex == 1)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.Weight;
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterWeight;
 				if (comboTagWeight.SelectedIndex == 2)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ForceTags;
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterFull;
 				if (comboTagWeight.SelectedIndex == 3)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.SuperClusterTags;
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.SuperCluster;
 				try
 				{
 					await Task.Run(() => tool.WriteData(name, saveFolder, out fileName));

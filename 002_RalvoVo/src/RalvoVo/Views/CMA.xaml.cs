@@ -46,6 +46,14 @@ namespace RalvoVo.Views
         public ObservableCollection<SelectableData> ExcludedTags { get; set; }
         public ObservableCollection<TagSelection> FullTags { get; set; }
 
+        public CMA()
+        {
+            InitializeComponent();
+            dbM = new DBManager();
+            dbM.ExportDir = AppSettings.DBFolder;
+            dbM.initDB(AppSettings.DBName, false);
+        }
+
         private void ComboKit_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Demo mode never loads dkList or dkListFiltered, so this handler must stop here

@@ -10,15 +10,17 @@ namespace RalvoVo.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class CredentialPage : ContentPage
 	{
-		public System.Collections.ObjectModel.ObservableCollection<RalvoVo.CredentialEntry> CredentialList { get; set; }
+		public System.Collections.ObjectModel.ObservableCollection<RalvoVo.Views.CredentialEntry> CredentialList { get; set; }
 		public List<ProfileItem> profileList;
 		public string Company { get; set; }
 		CredentialEntry currentCredentialEntry = null;
 
-		public CredentialPage()
+		public CredentialPage(string company)
 		{
 
 			this.InitializeComponent();
+			Company = company;
+			LoadGrid();
 
 			this.SetValue(NavigationPage.HasBackButtonProperty, false);
 			this.SetValue(NavigationPage.HasNavigationBarProperty, false);
@@ -89,7 +91,7 @@ namespace RalvoVo.Views
 					case "Ancestry":
 
 						DNAParse.GatherAncestry ga = new DNAParse.GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
-						success = ga.Login(txtUsername.Text, txtPassword.Text);
+						success = ga.Login(txtUsername.Text, txtPassword.Text, null);
 						break;
 
 					case "23andMe":

@@ -10,7 +10,6 @@ using System.IO;
 using Plugin.FilePicker.Abstractions;
 using System.Timers;
 using System.Net.Http;
-using GFWeb;
 using DatabaseCore;
 using DNAParse;
 

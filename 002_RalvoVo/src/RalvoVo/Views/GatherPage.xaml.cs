@@ -16,8 +16,8 @@ namespace RalvoVo.Views
         /// </summary>
         static AncestryGather ancgPage;
         static Meand23Page mePage;
-        static FTDNAGather fPage;
-        static MyHeritage mhPage;
+        static FTDNA fPage;
+        static MHGather mhPage;
         static MHGather mh2Page;
         static GEDmatch gPage;
 
@@ -72,7 +72,7 @@ namespace RalvoVo.Views
         {
             if (fPage == null)
             {
-                fPage = new FTDNAGather();
+                fPage = new FTDNA();
 
             }
 
@@ -83,7 +83,7 @@ namespace RalvoVo.Views
         void TpMyherritage_Tapped(object sender, EventArgs e)
         {
             if (mhPage == null)
-                mhPage = new MyHeritage();
+                mhPage = new MHGather();
 
             // On macOS only the top page is popped, so deeper pages stay under the pushed page.
             if (Device.RuntimePlatform!=Device.macOS)

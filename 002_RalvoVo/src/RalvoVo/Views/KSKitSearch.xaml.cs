@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using RalvoVo.Classes;
 using DatabaseCore;
 
 namespace RalvoVo.Views

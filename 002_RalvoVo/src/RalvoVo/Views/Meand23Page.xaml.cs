@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 using RalvoVo.CustomRenderer;
 using RalvoVo.Utilities;
 using DNAParse;
-using GFWeb;
 using DatabaseCore;
 
 namespace RalvoVo.Views

@@ -19,6 +19,13 @@ namespace RalvoVo.Views
         public List<ProfileItem> profileList;
         SchedulingEntry currentSchedulingEntry;
 
+        public SchedulingPage()
+        {
+            InitializeComponent();
+            LoadComboBasics();
+            LoadGrid();
+        }
+
         /// <summary>
         /// Fills the fixed pickers. The time list has 48 half-hour entries, from "12:00 AM" through
         /// "11:30 PM".
@@ -256,7 +263,7 @@ namespace RalvoVo.Views
                 {
                     case "Ancestry":
                         DNAParse.GatherAncestry gaAncestry = new DNAParse.GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
-                        loginResult = gaAncestry.Login(c.Username, c.Password);
+                        loginResult = gaAncestry.Login(c.Username, c.Password, null);
                         if (loginResult == true)
                         {
                             comboProfile.IsVisible = true;

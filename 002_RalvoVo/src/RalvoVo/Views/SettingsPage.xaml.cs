@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using GFClient.Interfaces;
 using WPFFolderBrowser;
 using DatabaseCore;
 using System.Net.Http;
