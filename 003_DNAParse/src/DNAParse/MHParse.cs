@@ -555,6 +555,7 @@ namespace DNAParse
                                     Newtonsoft.Json.Linq.JObject joChromo = new Newtonsoft.Json.Linq.JObject();
 
                                     string sChromo = MHResource.Chromo.Replace("MH_FG_TOKEN", fg_token).Replace("MHDNAMATCHID", dbMatch.guid).Replace("MHSITEID", SiteID);
+                                    loopcnt = 1;
                                     do
                                     {
                                         try
@@ -572,7 +573,7 @@ namespace DNAParse
 
                                     if (joChromo == null)
                                     {
-                                        continue;
+                                        throw new Exception("Problems on segments of " + dbMatch.guid);
                                     }
                                     var Chromo = joChromo.SelectTokens("$..dna_shared_segments.data");
 
@@ -623,6 +624,7 @@ namespace DNAParse
                                         subcnt = icwcnt;
                                         string iIcw = string.Empty;
                                         Newtonsoft.Json.Linq.JObject joIcw = new Newtonsoft.Json.Linq.JObject();
+                                        loopcnt = 1;
                                         do
                                         {
                                             try
@@ -717,6 +719,7 @@ namespace DNAParse
 
                                     string trResponse = string.Empty;
                                     Newtonsoft.Json.Linq.JObject jsoTreeStart = new Newtonsoft.Json.Linq.JObject();
+                                    loopcnt = 1;
                                     do
                                     {
                                         try

@@ -1,0 +1,1 @@
+<html><form action="login_check.php"></form></html>

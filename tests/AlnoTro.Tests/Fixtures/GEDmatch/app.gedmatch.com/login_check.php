@@ -1,0 +1,1 @@
+<html><body>Welcome, you are logged in.</body></html>

@@ -1,0 +1,1 @@
+<html><body>One-to-many</body></html>
