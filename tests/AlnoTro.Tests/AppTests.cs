@@ -21,13 +21,6 @@ namespace AlnoTro.Tests
 
         public AppTests(MakerServiceFixture maker) { this.maker = maker; }
 
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "AppTests_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         /// <summary>The README's start: FormsHost with the given typed lines, in a home of its own.</summary>
         string RunHost(string home, string input)
         {
@@ -54,7 +47,7 @@ namespace AlnoTro.Tests
         [Fact]
         public void Start_UnpaidSignInStaysOnSignInPage_AndSettingsComeBack()
         {
-            string home = NewFolder();
+            string home = Ui.NewFolder("AppTests");
             string first = RunHost(home, "tap Login\ntype UserName ann\ntype Password pw\ntap SwitchRemember\ntap Login\n");
 
             Assert.Contains("PAGE Option", first);
@@ -68,38 +61,15 @@ namespace AlnoTro.Tests
             Assert.Contains("SwitchRemember [Switch]: on", second);
         }
 
-        static T WaitFor<T>(Func<T> get, Func<T, bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            T value = get();
-            while (!done(value) && clock.Elapsed < TimeSpan.FromSeconds(30))
-            {
-                Thread.Sleep(50);
-                value = get();
-            }
-            Assert.True(done(value), "still " + value);
-            return value;
-        }
-
         [Fact]
         public void BehindTheCheck_HomeOpensAndEveryPageIsCreated()
         {
-            string folder = NewFolder();
-            GalveTra.Properties.Settings.FilePath = Path.Combine(folder, "user.config");
-            var window = new GalveTra.MainWindow();
-
-            // As a paid sign-in would.
-            AppSettings.UserLevel = CommonFields.Gold;
-            AppSettings.Token = "paid-token";
-            AppSettings.CanSchedule = true;
-            AppSettings.DBFolder = folder;
-            AppSettings.DBName = "AppTests.db";
-            new NavigationViewModel().HomeCommand.Execute(null);
-
-            var home = (HomePage)WaitFor(() => window.CurrentPage, p => p is HomePage);
+            string folder = Ui.NewFolder("AppTests");
+            var window = Ui.StartPaid(folder, "AppTests.db");
+            var home = (HomePage)window.CurrentPage;
             Assert.Contains(AppSettings.Version, home.FindByName<Label>("lblWelcome").Text);
             Assert.Contains(folder, home.FindByName<Label>("lblFolder").Text);
-            WaitFor(() => home.FindByName<Label>("lblDB").Text, t => t == "Database Available");
+            Ui.WaitFor(() => home.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             Assert.True(File.Exists(Path.Combine(folder, "AppTests.db")));
 
             var header = ((IElementController)home).Descendants().OfType<HeaderContentViews>().Single();
@@ -114,18 +84,18 @@ namespace AlnoTro.Tests
             foreach (var (button, pageType, cards) in pages)
             {
                 ((IButtonController)header.FindByName<Button>(button)).SendClicked();
-                Page page = WaitFor(() => window.CurrentPage, p => p.GetType() == pageType);
+                Page page = Ui.WaitFor(() => window.CurrentPage, p => p.GetType() == pageType);
                 foreach (var (card, cardPage) in cards)
                 {
                     var tap = page.FindByName<TapGestureRecognizer>(card);
                     tap.SendTapped((View)tap.Parent);
-                    WaitFor(() => window.CurrentPage, p => p.GetType() == cardPage);
+                    Ui.WaitFor(() => window.CurrentPage, p => p.GetType() == cardPage);
                 }
             }
 
             var gear = ((IElementController)header).Descendants().OfType<Image>().Single(i => i.GestureRecognizers.Count > 0);
             ((TapGestureRecognizer)gear.GestureRecognizers[0]).SendTapped(gear);
-            WaitFor(() => window.CurrentPage, p => p is SettingsPage);
+            Ui.WaitFor(() => window.CurrentPage, p => p is SettingsPage);
         }
     }
 }

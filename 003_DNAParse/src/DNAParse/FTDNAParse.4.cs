@@ -68,9 +68,9 @@ namespace DNAParse
                                 System.Threading.Thread.Sleep(rnd.Next(5000, 10000));
                             }
                         } while (txt == null && tries++ < 5);
-                        // In a do-while, continue jumps straight to the offset test without
-                        // advancing offset or page. The same page is then requested again.
-                        if (txt == null) continue;
+                        // A page that could not be read after every try ends the run before this
+                        // match is marked, so its shared matches are gathered on a later run.
+                        if (txt == null) throw new Exception("Error gathering ICW");
 
                         // An HTML page where JSON was expected means the session has expired. The
                         // body is appended to the error file before aborting the whole run.

@@ -51,10 +51,10 @@ namespace DNAParse
                         { content = null; Thread.Sleep( rdm.Next ( 5000,10000));}
                     } while (content == null && gtries++ < 5);
 
-                    // In a do-while, continue jumps to the loop condition with icwTotal unchanged,
-                    // so the same page is requested again.
+                    // A page that could not be read after every try ends this match without
+                    // marking it, so its shared matches are gathered on a later run.
                     if (content == null)
-                        continue;
+                        throw new Exception("Error gathering ICW");
 
                     // An HTML page instead of JSON is taken as an expired session; the body is
                     // logged before aborting.

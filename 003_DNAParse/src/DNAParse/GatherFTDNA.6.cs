@@ -78,9 +78,9 @@ namespace DNAParse
                }
 
             } while (true);
-            // Reaching 3 means every attempt failed to parse; the throw lands in the outer catch
-            // and the page is abandoned.
-            if (requestTike >= 3)
+            // No parsed reply means every attempt failed; the throw lands in the outer catch and
+            // the page is abandoned.
+            if (jsonObj == null)
                throw new Exception("Couldnt Parse tree ");
             DGTree gte = new DGTree();
             gte.name = rl.FirstName + " " +  rl.LastName;

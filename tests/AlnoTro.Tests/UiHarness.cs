@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using RalvoVo;
+using RalvoVo.Utilities;
+using RalvoVo.ViewModels;
+using Xamarin.Forms;
+using Xunit;
+
+// The tests share process-wide state (Application.Current, AppSettings, the address settings), so
+// they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AlnoTro.Tests
+{
+    /// <summary>
+    /// Drives the app's pages as a person would, through the renderer stand-in.
+    /// </summary>
+    static class Ui
+    {
+        public static string NewFolder(string prefix)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), prefix + "_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static T WaitFor<T>(Func<T> get, Func<T, bool> done, int seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            T value = get();
+            while (!done(value) && clock.Elapsed < TimeSpan.FromSeconds(seconds))
+            {
+                Thread.Sleep(50);
+                value = get();
+            }
+            Assert.True(done(value), "still " + value);
+            return value;
+        }
+
+        /// <summary>
+        /// Starts the program's window, sets AppSettings as a paid sign-in would (the check stays in
+        /// force: the test does this in its own code) and opens HomePage, which creates the database
+        /// in folder.
+        /// </summary>
+        public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db")
+        {
+            GalveTra.Properties.Settings.FilePath = Path.Combine(folder, "user.config");
+            var window = new GalveTra.MainWindow();
+            AppSettings.UserLevel = CommonFields.Gold;
+            AppSettings.Token = "paid-token";
+            AppSettings.CanSchedule = true;
+            AppSettings.DBFolder = folder;
+            AppSettings.DBName = dbName;
+            new NavigationViewModel().HomeCommand.Execute(null);
+            WaitFor(() => window.CurrentPage, p => p is RalvoVo.Views.HomePage);
+            return window;
+        }
+
+        /// <summary>Pushes page as the app's navigation does and waits until it is shown.</summary>
+        public static T Open<T>(GalveTra.MainWindow window, T page) where T : Page
+        {
+            Application.Current.MainPage.Navigation.PushAsync(page);
+            WaitFor(() => window.CurrentPage, p => p == page);
+            return page;
+        }
+
+        public static void Tap(Element page, string button) => ((IButtonController)page.FindByName<Button>(button)).SendClicked();
+
+        public static void Type(Element page, string entry, string text) => page.FindByName<InputView>(entry).Text = text;
+
+        public static void Pick(Element page, string picker, int index) => page.FindByName<Picker>(picker).SelectedIndex = index;
+    }
+}
