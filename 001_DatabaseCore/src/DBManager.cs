@@ -2265,11 +2265,9 @@ namespace DatabaseCore
             catch { }
             return ret;
         }
-        public List<FTDNA_Matches> getFTDNAMatchDataForGuid(string guid)
+        public List<FTDNA_Matches2> getFTDNAMatchDataForGuid(string guid)
         {
-            sqlCmd.CommandText = "select m.* from FTDNA_Matches m join DNA_Kits k on k.id3 = m.resultid1 where k.id2 = '" + guid + "' and GF_Sync is null order by totalCMf desc";
-
-            List<FTDNA_Matches> l = sqlCmd.ExecuteQuery<FTDNA_Matches>();
+            List<FTDNA_Matches2> l = dbConnection.Query<FTDNA_Matches2>("select * from FTDNA_Matches2 where eKit1 = ? and GF_Sync is null order by totalCMf desc", guid);
 
             return l;
         }
@@ -2287,58 +2285,30 @@ namespace DatabaseCore
 
         public void FTDNAMatchGF_Sync(int id)
         {
-            sqlCmd.CommandText = "update FTDNA_Matches set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
+            sqlCmd.CommandText = "update FTDNA_Matches2 set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
             sqlCmd.ExecuteNonQuery();
         }
 
-        public List<FTDNA_ICW> getFTDNAICWDataForGuid(string guid)
+        public List<FTDNA_ICW2> getFTDNAICWDataForGuid(string guid)
         {
-            sqlCmd.CommandText = @"select distinct i.id, replace(m1.eKit2,'%3D%3D','==') as resultid1, replace(m2.eKit2,'%3D%3D','==') as resultid2 from FTDNA_ICW i
-                                               join FTDNA_Matches2 m1 on m1.resultid2 = i.resultid2
-                                               join FTDNA_Matches2 m2 on m2.resultid2 = i.icw_resultid2
-                                               join DNA_Kits k on k.id3 = i.resultid1
-                                               where k.eKit1 = '" + guid + @"' and i.GF_Sync is null";
-
-            List<FTDNA_ICW> l = sqlCmd.ExecuteQuery<FTDNA_ICW>();
+            List<FTDNA_ICW2> l = dbConnection.Query<FTDNA_ICW2>("select * from FTDNA_ICW2 where eKitKit = ? and GF_Sync is null", guid);
 
             return l;
         }
         public void FTDNAICWGF_Sync(int id)
         {
-            sqlCmd.CommandText = "update FTDNA_ICW set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
+            sqlCmd.CommandText = "update FTDNA_ICW2 set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
             sqlCmd.ExecuteNonQuery();
         }
 
-        public List<FTDNA_Chromo> getFTDNAChromoDataForGuid(string guid)
+        public List<FTDNA_Chromo2> getFTDNAChromoDataForGuid(string guid)
         {
-            sqlCmd.CommandText = "select c.* from FTDNA_Chromo c join DNA_Kits k on k.id3 = resultid1 or k.id3 = resultid2 where k.id2 = '" + guid + "' and c.GF_Sync is null";
-            List<FTDNA_Chromo> lFTDNA_Chromo = sqlCmd.ExecuteQuery<FTDNA_Chromo>();
-
-            sqlCmd.CommandText = "select m.* from FTDNA_Matches m join DNA_Kits k on k.id3 = m.resultid1 where k.id2 = '" + guid + "'";
-            List<FTDNA_Matches> lFTDNA_Matches = sqlCmd.ExecuteQuery<FTDNA_Matches>();
-
-            sqlCmd.CommandText = "select id3, replace(guid,'%3D%3D','==') as guid from DNA_Kits where Company = 'FTDNA' and id2 = '" + guid + "'";
-            List<DNA_Kits> lDNA_Kits = sqlCmd.ExecuteQuery<DNA_Kits>();
-
-            Dictionary<string, string> keys = new Dictionary<string, string>();
-            foreach (FTDNA_Matches fm in lFTDNA_Matches)
-            {
-                if (!keys.ContainsKey(fm.resultId2))
-                    keys.Add(fm.resultId2, fm.kitEncrypted);
-            }
-
-            for (var i = 0; i < lFTDNA_Chromo.Count; i++)
-            {
-                if (keys.ContainsKey(lFTDNA_Chromo[i].resultId1)) lFTDNA_Chromo[i].resultId1 = keys[lFTDNA_Chromo[i].resultId1];
-                if (keys.ContainsKey(lFTDNA_Chromo[i].resultId2)) lFTDNA_Chromo[i].resultId2 = keys[lFTDNA_Chromo[i].resultId2];
-                if (lFTDNA_Chromo[i].resultId1 == lDNA_Kits[0].id3) lFTDNA_Chromo[i].resultId1 = lDNA_Kits[0].guid;
-                if (lFTDNA_Chromo[i].resultId2 == lDNA_Kits[0].id3) lFTDNA_Chromo[i].resultId2 = lDNA_Kits[0].guid;
-            }
-            return lFTDNA_Chromo;
+            // The segments already carry both encrypted kits, so they are sent as stored.
+            return dbConnection.Query<FTDNA_Chromo2>("select * from FTDNA_Chromo2 where eKit1 = ? and GF_Sync is null", guid);
         }
         public void FTDNAChromoGF_Sync(int id)
         {
-            sqlCmd.CommandText = "update FTDNA_Chromo set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
+            sqlCmd.CommandText = "update FTDNA_Chromo2 set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
             sqlCmd.ExecuteNonQuery();
         }
         public void FTDNAClearChromosome(string guid)

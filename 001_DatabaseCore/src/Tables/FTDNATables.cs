@@ -150,6 +150,7 @@ namespace DatabaseCore
         public string cm { get; set; }
         public string snps { get; set; }
         public string created_date { get; set; }
+        public string GF_Sync { get; set; }
     }
     /// <summary>
     /// Shared match of two FTDNA matches (result ids).
@@ -175,6 +176,7 @@ namespace DatabaseCore
         public string eKitMatch1 { get; set; }
         public string eKitMatch2 { get; set; }
         public string created_date { get; set; }
+        public string GF_Sync { get; set; }
     }
     /// <summary>
     /// One person of an FTDNA match's family tree.

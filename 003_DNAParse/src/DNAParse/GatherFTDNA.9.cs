@@ -27,7 +27,7 @@ namespace DNAParse
 
             string tree = GFDirect.BeginSynctoGF(GFToken, "AlnoTro FTDNA", treeName);
 
-            List<FTDNA_Matches> allfrom = eh.getFTDNAMatchDataForGuid(guid);
+            List<FTDNA_Matches2> allfrom = eh.getFTDNAMatchDataForGuid(treeName);
             // Ceiling rounds a partial last batch up to a full page: 401 matches give 3 pages
             // (200, 200, 1). An empty list gives 0 pages, so the loop never runs and no call is
             // made.
@@ -75,7 +75,7 @@ namespace DNAParse
 
             if (includeICW)
             {
-                List<FTDNA_ICW> icw = eh.getFTDNAICWDataForGuid(guid);
+                List<FTDNA_ICW2> icw = eh.getFTDNAICWDataForGuid(treeName);
                 // Reuses pages; each section restarts its count and percent from zero.
                 pages = (int)Math.Ceiling(icw.Count / (double)200);
 
@@ -116,7 +116,7 @@ namespace DNAParse
             }
             if (includeChromo)
             {
-                List<FTDNA_Chromo> chromo = eh.getFTDNAChromoDataForGuid(guid);
+                List<FTDNA_Chromo2> chromo = eh.getFTDNAChromoDataForGuid(treeName);
                 pages = (int)Math.Ceiling(chromo.Count / (double)200);
 
                 for (int p = 0; p < pages; p++)

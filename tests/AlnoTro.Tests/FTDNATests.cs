@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using DatabaseCore;
+using DNAParse;
+using SiteStandIn;
+using Xunit;
+
+namespace AlnoTro.Tests
+{
+    /// <summary>
+    /// FTDNA against SiteStandIn: kit B12345 (encrypted KTE1) with three matches, shared matches,
+    /// one segment each and one shared tree. Parse/ answers as the FTDNA page's FTDNAParse reads,
+    /// Gather/ as GatherFTDNA reads.
+    /// </summary>
+    [Collection("Sites")]
+    public class FTDNATests
+    {
+        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "FTDNA", name);
+
+        internal static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
+
+        /// <summary>A temp folder with a new database; the site folder is copied into it so a test may change a reply.</summary>
+        static string NewDir(string site)
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            new DBManager { ExportDir = dir }.initDB("ftdna.db", true);
+            foreach (string f in Directory.GetFiles(Fixture(site), "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(dir, "site", Path.GetRelativePath(Fixture(site), f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            return dir;
+        }
+
+        static long Count(string dir, string sql)
+        {
+            using var db = new SQLite.SQLiteConnection(Path.Combine(dir, "ftdna.db"));
+            return db.ExecuteScalar<long>(sql);
+        }
+
+        static int Rows(string dir, string file) => File.ReadAllLines(Path.Combine(dir, "B12345_" + file)).Length - 1;
+
+        [Fact]
+        public void FTDNAParse_LogsInGathersAndResets()
+        {
+            string dir = NewDir("Parse");
+            using var site = SiteServer.Start(Path.Combine(dir, "site"));
+            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+
+            var ft = new FTDNAParse(dir, "ftdna.db", "http://dev.alnotro.example", "") { Quick = true };
+            Assert.True(ft.Login("B12345", "secret"));
+            Assert.Equal("1001", ft.resultId1);
+
+            ft.GatherMatches(CancellationToken.None, NoProgress);
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches"));
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Chromo"));
+            Assert.Equal(4, Count(dir, "select count(*) from FTDNA_ICW"));
+            Assert.Equal(3, Rows(dir, "Family_Finder_Matches.csv"));
+            Assert.Equal(3, Rows(dir, "ChromosomeBrowser.csv"));
+            Assert.Equal(4, Rows(dir, "ICW.csv"));
+
+            ft.GatherTrees(CancellationToken.None, NoProgress);
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Tree"));
+            Assert.Contains("Carl", File.ReadAllText(Path.Combine(dir, "B12345_Family_Finder_Trees.csv")));
+
+            // After Reset the kit's shared matches are gathered again.
+            ft.Reset();
+            site.ClearLog();
+            ft.GatherMatches(CancellationToken.None, NoProgress);
+            Assert.Equal(3, site.Requests.Count(r => r.Path.Contains("/in-common?")));
+
+            File.WriteAllText(Path.Combine(dir, "site", "www.familytreedna.com", "api", "account", "sign-in"), "<p>The password you entered was incorrect.</p>");
+            Assert.False(new FTDNAParse(dir, "ftdna.db", "http://dev.alnotro.example", "").Login("B12345", "wrong"));
+        }
+
+        [Fact]
+        public void GatherFTDNA_LogsInGathersReportsAndResets()
+        {
+            string dir = NewDir("Gather");
+            using var site = SiteServer.Start(Path.Combine(dir, "site"));
+            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+
+            var g = new GatherFTDNA(dir, "ftdna.db", "") { RunChromo = true, RunICW = true, RunTree = true };
+            Assert.True(g.Login("B12345", "secret"));
+            string ekit = g.pil.Single().guid;
+            g.GatherMatches(ekit, CancellationToken.None, NoProgress);
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches2 where eKit1='KTE1'"));
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Chromo2"));
+            Assert.Equal(4, Count(dir, "select count(*) from FTDNA_ICW2"));
+            Assert.Equal(3, Count(dir, "select count(*) from DGIndividual"));
+
+            g.RunReports(ekit, CancellationToken.None, NoProgress, "Jane Tester", 0, 99999);
+            Assert.Equal(3, Rows(dir, "Family_Finder_Matches.csv"));
+            Assert.Equal(3, Rows(dir, "ChromosomeBrowser.csv"));
+            Assert.Equal(4, Rows(dir, "ICW.csv"));
+            Assert.Equal(3, Rows(dir, "Family_Finder_Trees.csv"));
+
+            g.Reset(ekit, "Chromosome");
+            g.Reset(ekit, "ICW");
+            g.Reset(ekit, "Tree");
+            Assert.Equal(0, Count(dir, "select count(*) from FTDNA_Chromo2") + Count(dir, "select count(*) from DGTree"));
+            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches2 where icw_date is null"));
+        }
+    }
+
+    /// <summary>GatherFTDNA.SyncToGF against the maker's-service stand-in.</summary>
+    [Collection("MakerService")]
+    public class FTDNAUploadTests
+    {
+        readonly MakerServiceFixture maker;
+
+        public FTDNAUploadTests(MakerServiceFixture maker) { this.maker = maker; }
+
+        [Fact]
+        public void SyncToGF_SendsGatheredKitOnce()
+        {
+            // The kit as GatherFTDNA stores it: three matches, two shared-match pairs, one segment.
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            var db = new DBManager { ExportDir = dir };
+            db.initDB("ftdna.db", true);
+            db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KTE1", id2 = "B12345", id3 = "", name = "Jane Tester" });
+            foreach (string m in new[] { "M1E", "M2E", "M3E" })
+                db.AddFTDNA_matchitem2(new FTDNA_Matches2 { eKit1 = "KTE1", eKit2 = m, Name = m });
+            db.AddFTDNA_icw2(new List<FTDNA_ICW2> { new FTDNA_ICW2 { eKitKit = "KTE1", eKitMatch1 = "M1E", eKitMatch2 = "M2E" }, new FTDNA_ICW2 { eKitKit = "KTE1", eKitMatch1 = "M2E", eKitMatch2 = "M1E" } });
+            db.AddFTDNA_Chromo2(new FTDNA_Chromo2 { eKit1 = "KTE1", eKit2 = "M1E", chromosome = 1, p1 = 1000, p2 = 9000, cmfloat = 30 });
+
+            string token = maker.SignIn("ftdna-uploader");
+            var g = new GatherFTDNA(dir, "ftdna.db", token);
+            g.SyncToGF("B12345", token, CancellationToken.None, FTDNATests.NoProgress, 0, 99999, true, true);
+            g.SyncToGF("B12345", token, CancellationToken.None, FTDNATests.NoProgress, 0, 99999, true, true);
+
+            var uploads = maker.Service.Uploads.Where(u => u.Username == "ftdna-uploader").ToList();
+            Assert.Equal(new[] { "KTE1", "KTE1" }, uploads.Select(u => u.KitIdentifier));
+            Assert.True(uploads.All(u => u.Ended));
+            Assert.Equal(3, uploads[0].Inserts);
+            Assert.Equal(new[] { "M1E", "M2E", "M3E", "M1E", "M2E", "M1E" }, uploads[0].Rows.Select(r => (string)(r["eKit2"] ?? r["eKitMatch1"])));
+            Assert.Empty(uploads[1].Rows);
+        }
+    }
+}
