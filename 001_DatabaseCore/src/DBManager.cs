@@ -1324,21 +1324,21 @@ namespace DatabaseCore
         }
         public void MHClearChromosome(string guid)
         {
-            dbConnection.Execute("delete from MH_Chromo where guid in (select matchguid from MH_MATCH where substring(guid,9,38) = '" + guid + "') and icwid in (select matchguid from Ancestry_matchGroups where testGuid = '" + guid + "')");
-            dbConnection.Execute("update MH_MATCH set chromoRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("delete from MH_Chromo where guid in (select guid from MH_MATCH where substring(guid,10,38) = '" + guid + "')");
+            dbConnection.Execute("update MH_MATCH set chromoRunDate=null where substring(guid,10,38) = '" + guid + "'");
         }
         public void MHClearICW(string guid)
         {
-            dbConnection.Execute("update MH_MATCH set icwRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("update MH_MATCH set icwRunDate=null where substring(guid,10,38) = '" + guid + "'");
         }
         public void MHClearTriag(string guid)
         {
-            dbConnection.Execute("update MH_MATCH set triagRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("update MH_MATCH set triagRunDate=null where substring(guid,10,38) = '" + guid + "'");
         }
         public void MHClearTrees(string guid)
         {
-            dbConnection.Execute("delete from Ancestry_matchTrees where matchid in (select matchguid from MH_MATCH where substring(guid,9,38) = '" + guid + "')");
-            dbConnection.Execute("update MH_MATCH set treeRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("delete from MH_Ancestors where TreeId in (select t.Id from MH_Tree t inner join MH_MATCH m on m.tree_url = t.treeurl where substring(m.guid,10,38) = '" + guid + "')");
+            dbConnection.Execute("update MH_MATCH set treeRunDate=null where substring(guid,10,38) = '" + guid + "'");
         }
         public List<MH_Match> getMHMatchDataForGuid(string guid)
         {
@@ -2743,8 +2743,8 @@ namespace DatabaseCore
                         break;
 
                     case "MyHeritage":
-                        sqlCmd.CommandText = "select upper(t.Surname), count(distinct t.TreeId) as TreeCount, count(distinct t.given) as NameCount " +
-                                                "From MH_Ancestors t join MH_Match m on m.matchid where ifnull(t.Surname, ' ') > ' '" +
+                        sqlCmd.CommandText = "select upper(t.Surname) as Surname, count(distinct t.TreeId) as TreeCount, count(distinct t.given) as NameCount " +
+                                                "From MH_Ancestors t join MH_Tree r on r.Id = t.TreeId join MH_Match m on m.tree_url = r.treeurl where ifnull(t.Surname, ' ') > ' '" +
                                                 " and m.testid = '" + KitIdentifier + "' group by upper(t.Surname)";
                         break;
 
@@ -2772,17 +2772,17 @@ namespace DatabaseCore
                         break;
 
                     case "FTDNA":
-                        sqlCmd.CommandText = "select person_birthYear + '-' + person_birthMonth + '-' + person_birthDay as BirthDate, person_deathYear + '-' + person_deathMonth + '-' + " +
+                        sqlCmd.CommandText = "select person_birthYear || '-' || person_birthMonth || '-' || person_birthDay as BirthDate, person_deathYear || '-' || person_deathMonth || '-' || " +
                                             "person_deathDay  as DeathDate, t.person_firstname as Name, t.person_lastname as Surname, count(distinct treeId) as TreeCount, '" +
-                                            "https://www.familytreedna.com/my/family-tree/Share?k=' + min(personKitNum) as TreeLink " +
+                                            "https://www.familytreedna.com/my/family-tree/Share?k=' || min(personKitNum) as TreeLink " +
                                             "from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') = replace(t.personKitNum,'%3D%3D','==') where m.resultId1= '" + KitIdentifier + "' and upper(person_lastname) = '" +
                                             Surname.ToUpper().Replace("'", "''") + "'  group by t.person_firstname, t.person_lastname";
 
                         break;
                     case "MyHeritage":
-                        sqlCmd.CommandText = "select a.BirthDate, a.DeathDate, a.Given as Name, a.Surname, count(distinct a.TreeId) as TreeCount, min(t.tree_url) as TreeLink" +
-                                                " from MH_Ancestors t join MH_Match m on m.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = '" + KitIdentifier + "' and upper(t.Surname) = '" + Surname.ToUpper().Replace("'", "''") +
-                                                "' group by t.Given";
+                        sqlCmd.CommandText = "select a.BirthDate, a.DeathDate, a.Given as Name, a.Surname, count(distinct a.TreeId) as TreeCount, min(t.treeurl) as TreeLink" +
+                                                " from MH_Ancestors a join MH_Tree t on t.Id = a.TreeId join MH_Match m on m.tree_url = t.treeurl where m.testid = '" + KitIdentifier + "' and upper(a.Surname) = '" + Surname.ToUpper().Replace("'", "''") +
+                                                "' group by a.Given";
                         break;
 
                     default:
@@ -2851,17 +2851,17 @@ namespace DatabaseCore
                         break;
 
                     case "FTDNA":
-                        sqlCmd.CommandText = "select m.totalCM as SharedCM, 'Ancestor: ' || ifnull(t.person_firstname , ' ') || ' ' || ifnull(t.person_lastname, ' ') as TreeName, 'Match: ' ||  ifnull(m.name, ' ') as MatchName" +
-                                            ", count(distinct t.Id) as NodeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' + personKitNum as TreeLink, '' as MatchLink " +
+                        sqlCmd.CommandText = "select m.totalCM as cM, 'Ancestor: ' || ifnull(t.person_firstname , ' ') || ' ' || ifnull(t.person_lastname, ' ') as TreeName, 'Match: ' ||  ifnull(m.name, ' ') as MatchName" +
+                                            ", count(distinct t.Id) as NodeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' || personKitNum as TreeLink, '' as MatchLink " +
                                             "from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') " +
                                             "= replace(t.personKitNum,'%3D%3D','==') where m.resultId1= '" + KitIdentifier + "' " +
                                             "and person_lastname = '" + surname.Replace("'", "''") + "' and person_firstname = '" + pname.Replace("'", "''") + "' group by personKitNum order by count(distinct t.Id) desc";
                         break;
                     case "MyHeritage":
-                        sqlCmd.CommandText = "select m.totalCM as SharedCM, 'Ancestor: ' || ifnull(t.Given, ' ') || ' ' || ifnull(t.Surname, ' ') as TreeName, 'Match: ' || ifnull(name, ' ') as MatchName" +
-                                ", count(distinct a.Id) as NodeCount, 'https://www.myheritage.com/dna/match/' + replace(guid, 'dnamatch-', ''), t.treeurl as TreeLink " +
-                                "from MH_Ancestors t join MH_Match m on m.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = '" + KitIdentifier + "' " +
-                                "and t.Surname = '" + surname.Replace("'", "''") + "' and t.Given = '" + pname.Replace("'", "''") + "' group by t.treeurl order by count(distinct a.Id) desc";
+                        sqlCmd.CommandText = "select m.totalCM as cM, 'Ancestor: ' || ifnull(a.Given, ' ') || ' ' || ifnull(a.Surname, ' ') as TreeName, 'Match: ' || ifnull(name, ' ') as MatchName" +
+                                ", count(distinct a.Id) as NodeCount, 'https://www.myheritage.com/dna/match/' || replace(guid, 'dnamatch-', '') as MatchLink, t.treeurl as TreeLink " +
+                                "from MH_Ancestors a join MH_Tree t on t.Id = a.TreeId join MH_Match m on m.tree_url = t.treeurl where m.testid = '" + KitIdentifier + "' " +
+                                "and a.Surname = '" + surname.Replace("'", "''") + "' and a.Given = '" + pname.Replace("'", "''") + "' group by t.treeurl order by count(distinct a.Id) desc";
                         break;
 
                     default:

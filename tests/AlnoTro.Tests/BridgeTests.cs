@@ -51,7 +51,7 @@ namespace AlnoTro.Tests
 
         public BridgeTests(MakerServiceFixture maker) { this.maker = maker; }
 
-        static GFLocal StartBridge(string token, out string url)
+        internal static GFLocal StartBridge(string token, out string url)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

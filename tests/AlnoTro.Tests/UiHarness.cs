@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using RalvoVo;
 using RalvoVo.Utilities;
@@ -42,7 +43,7 @@ namespace AlnoTro.Tests
         /// <summary>
         /// Starts the program's window, sets AppSettings as a paid sign-in would (the check stays in
         /// force: the test does this in its own code) and opens HomePage, which creates the database
-        /// in folder.
+        /// in folder (initDB as at the program's start).
         /// </summary>
         public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db")
         {
@@ -53,6 +54,7 @@ namespace AlnoTro.Tests
             AppSettings.CanSchedule = true;
             AppSettings.DBFolder = folder;
             AppSettings.DBName = dbName;
+            AppSettings.initDB = true;
             new NavigationViewModel().HomeCommand.Execute(null);
             WaitFor(() => window.CurrentPage, p => p is RalvoVo.Views.HomePage);
             return window;
@@ -66,7 +68,8 @@ namespace AlnoTro.Tests
             return page;
         }
 
-        public static void Tap(Element page, string button) => ((IButtonController)page.FindByName<Button>(button)).SendClicked();
+        /// <summary>Taps the button with that x:Name, else the one with that text.</summary>
+        public static void Tap(Element page, string button) => ((IButtonController)(page.FindByName<Button>(button) ?? ((IElementController)page).Descendants().OfType<Button>().First(b => b.Text == button))).SendClicked();
 
         public static void Type(Element page, string entry, string text) => page.FindByName<InputView>(entry).Text = text;
 

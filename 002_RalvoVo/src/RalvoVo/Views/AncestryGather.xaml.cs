@@ -104,7 +104,7 @@ namespace RalvoVo.Views
             {
                 // Index 0 is always "Manual Entry". CredSelected starts at 1, so the first saved
                 // credential, by username order, is preselected when one exists.
-                if (comboCredential.Items.Count >= CredSelected)
+                if (comboCredential.Items.Count > CredSelected)
                     comboCredential.SelectedIndex = CredSelected;
                 else
                     comboCredential.SelectedIndex = 0;
@@ -158,7 +158,7 @@ namespace RalvoVo.Views
 
         private async void comboProfile_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (dc != null && comboProfile.SelectedIndex >= 0 && !(comboProfile.SelectedIndex > profileList.Count))
+            if (dc != null && comboProfile.SelectedIndex >= 0 && !(comboProfile.SelectedIndex >= profileList.Count))
             {
                 ProfileItem pi = profileList[comboProfile.SelectedIndex];
                 var piv = dc.pil.Find(obj => obj.guid == pi.guid);
@@ -681,7 +681,8 @@ namespace RalvoVo.Views
 
                 // filter is empty for a full run. ReportCommand sets it to a statistic's name to
                 // limit the reports to that entry.
-                await Task.Run(() => DoReportWork(pi.guid, token, progressReport2, pi.name, mincM, maxcM, filter), token);
+                string reportFilter = filter;
+                await Task.Run(() => DoReportWork(pi.guid, token, progressReport2, pi.name, mincM, maxcM, reportFilter), token);
             }
             catch (Exception ex)
             {
@@ -700,11 +701,11 @@ namespace RalvoVo.Views
             DNAProgressBar.IsVisible = false;
             Buttons_On();
         }
-        private void DoMatchWork(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
+        private async Task DoMatchWork(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
             try
             {
-                dc.GatherMatches(guid, token, progressReport);
+                await dc.GatherMatches(guid, token, progressReport);
             }
             catch (Exception)
             {

@@ -549,6 +549,14 @@ namespace RalvoVo.Views
 					tool.Options.ClusterSort = ElvoNo.CLM3D.ClusterSortOption.BycMMulti;
 
 				tool.Options.HightlightMidline = SwitchMidline.IsToggled;
+				if (comboTagWeight.SelectedIndex == 0)
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.None;
+				if (comboTagWeight.SelectedIndex == 1)
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterWeight;
+				if (comboTagWeight.SelectedIndex == 2)
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterFull;
+				if (comboTagWeight.SelectedIndex == 3)
+					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.SuperCluster;
 
 
 				// Include and Exclude are read independently, so one tag can land in both lists.
@@ -563,8 +571,6 @@ namespace RalvoVo.Views
 				if (AppSettings.GFLocal != null && AppSettings.GFLocal.Running)
 				{
 					// Tags from the local service and from the database are merged by tag text.
-					// Kit ids are appended without de-duplication, so a kit tagged in both places
-					// appears twice.
 					dynamic tags = AppSettings.GFLocal.MatchTags(tool.Options.KitID,tool.Matches.Keys.ToList());
 					foreach (dynamic t in tags.Data)
 					{
@@ -616,17 +622,7 @@ namespace RalvoVo.Views
 					}
 					return;
 				}
-				// The tag weight is set after FindClusters has run, so only WriteData can see this
-				// choice.
 				string fileName = "";
-				if (comboTagWeight.SelectedIndex == 0)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.None;
-				if (comboTagWeight.SelectedIndex == 1)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterWeight;
-				if (comboTagWeight.SelectedIndex == 2)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.ClusterFull;
-				if (comboTagWeight.SelectedIndex == 3)
-					tool.Options.TagWeight = ElvoNo.CLM3D.TagWeightOption.SuperCluster;
 				try
 				{
 					await Task.Run(() => tool.WriteData(name, saveFolder, out fileName));

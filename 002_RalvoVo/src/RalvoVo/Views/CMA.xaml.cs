@@ -403,7 +403,7 @@ namespace RalvoVo.Views
                 // The company comes from the picker label and defaults to Ancestry for any label
                 // not listed. Each Read call returns an empty string on success or a message to
                 // show.
-                if (comboKit.SelectedIndex >= dkListFiltered.Count && AppSettings.UserLevel != "Demo")
+                if (AppSettings.UserLevel != "Demo" && comboKit.SelectedIndex >= dkListFiltered.Count)
                 {
                     string company = "Ancestry";
                     switch (comboKit.SelectedItem.ToString())

@@ -136,12 +136,12 @@ namespace RalvoVo.Views
 			if (!AttemptLogin()) return;
 
 
-			DNA_Credential cred = null;
-			if (currentCredentialEntry != null && currentCredentialEntry.Username != null)
-				cred = AppSettings.Credentials.Where(x => x.Company == this.Company && x.Username.ToLower() == currentCredentialEntry.Username.ToLower()).FirstOrDefault();
+			DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == this.Company && x.Username.ToLower() == txtUsername.Text.ToLower()).FirstOrDefault();
 
             if (cred == null)
 				AppSettings.Credentials.Add(new DNA_Credential { Company = this.Company, Username = txtUsername.Text, Password = txtPassword.Text });
+			else
+				cred.Password = txtPassword.Text;
 
 
 			this.gridOptions.IsVisible = false;

@@ -199,17 +199,16 @@ namespace RalvoVo.Views
                 curOrderDetail = btn.Text;
         }
         /// <summary>
-        /// Sorts every loaded run for all kits, not only the kit last tapped, because newList is
-        /// the whole detail list.
+        /// Sorts the runs shown, those of the kit last tapped.
         /// </summary>
         private void DisplayDetail(string sortBy, bool newClick)
         {
+            List<Gather_History> newList = DetailCollection.ToList();
             try
             {
                 DetailCollection.Clear();
             }
             catch (Exception ) {  }
-            List<Gather_History> newList = detail;
             switch (sortBy)
             {
                 case "Requested Date":
@@ -236,13 +235,11 @@ namespace RalvoVo.Views
                     else
                         DetailCollection = new ObservableCollection<Gather_History>(newList.OrderBy(x => x.minCM));
                     break;
-                // The descending branch orders by metricMinCM, while the ascending branch orders
-                // by metricMaxCM.
                 case "Final cM Range":
                     if ((curOrderDetail == sortBy) & newClick)
                         DetailCollection = new ObservableCollection<Gather_History>(newList.OrderByDescending(x => x.metricMinCM));
                     else
-                        DetailCollection = new ObservableCollection<Gather_History>(newList.OrderBy(x => x.metricMaxCM));
+                        DetailCollection = new ObservableCollection<Gather_History>(newList.OrderBy(x => x.metricMinCM));
                     break;
                 case "Matches":
                     if ((curOrderDetail == sortBy) & newClick)

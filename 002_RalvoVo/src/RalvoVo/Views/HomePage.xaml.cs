@@ -99,7 +99,7 @@ namespace RalvoVo.Views
                     lblDB.TextColor = CommonFields.GreenColor;
                 });
 
-                dbinit = false;
+                AppSettings.initDB = false;
             }
             catch(Exception ex)
             {

@@ -108,7 +108,7 @@ namespace RalvoVo.Views {
                 }
                 else
                 {
-                    KSTreeSearch sPage = new KSTreeSearch(Company, KitIdentifier, Surname, nKSName.Name);
+                    KSTreeSearch sPage = new KSTreeSearch(Company, KitIdentifier, Surname, nKSName);
                     await Navigation.PushModalAsync(sPage);
                 }
             }

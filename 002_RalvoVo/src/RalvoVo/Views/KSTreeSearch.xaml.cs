@@ -28,20 +28,21 @@ namespace RalvoVo.Views
         /// The header grid's column widths must stay the same as the data grid's so the sort
         /// buttons line up over their columns.
         /// </summary>
-        public KSTreeSearch(string company, string kitIdentifier, string surname, string given)
+        public KSTreeSearch(string company, string kitIdentifier, string surname, KSName name)
         {
             InitializeComponent();
 
             KitIdentifier = kitIdentifier;
             Company = company;
             Surname = surname;
-            Given = given;
+            Given = name.Name;
 
             string sDBFolder = AppSettings.DBFolder;
             string sDBName = AppSettings.DBName;
 
             dbM.ExportDir = sDBFolder;
             dbM.initDB(sDBName, false);
+            Trees = dbM.KSLoadTrees(Company, KitIdentifier, name);
             TreeCollection = new ObservableCollection<KSTree>(Trees);
             listTree.ItemsSource = TreeCollection;
             // The header list holds one empty KSTree so that its template, which binds nothing, is

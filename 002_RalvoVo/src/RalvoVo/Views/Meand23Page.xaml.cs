@@ -258,6 +258,7 @@ namespace RalvoVo.Views
                 gridStatus.IsVisible = true;
                 labelStatus.Text = "Error Gathering Matches (DNA Relatives).";
             }
+            timer.Enabled = false;
             buttonGatherMatches.IsEnabled = true;
             buttonCancel.IsEnabled = false;
             _cancelWork = null;

@@ -107,7 +107,8 @@ namespace RalvoVo.Views
         {
             try
             {
-
+                Application.Current.MainPage.Navigation.PopToRootAsync(false);
+                Application.Current.MainPage.Navigation.PushAsync(new KSKitSearch(), false);
             }
             catch (Exception ex)
             {

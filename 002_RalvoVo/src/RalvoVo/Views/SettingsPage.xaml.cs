@@ -232,7 +232,10 @@ namespace RalvoVo.Views
 
             AppSettings.DBName = DBName.Text;
             AppSettings.DBFolder = Folder.Text;
-            GalveTra.Properties.Settings.Default.Save();
+            // SaveSettings copies AppSettings into the settings before writing them; the new
+            // place gets its database when Home is shown next.
+            AppSettings.SaveSettings();
+            AppSettings.initDB = true;
         }
     }
 }
