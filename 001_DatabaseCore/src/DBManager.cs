@@ -601,7 +601,7 @@ namespace DatabaseCore
                     case "Gedmatch":
                     case "Genesis":
                         sqlCmd.CommandText = $"select kitb as MatchID, name as Name, shared as SharedCM, " +
-                                $"'https://www.wikitree.com/treeewidget/' + wtnameid + '/89', null as MatchURL from GM_Match m inner join GM_Kit k on k.kit_num=m.kitb where kita = '" + guid + "'";
+                                $"'https://www.wikitree.com/treeewidget/' || wtnameid || '/89' as TreeURL, null as MatchURL from GM_Match m inner join GM_Kit k on k.kit_num=m.kitb where kita = '" + guid + "'";
 
                         break;
 
@@ -799,7 +799,7 @@ namespace DatabaseCore
                     case "Gedmatch":
                     case "Genesis":
                         sqlCmd.CommandText = $"select kitb as MatchID, name as Name, shared as SharedCM, " +
-                                $"'https://www.wikitree.com/treeewidget/' + wtnameid + '/89', null as MatchURL from GM_Match m inner join GM_Kit k on " +
+                                $"'https://www.wikitree.com/treeewidget/' || wtnameid || '/89' as TreeURL, null as MatchURL from GM_Match m inner join GM_Kit k on " +
                                 $"k.kit_num = m.kitb where kita = \'" + guid + "\'";
                         break;
 
@@ -2680,7 +2680,8 @@ namespace DatabaseCore
 
         public void UpdateSchedule(DNA_Schedule obj)
         {
-            dbConnection.InsertOrReplace(obj);
+            // A new schedule (Id 0) is inserted so it gets its own Id instead of replacing row 0.
+            if (obj.Id == 0) dbConnection.Insert(obj); else dbConnection.InsertOrReplace(obj);
         }
 
         public List<KSKit> KSLoadKits()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using DatabaseCore;
@@ -20,8 +19,6 @@ namespace AlnoTro.Tests
     [Collection("Sites")]
     public class AncestryTests
     {
-        static string Fixture(string name = "", [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "Ancestry", name);
-
         internal static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
 
         /// <summary>A gatherer as the page makes one, on a new database in its own folder.</summary>
@@ -32,12 +29,7 @@ namespace AlnoTro.Tests
             return new GatherAncestry(dir, "anc.db", "token");
         }
 
-        static SiteServer Site(string folder = "")
-        {
-            var site = SiteServer.Start(Fixture(folder));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
-            return site;
-        }
+        internal static SiteServer Site(string folder = "") => Sites.Serve(Directory.CreateTempSubdirectory().FullName, Path.Combine("Ancestry", folder));
 
         internal static string Rows(GatherAncestry ga, string sql)
         {

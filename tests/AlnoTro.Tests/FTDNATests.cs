@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using DatabaseCore;
 using DNAParse;
-using SiteStandIn;
 using Xunit;
 
 namespace AlnoTro.Tests
@@ -19,21 +17,13 @@ namespace AlnoTro.Tests
     [Collection("Sites")]
     public class FTDNATests
     {
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "FTDNA", name);
-
         internal static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
 
-        /// <summary>A temp folder with a new database; the site folder is copied into it so a test may change a reply.</summary>
-        static string NewDir(string site)
+        /// <summary>A temp folder with a new database.</summary>
+        static string NewDir()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             new DBManager { ExportDir = dir }.initDB("ftdna.db", true);
-            foreach (string f in Directory.GetFiles(Fixture(site), "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dir, "site", Path.GetRelativePath(Fixture(site), f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
             return dir;
         }
 
@@ -48,9 +38,8 @@ namespace AlnoTro.Tests
         [Fact]
         public void FTDNAParse_LogsInGathersAndResets()
         {
-            string dir = NewDir("Parse");
-            using var site = SiteServer.Start(Path.Combine(dir, "site"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            string dir = NewDir();
+            using var site = Sites.Serve(dir, "FTDNA/Parse");
 
             var ft = new FTDNAParse(dir, "ftdna.db", "http://dev.alnotro.example", "") { Quick = true };
             Assert.True(ft.Login("B12345", "secret"));
@@ -81,9 +70,8 @@ namespace AlnoTro.Tests
         [Fact]
         public void GatherFTDNA_LogsInGathersReportsAndResets()
         {
-            string dir = NewDir("Gather");
-            using var site = SiteServer.Start(Path.Combine(dir, "site"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            string dir = NewDir();
+            using var site = Sites.Serve(dir, "FTDNA/Gather");
 
             var g = new GatherFTDNA(dir, "ftdna.db", "") { RunChromo = true, RunICW = true, RunTree = true };
             Assert.True(g.Login("B12345", "secret"));

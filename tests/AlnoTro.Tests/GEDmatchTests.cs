@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using DatabaseCore;
@@ -27,21 +26,11 @@ namespace AlnoTro.Tests
 
         public GEDmatchTests()
         {
-            foreach (string fixture in new[] { Fixture("GEDmatch"), Fixture("WikiTree") })
-                foreach (string f in Directory.GetFiles(fixture, "*", SearchOption.AllDirectories))
-                {
-                    string to = Path.Combine(dir, "site", Path.GetRelativePath(fixture, f));
-                    Directory.CreateDirectory(Path.GetDirectoryName(to));
-                    File.Copy(f, to);
-                }
-            site = SiteServer.Start(Path.Combine(dir, "site"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            site = Sites.Serve(dir, "GEDmatch", "WikiTree");
             db = new DBManager { ExportDir = dir };
             db.initDB("test.db", true);
             gm = new GMParse(dir, "test.db", "http://127.0.0.1:1", "");
         }
-
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
 
         public void Dispose()
         {

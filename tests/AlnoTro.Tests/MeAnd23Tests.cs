@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using DatabaseCore;
 using DNAParse;
@@ -27,21 +26,11 @@ namespace AlnoTro.Tests
 
         public MeAnd23Tests()
         {
-            string fixture = Fixture();
-            foreach (string f in Directory.GetFiles(fixture, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dir, "site", Path.GetRelativePath(fixture, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
-            site = SiteServer.Start(Path.Combine(dir, "site"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            site = Sites.Serve(dir, "MeAnd23");
             db = new DBManager { ExportDir = dir };
             db.initDB("test.db", true);
             mel = new MeAnd23Loader("jane@example.com", "secret", dir, "test.db");
         }
-
-        static string Fixture([CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "MeAnd23");
 
         public void Dispose()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using DatabaseCore;
 using DNAParse;
@@ -26,20 +25,10 @@ namespace AlnoTro.Tests
 
         public MyHeritageTests()
         {
-            string fixture = Fixture();
-            foreach (string f in Directory.GetFiles(fixture, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dir, "site", Path.GetRelativePath(fixture, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
-            site = SiteServer.Start(Path.Combine(dir, "site"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            site = Sites.Serve(dir, "MyHeritage");
             new DBManager { ExportDir = dir }.initDB("test.db", true);
             mh = new MHParse(dir, "test.db");
         }
-
-        static string Fixture([CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "MyHeritage");
 
         public void Dispose()
         {

@@ -597,7 +597,8 @@ namespace RalvoVo.Views
 							tool.TagKits.Add(d.name, new List<string>()); ;
 						}
 
-						tool.TagKits[d.name].Add(KitIdentifier);
+						if (!tool.TagKits[d.name].Contains(KitIdentifier))
+							tool.TagKits[d.name].Add(KitIdentifier);
 					}
 				}
 				catch { }

@@ -104,7 +104,7 @@ namespace RalvoVo.Views
 						ftdna.Quick = true;
 						success = ftdna.Login(txtUsername.Text, txtPassword.Text);
 						break;
-					case "GEDmatch":
+					case "Gedmatch":
 						DNAParse.GMParse gmp = new DNAParse.GMParse(AppSettings.DBFolder, AppSettings.DBName, webUrl, token);
 						gmp.Quick = true;
 						success = gmp.Login(txtUsername.Text, txtPassword.Text);

@@ -38,7 +38,7 @@ namespace RalvoVo.Views
             comboCompany.Items.Add("23andMe");
             comboCompany.Items.Add("FTDNA");
             comboCompany.Items.Add("My Heritage");
-            comboCompany.Items.Add("GEDmatch");
+            comboCompany.Items.Add("Gedmatch");
             // The page reads the database once here; summary and detail are kept in memory and all
             // later filtering and sorting works on these lists.
             DBManager dbManager = new DBManager();

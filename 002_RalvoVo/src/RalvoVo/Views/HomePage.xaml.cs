@@ -15,7 +15,6 @@ namespace RalvoVo.Views
     {
 
         private NavigationViewModel vm;
-        private static bool dbinit = true;
 
         public HomePage()
         {
@@ -45,10 +44,13 @@ namespace RalvoVo.Views
                         System.IO.Directory.CreateDirectory(AppSettings.DBFolder);
                     }
 
-                    PermissionSet permissionSet = new PermissionSet(PermissionState.None);
-                    FileIOPermission writePermission = new FileIOPermission(FileIOPermissionAccess.Write, AppSettings.DBFolder);
-                    permissionSet.AddPermission(writePermission);
-                    if (!permissionSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet))
+                    // Code access security checks are empty on .NET (IsSubsetOf is always false), so
+                    // the folder is checked by writing a file to it.
+                    try
+                    {
+                        System.IO.File.Create(System.IO.Path.Combine(AppSettings.DBFolder, System.IO.Path.GetRandomFileName()), 1, System.IO.FileOptions.DeleteOnClose).Dispose();
+                    }
+                    catch (UnauthorizedAccessException)
                     {
                         DisplayAlert("No Permissions", "You do not have permission to write to the folder" + AppSettings.DBFolder + ".  Please change the folder using settings below.", "OK");
                     }

@@ -245,10 +245,6 @@ namespace RalvoVo.Views
             labelProfile.IsVisible = false;
             try
             {
-                // First throws when no saved credential matches the chosen company and username,
-                // and the outer catch then leaves the profile picker hidden with no selection.
-                DNA_Credential c = AppSettings.Credentials.Where(x => x.Company == (string)comboCompany.SelectedItem && x.Username == (string)comboCredential.SelectedItem).ToList().First();
-
                 if (comboCompany.SelectedItem == null)
                 {
                     return;
@@ -258,6 +254,10 @@ namespace RalvoVo.Views
                 {
                     return;
                 }
+
+                // First throws when no saved credential matches the chosen company and username,
+                // and the outer catch then leaves the profile picker hidden with no selection.
+                DNA_Credential c = AppSettings.Credentials.Where(x => x.Company == (string)comboCompany.SelectedItem && x.Username == (string)comboCredential.SelectedItem).ToList().First();
 
                 switch (comboCompany.SelectedItem)
                 {
@@ -293,7 +293,7 @@ namespace RalvoVo.Views
                         }
 
                         break;
-                    case "23 and Me":
+                    case "23andMe":
                         DNAParse.MeAnd23Loader mal = new DNAParse.MeAnd23Loader(c.Username, c.Password, AppSettings.DBFolder, AppSettings.DBName);
                         loginResult = mal.Login(c.Username, c.Password, true);
                         if (loginResult)

@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using DNAParse;
+using SiteStandIn;
+
+namespace AlnoTro.Tests
+{
+    /// <summary>
+    /// The DNA sites for a test: SiteStandIn serving fixture folders, with the DNA-sites setting
+    /// pointing at it.
+    /// </summary>
+    static class Sites
+    {
+        public static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
+
+        /// <summary>
+        /// Serves a copy (in dir/site, so a test may change a reply) of the named fixture folders.
+        /// </summary>
+        public static SiteServer Serve(string dir, params string[] fixtures)
+        {
+            string site = Path.Combine(dir, "site");
+            foreach (string fixture in fixtures)
+                foreach (string f in Directory.GetFiles(Fixture(fixture), "*", SearchOption.AllDirectories))
+                {
+                    string to = Path.Combine(site, Path.GetRelativePath(Fixture(fixture), f));
+                    Directory.CreateDirectory(Path.GetDirectoryName(to));
+                    File.Copy(f, to, true);
+                }
+            var server = SiteServer.Start(site);
+            Environment.SetEnvironmentVariable(SiteAddress.Variable, server.Address);
+            return server;
+        }
+    }
+}
