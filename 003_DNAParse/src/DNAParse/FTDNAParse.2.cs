@@ -6,6 +6,7 @@ namespace DNAParse
 	{
 		public void GatherMatches(System.Threading.CancellationToken token, IProgress<DatabaseCore.ProgressClass> progressReport)
 		{
+			doCancel = true;
 			dbAdmin.ResetDB();
 			var rand = new Random();
 			var match = DNAParse.FTDNAResource.Match;

@@ -163,11 +163,12 @@ namespace RalvoVo.Views
 			{
 				comboKit.Items.Add("(" + dk.company + ") " + dk.name);
 			}
-			// These two entries must stay after the kits. The index checks against
+			// These file entries must stay after the kits. The index checks against
 			// dkListFiltered.Count() in the selection handler and in Grouping_Clicked depend on
 			// that order.
 			comboKit.Items.Add("Ancestry Match/ICW Files");
 			comboKit.Items.Add("FTDNA Match/ICW Files");
+			comboKit.Items.Add("GEDmatch Match/ICW Files");
 		}
 
 		protected override void OnAppearing()

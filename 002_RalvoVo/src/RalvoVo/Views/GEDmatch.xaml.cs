@@ -118,9 +118,9 @@ namespace RalvoVo.Views
                 });
                 var token = cancellationTokenSource.Token;
 
-                // Polls the ICW and Chromosome status every 2 seconds on a timer thread; GetStatus
-                // marshals to the main thread before touching controls.
-                System.Timers.Timer statusTimer = new System.Timers.Timer(2000);
+                // Polls the ICW and Chromosome status every 2 seconds on a timer thread until the
+                // gather ends; GetStatus marshals to the main thread before touching controls.
+                using System.Timers.Timer statusTimer = new System.Timers.Timer(2000);
                 statusTimer.Elapsed += GetStatus;
                 statusTimer.AutoReset = true;
                 statusTimer.Enabled = true;
