@@ -69,7 +69,6 @@ namespace AlnoTro.Tests
             var home = (HomePage)window.CurrentPage;
             Assert.Contains(AppSettings.Version, home.FindByName<Label>("lblWelcome").Text);
             Assert.Contains(folder, home.FindByName<Label>("lblFolder").Text);
-            Ui.WaitFor(() => home.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             Assert.True(File.Exists(Path.Combine(folder, "AppTests.db")));
 
             var header = ((IElementController)home).Descendants().OfType<HeaderContentViews>().Single();

@@ -36,7 +36,6 @@ namespace AlnoTro.Tests
             folder = Ui.NewFolder("AutosomalPageTests");
             window = Ui.StartPaid(folder);
             AppSettings.UserLevel = level;
-            Ui.WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             var db = new DBManager { ExportDir = folder };
             db.initDB(AppSettings.DBName, false);
             db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KA", name = "Kit A" });

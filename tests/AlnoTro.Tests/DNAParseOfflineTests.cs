@@ -80,7 +80,6 @@ namespace AlnoTro.Tests
         [Fact]
         public void MHParse_CookieFile_IsReadBack()
         {
-            AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
             string file = Path.Combine(NewFolder(), "Cookie.txt");
             var jar = new System.Net.CookieContainer();
             jar.Add(new System.Net.Cookie("sid", "42", "/", "www.myheritage.com"));

@@ -17,14 +17,7 @@ namespace AlnoTro.Tests
     [Collection("Sites")]
     public class DataPageTests
     {
-        /// <summary>Behind the check, once HomePage has made the database's tables.</summary>
-        static GalveTra.MainWindow Start()
-        {
-            AppSettings.initDB = true;
-            var window = Ui.StartPaid(Ui.NewFolder("DataPage"));
-            Ui.WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
-            return window;
-        }
+        static GalveTra.MainWindow Start() => Ui.StartPaid(Ui.NewFolder("DataPage"));
 
         static T Card<T>(GalveTra.MainWindow window, string card) where T : Page
         {

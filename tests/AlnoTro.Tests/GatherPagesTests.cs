@@ -31,7 +31,6 @@ namespace AlnoTro.Tests
         static GalveTra.MainWindow Start(string folder)
         {
             var window = Ui.StartPaid(folder);
-            Ui.WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             return window;
         }
 

@@ -31,7 +31,6 @@ namespace AlnoTro.Tests
         {
             string folder = Ui.NewFolder("Home");
             var window = Ui.StartPaid(folder, "home.db");
-            Ui.WaitFor(() => Label(window.CurrentPage, "lblDB"), t => t == "Database Available");
             File.Delete(Path.Combine(folder, "home.db"));
 
             // The shell opens the folder: a stand-in xdg-open on PATH records what it was given.

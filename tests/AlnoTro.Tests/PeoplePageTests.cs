@@ -28,11 +28,7 @@ namespace AlnoTro.Tests
         /// <summary>A new People page as the header's People button opens it.</summary>
         PeoplePage People()
         {
-            if (window == null)
-            {
-                window = Ui.StartPaid(folder, "people.db");
-                Ui.WaitFor(() => ((HomePage)window.CurrentPage).FindByName<Label>("lblDB").Text, t => t == "Database Available");
-            }
+            window ??= Ui.StartPaid(folder, "people.db");
             Page before = window.CurrentPage;
             new NavigationViewModel().PeopleCommand.Execute(null);
             return (PeoplePage)Ui.WaitFor(() => window.CurrentPage, p => p is PeoplePage && p != before);

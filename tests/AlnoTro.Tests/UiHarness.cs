@@ -43,7 +43,7 @@ namespace AlnoTro.Tests
         /// <summary>
         /// Starts the program's window, sets AppSettings as a paid sign-in would (the check stays in
         /// force: the test does this in its own code) and opens HomePage, which creates the database
-        /// in folder (initDB as at the program's start).
+        /// in folder (initDB as at the program's start); returns once the database is there.
         /// </summary>
         public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db")
         {
@@ -57,6 +57,7 @@ namespace AlnoTro.Tests
             AppSettings.initDB = true;
             new NavigationViewModel().HomeCommand.Execute(null);
             WaitFor(() => window.CurrentPage, p => p is RalvoVo.Views.HomePage);
+            WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             return window;
         }
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using RalvoVo.Utilities;
-using System.Security.Permissions;
 using System.Security;
 using RalvoVo.ViewModels;
 using DatabaseCore;
