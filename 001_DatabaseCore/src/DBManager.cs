@@ -1113,12 +1113,14 @@ namespace DatabaseCore
                     mm.chromoRunDate = l[0].chromoRunDate;
                     mm.triagRunDate = l[0].triagRunDate;
                     dbConnection.Update(mm);
+                    MH_SetIds(mm.guid);
 
                     return l[0].Id;
                 }
             }
             catch (Exception ser) { throw ser; }
             dbConnection.Insert(mm);
+            MH_SetIds(mm.guid);
             sqlCmd.CommandText = "select * from MH_Match where guid=\"" + mm.guid + "\"";
             List<MH_Match> l1 = sqlCmd.ExecuteQuery<MH_Match>();
 
@@ -1141,6 +1143,16 @@ namespace DatabaseCore
             }
             catch (Exception ser) { throw ser; }
             dbConnection.Insert(mc);
+            dbConnection.Execute("update MH_Chromo set guid1 = substr(guid,10,38), guid2 = substr(guid,49,38) where guid = ?", mc.guid);
+        }
+
+        /// <summary>
+        /// The kit and match ids are the two halves of a MyHeritage match guid; the cluster, matrix
+        /// and search queries read them (initDB fills them for rows stored before).
+        /// </summary>
+        void MH_SetIds(string guid)
+        {
+            dbConnection.Execute("update MH_Match set testid = substr(guid,10,38), matchid = substr(guid,49,38) where guid = ?", guid);
         }
 
         public bool MH_HasChromo(string guid)

@@ -63,6 +63,13 @@ namespace AlnoTro.Tests
             Assert.Equal(4, db.ExecuteScalar<int>("select count(*) from MH_Chromo"));
             Assert.Equal(4, db.ExecuteScalar<int>("select count(*) from MH_ICW"));
             Assert.Equal("https://www.myheritage.com/site-2/tree", db.ExecuteScalar<string>("select treeurl from MH_Tree"));
+
+            // The cluster and matrix tools read the kit's matches and segments at once, as the pages do.
+            var dbm = new DBManager { ExportDir = dir };
+            dbm.initDB("test.db", false);
+            string kit = Kit.Substring("dnakit-".Length);
+            Assert.Equal(3, dbm.GetCLMatch(kit, "MyHeritage", 0, 9000, "").Count);
+            Assert.Equal(4, dbm.GetCMAChromo(kit, "MyHeritage", 0, 9000).Count);
         }
 
         // With trees on: the tree request went to the match-list address and the person address lost
