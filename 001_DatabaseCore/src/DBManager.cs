@@ -1143,16 +1143,16 @@ namespace DatabaseCore
             }
             catch (Exception ser) { throw ser; }
             dbConnection.Insert(mc);
-            dbConnection.Execute("update MH_Chromo set guid1 = substr(guid,10,38), guid2 = substr(guid,49,38) where guid = ?", mc.guid);
+            dbConnection.Execute("update MH_Chromo set guid1 = substr(guid,10,38), guid2 = substr(guid,49,38) where guid = ? and (guid1 is null or guid2 is null)", mc.guid);
         }
 
         /// <summary>
         /// The kit and match ids are the two halves of a MyHeritage match guid; the cluster, matrix
-        /// and search queries read them (initDB fills them for rows stored before).
+        /// and search queries read them. Filled as initDB fills them, for a row that has none.
         /// </summary>
         void MH_SetIds(string guid)
         {
-            dbConnection.Execute("update MH_Match set testid = substr(guid,10,38), matchid = substr(guid,49,38) where guid = ?", guid);
+            dbConnection.Execute("update MH_Match set testid = substr(guid,10,38), matchid = substr(guid,49,38) where guid = ? and (testid is null or matchid is null)", guid);
         }
 
         public bool MH_HasChromo(string guid)
