@@ -31,7 +31,7 @@ namespace AlnoTroService
 
         public class Upload
         {
-            public string Id, Username, UploadType, KitIdentifier, Source;
+            public string Id, Username, UploadType, KitIdentifier;
             public List<JToken> Rows = new List<JToken>();
             public int Inserts;
             public bool Ended;
@@ -104,7 +104,6 @@ namespace AlnoTroService
                 if (upload == null || upload.Ended) return Fail("Error", "No open upload " + b["UserUploadID"]);
                 var rows = List(b["JSON"]);
                 upload.Rows.AddRange(rows);
-                upload.Source = (string)b["Source"];
                 upload.Inserts++;
                 return new JObject { ["Data"] = rows.Count };
             });

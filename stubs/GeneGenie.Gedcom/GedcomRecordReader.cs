@@ -20,7 +20,6 @@ namespace GeneGenie.Gedcom.Parser
     public class GedcomParser
     {
         public GedcomErrorState ErrorState { get; internal set; }
-        public GedcomCharset Charset { get; internal set; }
     }
 
     public class GedcomRecordReader
@@ -48,9 +47,9 @@ namespace GeneGenie.Gedcom.Parser
             catch { Parser.ErrorState = GedcomErrorState.CannotOpenFile; return null; }
             string head = Encoding.Latin1.GetString(bytes, 0, System.Math.Min(bytes.Length, 4096));
             string ch = Regex.Match(head, @"^\s*1\s+CHAR\s+(\S+)", RegexOptions.Multiline).Groups[1].Value.ToUpperInvariant();
-            Parser.Charset = ch == "UTF-8" || ch == "UTF8" ? GedcomCharset.Utf8 : ch == "UNICODE" ? GedcomCharset.Unicode : ch == "ANSEL" ? GedcomCharset.Ansel
+            GedcomCharset charset = ch == "UTF-8" || ch == "UTF8" ? GedcomCharset.Utf8 : ch == "UNICODE" ? GedcomCharset.Unicode : ch == "ANSEL" ? GedcomCharset.Ansel
                 : ch == "ANSI" || ch == "IBMPC" ? GedcomCharset.Ansi : ch == "ASCII" ? GedcomCharset.Ascii : GedcomCharset.Unknown;
-            Encoding enc = Parser.Charset == GedcomCharset.Ansel || Parser.Charset == GedcomCharset.Ansi || Parser.Charset == GedcomCharset.Ascii
+            Encoding enc = charset == GedcomCharset.Ansel || charset == GedcomCharset.Ansi || charset == GedcomCharset.Ascii
                 ? Encoding.Latin1 : new UTF8Encoding(false);
             string text;
             using (StreamReader sr = new StreamReader(new MemoryStream(bytes), enc, true)) text = sr.ReadToEnd();

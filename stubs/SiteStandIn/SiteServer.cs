@@ -114,7 +114,6 @@ namespace SiteStandIn
             await res.Body.WriteAsync(data, start, data.Length - start);
         }
 
-        public Task StopAsync() => app.StopAsync();
         /// <summary>Ends when the process gets Ctrl+C or SIGTERM (for the program).</summary>
         public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
         public async ValueTask DisposeAsync() => await app.DisposeAsync();

@@ -18,9 +18,6 @@ namespace Xamarin.Forms.Platform.WPF
         readonly List<Page> modals = new List<Page>();
         readonly HashSet<Page> watched = new HashSet<Page>();
 
-        /// <summary>Raised each time another page becomes the one shown.</summary>
-        public static event Action<Page> PageShown;
-
         public event EventHandler Closed;
 
         public Application Application { get; private set; }
@@ -110,7 +107,6 @@ namespace Xamarin.Forms.Platform.WPF
             CurrentPage?.SendDisappearing();
             CurrentPage = page;
             page.SendAppearing();
-            PageShown?.Invoke(page);
         }
     }
 }

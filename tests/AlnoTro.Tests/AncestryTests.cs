@@ -19,8 +19,6 @@ namespace AlnoTro.Tests
     [Collection("Sites")]
     public class AncestryTests
     {
-        internal static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
-
         /// <summary>A gatherer as the page makes one, on a new database in its own folder.</summary>
         internal static GatherAncestry NewGatherer()
         {
@@ -44,43 +42,8 @@ namespace AlnoTro.Tests
             ga.GatherProfiles();
             ga.GatherStats("K1");
             ga.RunICW = ga.RunTree = ga.RunEthnicity = true;
-            await ga.GatherMatches("K1", CancellationToken.None, NoProgress);
+            await ga.GatherMatches("K1", CancellationToken.None, Sites.NoProgress);
             return ga;
-        }
-
-        [Fact]
-        public void Login()
-        {
-            using (var site = Site())
-            {
-                Assert.True(NewGatherer().Login("jane@example.com", "secret", null));
-                Assert.Contains("\"password\":\"secret\"", site.Requests.Single(r => r.Method == "POST").Body);
-            }
-            using (Site("WrongPassword"))
-            {
-                var ga = NewGatherer();
-                Assert.False(ga.Login("jane@example.com", "wrong", null));
-                Assert.Equal("Password is incorrect", ga.ErrorMsg);
-            }
-        }
-
-        [Fact]
-        public void GatherProfiles()
-        {
-            using var site = Site();
-            var ga = NewGatherer();
-            Assert.True(ga.GatherProfiles());
-            Assert.Equal("K1 Jane Doe|K2 J.D.", string.Join("|", ga.pil.Select(p => p.guid + " " + p.name)));
-            Assert.Equal("K1 Jane Doe|K2 J.D.", Rows(ga, "select guid || ' ' || name from Ancestry_Profiles order by guid"));
-        }
-
-        [Fact]
-        public void GatherStats()
-        {
-            using var site = Site();
-            // Group 9 is not among the tags: it keeps its id as name.
-            Assert.Equal("all 3,new 1,close 1,distant 2,starred 1,ignored 0,p1 1,p2 1,both 0,unassigned 1,customMaternal 0,customPaternal 0,customBoth 0,maternal 1,paternal 1,Smith line 2,9 1",
-                string.Join(",", NewGatherer().GatherStats("K1").Select(s => s.name + " " + s.size)));
         }
 
         [Fact]
@@ -103,7 +66,7 @@ namespace AlnoTro.Tests
         {
             using var site = Site();
             var ga = await Gather();
-            ga.RunReports("K1", CancellationToken.None, NoProgress, "Jane Doe", 100, 99999, null);
+            ga.RunReports("K1", CancellationToken.None, Sites.NoProgress, "Jane Doe", 100, 99999, null);
             string[] m = File.ReadAllLines(Path.Combine(ga.ExportDir, "m_Jane_Doe.csv"));
             Assert.Equal("testid,matchid,name,admin,people,range,confidence,sharedCM,sharedSegments,lastlogin,starred,viewed,private,hint,archived,note,imageurl,profileurl,treeurl,scanned,membersince,ethnicregions,ethnictraceregions,matchurl", m[0]);
             Assert.Equal(new[] { "M1", "M2" }, m.Skip(1).Select(l => l.Split(',')[1]));
@@ -113,7 +76,7 @@ namespace AlnoTro.Tests
                 File.ReadAllLines(Path.Combine(ga.ExportDir, "icw_Jane_Doe.csv")));
             Assert.Equal(new[] { "1 P1", "2 P2", "3 P3" }, File.ReadAllLines(Path.Combine(ga.ExportDir, "a_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[10] + " " + l.Split(',')[12]));
 
-            ga.RunReports("K1", CancellationToken.None, NoProgress, "Jane Doe", 0, 99999, "Smith line");
+            ga.RunReports("K1", CancellationToken.None, Sites.NoProgress, "Jane Doe", 0, 99999, "Smith line");
             Assert.Equal(new[] { "M1", "M2" }, File.ReadAllLines(Path.Combine(ga.ExportDir, "m_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[1]));
         }
 
@@ -162,12 +125,12 @@ namespace AlnoTro.Tests
             db.AddICWtem(new List<Ancestry_ICW> { Icw("M1", "M2"), Icw("M2", "M1"), Icw("X1", "X2", "2019-01-01") });
             string token = maker.SignIn("jane");
 
-            ga.SyncToGF("K1", token, CancellationToken.None, AncestryTests.NoProgress, 20, 99999, true);
+            ga.SyncToGF("K1", token, CancellationToken.None, Sites.NoProgress, 20, 99999, true);
             var upload = maker.Service.Uploads.Last();
             Assert.Equal("AlnoTro Ancestry K1 True 2", upload.UploadType + " " + upload.KitIdentifier + " " + upload.Ended + " " + upload.Inserts);
             Assert.Equal("M1|M2|M1>M2|M2>M1", string.Join("|", upload.Rows.Select(r => (string)r["matchGuid"] ?? r["matchid"] + ">" + r["icwid"])));
 
-            ga.SyncToGF("K1", token, CancellationToken.None, AncestryTests.NoProgress, 20, 99999, true);
+            ga.SyncToGF("K1", token, CancellationToken.None, Sites.NoProgress, 20, 99999, true);
             Assert.Empty(maker.Service.Uploads.Last().Rows);
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using DatabaseCore;
 using RalvoVo;
@@ -26,10 +25,6 @@ namespace AlnoTro.Tests
 
         public AutosomalPageTests(MakerServiceFixture maker) { this.maker = maker; }
 
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "CMA", name);
-
-        static string[][] Csv(string name) => File.ReadLines(Fixture(name)).Skip(1).Select(l => l.Split(',')).ToArray();
-
         /// <summary>Signs in with the level, stores kit A (M2 tagged "Jones line", M1 "Smith line") and opens the Autosomal page.</summary>
         AutosomalPage Start(string level)
         {
@@ -39,23 +34,13 @@ namespace AlnoTro.Tests
             var db = new DBManager { ExportDir = folder };
             db.initDB(AppSettings.DBName, false);
             db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KA", name = "Kit A" });
-            foreach (var m in Csv("Kit_A_Family_Finder_Matches.csv"))
-                db.AddFTDNA_matchitem2(new FTDNA_Matches2 { eKit1 = "KA", eKit2 = m[11], Name = m[0], totalCM = m[4], totalCMf = float.Parse(m[4]) });
-            foreach (var i in Csv("Kit_A_ICW.csv"))
-                db.AddFTDNA_icw2(new FTDNA_ICW2 { eKitKit = "KA", eKitMatch1 = i[5], eKitMatch2 = i[6] });
-            foreach (var c in Csv("Kit_A_ChromosomeBrowser.csv"))
-                db.AddFTDNA_Chromo2(new FTDNA_Chromo2 { eKit1 = "KA", eKit2 = c[7], chromosome = c[2] == "X" ? 23 : int.Parse(c[2]), p1 = int.Parse(c[3]), p2 = int.Parse(c[4]), cmfloat = float.Parse(c[5]), snpsI = int.Parse(c[6]) });
+            CMAToolTests.StoreKitA(db);
             foreach (var (match, tag) in new[] { ("M2", "Jones line"), ("M1", "Smith line") })
                 db.Add_DNATag(new DNA_Tag { company = "FTDNA", testguid = "KA", matchguid = match, name = tag });
             return Ui.Open(window, new AutosomalPage());
         }
 
-        T Card<T>(AutosomalPage autosomal, string card) where T : Page
-        {
-            var tap = autosomal.FindByName<TapGestureRecognizer>(card);
-            tap.SendTapped((View)tap.Parent);
-            return (T)Ui.WaitFor(() => window.CurrentPage, p => p is T);
-        }
+        T Card<T>(AutosomalPage autosomal, string card) where T : Page => Ui.Card<T>(window, autosomal, card);
 
         static void Browse(Page page, string button, string file)
         {
@@ -136,10 +121,10 @@ namespace AlnoTro.Tests
                 }
 
                 Ui.Pick(page, "comboKit", 2);
-                Browse(page, "btnBrowseMatch", Fixture("Kit_A_Family_Finder_Matches.csv"));
-                Assert.Equal(Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
+                Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
+                Assert.Equal(CMAToolTests.Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
                 Assert.Equal("Kit A  " + expected[3] + " / ", RunCLM3D(page));
-                Ui.Type(page, "txtMatch", Fixture("Kit_A_ICW.csv"));
+                Ui.Type(page, "txtMatch", CMAToolTests.Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Match column: Shared_cM.", RunCLM3D(page));
             });
 
@@ -156,9 +141,9 @@ namespace AlnoTro.Tests
 
                 Ui.Pick(page, "comboKit", 1);
                 Ui.Pick(page, "comboChromo", 23);
-                Browse(page, "btnBrowseMatch", Fixture("Kit_A_Family_Finder_Matches.csv"));
+                Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
                 Assert.Equal("cma_Kit_A_1_1500_chrX.html / Alice-Carol", RunCMA(page));
-                Ui.Type(page, "txtChromo", Fixture("Kit_A_ICW.csv"));
+                Ui.Type(page, "txtChromo", CMAToolTests.Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Chromosome column: KitID.", RunCMA(page));
             });
 

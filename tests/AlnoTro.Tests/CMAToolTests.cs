@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using DatabaseCore;
 using ElvoNo.ASDA;
@@ -11,7 +10,7 @@ namespace AlnoTro.Tests
 {
     public class CMAToolTests
     {
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "CMA", name);
+        internal static string Fixture(string name) => Sites.Fixture(Path.Combine("CMA", name));
 
         static CMATool NewTool()
         {
@@ -52,17 +51,23 @@ namespace AlnoTro.Tests
 
         static string[][] Csv(string name) => File.ReadLines(Fixture(name)).Skip(1).Select(l => l.Split(',')).ToArray();
 
-        [Fact]
-        public void FromDatabase()
+        /// <summary>Stores kit A's matches, shared matches and segments (the fixture files) through DBManager's own writers.</summary>
+        internal static void StoreKitA(DBManager db)
         {
-            var db = new DBManager() { ExportDir = Directory.CreateTempSubdirectory().FullName };
-            db.initDB("cma.db", true);
             foreach (var m in Csv("Kit_A_Family_Finder_Matches.csv"))
                 db.AddFTDNA_matchitem2(new FTDNA_Matches2() { eKit1 = "KA", eKit2 = m[11], Name = m[0], totalCM = m[4], totalCMf = float.Parse(m[4]) });
             foreach (var i in Csv("Kit_A_ICW.csv"))
                 db.AddFTDNA_icw2(new FTDNA_ICW2() { eKitKit = "KA", eKitMatch1 = i[5], eKitMatch2 = i[6] });
             foreach (var c in Csv("Kit_A_ChromosomeBrowser.csv"))
                 db.AddFTDNA_Chromo2(new FTDNA_Chromo2() { eKit1 = "KA", eKit2 = c[7], chromosome = c[2] == "X" ? 23 : int.Parse(c[2]), p1 = int.Parse(c[3]), p2 = int.Parse(c[4]), cmfloat = float.Parse(c[5]), snpsI = int.Parse(c[6]) });
+        }
+
+        [Fact]
+        public void FromDatabase()
+        {
+            var db = new DBManager() { ExportDir = Directory.CreateTempSubdirectory().FullName };
+            db.initDB("cma.db", true);
+            StoreKitA(db);
             foreach (string m in new[] { "M1", "M3" })
                 db.Add_DGIndividual(new DGIndividual() { source = "FTDNA", personId = "P" + m, surname = "O'Neil", given = "John", treeid = db.Add_DGTree(new DGTree() { source = "FTDNA", treeid = "T" + m, matchID = m }) });
 

@@ -19,13 +19,7 @@ namespace AlnoTro.Tests
     {
         static GalveTra.MainWindow Start() => Ui.StartPaid(Ui.NewFolder("DataPage"));
 
-        static T Card<T>(GalveTra.MainWindow window, string card) where T : Page
-        {
-            var data = Ui.Open(window, new DataPage());
-            var tap = data.FindByName<TapGestureRecognizer>(card);
-            tap.SendTapped((View)tap.Parent);
-            return (T)Ui.WaitFor(() => window.CurrentPage, p => p is T);
-        }
+        static T Card<T>(GalveTra.MainWindow window, string card) where T : Page => Ui.Card<T>(window, Ui.Open(window, new DataPage()), card);
 
         /// <summary>The views a renderer would make from a list's template, e.g. its sort buttons.</summary>
         static List<T> Cells<T>(ListView list) where T : Element =>
@@ -41,7 +35,7 @@ namespace AlnoTro.Tests
             {
                 var ga = new GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
                 ga.GatherProfiles();
-                await ga.GatherMatches("K1", CancellationToken.None, AncestryTests.NoProgress);
+                await ga.GatherMatches("K1", CancellationToken.None, Sites.NoProgress);
                 // An earlier run of K1 and one of K2, as the gatherers record them.
                 ga.eh.InsertGatherHistory(new Gather_History { company = "Ancestry", kitIdentifier = "K1", kitDescription = "Jane Doe", requestDate = DateTime.Now.AddDays(-1), metricMinCM = 150, metricMaxCM = 160, metricMatchCount = 2 });
                 ga.eh.InsertGatherHistory(new Gather_History { company = "Ancestry", kitIdentifier = "K2", kitDescription = "J.D.", requestDate = DateTime.Now.AddDays(-1), metricMinCM = 20, metricMaxCM = 30, metricMatchCount = 1 });

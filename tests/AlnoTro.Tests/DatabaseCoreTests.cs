@@ -8,17 +8,10 @@ namespace AlnoTro.Tests
 {
     public class DatabaseCoreTests
     {
-        static string NewFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "alnotro-db-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void InitDB_CreatesEveryTable_AndOpensTheFileAgain()
         {
-            string dir = NewFolder();
+            string dir = Ui.NewFolder("alnotro-db");
             var db = new DBManager { ExportDir = dir };
             Assert.True(db.initDB("test.db", true));
 
@@ -48,7 +41,7 @@ namespace AlnoTro.Tests
         [Fact]
         public void AncestryMatchesAndIcws_ComeBackForTheKitAndRange()
         {
-            var db = new DBManager { ExportDir = NewFolder() };
+            var db = new DBManager { ExportDir = Ui.NewFolder("alnotro-db") };
             Assert.True(db.initDB("kit.db", true));
             db.StartTransaction();
             db.AddGroupItem(Match("KIT", "A", 120));

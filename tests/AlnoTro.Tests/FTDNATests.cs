@@ -10,15 +10,12 @@ using Xunit;
 namespace AlnoTro.Tests
 {
     /// <summary>
-    /// FTDNA against SiteStandIn: kit B12345 (encrypted KTE1) with three matches, shared matches,
-    /// one segment each and one shared tree. Parse/ answers as the FTDNA page's FTDNAParse reads,
-    /// Gather/ as GatherFTDNA reads.
+    /// GatherFTDNA against SiteStandIn serving Fixtures/FTDNA/Gather: kit B12345 (encrypted KTE1) with
+    /// three matches, shared matches, one segment each and one shared tree.
     /// </summary>
     [Collection("Sites")]
     public class FTDNATests
     {
-        internal static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
-
         /// <summary>A temp folder with a new database.</summary>
         static string NewDir()
         {
@@ -36,38 +33,6 @@ namespace AlnoTro.Tests
         static int Rows(string dir, string file) => File.ReadAllLines(Path.Combine(dir, "B12345_" + file)).Length - 1;
 
         [Fact]
-        public void FTDNAParse_LogsInGathersAndResets()
-        {
-            string dir = NewDir();
-            using var site = Sites.Serve(dir, "FTDNA/Parse");
-
-            var ft = new FTDNAParse(dir, "ftdna.db", "http://dev.alnotro.example", "") { Quick = true };
-            Assert.True(ft.Login("B12345", "secret"));
-            Assert.Equal("1001", ft.resultId1);
-
-            ft.GatherMatches(CancellationToken.None, NoProgress);
-            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches"));
-            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Chromo"));
-            Assert.Equal(4, Count(dir, "select count(*) from FTDNA_ICW"));
-            Assert.Equal(3, Rows(dir, "Family_Finder_Matches.csv"));
-            Assert.Equal(3, Rows(dir, "ChromosomeBrowser.csv"));
-            Assert.Equal(4, Rows(dir, "ICW.csv"));
-
-            ft.GatherTrees(CancellationToken.None, NoProgress);
-            Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Tree"));
-            Assert.Contains("Carl", File.ReadAllText(Path.Combine(dir, "B12345_Family_Finder_Trees.csv")));
-
-            // After Reset the kit's shared matches are gathered again.
-            ft.Reset();
-            site.ClearLog();
-            ft.GatherMatches(CancellationToken.None, NoProgress);
-            Assert.Equal(3, site.Requests.Count(r => r.Path.Contains("/in-common?")));
-
-            File.WriteAllText(Path.Combine(dir, "site", "www.familytreedna.com", "api", "account", "sign-in"), "<p>The password you entered was incorrect.</p>");
-            Assert.False(new FTDNAParse(dir, "ftdna.db", "http://dev.alnotro.example", "").Login("B12345", "wrong"));
-        }
-
-        [Fact]
         public void GatherFTDNA_LogsInGathersReportsAndResets()
         {
             string dir = NewDir();
@@ -76,13 +41,13 @@ namespace AlnoTro.Tests
             var g = new GatherFTDNA(dir, "ftdna.db", "") { RunChromo = true, RunICW = true, RunTree = true };
             Assert.True(g.Login("B12345", "secret"));
             string ekit = g.pil.Single().guid;
-            g.GatherMatches(ekit, CancellationToken.None, NoProgress);
+            g.GatherMatches(ekit, CancellationToken.None, Sites.NoProgress);
             Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches2 where eKit1='KTE1'"));
             Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Chromo2"));
             Assert.Equal(4, Count(dir, "select count(*) from FTDNA_ICW2"));
             Assert.Equal(3, Count(dir, "select count(*) from DGIndividual"));
 
-            g.RunReports(ekit, CancellationToken.None, NoProgress, "Jane Tester", 0, 99999);
+            g.RunReports(ekit, CancellationToken.None, Sites.NoProgress, "Jane Tester", 0, 99999);
             Assert.Equal(3, Rows(dir, "Family_Finder_Matches.csv"));
             Assert.Equal(3, Rows(dir, "ChromosomeBrowser.csv"));
             Assert.Equal(4, Rows(dir, "ICW.csv"));
@@ -119,8 +84,8 @@ namespace AlnoTro.Tests
 
             string token = maker.SignIn("ftdna-uploader");
             var g = new GatherFTDNA(dir, "ftdna.db", token);
-            g.SyncToGF("B12345", token, CancellationToken.None, FTDNATests.NoProgress, 0, 99999, true, true);
-            g.SyncToGF("B12345", token, CancellationToken.None, FTDNATests.NoProgress, 0, 99999, true, true);
+            g.SyncToGF("B12345", token, CancellationToken.None, Sites.NoProgress, 0, 99999, true, true);
+            g.SyncToGF("B12345", token, CancellationToken.None, Sites.NoProgress, 0, 99999, true, true);
 
             var uploads = maker.Service.Uploads.Where(u => u.Username == "ftdna-uploader").ToList();
             Assert.Equal(new[] { "KTE1", "KTE1" }, uploads.Select(u => u.KitIdentifier));

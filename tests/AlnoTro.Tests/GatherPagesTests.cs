@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using DatabaseCore;
 using DNAParse;
 using RalvoVo;
 using RalvoVo.Views;
@@ -27,13 +28,6 @@ namespace AlnoTro.Tests
             return string.Join("|", db.QueryScalars<string>(sql));
         }
 
-        /// <summary>The program behind the check, once HomePage has made the database.</summary>
-        static GalveTra.MainWindow Start(string folder)
-        {
-            var window = Ui.StartPaid(folder);
-            return window;
-        }
-
         /// <summary>The matches column of the report that run starts, once the report has ended.</summary>
         static string[] Report(string folder, Label status, Action run)
         {
@@ -45,15 +39,15 @@ namespace AlnoTro.Tests
         [Fact]
         public void Ancestry_CredentialMfaLoginProfileGatherReportSyncResetCancel()
         {
-            // A copy of the site whose sign-in asks for an MFA code.
+            // A copy of the site whose sign-in first refuses the password, then asks for an MFA code.
             string site = Ui.NewFolder("AncestrySite");
             using var server = Sites.Serve(site, "Ancestry");
-            File.WriteAllText(Path.Combine(site, "site/www.ancestry.com/account/signin/frame/authenticate"), "{\"status\":\"mfa\",\"sms\":\"S1\"}");
+            string authenticate = Path.Combine(site, "site/www.ancestry.com/account/signin/frame/authenticate");
             File.WriteAllText(Path.Combine(site, "site/www.ancestry.com/account/signin/frame/mfa"), "{\"status\":\"ok\"}");
             try
             {
                 string folder = Ui.NewFolder("AncestryPage");
-                var window = Start(folder);
+                var window = Ui.StartPaid(folder);
                 AppSettings.Token = maker.SignIn("jane");
                 AppSettings.Credentials.Add(new DNA_Credential() { Company = "Ancestry", Username = "jane@example.com", Password = "secret" });
                 var page = Ui.Open(window, new AncestryGather());
@@ -63,15 +57,25 @@ namespace AlnoTro.Tests
                 Ui.Tap(page, "Login");
                 Assert.Equal("Please enter username and password", status.Text);
                 Ui.Pick(page, "comboCredential", page.FindByName<Picker>("comboCredential").Items.IndexOf("jane@example.com"));
+                File.WriteAllText(authenticate, "{\"status\":\"invalidCredentials\"}");
+                Ui.Tap(page, "Login");
+                Assert.Equal("Password is incorrect", status.Text);
+                Assert.Contains(server.Requests, r => r.Method == "POST" && r.Body.Contains("\"password\":\"secret\""));
+                File.WriteAllText(authenticate, "{\"status\":\"mfa\",\"sms\":\"S1\"}");
                 Ui.Tap(page, "Login");
                 Assert.True(page.FindByName<Entry>("mfaInfo").IsVisible);
                 Ui.Type(page, "mfaInfo", "246810");
                 Ui.Tap(page, "Login");
                 Assert.Contains(server.Requests, r => r.Path.EndsWith("/frame/mfa") && r.Body.Contains("246810"));
 
+                Assert.Equal("K1 Jane Doe|K2 J.D.", string.Join("|", page.profileList.OrderBy(p => p.guid).Select(p => p.guid + " " + p.name)));
+                Assert.Equal("K1 Jane Doe|K2 J.D.", Rows(folder, "select guid || ' ' || name from Ancestry_Profiles order by guid"));
                 Ui.Pick(page, "comboProfile", page.FindByName<Picker>("comboProfile").Items.IndexOf("Jane Doe"));
                 Assert.Equal("K1", page.FindByName<Entry>("textGMP").Text);
                 Ui.WaitFor(() => page.ks.Count, n => n == 17);
+                // Group 9 is not among the tags: it keeps its id as name.
+                Assert.Equal("all 3,new 1,close 1,distant 2,starred 1,ignored 0,p1 1,p2 1,both 0,unassigned 1,customMaternal 0,customPaternal 0,customBoth 0,maternal 1,paternal 1,Smith line 2,9 1",
+                    string.Join(",", page.ks.Select(s => s.name + " " + s.size)));
                 foreach (string s in new[] { "SwitchICW", "SwitchTree", "SwitchEthnicity" })
                     page.FindByName<Switch>(s).IsToggled = true;
                 Ui.Type(page, "txtMin", "100");
@@ -113,26 +117,42 @@ namespace AlnoTro.Tests
         [Fact]
         public void MeAnd23_LoginProfileMatchesOverlapIcwCancel()
         {
-            using var server = Sites.Serve(Ui.NewFolder("MeAnd23Site"), "MeAnd23");
+            const string Jane = "aaaa000000000001", Ann = "bbbb000000000001", Bob = "bbbb000000000002";
+            string site = Ui.NewFolder("MeAnd23Site");
+            using var server = Sites.Serve(site, "MeAnd23");
             try
             {
                 string folder = Ui.NewFolder("MeAnd23Page");
-                var window = Start(folder);
+                var window = Ui.StartPaid(folder);
                 var page = Ui.Open(window, new Meand23Page());
                 var status = page.FindByName<Label>("labelStatus");
                 var gather = page.FindByName<Button>("buttonGatherMatches");
 
                 Ui.Type(page, "textUsername", "");
-                Ui.Type(page, "textPassword", "secret");
+                Ui.Type(page, "textPassword", "wrong");
                 Ui.Tap(page, "Login");
                 Assert.Equal("Please enter username and password", status.Text);
+                string login = Path.Combine(site, "site", "auth.23andme.com", "login", "index"), good = File.ReadAllText(login);
+                File.WriteAllText(login, "{\"status\":\"error\",\"error\":\"Invalid email or password.\"}");
                 Ui.Type(page, "textUsername", "jane@example.com");
                 Ui.Tap(page, "Login");
+                Assert.Equal("Invalid login.  Please retry Invalid email or password.", status.Text);
+                Assert.Contains(server.Requests, r => r.Body == "username=jane%40example.com&password=wrong");
+                File.WriteAllText(login, good);
+                Ui.Type(page, "textPassword", "secret");
+                Ui.Tap(page, "Login");
                 Assert.Equal("Logged into 23andMe", status.Text);
+                Assert.Equal(Jane, page.FindByName<Entry>("textGMP").Text);
+                Assert.Equal(2, page.FindByName<Picker>("comboProfile").ItemsSource.Count);
 
                 Ui.Pick(page, "comboProfile", 0);
                 Ui.WaitFor(() => page.FindByName<Picker>("comboFIA").Items.Count, n => n == 5);
-                Assert.Equal("aaaa000000000001", page.FindByName<Entry>("textGMP").Text);
+                Assert.Equal(Jane, page.FindByName<Entry>("textGMP").Text);
+                var db = new DBManager { ExportDir = folder };
+                db.initDB("ui.db", false);
+                Assert.Equal(new[] { "Jane Doe", "John Doe" }, db.SP23DNAKit().Select(k => k.name).OrderBy(n => n));
+                Assert.Equal(new[] { "Ann Smith", "Bob Smith", "Jane Doe" }, page.FindByName<Picker>("comboFIA").ItemsSource.Cast<ProfileItem>().Skip(2).Select(s => s.name).OrderBy(n => n));
+                Assert.Equal(3, db.SP23Share().Count(s => s.psid == Jane));
                 page.FindByName<Switch>("SwitchICW").IsToggled = true;
 
                 Ui.Tap(page, "buttonGatherMatches");
@@ -143,12 +163,21 @@ namespace AlnoTro.Tests
                 Ui.Tap(page, "buttonGatherMatches");
                 Ui.WaitFor(() => gather.IsEnabled, on => on);
                 Assert.Equal("Ann Smith|Bob Smith|Carl Brown", Rows(folder, "select Name from MeAnd23W_Relatives order by Name"));
+                var relatives = db.GetM23Relatives(Jane);
+                Assert.Equal("0.0213", relatives.Single(r => r.ehid == Ann).dnashared);
+                Assert.All(relatives, r => Assert.False(db.Todo_MEICW(Jane, r.ehid)));
+                Assert.Equal(4, db.GetCLICW(Jane, 0, 4000, 0, "23andMe").Count);
 
-                // "Gather Matches that Overlap each other" (the first share entry) for the profile.
+                // "Gather Matches that Overlap each other" (the first share entry) for the profile:
+                // Jane with each share, then Ann with Bob because their segments with Jane overlap on
+                // chromosome 1.
                 Ui.Tap(page, "buttonGatherICW");
                 Ui.WaitFor(() => gather.IsEnabled, on => on);
+                Assert.False(db.Todo_FIA(Ann, Bob));
+                var lines = File.ReadAllLines(Path.Combine(folder, "Jane Doe_Overlap_23andMe_FIA.csv"));
+                Assert.Equal("Person1,Person2,Chromosome,StartPoint,EndPoint,GeneticDistance,SNPs,ShareID1,ShareID2", lines[0]);
                 Assert.Equal(new[] { "Ann Smith,Bob Smith,1", "Jane Doe,Ann Smith,1", "Jane Doe,Ann Smith,7", "Jane Doe,Bob Smith,1" },
-                    File.ReadAllLines(Path.Combine(folder, "Jane Doe_Overlap_23andMe_FIA.csv")).Skip(1).Select(l => string.Join(",", l.Split(',').Take(3))).OrderBy(l => l));
+                    lines.Skip(1).Select(l => string.Join(",", l.Split(',').Take(3))).OrderBy(l => l));
             }
             finally
             {

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
 using RalvoVo.Views;
-using SiteStandIn;
-using DNAParse;
 using Xamarin.Forms;
 using Xunit;
 
@@ -84,8 +81,6 @@ namespace AlnoTro.Tests
             Assert.Empty(alerts);
         }
 
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", "Ancestry", name);
-
         [Fact]
         public void Credentials_AddSaveUpdateClose()
         {
@@ -100,17 +95,13 @@ namespace AlnoTro.Tests
             Ui.Tap(page, "buttonNew");
             Ui.Type(page, "txtUsername", user);
             Ui.Type(page, "txtPassword", "wrong");
-            using (var site = SiteServer.Start(Fixture("WrongPassword")))
-            {
-                Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            using (AncestryTests.Site("WrongPassword"))
                 Ui.Tap(page, "buttonSave");
-            }
             Assert.Equal("Invalid Login.", Label(page, "lblError"));
             Assert.Equal("", stored());
 
-            using (var site = SiteServer.Start(Fixture("")))
+            using (AncestryTests.Site())
             {
-                Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
                 Ui.Type(page, "txtPassword", "secret");
                 Ui.Tap(page, "buttonSave");
                 Ui.Type(page, "txtPassword", "secret2");

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using DatabaseCore;
 using DNAParse;
 using RalvoVo.ViewModels;
@@ -34,12 +33,7 @@ namespace AlnoTro.Tests
             return (PeoplePage)Ui.WaitFor(() => window.CurrentPage, p => p is PeoplePage && p != before);
         }
 
-        T Card<T>(Page page, string card) where T : Page
-        {
-            var tap = page.FindByName<TapGestureRecognizer>(card);
-            tap.SendTapped((View)tap.Parent);
-            return (T)Ui.WaitFor(() => window.CurrentPage, p => p is T);
-        }
+        T Card<T>(Page page, string card) where T : Page => Ui.Card<T>(window, page, card);
 
         static string Texts(Cell cell) => string.Join(" ", ((IElementController)((ViewCell)cell).View).Descendants()
             .Select(v => (v as Label)?.Text ?? (v as Button)?.Text).Where(t => t != null));
@@ -99,13 +93,10 @@ namespace AlnoTro.Tests
             Assert.False(File.Exists(Path.Combine(folder, "SurnameError.txt")));
         }
 
-        static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
-
         [Fact]
         public void WikiTree_GatherAncestorsWritesTheFile()
         {
-            using var site = SiteServer.Start(Fixture("WikiTree"));
-            Environment.SetEnvironmentVariable(SiteAddress.Variable, site.Address);
+            using var site = Sites.Serve(Ui.NewFolder("PeopleSite"), "WikiTree");
             try
             {
                 var page = Card<WikiTreePage>(People(), "tpWikiTree");
@@ -118,6 +109,12 @@ namespace AlnoTro.Tests
                 ((IButtonController)gather).SendClicked();
                 Assert.Equal("File saved at " + Path.Combine(folder, "Jones-12.ged"), page.FindByName<Label>("Status").Text);
                 Assert.Contains("1 NAME Bob /Jones/", File.ReadAllText(Path.Combine(folder, "Jones-12.ged")));
+                Assert.Equal(3, GeneGenie.Gedcom.Parser.GedcomRecordReader.CreateReader(Path.Combine(folder, "Jones-12.ged")).Database.Individuals.Count());
+
+                // An id WikiTree does not know is reported and not saved.
+                Ui.Type(page, "WikiTreeID", "Nobody-1");
+                ((IButtonController)gather).SendClicked();
+                Assert.Equal("Invalid WikiTree ID", page.FindByName<Label>("Status").Text);
                 Assert.Single(Directory.GetFiles(folder, "*.ged"));
             }
             finally { Environment.SetEnvironmentVariable(SiteAddress.Variable, null); }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using DatabaseCore;
 using DNAParse;
 using SiteStandIn;
 
@@ -12,6 +13,9 @@ namespace AlnoTro.Tests
     /// </summary>
     static class Sites
     {
+        /// <summary>A gatherer's progress, reported to no one.</summary>
+        public static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
+
         public static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
 
         /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using DatabaseCore;
 using DNAParse;
 using RalvoVo.ViewModels;
 using RalvoVo.Views;
@@ -45,6 +47,9 @@ namespace AlnoTro.Tests
             return Status(page);
         }
 
+        /// <summary>The rows of a file the run wrote in the folder, its header not counted.</summary>
+        int Rows(string file) => File.ReadAllLines(Path.Combine(folder, file)).Length - 1;
+
         long Count(string sql)
         {
             using var db = new SQLite.SQLiteConnection(Path.Combine(folder, "ui.db"));
@@ -57,9 +62,7 @@ namespace AlnoTro.Tests
             var window = Start(out var site, "FTDNA/Parse");
             using var _ = site;
             new NavigationViewModel().GatherCommand.Execute(null);
-            var tap = Ui.WaitFor(() => window.CurrentPage, p => p is GatherPage).FindByName<TapGestureRecognizer>("tpFtdna");
-            tap.SendTapped((View)tap.Parent);
-            var page = (FTDNA)Ui.WaitFor(() => window.CurrentPage, p => p is FTDNA);
+            var page = Ui.Card<FTDNA>(window, Ui.WaitFor(() => window.CurrentPage, p => p is GatherPage), "tpFtdna");
             Ui.Type(page, "UserName", "");
             Ui.Tap(page, "Logon");
             Assert.Equal("Please enter username and password", Status(page));
@@ -72,17 +75,30 @@ namespace AlnoTro.Tests
 
             Run(page, "buttonGatherMatches");
             Assert.Equal(3, Count("select count(*) from FTDNA_Matches"));
-            Assert.Equal(4, File.ReadAllLines(Path.Combine(folder, "B12345_ICW.csv")).Length - 1);
+            Assert.Equal(3, Count("select count(*) from FTDNA_Chromo"));
+            Assert.Equal(4, Count("select count(*) from FTDNA_ICW"));
+            Assert.Equal(3, Rows("B12345_Family_Finder_Matches.csv"));
+            Assert.Equal(3, Rows("B12345_ChromosomeBrowser.csv"));
+            Assert.Equal(4, Rows("B12345_ICW.csv"));
 
-            // Reset Kit, then a second gather cancelled at once asks for no shared matches.
+            // Reset Kit, then a second gather cancelled at once asks for no shared matches; a full
+            // one asks for each match's again.
             Ui.Tap(page, "buttonReset");
             Assert.Equal(3, Count("select count(*) from FTDNA_Matches where icw_date is null"));
             site.ClearLog();
             Assert.Equal("Error Gathering Matches.", Run(page, "buttonGatherMatches", true));
             Assert.DoesNotContain(site.Requests, r => r.Path.Contains("/in-common"));
+            Run(page, "buttonGatherMatches");
+            Assert.Equal(3, site.Requests.Count(r => r.Path.Contains("/in-common?")));
 
             Assert.Equal("Gathering Trees completed.", Run(page, "buttonGatherTrees"));
             Assert.Equal(3, Count("select count(*) from FTDNA_Tree"));
+            Assert.Contains("Carl", File.ReadAllText(Path.Combine(folder, "B12345_Family_Finder_Trees.csv")));
+
+            File.WriteAllText(Path.Combine(folder, "site", "www.familytreedna.com", "api", "account", "sign-in"), "<p>The password you entered was incorrect.</p>");
+            Ui.Type(page, "Password", "wrong");
+            Ui.Tap(page, "Logon");
+            Assert.Equal("Invalid login.  Please retry", Status(page));
         }
 
         [Fact]
@@ -105,14 +121,29 @@ namespace AlnoTro.Tests
             Ui.Type(page, "Password", "p&w");
             Ui.Tap(page, "Logon");
             Assert.Equal("Logged into GEDmatch", Status(page));
+            Assert.Contains(site.Requests, r => r.Method == "POST" && r.Path == "/app.gedmatch.com/login_check.php" && r.Body == "email=me@example.com&password=p%26w");
             Ui.Type(page, "KitNumber", "T123456");
             long timers = System.Threading.Timer.ActiveCount;
             Run(page, "buttonGatherMatches", true);
             Assert.True(Count("select count(*) from GM_Match") < 3);
             Run(page, "buttonGatherMatches");
             Assert.Equal(3, Count("select count(*) from GM_Match where kita='T123456'"));
-            Assert.Equal(4, File.ReadAllLines(Path.Combine(folder, "T123456_ICW.csv")).Length - 1);
-            Assert.True(System.Threading.Timer.ActiveCount <= timers, "the status timers still run");
+            var db = new DBManager { ExportDir = folder };
+            db.initDB("ui.db", false);
+            Assert.Equal(new[] { "A111111", "B222222", "C333333" }, db.SPGMKit().Select(k => k.kit_num).OrderBy(k => k));
+            Assert.All(db.SPGMMatch(), m => Assert.True(m.kita == "T123456" && db.GM_HasICW(m)));
+            Assert.Equal(12, db.SPGMChromo().Count);
+            Assert.Contains(db.SPGMICW(), i => i.kita == "A111111" && i.kitb == "B222222");
+            Assert.Equal(new[] { "Bob", "Mary", "Tom" }, db.Get_DGIndividual("WikiTree", "Jones-12").Select(i => i.given).OrderBy(g => g));
+            string tree = Path.Combine(folder, "tree.csv");
+            using (var sw = new StreamWriter(tree)) new DGedcom(folder, "ui.db").DGCreateCSV(sw, "WikiTree", "Jones-12");
+            // Bob (1), his father (2) and mother (3), each row ending at its 16th field as the report header does.
+            Assert.Equal(new[] { "1", "2", "3" }, File.ReadAllLines(tree).Select(l => l.EndsWith("\"") ? l.Split("\",\"")[10] : l));
+            Assert.Equal(3, Rows("T123456_GEDmatch_Matches.csv"));
+            Assert.Equal(6, Rows("T123456_ChromosomeBrowser.csv"));
+            // Pairs of matches that share: Alice-Bob and Bob-Carol, each way.
+            Assert.Equal(4, Rows("T123456_ICW.csv"));
+            Ui.WaitFor(() => System.Threading.Timer.ActiveCount, n => n <= timers); // the status timers stopped
             Assert.Equal("Gathering Trees completed.", Run(page, "buttonGatherTrees"));
             Assert.StartsWith("Match_Name,", File.ReadAllText(Path.Combine(folder, "T123456_GEDmatch_Trees.csv")));
             Ui.Tap(page, "buttonReset");
@@ -133,10 +164,27 @@ namespace AlnoTro.Tests
             Ui.Type(page, "Password", "secret");
             Ui.Tap(page, "buttonLogon");
             Assert.Equal(new[] { "Test Person", "Other Kit" }, page.FindByName<Picker>("comboProfile").Items);
+            Assert.Equal(new[] { "dnakit-D-11111111-1111-1111-1111-111111111111", "dnakit-D-55555555-5555-5555-5555-555555555555" },
+                page.FindByName<Picker>("comboProfile").ItemsSource.Cast<ProfileItem>().Select(p => p.guid));
 
             Ui.Pick(page, "comboProfile", 0);
+            // The gather's requests name the account by its siteID, whose reading used to keep only
+            // the opening quote.
             Assert.Equal("Gathering Matches Completed", Run(page, "buttonGatherMatches"));
             Assert.Equal(3, Count("select count(*) from MH_Match"));
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(folder, "ui.db")))
+            {
+                Assert.Equal(new[] { "Alice Smith 120.5 True", "Bob Jones 80 False", "Carol White 60 False" },
+                    db.Query<MH_Match>("select * from MH_Match order by Id").Select(m => m.name + " " + m.totalCM + " " + m.has_tree));
+                Assert.Equal("https://www.myheritage.com/site-2/tree", db.ExecuteScalar<string>("select treeurl from MH_Tree"));
+            }
+            Assert.Equal(4, Count("select count(*) from MH_Chromo"));
+            Assert.Equal(4, Count("select count(*) from MH_ICW"));
+            // The cluster and matrix tools read the kit's matches and segments at once, as the pages do.
+            var dbm = new DBManager { ExportDir = folder };
+            dbm.initDB("ui.db", false);
+            Assert.Equal(3, dbm.GetCLMatch("D-11111111-1111-1111-1111-111111111111", "MyHeritage", 0, 9000, "").Count);
+            Assert.Equal(4, dbm.GetCMAChromo("D-11111111-1111-1111-1111-111111111111", "MyHeritage", 0, 9000).Count);
             Assert.Equal("Running Report Completed", Run(page, "buttonReport"));
             Assert.Equal(5, File.ReadAllLines(Path.Combine(folder, "MH_Test_Person_ChromosomeBrowser.csv")).Length);
 
@@ -150,6 +198,21 @@ namespace AlnoTro.Tests
             Ui.WaitFor(() => page.FindByName<Entry>("txtChromo").Text, t => t != null);
             Assert.Equal("Loading Files Completed", Run(page, "buttonLoadFiles"));
             Assert.Equal(4 + 3, Count("select count(*) from MH_Chromo"));
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(folder, "ui.db")))
+            {
+                var segs = db.Query<MH_Chromo>("select * from MH_Chromo where guid like 'dnamatch-AAAAAAAA%' order by chromosome");
+                // The segment without a match ID is found by match name; the unreadable row is
+                // skipped.
+                Assert.Equal(new[] { "dnamatch-AAAAAAAA-1111:1:9000000", "dnamatch-AAAAAAAA-1111:5:8000000", "dnamatch-AAAAAAAA-2222:7:9500000" },
+                    segs.Select(s => s.guid + ":" + s.chromosome + ":" + s.end));
+                Assert.Equal(22.0f, segs[2].cm);
+            }
+
+            File.WriteAllText(Path.Combine(folder, "site", "www.myheritage.com", "account", "login"), "{\"success\":false}");
+            Ui.Type(page, "Password", "wrong");
+            Ui.Tap(page, "buttonLogon");
+            Assert.Equal("Invalid MyHeritage login.  Please retry", Status(page));
+            Assert.Contains(site.Requests, r => r.Body == "email=jane%40example.com&password=wrong");
         }
     }
 }

@@ -69,6 +69,14 @@ namespace AlnoTro.Tests
             return page;
         }
 
+        /// <summary>Taps the card (a TapGestureRecognizer's x:Name) on page and waits until a T is shown.</summary>
+        public static T Card<T>(GalveTra.MainWindow window, Page page, string card) where T : Page
+        {
+            var tap = page.FindByName<TapGestureRecognizer>(card);
+            tap.SendTapped((View)tap.Parent);
+            return (T)WaitFor(() => window.CurrentPage, p => p is T);
+        }
+
         /// <summary>Taps the button with that x:Name, else the one with that text.</summary>
         public static void Tap(Element page, string button) => ((IButtonController)(page.FindByName<Button>(button) ?? ((IElementController)page).Descendants().OfType<Button>().First(b => b.Text == button))).SendClicked();
 

@@ -1,11 +1,9 @@
 namespace RalvoVo
 {
     /// <summary>
-    /// One entry of ItemsViewModel's list, made on NewItemPage.
+    /// One entry of ItemsViewModel's list.
     /// </summary>
     public class Item
     {
-        public string Text { get; set; }
-        public string Description { get; set; }
     }
 }

@@ -106,7 +106,6 @@ namespace DNAParse
         /// </summary>
         public void GatherMatchesStart(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
-            this.token = token;
             try
             {
                 history = new Gather_History();

@@ -226,7 +226,6 @@ namespace DNAParse
         /// </summary>
         public void GatherFIANew(string shareId, bool all, bool quick, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
-            this.token = token;
             if (!all) eh.ClearFIAErrors();
             List<MeAnd23W_Shares> todo = eh.Todo_FIA(psid, shareId, quick);
             int cnt = 0;
