@@ -29,10 +29,16 @@ namespace AlnoTro.Tests
         }
 
         /// <summary>The matches column of the report that run starts, once the report has ended.</summary>
+        /// The page's report runs on after its run has returned, so the end is the "Completed All
+        /// Reports" step that follows this run's own start.
         static string[] Report(string folder, Label status, Action run)
         {
+            var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            System.ComponentModel.PropertyChangedEventHandler watch = (s, e) => { if (e.PropertyName == "Text") seen.Enqueue(((Label)s).Text); };
+            status.PropertyChanged += watch;
             run();
-            Ui.WaitFor(() => status.Text, t => t.Contains("Completed All Reports") || t == "Creating Ancestry Reports Completed");
+            Ui.WaitFor(() => seen.SkipWhile(t => t != "Starting to create reports").Any(t => t.Contains("Completed All Reports")), ended => ended);
+            status.PropertyChanged -= watch;
             return File.ReadAllLines(Path.Combine(folder, "m_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[1]).ToArray();
         }
 
