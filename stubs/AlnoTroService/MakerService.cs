@@ -128,7 +128,7 @@ namespace AlnoTroService
             app.WaitForShutdown();
         }
 
-        /// <summary>For a test's own use only: gives an account a level (such as a paid one).</summary>
+        /// <summary>For a test's own use only: gives an account a level (such as a paid one, which may schedule).</summary>
         public void SetLevel(string username, string level)
         {
             lock (gate)
@@ -183,7 +183,7 @@ namespace AlnoTroService
                 account.Password = password;
             else if (account.Password != password)
                 return InvalidLogin();
-            return new JObject { ["Token"] = NewToken(username), ["UserLevel"] = account.Level };
+            return new JObject { ["Token"] = NewToken(username), ["UserLevel"] = account.Level, ["CanSchedule"] = account.Level != UnpaidLevel };
         }
 
         static JObject InvalidLogin()

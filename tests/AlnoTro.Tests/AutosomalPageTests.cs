@@ -29,10 +29,9 @@ namespace AlnoTro.Tests
         AutosomalPage Start(string level)
         {
             folder = Ui.NewFolder("AutosomalPageTests");
-            window = Ui.StartPaid(folder);
-            AppSettings.UserLevel = level;
+            window = Ui.StartPaid(folder, level: level);
             var db = new DBManager { ExportDir = folder };
-            db.initDB(AppSettings.DBName, false);
+            db.initDB(AppSettings.DBName, true); // the Demo's HomePage creates no database
             db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KA", name = "Kit A" });
             CMAToolTests.StoreKitA(db);
             foreach (var (match, tag) in new[] { ("M2", "Jones line"), ("M1", "Smith line") })

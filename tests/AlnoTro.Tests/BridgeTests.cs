@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using AlnoTroService;
@@ -15,20 +16,21 @@ using Xunit;
 namespace AlnoTro.Tests
 {
     /// <summary>
-    /// One maker's-service stand-in for every test that talks to the maker's service (the bridge
-    /// reads ALNOTRO_SERVICE_URL once): such tests join [Collection("MakerService")].
+    /// One maker's-service stand-in for the whole run, started before any test (the program reads
+    /// ALNOTRO_SERVICE_URL once); tests that talk to it join [Collection("MakerService")].
     /// </summary>
-    public class MakerServiceFixture : IDisposable
+    public class MakerServiceFixture
     {
-        public readonly MakerService Service = new MakerService();
+        public static readonly MakerService Shared = new MakerService();
 
-        public MakerServiceFixture()
+        public MakerService Service => Shared;
+
+        [ModuleInitializer]
+        internal static void StartShared()
         {
-            Service.Start();
-            Environment.SetEnvironmentVariable(ServiceAddress.Variable, Service.Url);
+            Shared.Start();
+            Environment.SetEnvironmentVariable(ServiceAddress.Variable, Shared.Url);
         }
-
-        public void Dispose() => Service.Stop();
 
         public static string Post(string url, object body)
         {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using RalvoVo;
 using RalvoVo.Utilities;
-using RalvoVo.ViewModels;
 using Xamarin.Forms;
 using Xunit;
 
@@ -41,23 +40,26 @@ namespace AlnoTro.Tests
         }
 
         /// <summary>
-        /// Starts the program's window, sets AppSettings as a paid sign-in would (the check stays in
-        /// force: the test does this in its own code) and opens HomePage, which creates the database
-        /// in folder (initDB as at the program's start); returns once the database is there.
+        /// Starts the program's window and signs in on its sign-in page with an account that the
+        /// test's own call gave a paid level (the check stays in force); HomePage then creates the
+        /// database in folder (initDB as at the program's start), but for the Demo; returns once it is there.
         /// </summary>
-        public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db")
+        public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db", string level = CommonFields.Gold)
         {
             GalveTra.Properties.Settings.FilePath = Path.Combine(folder, "user.config");
             var window = new GalveTra.MainWindow();
-            AppSettings.UserLevel = CommonFields.Gold;
-            AppSettings.Token = "paid-token";
-            AppSettings.CanSchedule = true;
+            string user = "paid" + Guid.NewGuid().ToString("N");
+            MakerServiceFixture.Shared.SetLevel(user, level);
             AppSettings.DBFolder = folder;
             AppSettings.DBName = dbName;
             AppSettings.initDB = true;
-            new NavigationViewModel().HomeCommand.Execute(null);
+            var signIn = (RalvoVo.Views.Option)window.CurrentPage;
+            Type(signIn, "UserName", user);
+            Type(signIn, "Password", "pw");
+            Tap(signIn, "Login");
             WaitFor(() => window.CurrentPage, p => p is RalvoVo.Views.HomePage);
-            WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
+            if (level != CommonFields.Demo) // the Demo opens no database
+                WaitFor(() => window.CurrentPage.FindByName<Label>("lblDB").Text, t => t == "Database Available");
             return window;
         }
 
