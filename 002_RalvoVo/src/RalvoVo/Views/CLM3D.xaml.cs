@@ -479,7 +479,7 @@ namespace RalvoVo.Views
 
 						if (!string.IsNullOrEmpty(err))
 						{
-							labelStatus.Text = err;
+							Device.BeginInvokeOnMainThread(() => labelStatus.Text = err);
 							return;
 						}
 						Device.BeginInvokeOnMainThread(() =>
@@ -491,7 +491,7 @@ namespace RalvoVo.Views
 
 						if (!string.IsNullOrEmpty(err))
 						{
-							labelStatus.Text = err;
+							Device.BeginInvokeOnMainThread(() => labelStatus.Text = err);
 							return;
 						}
 
