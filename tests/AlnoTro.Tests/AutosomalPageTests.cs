@@ -124,6 +124,8 @@ namespace AlnoTro.Tests
                 Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
                 Assert.Equal(CMAToolTests.Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
                 Assert.Equal("Kit A  " + expected[3] + " / ", RunCLM3D(page));
+                Ui.Type(page, "txtICW", CMAToolTests.Fixture("none.csv"));
+                Assert.Equal("Unable to open ICW file, is it open in another program?", RunCLM3D(page));
                 Ui.Type(page, "txtMatch", CMAToolTests.Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Match column: Shared_cM.", RunCLM3D(page));
             });
