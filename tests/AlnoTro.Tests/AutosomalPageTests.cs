@@ -139,12 +139,14 @@ namespace AlnoTro.Tests
                 // While the bridge runs the report carries the service's anonymous names.
                 Assert.Equal("cma_Kit_A_1_1500.html / Anon-Anon Anon-Anon Anon-Anon Anon-Anon", RunCMA(page));
                 bridge.Stop();
-                Assert.Equal("cma_Kit_A_1_1500.html / Alice-Bob Alice-Carol Alice-Gina Bob-Carol", RunCMA(page));
+                // Segments are not held to the matches' cM range: each is under 40 cM.
+                Ui.Type(page, "txtMin", "40");
+                Assert.Equal("cma_Kit_A_40_1500.html / Alice-Bob Alice-Carol Alice-Gina Bob-Carol", RunCMA(page));
 
                 Ui.Pick(page, "comboKit", 1);
                 Ui.Pick(page, "comboChromo", 23);
                 Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
-                Assert.Equal("cma_Kit_A_1_1500_chrX.html / Alice-Carol", RunCMA(page));
+                Assert.Equal("cma_Kit_A_40_1500_chrX.html / Alice-Carol", RunCMA(page));
                 Ui.Type(page, "txtChromo", CMAToolTests.Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Chromosome column: KitID.", RunCMA(page));
             });

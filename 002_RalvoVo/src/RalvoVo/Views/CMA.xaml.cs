@@ -362,7 +362,7 @@ namespace RalvoVo.Views
                             return;
                         }
 
-                        await Task.Run(() => Chromos = dbM.GetCMAChromo(QueryKitID, pi.company, mincM, maxcM));
+                        await Task.Run(() => Chromos = dbM.GetCMAChromo(QueryKitID, pi.company, 0, 9999));
 
                         if (Chromos == null || Chromos.Count <= 0)
                         {
