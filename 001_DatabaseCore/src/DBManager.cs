@@ -2859,7 +2859,7 @@ namespace DatabaseCore
                         sqlCmd.CommandText = "select printf('%.1f', sharedCentimorgans) as cM, 'Ancestor: ' || ifnull(t.Given, ' ') || ' ' || ifnull(t.Surname, ' ') as TreeName, 'Match: ' || ifnull(matchTestDisplayName, ' ') as MatchName, " +
                                             "count(distinct t.Id) as NodeCount, 'https://www.ancestry.com/discoveryui-matches/compare/' || m.testGuid || '/with/' ||  m.matchGuid as MatchLink" +
                                             ", m.matchTreeId as TreeLink from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = '" + KitIdentifier + "' and t.Surname = '" + surname.Replace("'", "''") +
-                                            "' and t.Given = '" + pname.Replace("'", "''") + "' and t.Birthdate = '" + birthdate.Replace("'", "''") + "' and t.Deathdate = '" + deathdate.Replace("'", "''") +
+                                            "' and t.Given = '" + pname.Replace("'", "''") + "' and ifnull(t.Birthdate,'') = '" + birthdate.Replace("'", "''") + "' and ifnull(t.Deathdate,'') = '" + deathdate.Replace("'", "''") +
                                                 "' group by m.matchTreeId, testGuid, matchGuid order by count(distinct t.Id) desc";
                         break;
 

@@ -14,7 +14,7 @@ namespace AlnoTro.Tests
 {
     /// <summary>
     /// The People page's cards behind a paid sign-in, on a database filled through DBManager's writers:
-    /// Ancestry kit K1 (Jane Doe) with matches M1 and M2, whose trees hold John Smith (1850-1910) in both,
+    /// Ancestry kit K1 (Jane Doe) with matches M1 and M2, whose trees hold John Smith (born 1850, death unknown) in both,
     /// Mary Smith, Tom Jones and Ann Jones; MyHeritage kit D-7 (Jane MH) with Xavier and Yvonne, whose
     /// trees hold Karl Berg in both and Eva Berg.
     /// </summary>
@@ -61,7 +61,7 @@ namespace AlnoTro.Tests
             foreach (var (m, cM) in new[] { ("M1", 210.5f), ("M2", 150f) })
                 db.AddGroupItem(new Ancestry_matchGroups { testGuid = "K1", matchGuid = m, matchTestDisplayName = "Match " + m, matchTestAdminDisplayName = m, sharedCentimorgans = cM, matchTreeId = "T" + m });
             int n = 0;
-            foreach (var (m, given, surname, born, died) in new[] { ("M1", "John", "Smith", "1850", "1910"), ("M1", "Mary", "Smith", "1855", ""), ("M1", "Tom", "Jones", "1820", ""), ("M2", "John", "Smith", "1850", "1910"), ("M2", "Ann", "Jones", "1822", "") })
+            foreach (var (m, given, surname, born, died) in new[] { ("M1", "John", "Smith", "1850", null), ("M1", "Mary", "Smith", "1855", ""), ("M1", "Tom", "Jones", "1820", ""), ("M2", "John", "Smith", "1850", null), ("M2", "Ann", "Jones", "1822", "") })
                 db.AddMatchTreeItem(new Ancestry_matchTrees { matchid = m, personId = "P" + ++n, relid = "R" + n, given = given, surname = surname, birthdate = born, deathdate = died, birthplace = "Leeds" });
 
             db.Add_DNAKit(new DNA_Kits { company = "MyHeritage", guid = "dnakit-7", name = "Jane MH" });
@@ -89,7 +89,7 @@ namespace AlnoTro.Tests
 
             Tap(page, "listSummary", "Smith");
             Assert.True(page.FindByName<ListView>("listDetail").IsVisible);
-            Assert.Equal("Smith John 1850 1910 Leeds  U|Smith Mary 1855  Leeds  U", Rows(page, "listDetail"));
+            Assert.Equal("Smith John 1850  Leeds  U|Smith Mary 1855  Leeds  U", Rows(page, "listDetail"));
             Assert.False(File.Exists(Path.Combine(folder, "SurnameError.txt")));
         }
 
@@ -139,7 +139,7 @@ namespace AlnoTro.Tests
             var surnames = Tap(kits, "listKit", "Ancestry");
             Assert.Equal("Jones 2 2|Smith 2 2", Rows(surnames, "listSurname"));
             var names = Tap(surnames, "listSurname", "Smith");
-            Assert.Equal("John Smith 1850 1910 2|Mary Smith 1855  1", Rows(names, "listName"));
+            Assert.Equal("John Smith 1850 2|Mary Smith 1855  1", Rows(names, "listName"));
             var trees = Tap(names, "listName", "John");
             Sort(trees, "listTreeHeader", "cM");
             Assert.Equal("Ancestor: John Smith Match: Match M2 150 1|Ancestor: John Smith Match: Match M1 210.5 1", Rows(trees, "listTree"));
