@@ -11,10 +11,10 @@ using Xamarin.Forms.Platform.WPF;
 namespace FormsHost
 {
     /// <summary>
-    /// Commands, one a line, until input ends: tap NAME, type NAME TEXT, pick NAME N, back. NAME is
-    /// a view's x:Name, else the text of a button or label, else an image's file name. After the
-    /// start and after each command the host waits until the UI thread is quiet and prints the page
-    /// shown if it changed. Then the window is closed (OnClosing, OnClosed).
+    /// Commands, one a line, until input ends: tap NAME (the rest of the line), type NAME TEXT, pick
+    /// NAME N, back. NAME is a view's x:Name, else the text of a button or label, else an image's
+    /// file name. After the start and after each command the host waits until the UI thread is quiet
+    /// and prints the page shown if it changed. Then the window is closed (OnClosing, OnClosed).
     /// </summary>
     public static class Program
     {
@@ -67,8 +67,8 @@ namespace FormsHost
 
         static void Run(string line)
         {
-            string[] parts = line.Split(new[] { ' ' }, 3);
-            string command = parts[0].ToLowerInvariant();
+            string command = line.Split(' ')[0].ToLowerInvariant();
+            string[] parts = line.Split(new[] { ' ' }, command == "tap" ? 2 : 3);
             if (command == "back")
             {
                 INavigation nav = window.Application.MainPage.Navigation;
@@ -138,15 +138,31 @@ namespace FormsHost
             throw new ArgumentException("nothing to tap there");
         }
 
-        static IEnumerable<Element> Tree(Page page)
+        /// <summary>root and the elements under it, with gesture recognizers and a ListView's header and rows.</summary>
+        static IEnumerable<Element> Tree(Element root)
         {
-            yield return page;
-            foreach (Element e in ((IElementController)page).Descendants())
-            {
-                yield return e;
-                if (e is View view)
-                    foreach (var g in view.GestureRecognizers.OfType<Element>()) yield return g;
-            }
+            yield return root;
+            var children = ((IElementController)root).LogicalChildren.AsEnumerable();
+            if (root is View view) children = children.Concat(view.GestureRecognizers.OfType<Element>());
+            if (root is ListView list) children = children.Append(list.HeaderElement).Concat(list.TemplatedItems);
+            foreach (Element child in children.Where(c => c != null))
+                foreach (Element e in Tree(child)) yield return e;
+        }
+
+        /// <summary>The count of rows, then a line for each: the texts its template shows.</summary>
+        static string Rows(IEnumerable<Element> rows)
+        {
+            var lines = (rows ?? Enumerable.Empty<Element>()).Select(r => Environment.NewLine + "    " + string.Join(" | ", Tree(r).Where(e => (e is Label || e is Button) && Shown(e)).Select(Text))).ToList();
+            return lines.Count + " rows" + string.Concat(lines);
+        }
+
+        /// <summary>A CollectionView's row as its renderer makes it: the item's template, the item as BindingContext.</summary>
+        static Element Row(CollectionView collection, object item)
+        {
+            var template = collection.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, collection) : collection.ItemTemplate;
+            var view = template?.CreateContent() as View ?? new Label { Text = item?.ToString() };
+            view.BindingContext = item;
+            return view;
         }
 
         /// <summary>x:Name of each named element: the fields of the page and of its views' own classes.</summary>
@@ -195,8 +211,8 @@ namespace FormsHost
                 case Switch toggle: return toggle.IsToggled ? "on" : "off";
                 case CheckBox box: return box.IsChecked ? "checked" : "unchecked";
                 case ProgressBar bar: return bar.Progress.ToString("P0");
-                case ListView list: return (list.ItemsSource?.Cast<object>().Count() ?? 0) + " rows";
-                case CollectionView collection: return (collection.ItemsSource?.Cast<object>().Count() ?? 0) + " rows";
+                case ListView list: return Rows(list.TemplatedItems);
+                case CollectionView collection: return Rows(collection.ItemsSource?.Cast<object>().Select(item => Row(collection, item)));
                 case TapGestureRecognizer _: return "(tap)";
                 default: return Text(e);
             }
@@ -214,8 +230,10 @@ namespace FormsHost
             var names = Names(page);
             var text = new StringBuilder();
             text.AppendLine("PAGE " + page.GetType().Name + (string.IsNullOrEmpty(page.Title) ? "" : " \"" + page.Title + "\""));
+            var inRows = new HashSet<Element>(Tree(page).OfType<Cell>().SelectMany(Tree));
             foreach (Element e in Tree(page))
             {
+                if (inRows.Contains(e)) continue;
                 bool named = names.TryGetValue(e, out string name);
                 bool tappable = e is View view && !named && view.GestureRecognizers.Count > 0;
                 if (!named && !tappable && !(e is Button)) continue;
