@@ -1,4 +1,4 @@
-// Stands in for Xamarin.Forms.Forms.Init of Xamarin.Forms.Platform.WPF: platform services, system resources and the alert, action-sheet and prompt dialogs, on the console.
+// Stands in for Xamarin.Forms.Forms.Init of Xamarin.Forms.Platform.WPF: platform services, system resources and the alert dialog, on the console.
 using System;
 using System.Linq;
 using Xamarin.Forms.Internals;
@@ -33,19 +33,6 @@ namespace Xamarin.Forms
                     string answer = ConsoleDialog.Ask(args.Accept + "/" + args.Cancel + "?");
                     args.SetResult(answer != null && (answer.Equals(args.Accept, StringComparison.OrdinalIgnoreCase) || answer.Equals("y", StringComparison.OrdinalIgnoreCase) || answer.Equals("yes", StringComparison.OrdinalIgnoreCase)));
                 }
-            });
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, args) =>
-            {
-                var buttons = (args.Buttons ?? Enumerable.Empty<string>()).ToList();
-                Console.WriteLine("ACTIONSHEET [" + args.Title + "] " + string.Join(" | ", buttons) + " (" + string.Join("/", new[] { args.Destruction, args.Cancel }.Where(b => b != null)) + ")");
-                string answer = ConsoleDialog.Ask("choice?");
-                args.SetResult(string.IsNullOrEmpty(answer) ? args.Cancel : answer);
-            });
-            MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (page, args) =>
-            {
-                Console.WriteLine("PROMPT [" + args.Title + "] " + args.Message);
-                string answer = ConsoleDialog.Ask(args.Accept + " (empty = " + args.Cancel + ")?");
-                args.SetResult(string.IsNullOrEmpty(answer) ? null : answer);
             });
             IsInitialized = true;
         }

@@ -33,10 +33,30 @@ namespace AlnoTro.Tests
             var db = new DBManager { ExportDir = folder };
             db.initDB(AppSettings.DBName, true); // the Demo's HomePage creates no database
             db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KA", name = "Kit A" });
-            CMAToolTests.StoreKitA(db);
+            StoreKitA(db);
             foreach (var (match, tag) in new[] { ("M2", "Jones line"), ("M1", "Smith line") })
                 db.Add_DNATag(new DNA_Tag { company = "FTDNA", testguid = "KA", matchguid = match, name = tag });
             return Ui.Open(window, new AutosomalPage());
+        }
+
+        static string Fixture(string name) => Sites.Fixture(Path.Combine("CMA", name));
+
+        static string[][] Csv(string name) => File.ReadLines(Fixture(name)).Skip(1).Select(l => l.Split(',')).ToArray();
+
+        // Kit A's data: M1-M2 and M2-M3 overlap on 3 and share matches, M1-M3 overlap on X only,
+        // M1-M7 only share matches; M4 has no shared match, M5's segment is under minSNPs and M6
+        // is over maxcM.
+        /// <summary>Stores kit A's matches, shared matches and segments (the fixture files) through DBManager's own writers.</summary>
+        static void StoreKitA(DBManager db)
+        {
+            foreach (var m in Csv("Kit_A_Family_Finder_Matches.csv"))
+                db.AddFTDNA_matchitem2(new FTDNA_Matches2() { eKit1 = "KA", eKit2 = m[11], Name = m[0], totalCM = m[4], totalCMf = float.Parse(m[4]) });
+            foreach (var i in Csv("Kit_A_ICW.csv"))
+                db.AddFTDNA_icw2(new FTDNA_ICW2() { eKitKit = "KA", eKitMatch1 = i[5], eKitMatch2 = i[6] });
+            foreach (var c in Csv("Kit_A_ChromosomeBrowser.csv"))
+                db.AddFTDNA_Chromo2(new FTDNA_Chromo2() { eKit1 = "KA", eKit2 = c[7], chromosome = c[2] == "X" ? 23 : int.Parse(c[2]), p1 = int.Parse(c[3]), p2 = int.Parse(c[4]), cmfloat = float.Parse(c[5]), snpsI = int.Parse(c[6]) });
+            foreach (string m in new[] { "M1", "M3" })
+                db.Add_DGIndividual(new DGIndividual() { source = "FTDNA", personId = "P" + m, surname = "O'Neil", given = "John", treeid = db.Add_DGTree(new DGTree() { source = "FTDNA", treeid = "T" + m, matchID = m }) });
         }
 
         T Card<T>(AutosomalPage autosomal, string card) where T : Page => Ui.Card<T>(window, autosomal, card);
@@ -120,12 +140,12 @@ namespace AlnoTro.Tests
                 }
 
                 Ui.Pick(page, "comboKit", 2);
-                Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
-                Assert.Equal(CMAToolTests.Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
+                Browse(page, "btnBrowseMatch", Fixture("Kit_A_Family_Finder_Matches.csv"));
+                Assert.Equal(Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
                 Assert.Equal("Kit A  " + expected[3] + " / ", RunCLM3D(page));
-                Ui.Type(page, "txtICW", CMAToolTests.Fixture("none.csv"));
+                Ui.Type(page, "txtICW", Fixture("none.csv"));
                 Assert.Equal("Unable to open ICW file, is it open in another program?", RunCLM3D(page));
-                Ui.Type(page, "txtMatch", CMAToolTests.Fixture("Kit_A_ICW.csv"));
+                Ui.Type(page, "txtMatch", Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Match column: Shared_cM.", RunCLM3D(page));
             });
 
@@ -140,14 +160,20 @@ namespace AlnoTro.Tests
                 bridge.Stop();
                 // Segments are not held to the matches' cM range: each is under 40 cM.
                 Ui.Type(page, "txtMin", "40");
-                Assert.Equal("cma_Kit_A_40_1500.html / Alice-Bob Alice-Carol Alice-Gina Bob-Carol", RunCMA(page));
+                page.FindByName<Switch>("SwitchAncestors").IsToggled = true;
+                Assert.Equal("cma_Kit_A_40_1500.html / Alice-Bob Alice-Carol(John O'Neil) Alice-Gina Bob-Carol", RunCMA(page));
+                // A match with no shared match (M4) has a row only when those are included.
+                page.FindByName<Switch>("SwitchNonICW").IsToggled = true;
+                Assert.Equal("M1 M2 M3 M4 M7", Run(page, "cma_", html => string.Join(" ", Regex.Matches(File.ReadAllText(html), "data-kit-id='(\\w+)'").Select(m => m.Groups[1].Value))));
 
                 Ui.Pick(page, "comboKit", 1);
                 Ui.Pick(page, "comboChromo", 23);
-                Browse(page, "btnBrowseMatch", CMAToolTests.Fixture("Kit_A_Family_Finder_Matches.csv"));
+                Browse(page, "btnBrowseMatch", Fixture("Kit_A_Family_Finder_Matches.csv"));
                 Assert.Equal("cma_Kit_A_40_1500_chrX.html / Alice-Carol", RunCMA(page));
-                Ui.Type(page, "txtChromo", CMAToolTests.Fixture("Kit_A_ICW.csv"));
+                Ui.Type(page, "txtChromo", Fixture("Kit_A_ICW.csv"));
                 Assert.Equal("Can not find required Chromosome column: KitID.", RunCMA(page));
+                Ui.Type(page, "txtChromo", Fixture("none.csv"));
+                Assert.StartsWith("Unable to open", RunCMA(page));
             });
 
         [Fact]

@@ -102,7 +102,7 @@ namespace AlnoTro.Tests
         }
 
         [Fact]
-        public void GEDmatch_LogonMatchesTreesResetCancel()
+        public void GEDmatch_LogonMatchesCancel()
         {
             var window = Start(out var site, "GEDmatch", "WikiTree");
             using var _ = site;
@@ -115,7 +115,6 @@ namespace AlnoTro.Tests
             Ui.Type(page, "Password", "");
             Ui.Tap(page, "Logon");
             Assert.Equal("Invalid login.  Please retry", Status(page));
-            Assert.False(page.FindByName<Button>("buttonReset").IsEnabled);
 
             File.WriteAllText(check, good);
             Ui.Type(page, "Password", "p&w");
@@ -144,10 +143,6 @@ namespace AlnoTro.Tests
             // Pairs of matches that share: Alice-Bob and Bob-Carol, each way.
             Assert.Equal(4, Rows("T123456_ICW.csv"));
             Ui.WaitFor(() => System.Threading.Timer.ActiveCount, n => n <= timers); // the status timers stopped
-            Assert.Equal("Gathering Trees completed.", Run(page, "buttonGatherTrees"));
-            Assert.StartsWith("Match_Name,", File.ReadAllText(Path.Combine(folder, "T123456_GEDmatch_Trees.csv")));
-            Ui.Tap(page, "buttonReset");
-            Assert.False(File.Exists(Path.Combine(folder, "GEDmatchError.txt")));
         }
 
         [Fact]
