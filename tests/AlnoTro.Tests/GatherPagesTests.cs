@@ -149,7 +149,7 @@ namespace AlnoTro.Tests
                 Ui.Tap(page, "Login");
                 Assert.Equal("Logged into 23andMe", status.Text);
                 Assert.Equal(Jane, page.FindByName<Entry>("textGMP").Text);
-                Assert.Equal(2, page.FindByName<Picker>("comboProfile").ItemsSource.Count);
+                Assert.Equal(new[] { "Jane Doe", "John Doe" }, page.FindByName<Picker>("comboProfile").Items);
 
                 Ui.Pick(page, "comboProfile", 0);
                 Ui.WaitFor(() => page.FindByName<Picker>("comboFIA").Items.Count, n => n == 5);
@@ -157,9 +157,10 @@ namespace AlnoTro.Tests
                 var db = new DBManager { ExportDir = folder };
                 db.initDB("ui.db", false);
                 Assert.Equal(new[] { "Jane Doe", "John Doe" }, db.SP23DNAKit().Select(k => k.name).OrderBy(n => n));
-                Assert.Equal(new[] { "Ann Smith", "Bob Smith", "Jane Doe" }, page.FindByName<Picker>("comboFIA").ItemsSource.Cast<ProfileItem>().Skip(2).Select(s => s.name).OrderBy(n => n));
+                Assert.Equal(new[] { "Ann Smith", "Bob Smith", "Jane Doe" }, page.FindByName<Picker>("comboFIA").Items.Skip(2).OrderBy(n => n));
                 Assert.Equal(3, db.SP23Share().Count(s => s.psid == Jane));
                 page.FindByName<Switch>("SwitchICW").IsToggled = true;
+                page.FindByName<Switch>("SwitchSegment").IsToggled = true;
 
                 Ui.Tap(page, "buttonGatherMatches");
                 Ui.Tap(page, "buttonCancel");
@@ -173,10 +174,11 @@ namespace AlnoTro.Tests
                 Assert.Equal("0.0213", relatives.Single(r => r.ehid == Ann).dnashared);
                 Assert.All(relatives, r => Assert.False(db.Todo_MEICW(Jane, r.ehid)));
                 Assert.Equal(4, db.GetCLICW(Jane, 0, 4000, 0, "23andMe").Count);
+                Assert.Equal(Ann + " 1|" + Ann + " 7|" + Bob + " 1", Rows(folder, $"select ShareID || ' ' || Chromosome from MeAnd23W_FIANew where ShareID1 = '{Jane}' order by 1"));
 
                 // "Gather Matches that Overlap each other" (the first share entry) for the profile:
-                // Jane with each share, then Ann with Bob because their segments with Jane overlap on
-                // chromosome 1.
+                // Jane with each share not compared by the gather above, then Ann with Bob because their
+                // segments with Jane overlap on chromosome 1.
                 Ui.Tap(page, "buttonGatherICW");
                 Ui.WaitFor(() => gather.IsEnabled, on => on);
                 Assert.False(db.Todo_FIA(Ann, Bob));

@@ -248,6 +248,7 @@ namespace RalvoVo.Views
                 timer.AutoReset = true;
                 timer.Enabled = true;
                 mel.RunICW = SwitchICW.IsToggled;
+                mel.RunChromo = SwitchSegment.IsToggled;
                 await Task.Run(() => DoMatchWork(token, progressReport), token);
                 gridStatus.IsVisible = true;
                 labelStatus.Text = "Completed Gathering Matches (DNA Relatives).";
