@@ -60,8 +60,12 @@ namespace AlnoTro.Tests
                 var status = page.FindByName<Label>("labelStatus");
 
                 Ui.Pick(page, "comboCredential", 0);
+                // Nothing else is said: under a UI loop a status queued before the check lands after it.
+                var said = new System.Collections.Generic.List<string>();
+                status.PropertyChanged += (s, e) => { if (e.PropertyName == "Text" && said != null) said.Add(status.Text); };
                 Ui.Tap(page, "Login");
-                Assert.Equal("Please enter username and password", status.Text);
+                Assert.Equal(new[] { "Please enter username and password" }, said);
+                said = null;
                 Ui.Pick(page, "comboCredential", page.FindByName<Picker>("comboCredential").Items.IndexOf("jane@example.com"));
                 File.WriteAllText(authenticate, "{\"status\":\"invalidCredentials\"}");
                 Ui.Tap(page, "Login");

@@ -285,7 +285,6 @@ namespace RalvoVo.Views
         {
             try
             {
-                Device.BeginInvokeOnMainThread(() => (labelStatus).Text = "Starting to Login.  Please be patient");
                 bool valid = false;
                 this.username = UserName.Text.Trim();
                 this.password = Password.Text.Trim();
@@ -300,6 +299,7 @@ namespace RalvoVo.Views
                     labelStatus.Text = "Please enter username and password";
                     return;
                 }
+                Device.BeginInvokeOnMainThread(() => (labelStatus).Text = "Starting to Login.  Please be patient");
                 string mfa = null;
                 // On the MFA retry the existing GatherAncestry instance is kept, so the code goes
                 // to the same login session. A new instance is created only for a first attempt.
