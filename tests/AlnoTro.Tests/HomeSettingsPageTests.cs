@@ -104,6 +104,11 @@ namespace AlnoTro.Tests
             {
                 Ui.Type(page, "txtPassword", "secret");
                 Ui.Tap(page, "buttonSave");
+                Assert.False(page.FindByName<Grid>("gridOptions").IsVisible);
+                // Tapping the saved entry opens it to change its password.
+                page.FindByName<ListView>("listCredentials").NotifyRowTapped(page.CredentialList.IndexOf(page.CredentialList.Single(c => c.Username == user)), null);
+                Assert.True(page.FindByName<Grid>("gridOptions").IsVisible);
+                Assert.Equal(user + " secret", page.FindByName<InputView>("txtUsername").Text + " " + page.FindByName<InputView>("txtPassword").Text);
                 Ui.Type(page, "txtPassword", "secret2");
                 Ui.Tap(page, "buttonSave");
             }
