@@ -74,6 +74,8 @@ namespace AlnoTro.Tests
             Assert.Equal("1001", page.FindByName<Entry>("textGMP").Text);
 
             Run(page, "buttonGatherMatches");
+            // The log-on's and the gather's match requests name the kit (the fixture serves any query).
+            Assert.Equal(2, site.Requests.Count(r => r.Path.Contains("/matches?ekit=KTE1&page=1&")));
             Assert.Equal(3, Count("select count(*) from FTDNA_Matches"));
             Assert.Equal(3, Count("select count(*) from FTDNA_Chromo"));
             Assert.Equal(4, Count("select count(*) from FTDNA_ICW"));

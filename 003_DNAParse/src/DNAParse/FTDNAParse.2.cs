@@ -28,7 +28,7 @@ namespace DNAParse
 						{
 							// The page size "1500" must stay equal to the step added to nc after
 							// each page. Otherwise pages are skipped or fetched twice.
-							sr = doRequest(match.Replace("DGPAGE", nPage.ToString()).Replace("DGSIZE", "1500"), true);
+							sr = doRequest(match.Replace("DGEKIT", ekit).Replace("DGPAGE", nPage.ToString()).Replace("DGSIZE", "1500"), true);
 						}
 						catch
 						{

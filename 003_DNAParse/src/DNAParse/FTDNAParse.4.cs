@@ -52,7 +52,7 @@ namespace DNAParse
                                 // DGPAGE is 1-based and DGSIZE is fixed at 1500. This must stay
                                 // equal to the offset step below, or pages will be skipped or
                                 // overlap.
-                                txt = doRequest(url.Replace("DGPAGE", page.ToString()).Replace("DGSIZE", "1500").Replace("KITENCRYPTED", row.kitEncrypted), true);
+                                txt = doRequest(url.Replace("DGPAGE", page.ToString()).Replace("DGSIZE", "1500").Replace("DGEKIT", row.kitEncrypted), true);
                             }
                             catch
                             {

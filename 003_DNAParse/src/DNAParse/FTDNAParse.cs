@@ -152,7 +152,7 @@ namespace DNAParse
                 try
                 {
                     // Only the first page of matches is requested, at 30 per page.
-                    var resStrP = doRequest(mataches.Replace("DGPAGE", "1").Replace("DGSIZE", "30"), true);
+                    var resStrP = doRequest(mataches.Replace("DGEKIT", ekit).Replace("DGPAGE", "1").Replace("DGSIZE", "30"), true);
                     dynamic d = JsonConvert.DeserializeObject(resStrP);
                     dynamic data = d.data;
                     // Only the first match is used because of the break. With no matches no kit is
