@@ -31,7 +31,7 @@ namespace AlnoTro.Tests
         public async Task GatherHistory_SummaryRunsFilterAndSort()
         {
             var window = Start();
-            using (AncestryTests.Site())
+            using (Sites.Ancestry())
             {
                 var ga = new GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
                 ga.GatherProfiles();
@@ -69,7 +69,7 @@ namespace AlnoTro.Tests
         {
             var window = Start();
             AppSettings.Credentials = new List<DNA_Credential> { new DNA_Credential { Company = "Ancestry", Username = "jane@example.com", Password = "secret" } };
-            using var site = AncestryTests.Site();
+            using var site = Sites.Ancestry();
             var page = Card<SchedulingPage>(window, "tpScheduling");
             var list = page.FindByName<ListView>("listSchedules");
             string Rows() => string.Join("|", ((IEnumerable<SchedulingEntry>)list.ItemsSource).Select(e => e.Description + "," + e.Company + "," + e.Kit));

@@ -101,22 +101,44 @@ namespace AlnoTro.Tests
                 Assert.Equal("0", Rows(folder, "select count(*) from Ancestry_matchGroups"));
 
                 Assert.Equal(new[] { "M1", "M2" }, Report(folder, status, () => Ui.Tap(page, "buttonGatherMatches")));
-                Assert.Equal("4 3 2", Rows(folder, "select (select count(*) from Ancestry_ICW) || ' ' || (select count(*) from Ancestry_matchTrees) || ' ' || (select count(*) from Ancestry_matchEthnicity)"));
+                string stored = "select (select count(*) from Ancestry_ICW) || ' ' || (select count(*) from Ancestry_matchTrees) || ' ' || (select count(*) from Ancestry_matchEthnicity)";
+                Assert.Equal("4 3 2", Rows(folder, stored));
+                Assert.Equal("M1 close 210.5 True|M2 distant 150.0 False",
+                    Rows(folder, "select matchGuid || ' ' || groupName || ' ' || printf('%.1f', sharedCentimorgans) || ' ' || starred from Ancestry_matchGroups where testGuid = 'K1' order by sharedCentimorgans desc"));
+                Assert.Equal(new[] { "matchid,matchname,matchadmin,icwid,icwname,icwadmin,Source", "M1,Anna Brown,Anna Brown,M2,Bert Brown,Bert Brown,Ancestry", "M2,Bert Brown,Bert Brown,M1,Anna Brown,Anna Brown,Ancestry" },
+                    File.ReadAllLines(Path.Combine(folder, "icw_Jane_Doe.csv")));
+                // The tree's oldest people, who have no parents, are in the ancestors' report too.
+                Assert.Equal(new[] { "1 P1", "2 P2", "3 P3" }, File.ReadAllLines(Path.Combine(folder, "a_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[10] + " " + l.Split(',')[12]));
                 // A statistic's own report keeps its filter (group "close") while it runs.
                 Assert.Equal(new[] { "M1" }, Report(folder, status, () => page.ReportCommand.Execute(page.ks.First(k => k.name == "close"))));
 
-                Ui.WaitFor(() => page.FindByName<Button>("buttonSyncToGF").IsEnabled, on => on);
-                int uploads = maker.Service.Uploads.Count;
-                Console.SetIn(new StringReader("Yes\n"));
-                Ui.Tap(page, "buttonSyncToGF");
-                var upload = Ui.WaitFor(() => maker.Service.Uploads.LastOrDefault(), u => maker.Service.Uploads.Count > uploads && u.Ended);
-                Assert.Equal("K1 M1|M2|M1>M2|M2>M1", upload.KitIdentifier + " " + string.Join("|", upload.Rows.Select(r => (string)r["matchGuid"] ?? r["matchid"] + ">" + r["icwid"])));
+                string Sync()
+                {
+                    Ui.WaitFor(() => page.FindByName<Button>("buttonSyncToGF").IsEnabled, on => on);
+                    int uploads = maker.Service.Uploads.Count;
+                    Console.SetIn(new StringReader("Yes\n"));
+                    Ui.Tap(page, "buttonSyncToGF");
+                    var upload = Ui.WaitFor(() => maker.Service.Uploads.LastOrDefault(), u => maker.Service.Uploads.Count > uploads && u.Ended);
+                    return upload.KitIdentifier + " " + string.Join("|", upload.Rows.Select(r => (string)r["matchGuid"] ?? r["matchid"] + ">" + r["icwid"]));
+                }
+                Assert.Equal("K1 M1|M2|M1>M2|M2>M1", Sync());
+                // What was sent is not sent again.
+                Assert.Equal("K1 ", Sync());
 
                 // Reset ICW clears the shared matches among the kit's matches; M3 is out of the cM range.
                 Ui.WaitFor(() => page.FindByName<Button>("buttonResetICW").IsEnabled, on => on);
-                foreach (string reset in new[] { "buttonResetICW", "buttonResetTree", "buttonResetEthnicity" })
+                foreach (string reset in new[] { "buttonResetICW", "buttonResetTree" })
                     Ui.Tap(page, reset);
-                Assert.Equal("M2>M3,M3>M2 0 0", Rows(folder, "select (select group_concat(matchid || '>' || icwid) from (select * from Ancestry_ICW order by matchid)) || ' ' || (select count(*) from Ancestry_matchTrees) || ' ' || (select count(*) from Ancestry_matchEthnicity)"));
+                Assert.Equal("M2>M3,M3>M2 0 2", Rows(folder, "select (select group_concat(matchid || '>' || icwid) from (select * from Ancestry_ICW order by matchid)) || ' ' || (select count(*) from Ancestry_matchTrees) || ' ' || (select count(*) from Ancestry_matchEthnicity)"));
+                // The next gather asks again for what was reset (shared matches of M1 and M2, M1's tree), and only for that.
+                string[] extras = { "/shared/", "/tree/", "/ethnicity/" };
+                server.ClearLog();
+                Report(folder, status, () => Ui.Tap(page, "buttonGatherMatches"));
+                Assert.Equal(3, server.Requests.Count(r => extras.Any(r.Path.Contains)));
+                Assert.Equal("4 3 2", Rows(folder, stored));
+                Ui.WaitFor(() => page.FindByName<Button>("buttonResetEthnicity").IsEnabled, on => on);
+                Ui.Tap(page, "buttonResetEthnicity");
+                Assert.Equal("4 3 0", Rows(folder, stored));
             }
             finally
             {

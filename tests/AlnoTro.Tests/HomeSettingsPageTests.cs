@@ -95,12 +95,12 @@ namespace AlnoTro.Tests
             Ui.Tap(page, "buttonNew");
             Ui.Type(page, "txtUsername", user);
             Ui.Type(page, "txtPassword", "wrong");
-            using (AncestryTests.Site("WrongPassword"))
+            using (Sites.Ancestry("WrongPassword"))
                 Ui.Tap(page, "buttonSave");
             Assert.Equal("Invalid Login.", Label(page, "lblError"));
             Assert.Equal("", stored());
 
-            using (AncestryTests.Site())
+            using (Sites.Ancestry())
             {
                 Ui.Type(page, "txtPassword", "secret");
                 Ui.Tap(page, "buttonSave");

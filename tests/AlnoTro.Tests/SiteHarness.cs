@@ -19,6 +19,13 @@ namespace AlnoTro.Tests
         public static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
 
         /// <summary>
+        /// Ancestry: one account with kits K1 (Jane Doe) and K2; K1 has M1 (210.5 cM, group close,
+        /// tag 5), M2 (150 cM) and M3 (40.2 cM) in group distant, shared matches M1-M2-M3, a
+        /// three-person tree for M1 and ethnicity for each; folder, a variant of it.
+        /// </summary>
+        public static SiteServer Ancestry(string folder = "") => Serve(Directory.CreateTempSubdirectory().FullName, Path.Combine("Ancestry", folder));
+
+        /// <summary>
         /// Serves a copy (in dir/site, so a test may change a reply) of the named fixture folders.
         /// </summary>
         public static SiteServer Serve(string dir, params string[] fixtures)
