@@ -90,14 +90,9 @@ namespace AlnoTro.Tests
                     page.FindByName<Switch>(s).IsToggled = true;
                 Ui.Type(page, "txtMin", "100");
 
-                // Cancel once the gather has begun: no match is stored, the report still runs.
-                Assert.Empty(Report(folder, status, () =>
-                {
-                    int asked = server.Requests.Count;
-                    Ui.Tap(page, "buttonGatherMatches");
-                    SpinWait.SpinUntil(() => server.Requests.Count > asked, 10000);
-                    Ui.Tap(page, "buttonCancel");
-                }));
+                // Cancel while the gather has no match list: no match is stored, the report still runs.
+                Assert.Empty(Report(folder, status, () => Sites.CancelWhileHeld(server, "www.ancestry.com/discoveryui-matchesservice/api/samples/K1/matches",
+                    () => Ui.Tap(page, "buttonGatherMatches"), () => Ui.Tap(page, "buttonCancel"))));
                 Assert.Equal("0", Rows(folder, "select count(*) from Ancestry_matchGroups"));
 
                 Assert.Equal(new[] { "M1", "M2" }, Report(folder, status, () => Ui.Tap(page, "buttonGatherMatches")));

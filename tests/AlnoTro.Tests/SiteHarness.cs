@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Runtime.CompilerServices;
 using DatabaseCore;
 using DNAParse;
 using SiteStandIn;
+using Xunit;
 
 namespace AlnoTro.Tests
 {
@@ -17,6 +20,23 @@ namespace AlnoTro.Tests
         public static readonly IProgress<ProgressClass> NoProgress = new Progress<ProgressClass>();
 
         public static string Fixture(string name, [CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src), "Fixtures", name);
+
+        /// <summary>
+        /// Starts a gather with the site's reply file (path under the served folder) held back, so
+        /// its request gets a 404 (a gatherer waits some seconds before it asks for a list again);
+        /// cancels once that has happened, then puts the file back. So the gather is cancelled
+        /// before it has that reply, whatever the timing.
+        /// </summary>
+        public static void CancelWhileHeld(SiteServer server, string file, Action start, Action cancel)
+        {
+            string path = Path.Combine(server.Folder, file);
+            File.Move(path, path + ".held");
+            int missed = server.Requests.Count(r => r.Status == 404);
+            start();
+            Assert.True(SpinWait.SpinUntil(() => server.Requests.Count(r => r.Status == 404) > missed, 10000));
+            cancel();
+            File.Move(path + ".held", path);
+        }
 
         /// <summary>
         /// Ancestry: one account with kits K1 (Jane Doe) and K2; K1 has M1 (210.5 cM, group close,

@@ -125,8 +125,10 @@ namespace AlnoTro.Tests
             Assert.Contains(site.Requests, r => r.Method == "POST" && r.Path == "/app.gedmatch.com/login_check.php" && r.Body == "email=me@example.com&password=p%26w");
             Ui.Type(page, "KitNumber", "T123456");
             long timers = System.Threading.Timer.ActiveCount;
-            Run(page, "buttonGatherMatches", true);
-            Assert.True(Count("select count(*) from GM_Match") < 3);
+            // Cancelled while the gather waits to ask again for the match list: it stops after the first match.
+            Sites.CancelWhileHeld(site, "app.gedmatch.com/onetomany_json.php@kit_num=T123456&limit=5000&offset=0", () => Ui.Tap(page, "buttonGatherMatches"), () => Ui.Tap(page, "buttonCancel"));
+            Ui.WaitFor(() => page.FindByName<Button>("buttonCancel").IsEnabled, e => !e);
+            Assert.Equal(1, Count("select count(*) from GM_Match"));
             Run(page, "buttonGatherMatches");
             Assert.Equal(3, Count("select count(*) from GM_Match where kita='T123456'"));
             var db = new DBManager { ExportDir = folder };
