@@ -37,7 +37,8 @@ namespace AlnoTro.Tests
             System.ComponentModel.PropertyChangedEventHandler watch = (s, e) => { if (e.PropertyName == "Text") seen.Enqueue(((Label)s).Text); };
             status.PropertyChanged += watch;
             run();
-            Ui.WaitFor(() => seen.SkipWhile(t => t != "Starting to create reports").Any(t => t.Contains("Completed All Reports")), ended => ended);
+            bool Ended() => seen.SkipWhile(t => t != "Starting to create reports").Any(t => t.Contains("Completed All Reports"));
+            Assert.True(SpinWait.SpinUntil(Ended, 30000), string.Join(" / ", seen));
             status.PropertyChanged -= watch;
             return File.ReadAllLines(Path.Combine(folder, "m_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[1]).ToArray();
         }

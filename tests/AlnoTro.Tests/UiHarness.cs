@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using RalvoVo;
 using RalvoVo.Utilities;
 using Xamarin.Forms;
@@ -46,6 +47,7 @@ namespace AlnoTro.Tests
         /// </summary>
         public static GalveTra.MainWindow StartPaid(string folder, string dbName = "ui.db", string level = CommonFields.Gold)
         {
+            SynchronizationContext.SetSynchronizationContext(new InOrder());
             GalveTra.Properties.Settings.FilePath = Path.Combine(folder, "user.config");
             var window = new GalveTra.MainWindow();
             string user = "paid" + Guid.NewGuid().ToString("N");
@@ -85,5 +87,28 @@ namespace AlnoTro.Tests
         public static void Type(Element page, string entry, string text) => page.FindByName<InputView>(entry).Text = text;
 
         public static void Pick(Element page, string picker, int index) => page.FindByName<Picker>(picker).SelectedIndex = index;
+
+        /// <summary>
+        /// The UI thread's order where no loop runs: what a page posts to its context (progress
+        /// reports, the rest of a handler after an await) runs one piece at a time, in order, as
+        /// the WPF dispatcher would run it.
+        /// </summary>
+        class InOrder : SynchronizationContext
+        {
+            Task last = Task.CompletedTask;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                lock (this)
+                    last = last.ContinueWith(_ =>
+                    {
+                        SetSynchronizationContext(this);
+                        try { d(state); }
+                        finally { SetSynchronizationContext(null); }
+                    }, TaskScheduler.Default);
+            }
+
+            public override SynchronizationContext CreateCopy() => this;
+        }
     }
 }
