@@ -28,18 +28,24 @@ namespace AlnoTro.Tests
             return string.Join("|", db.QueryScalars<string>(sql));
         }
 
-        /// <summary>The matches column of the report that run starts, once the report has ended.</summary>
-        /// The page's report runs on after its run has returned, so the end is the "Completed All
-        /// Reports" step that follows this run's own start.
-        static string[] Report(string folder, Label status, Action run)
+        /// <summary>The texts status shows from the start of run until done holds for them.</summary>
+        static string[] Said(Label status, Action run, Func<string[], bool> done)
         {
             var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
             System.ComponentModel.PropertyChangedEventHandler watch = (s, e) => { if (e.PropertyName == "Text") seen.Enqueue(((Label)s).Text); };
             status.PropertyChanged += watch;
             run();
-            bool Ended() => seen.SkipWhile(t => t != "Starting to create reports").Any(t => t.Contains("Completed All Reports"));
-            Assert.True(SpinWait.SpinUntil(Ended, 30000), string.Join(" / ", seen));
+            Assert.True(SpinWait.SpinUntil(() => done(seen.ToArray()), 30000), string.Join(" / ", seen));
             status.PropertyChanged -= watch;
+            return seen.ToArray();
+        }
+
+        /// <summary>The matches column of the report that run starts, once the report has ended.</summary>
+        /// The page's report runs on after its run has returned, so the end is the "Completed All
+        /// Reports" step that follows this run's own start.
+        static string[] Report(string folder, Label status, Action run)
+        {
+            Said(status, run, seen => seen.SkipWhile(t => t != "Starting to create reports").Any(t => t.Contains("Completed All Reports")));
             return File.ReadAllLines(Path.Combine(folder, "m_Jane_Doe.csv")).Skip(1).Select(l => l.Split(',')[1]).ToArray();
         }
 
@@ -62,11 +68,7 @@ namespace AlnoTro.Tests
 
                 Ui.Pick(page, "comboCredential", 0);
                 // Nothing else is said: under a UI loop a status queued before the check lands after it.
-                var said = new System.Collections.Generic.List<string>();
-                status.PropertyChanged += (s, e) => { if (e.PropertyName == "Text" && said != null) said.Add(status.Text); };
-                Ui.Tap(page, "Login");
-                Assert.Equal(new[] { "Please enter username and password" }, said);
-                said = null;
+                Assert.Equal(new[] { "Please enter username and password" }, Said(status, () => Ui.Tap(page, "Login"), _ => true));
                 Ui.Pick(page, "comboCredential", page.FindByName<Picker>("comboCredential").Items.IndexOf("jane@example.com"));
                 File.WriteAllText(authenticate, "{\"status\":\"invalidCredentials\"}");
                 Ui.Tap(page, "Login");
