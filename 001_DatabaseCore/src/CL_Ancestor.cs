@@ -80,8 +80,8 @@ namespace DatabaseCore
 
         public override bool Equals(object obj)
         {
-            // A non-CL_Ancestor argument throws on the cast rather than returning false.
-            return (this == (CL_Ancestor)obj);
+            // Null or an object of another type is not equal.
+            return (obj is CL_Ancestor other && this == other);
         }
 
     }

@@ -1336,21 +1336,21 @@ namespace DatabaseCore
         }
         public void MHClearChromosome(string guid)
         {
-            dbConnection.Execute("delete from MH_Chromo where guid in (select matchguid from MH_MATCH where substring(guid,9,38) = '" + guid + "') and icwid in (select matchguid from Ancestry_matchGroups where testGuid = '" + guid + "')");
-            dbConnection.Execute("update MH_MATCH set chromoRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("delete from MH_Chromo where guid in (select guid from MH_MATCH where testid = ?)", guid);
+            dbConnection.Execute("update MH_MATCH set chromoRunDate=null where testid = ?", guid);
         }
         public void MHClearICW(string guid)
         {
-            dbConnection.Execute("update MH_MATCH set icwRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("update MH_MATCH set icwRunDate=null where testid = ?", guid);
         }
         public void MHClearTriag(string guid)
         {
-            dbConnection.Execute("update MH_MATCH set triagRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("update MH_MATCH set triagRunDate=null where testid = ?", guid);
         }
         public void MHClearTrees(string guid)
         {
-            dbConnection.Execute("delete from Ancestry_matchTrees where matchid in (select matchguid from MH_MATCH where substring(guid,9,38) = '" + guid + "')");
-            dbConnection.Execute("update MH_MATCH set treeRunDate=null where testGuid = '" + guid + "'");
+            dbConnection.Execute("delete from MH_Ancestors where TreeId in (select t.Id from MH_Tree t inner join MH_MATCH m on m.tree_url = t.treeurl where m.testid = ?)", guid);
+            dbConnection.Execute("update MH_MATCH set treeRunDate=null where testid = ?", guid);
         }
         public List<MH_Match> getMHMatchDataForGuid(string guid)
         {

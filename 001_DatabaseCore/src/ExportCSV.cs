@@ -37,6 +37,7 @@ namespace DatabaseCore
             {
                 string s = ex.Message;
                 s = "db error!";
+                throw;
             }
         }
 

@@ -62,7 +62,7 @@ namespace ElvoNo.CLM3D
 		/// <returns>Result</returns>
 		protected static dynamic PostAsJsonAsync(string url, dynamic data)
 		{
-			var client = new HttpClient();
+			using var client = new HttpClient();
 			var content = new StringContent(JsonConvert.SerializeObject(data));
 			content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 			var resp = client.PostAsync(url, content);

@@ -34,7 +34,7 @@ namespace ElvoNo.CLM3D
             this.Port = port;
             this.host = new WebHostBuilder()
                  .UseKestrel()
-                 .UseUrls("http://+:" + port)
+                 .UseUrls("http://localhost:" + port)
                  .UseStartup<Startup>()
                  .Build();
             System.Threading.CancellationToken ct = new CancellationToken();

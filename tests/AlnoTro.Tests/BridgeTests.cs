@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -84,6 +85,11 @@ namespace AlnoTro.Tests
 
                 var anon = bridge.AnonNames(new List<string> { "Jane Doe", "John Roe" });
                 Assert.Equal(2, anon.Values.Except(new[] { "Jane Doe", "John Roe" }).Distinct().Count());
+
+                // The bridge answers this machine only: its network addresses are not served.
+                foreach (IPAddress address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                    .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+                    Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(address, new Uri(url).Port));
             }
             finally
             {
@@ -95,10 +101,13 @@ namespace AlnoTro.Tests
         public void FailedServiceReplyGivesNoTags()
         {
             new GFLocal().Stop();
-            GFLocal bridge = StartBridge("expired", out _);
+            GFLocal bridge = StartBridge("expired", out string url);
             JObject tags = bridge.MatchTags("K1", new List<string> { "M1" });
+            // A tag the service refuses comes back as an error, not as an empty reply.
+            string tagged = MakerServiceFixture.Post(url + "Match/AssociateTag", new { Kit1Identifier = "K1", Kit2Identifier = "M1", TagText = "Smith line" });
             bridge.Stop();
             Assert.Empty(tags["Data"]);
+            Assert.Equal("Error", (string)JObject.Parse(tagged)["Status"]);
         }
     }
 }
