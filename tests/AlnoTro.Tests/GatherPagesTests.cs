@@ -165,12 +165,22 @@ namespace AlnoTro.Tests
                 string login = Path.Combine(site, "site", "auth.23andme.com", "login", "index"), good = File.ReadAllText(login);
                 File.WriteAllText(login, "{\"status\":\"error\",\"error\":\"Invalid email or password.\"}");
                 Ui.Type(page, "textUsername", "jane@example.com");
+                // The log-on runs off the UI thread: while the page's context is held, the page
+                // still shows its status, and the rest follows once it is free.
+                var held = new ManualResetEventSlim();
+                SynchronizationContext.Current.Post(_ => held.Wait(), null);
                 Ui.Tap(page, "Login");
-                Assert.Equal("Invalid login.  Please retry Invalid email or password.", status.Text);
+                Assert.Equal("Attempting to login to 23andMe.  Please be patient while we connect", status.Text);
+                held.Set();
+                Assert.Equal("Invalid login.  Please retry Invalid email or password.", Ui.WaitFor(() => status.Text, t => !t.StartsWith("Attempting")));
                 Assert.Contains(server.Requests, r => r.Body == "username=jane%40example.com&password=wrong");
                 File.WriteAllText(login, good);
                 Ui.Type(page, "textPassword", "secret");
                 Ui.Tap(page, "Login");
+                Ui.WaitFor(() => page.FindByName<Picker>("comboProfile").Items.Count, n => n > 0);
+                held.Reset(); // and the rest of the log-on, in the same piece, has run
+                SynchronizationContext.Current.Post(_ => held.Set(), null);
+                held.Wait();
                 Assert.Equal("Logged into 23andMe", status.Text);
                 Assert.Equal(Jane, page.FindByName<Entry>("textGMP").Text);
                 Assert.Equal(new[] { "Jane Doe", "John Doe" }, page.FindByName<Picker>("comboProfile").Items);

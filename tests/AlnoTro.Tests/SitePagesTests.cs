@@ -115,12 +115,19 @@ namespace AlnoTro.Tests
             File.WriteAllText(check, "<p>Invalid log in.</p>");
             Ui.Type(page, "UserName", "me@example.com");
             Ui.Type(page, "Password", "");
+            // The log-on runs off the UI thread: while the page's context is held, the page still
+            // shows its status.
+            var held = new System.Threading.ManualResetEventSlim();
+            System.Threading.SynchronizationContext.Current.Post(_ => held.Wait(), null);
             Ui.Tap(page, "Logon");
-            Assert.Equal("Invalid login.  Please retry", Status(page));
+            Assert.StartsWith("Attempting to login to GEDmatch.", Status(page));
+            held.Set();
+            Assert.Equal("Invalid login.  Please retry", Ui.WaitFor(() => Status(page), t => !t.StartsWith("Attempting")));
 
             File.WriteAllText(check, good);
             Ui.Type(page, "Password", "p&w");
             Ui.Tap(page, "Logon");
+            Ui.WaitFor(() => page.FindByName<Button>("buttonGatherMatches").IsEnabled, on => on);
             Assert.Equal("Logged into GEDmatch", Status(page));
             Assert.Contains(site.Requests, r => r.Method == "POST" && r.Path == "/app.gedmatch.com/login_check.php" && r.Body == "email=me@example.com&password=p%26w");
             Ui.Type(page, "KitNumber", "T123456");
@@ -146,6 +153,14 @@ namespace AlnoTro.Tests
             Assert.Equal(6, Rows("T123456_ChromosomeBrowser.csv"));
             // Pairs of matches that share: Alice-Bob and Bob-Carol, each way.
             Assert.Equal(4, Rows("T123456_ICW.csv"));
+            // The kit typed with a leading space (the site takes it so): its files hold its matches,
+            // and an ICW file that cannot be written (a folder by that name) shows an error.
+            string json = Path.Combine(folder, "site", "app.gedmatch.com", "onetomany_json.php@kit_num=");
+            File.Copy(json + "T123456&limit=5000&offset=0", json + "%20T123456&limit=5000&offset=0");
+            Directory.CreateDirectory(Path.Combine(folder, " T123456_ICW.csv"));
+            Ui.Type(page, "KitNumber", " T123456");
+            Assert.StartsWith("Error Writing Files to ", Run(page, "buttonGatherMatches"));
+            Assert.Equal(3, Rows(" T123456_GEDmatch_Matches.csv"));
             Ui.WaitFor(() => System.Threading.Timer.ActiveCount, n => n <= timers); // the status timers stopped
         }
 

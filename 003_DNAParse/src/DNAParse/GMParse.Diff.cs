@@ -33,10 +33,10 @@ namespace DNAParse
                     // The URL is expected to contain "Share?k="; the key is everything after those
                     // 8 characters, so a URL ending in "Share?k=abc" gives Key "abc".
                     int pos = st.IndexOf("Share?k=");
+                    // A URL without the marker has no key, so only that match is skipped.
+                    if (pos < 0) continue;
 
-                    // kitNumber is the text before the marker and is not used further; with the
-                    // marker absent, pos is -1 and Substring throws, which ends the whole gather
-                    // through the general catch.
+                    // kitNumber is the text before the marker and is not used further.
                     string kitNumber = st.Substring(0, pos);
                     string Key = st.Substring(pos + 8);
 
@@ -66,11 +66,9 @@ namespace DNAParse
                         // Appending "" turns JSON nulls and missing properties into empty strings,
                         // so every stored field is a non-null string.
                         string treeId = treeData.id + "";
+                        // Every row gets the share key, so it can be joined back to its match in
+                        // the export query below.
                         string personKitNum = Key;
-                        // A blank personKitNum falls back to the share key, so every row can be
-                        // joined back to its match in the export query below.
-                        if (!treeData.personKitNum.ToString().Trim().Equals(string.Empty))
-                            personKitNum = treeData.personKitNum + "";
 
                         string personKitNumDirty = treeData.personKitNumDirty + "";
                         string contactId = treeData.contactId + "";

@@ -199,6 +199,8 @@ namespace DNAParse
                 {
 
                     page++;
+                    // Each page gets its own tries.
+                    cntRequest = 0;
                     // This estimates the total for the progress bar before the real count is
                     // known. It assumes at least one more full page and never goes below 2000. For
                     // example, page 1 gives 10000 and page 2 gives 15000. Line 239 replaces it
@@ -364,8 +366,9 @@ namespace DNAParse
             try
             {
                 // Single quotes are doubled because the kit number is placed directly inside the
-                // SQL text of the three export queries.
-                string sqlKit = (kitNumber ?? string.Empty).Replace("'", "''");
+                // SQL text of the three export queries. Spaces are removed as they were when the
+                // matches were stored.
+                string sqlKit = (kitNumber ?? string.Empty).Replace(" ", "").Replace("'", "''");
                 FinishProgress(progressReport, "Writing Match Files to " + ExportDir);
                 // Triple and double spaces in names are collapsed for the match CSV. Rows whose
                 // matchdate is null get a default date.
@@ -384,6 +387,9 @@ namespace DNAParse
             catch (Exception wex)
             {
                 Exception lex = wex;
+                // The page shows the last progress message, so the failure is reported there
+                // before the caller logs the exception.
+                FinishProgress(progressReport, "Error Writing Files to " + ExportDir);
                 throw lex;
             }
             FinishProgress(progressReport, "Finished Gathering Matches / Chromosomes / ICW and Writing Files to " + ExportDir);
@@ -691,6 +697,8 @@ namespace DNAParse
                             // quote before "/downloads/csvsegmatch" and runs to the next single
                             // quote.
                             int crunI = res.IndexOf("'/downloads/csvsegmatch");
+                            // Without the link the page is not ready yet, so the try is retried.
+                            if (crunI < 0) throw new Exception("No segment download link yet");
                             crun = res.Substring(crunI+1);
                             crun = crun.Substring(0, crun.IndexOf("'"));                          
 

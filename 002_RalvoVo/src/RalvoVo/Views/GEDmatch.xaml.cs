@@ -52,9 +52,8 @@ namespace RalvoVo.Views
              + " Please be patient while we connect";
             gridStatus.IsVisible = true;
 			labelStatus.TextColor = CommonFields.GreenColor;
-			// Login runs synchronously on the UI thread, so the page does not respond until it
-			// returns.
-			bool valid = m_GMParse.Login(UserName.Text, Password.Text);
+			// Login runs off the UI thread, so the page shows the status above while it waits.
+			bool valid = await Task.Run(() => m_GMParse.Login(UserName.Text, Password.Text));
 			if (valid)
 			{
 				labelStatus.Text = "Logged into GEDmatch";
@@ -177,13 +176,12 @@ namespace RalvoVo.Views
                 var token = cancellationTokenSource.Token;
 
                 await Task.Run(() => DoTreeWork(token, progressReport), token);
+                labelStatus.Text = "Gathering Trees completed.";
             }
             catch (Exception )
             {
                 labelStatus.Text = "Gathering Trees in error.";
             }
-            // Runs after the catch too, so it replaces the error text with the completed message.
-            labelStatus.Text = "Gathering Trees completed.";
             buttonGatherMatches.IsEnabled = true;
             buttonCancel.IsEnabled = false;
             _cancelWork = null;
@@ -263,7 +261,9 @@ namespace RalvoVo.Views
         }
         private async void Reset_Clicked(System.Object sender, System.EventArgs args)
         {
-            m_GMParse.Reset();
+            // Null until the first Logon_Clicked.
+            if (m_GMParse != null)
+                m_GMParse.Reset();
         }
 		private async void Cancel_Clicked(System.Object sender, System.EventArgs args)
 		{

@@ -68,7 +68,7 @@ namespace RalvoVo.Views
                 Thread.Sleep(10);
                 profileList = new List<ProfileItem>();
                 sharedList = new List<ProfileItem>();
-                bool valid = mel.Login(textUsername.Text, textPassword.Text, true);
+                bool valid = await Task.Run(() => mel.Login(textUsername.Text, textPassword.Text, true));
 
                 textGMP.Text = mel.psid;
                 try
@@ -95,7 +95,7 @@ namespace RalvoVo.Views
                     labelStatus.Text = "Logged into 23andMe";
                     labelStatus.TextColor = CommonFields.GreenColor;
                     Thread.Sleep(20);
-                    mel.GatherProfiles();
+                    await Task.Run(() => mel.GatherProfiles());
                     profileList.Clear();
                     foreach (ProfileItem pi in mel.pil)
                     {
