@@ -53,6 +53,17 @@ namespace AlnoTro.Tests
             return Ui.WaitFor(() => window.CurrentPage, p => p != page || !(p is KSKitSearch || p is KSSurnameSearch || p is KSNameSearch), 5);
         }
 
+        /// <summary>What the program prints during tap (the platform prints each link it opens).</summary>
+        static string Opened(Action tap)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            tap();
+            Console.SetOut(console);
+            return output.ToString();
+        }
+
         void Fill()
         {
             var db = new DBManager { ExportDir = folder };
@@ -152,9 +163,13 @@ namespace AlnoTro.Tests
             Assert.Equal("BERG 2 2", Rows(surnames, "listSurname"));
             names = Tap(surnames, "listSurname", "BERG");
             Assert.Equal("Eva Berg 1801 1|Karl Berg 1801 2", Rows(names, "listName"));
+            // A person in one tree opens that tree's link, as does a tree's button.
+            Assert.Contains("OPEN https://mh/tree/X1", Opened(() => names.FindByName<ListView>("listName").NotifyRowTapped(0, null)));
             trees = Tap(names, "listName", "Karl");
             Sort(trees, "listTreeHeader", "cM");
             Assert.Equal("Ancestor: Karl Berg Match: Yvonne 50.25 1|Ancestor: Karl Berg Match: Xavier 99.5 1", Rows(trees, "listTree"));
+            var tree = ((IElementController)((ViewCell)trees.FindByName<ListView>("listTree").TemplatedItems[0]).View).Descendants().OfType<RalvoVo.CustomRenderer.GridButton>().First();
+            Assert.Contains("OPEN https://mh/tree/X2", Opened(() => ((IButtonController)tree).SendClicked()));
         }
     }
 }

@@ -99,7 +99,7 @@ namespace RalvoVo.Views {
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(nKSName.TreeLink);
+                        Device.OpenUri(new Uri(nKSName.TreeLink));
                     }
                     catch
                     {

@@ -77,7 +77,7 @@ namespace RalvoVo.Views
             try
             {
                 CustomRenderer.GridButton btn = sender as CustomRenderer.GridButton;
-                System.Diagnostics.Process.Start(btn.LinkUrl);
+                Device.OpenUri(new Uri(btn.LinkUrl));
             }
             catch
             {
@@ -131,7 +131,7 @@ namespace RalvoVo.Views
             try
             {
 
-                System.Diagnostics.Process.Start(p.TreeLink);
+                Device.OpenUri(new Uri(p.TreeLink));
             }
             catch
             {
