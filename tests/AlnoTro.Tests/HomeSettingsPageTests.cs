@@ -114,6 +114,16 @@ namespace AlnoTro.Tests
             }
             Assert.Equal("secret2", stored());
             Assert.Contains(user, GalveTra.Properties.Settings.Default.Credentails);
+            // A new username typed in the opened entry renames that entry.
+            using (Sites.Ancestry())
+            {
+                page.FindByName<ListView>("listCredentials").NotifyRowTapped(page.CredentialList.IndexOf(page.CredentialList.Single(c => c.Username == user)), null);
+                Ui.Type(page, "txtUsername", "new" + user);
+                Ui.Tap(page, "buttonSave");
+            }
+            Assert.Equal("", stored());
+            user = "new" + user;
+            Assert.Equal("secret2", stored());
             Ui.Tap(page, "buttonClose");
             Assert.False(page.FindByName<Grid>("gridOptions").IsVisible);
             Ui.Tap(page, "buttonCloseWindow");

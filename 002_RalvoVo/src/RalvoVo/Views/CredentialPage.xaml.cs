@@ -136,12 +136,17 @@ namespace RalvoVo.Views
 			if (!AttemptLogin()) return;
 
 
-			DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == this.Company && x.Username.ToLower() == txtUsername.Text.ToLower()).FirstOrDefault();
+			// A tapped entry is found by the name it was saved with; a new one by the name typed.
+			string username = currentCredentialEntry?.Username ?? txtUsername.Text;
+			DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == this.Company && x.Username.ToLower() == username.ToLower()).FirstOrDefault();
 
             if (cred == null)
 				AppSettings.Credentials.Add(new DNA_Credential { Company = this.Company, Username = txtUsername.Text, Password = txtPassword.Text });
 			else
+			{
+				cred.Username = txtUsername.Text;
 				cred.Password = txtPassword.Text;
+			}
 
 
 			this.gridOptions.IsVisible = false;
