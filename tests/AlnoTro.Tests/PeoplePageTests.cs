@@ -114,18 +114,18 @@ namespace AlnoTro.Tests
                 var gather = ((IElementController)page).Descendants().OfType<Button>().Single(b => b.Text == "Gather Ancestors");
                 // No id typed.
                 ((IButtonController)gather).SendClicked();
-                Assert.Equal("Error loading file", page.FindByName<Label>("Status").Text);
+                Ui.WaitFor(() => page.FindByName<Label>("Status").Text, t => t == "Error loading file");
 
                 Ui.Type(page, "WikiTreeID", "Jones-12");
                 ((IButtonController)gather).SendClicked();
-                Assert.Equal("File saved at " + Path.Combine(folder, "Jones-12.ged"), page.FindByName<Label>("Status").Text);
+                Ui.WaitFor(() => page.FindByName<Label>("Status").Text, t => t == "File saved at " + Path.Combine(folder, "Jones-12.ged"));
                 Assert.Contains("1 NAME Bob /Jones/", File.ReadAllText(Path.Combine(folder, "Jones-12.ged")));
                 Assert.Equal(3, GeneGenie.Gedcom.Parser.GedcomRecordReader.CreateReader(Path.Combine(folder, "Jones-12.ged")).Database.Individuals.Count());
 
                 // An id WikiTree does not know is reported and not saved.
                 Ui.Type(page, "WikiTreeID", "Nobody-1");
                 ((IButtonController)gather).SendClicked();
-                Assert.Equal("Invalid WikiTree ID", page.FindByName<Label>("Status").Text);
+                Ui.WaitFor(() => page.FindByName<Label>("Status").Text, t => t == "Invalid WikiTree ID");
                 Assert.Single(Directory.GetFiles(folder, "*.ged"));
             }
             finally { Environment.SetEnvironmentVariable(SiteAddress.Variable, null); }

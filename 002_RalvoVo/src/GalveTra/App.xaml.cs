@@ -142,9 +142,9 @@ namespace GalveTra
 
                 // The release is compared first. The beta is offered only when this build is not
                 // older than the release, so a user behind on the release is never sent to a beta.
-                if (thisVersion == versionCheck)
+                if (thisVersion == versionCheck && thisVersion >= versionCheckBeta)
                 {
-                    // they are the same                    
+                    // they are the same and no newer beta is out
                 }
                 else if (thisVersion < versionCheck) // newer version found
                   {
@@ -181,7 +181,7 @@ namespace GalveTra
 
         {
 
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
             var content = new StringContent(JsonConvert.SerializeObject(data));
 
@@ -193,7 +193,9 @@ namespace GalveTra
             // timeout applies.
             task.Wait();
 
-            var rawResponse = task.Result.Content.ReadAsStringAsync().Result;
+            using var response = task.Result;
+
+            var rawResponse = response.Content.ReadAsStringAsync().Result;
 
             // The result is a dynamic JSON object. Callers read its Data member by name.
             var resultall = JsonConvert.DeserializeObject<dynamic>(rawResponse);

@@ -7,7 +7,7 @@ namespace RalvoVo.CustomRenderer
         /// <summary>
         /// LinkUrl is a bindable string, null by default and bound two-way unless overridden.
         /// </summary>
-        public static readonly BindableProperty LinkUrlProperty = BindableProperty.Create("LinkUrl", typeof(string), typeof(CustomButton),
+        public static readonly BindableProperty LinkUrlProperty = BindableProperty.Create("LinkUrl", typeof(string), typeof(GridButton),
             null, BindingMode.TwoWay);
 
         public string LinkUrl

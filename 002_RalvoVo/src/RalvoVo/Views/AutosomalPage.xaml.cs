@@ -28,7 +28,7 @@ namespace RalvoVo.Views
                 nv.AutosomalNavTextColor = Color.White;
             }
         }
-        private void TpCLM3D_Tapped(object sender, EventArgs e)
+        private async void TpCLM3D_Tapped(object sender, EventArgs e)
         {
             try
             {
@@ -40,8 +40,8 @@ namespace RalvoVo.Views
                 }
                 // Pops to the root first so the tool page always sits directly above the root,
                 // whichever page was open.
-                Application.Current.MainPage.Navigation.PopToRootAsync(false);
-                Application.Current.MainPage.Navigation.PushAsync(cPage, false);
+                await Application.Current.MainPage.Navigation.PopToRootAsync(false);
+                await Application.Current.MainPage.Navigation.PushAsync(cPage, false);
             }
             catch (Exception ex)
             {
@@ -55,7 +55,7 @@ namespace RalvoVo.Views
 
         }
 
-        private void TpCMA_Tapped(object sender, EventArgs e)
+        private async void TpCMA_Tapped(object sender, EventArgs e)
         {
             try
             {
@@ -63,8 +63,8 @@ namespace RalvoVo.Views
                 {
                     mPage = new CMA();
                 }
-                Application.Current.MainPage.Navigation.PopToRootAsync(false);
-                Application.Current.MainPage.Navigation.PushAsync(mPage, false);
+                await Application.Current.MainPage.Navigation.PopToRootAsync(false);
+                await Application.Current.MainPage.Navigation.PushAsync(mPage, false);
             }
             catch (Exception ex)
             {

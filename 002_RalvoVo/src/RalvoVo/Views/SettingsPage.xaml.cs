@@ -78,13 +78,14 @@ namespace RalvoVo.Views
         /// </summary>
         public static dynamic PostAsJsonAsync(string url, dynamic data)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var json = JsonConvert.SerializeObject(data);
             var content = new StringContent(json);
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
             var task = httpClient.PostAsync(url, content);
             task.Wait();
-            string jsonMessage = task.Result.Content.ReadAsStringAsync().Result;
+            using var response = task.Result;
+            string jsonMessage = response.Content.ReadAsStringAsync().Result;
             dynamic obj = JsonConvert.DeserializeObject(jsonMessage);
             return obj;
         }

@@ -13,15 +13,15 @@ namespace RalvoVo.Views.People
         }
 
         /// <summary>
-        /// async void with no await, so GetAncestors runs on the UI thread and blocks the page
-        /// until it returns.
+        /// GetAncestors runs on a pool thread, so the page stays responsive until it returns.
         /// </summary>
         public async void Gather_Clicked(System.Object sender, EventArgs args)
         {
             DNAParse.WikiTree wt = new DNAParse.WikiTree(AppSettings.DBFolder);
 
             // Entry text can be null if the user never typed in a field.
-            Status.Text = wt.GetAncestors(WikiTreeID.Text, UserName.Text, Password.Text);
+            string id = WikiTreeID.Text, user = UserName.Text, password = Password.Text;
+            Status.Text = await System.Threading.Tasks.Task.Run(() => wt.GetAncestors(id, user, password));
         }
     }
 }
