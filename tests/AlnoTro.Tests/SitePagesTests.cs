@@ -82,6 +82,8 @@ namespace AlnoTro.Tests
             Assert.Equal(3, Rows("B12345_Family_Finder_Matches.csv"));
             Assert.Equal(3, Rows("B12345_ChromosomeBrowser.csv"));
             Assert.Equal(4, Rows("B12345_ICW.csv"));
+            // The shared match's cM are the tester's segments with it; a kit with '+' is sent encoded.
+            Assert.Contains("Bob Jones,Ann Smith,60.2,60.2,", File.ReadAllText(Path.Combine(folder, "B12345_ICW.csv")));
 
             // Reset Kit, then a second gather cancelled at once asks for no shared matches; a full
             // one asks for each match's again.
@@ -93,9 +95,21 @@ namespace AlnoTro.Tests
             Run(page, "buttonGatherMatches");
             Assert.Equal(3, site.Requests.Count(r => r.Path.Contains("/in-common?")));
 
+            // A tree file that cannot be written shows the error; Cara's tree link has no share key.
+            string trees = Path.Combine(folder, "B12345_Family_Finder_Trees.csv");
+            Directory.CreateDirectory(trees);
+            Assert.Equal("Gathering Trees in error.", Run(page, "buttonGatherTrees"));
+            Directory.Delete(trees);
             Assert.Equal("Gathering Trees completed.", Run(page, "buttonGatherTrees"));
             Assert.Equal(3, Count("select count(*) from FTDNA_Tree"));
-            Assert.Contains("Carl", File.ReadAllText(Path.Combine(folder, "B12345_Family_Finder_Trees.csv")));
+            Assert.Contains("Carl", File.ReadAllText(trees));
+
+            // Shared matches answered by the sign-in page (session over) ask for a new log-in.
+            var parse = new FTDNAParse(folder, "ui.db", "", "");
+            Assert.True(parse.Login("B12345", "secret"));
+            parse.Reset();
+            File.WriteAllText(Path.Combine(folder, "site", "www.familytreedna.com", "api", "family-finder", "in-common@ekit=ENC1&page=1&pageSize=1500"), "<!doctype html><html><title>Sign In</title></html>");
+            Assert.StartsWith("Need to login again", Assert.Throws<Exception>(() => parse.GatherICW(System.Threading.CancellationToken.None, Sites.NoProgress)).Message);
 
             File.WriteAllText(Path.Combine(folder, "site", "www.familytreedna.com", "api", "account", "sign-in"), "<p>The password you entered was incorrect.</p>");
             Ui.Type(page, "Password", "wrong");

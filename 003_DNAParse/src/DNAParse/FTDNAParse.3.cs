@@ -43,8 +43,9 @@ namespace DNAParse
 
                     // The share URL carries the kit number after the eight-character marker
                     // "Share?k=". For example, "…/Share?k=ABC123" gives personKitNum "ABC123" and
-                    // treeId as everything before the marker.
+                    // treeId as everything before the marker. A URL without the marker is skipped.
                     int iPos = familyTreeUrl.IndexOf("Share?k=");
+                    if (iPos < 0) continue;
 
                     string treeId = familyTreeUrl.Substring(0, iPos);
                     // This value is stored on every tree row and is the join key used by the

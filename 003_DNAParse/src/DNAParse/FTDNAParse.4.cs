@@ -52,7 +52,7 @@ namespace DNAParse
                                 // DGPAGE is 1-based and DGSIZE is fixed at 1500. This must stay
                                 // equal to the offset step below, or pages will be skipped or
                                 // overlap.
-                                txt = doRequest(url.Replace("DGPAGE", page.ToString()).Replace("DGSIZE", "1500").Replace("DGEKIT", row.kitEncrypted), true);
+                                txt = doRequest(url.Replace("DGPAGE", page.ToString()).Replace("DGSIZE", "1500").Replace("DGEKIT", kitEncrypted), true);
                             }
                             catch
                             {
@@ -64,6 +64,8 @@ namespace DNAParse
                             }
                             catch
                             {
+                                // An HTML page is kept for the expired-session check below.
+                                if (txt != null && txt.Contains("<!doctype html>")) break;
                                 txt = null;
                                 System.Threading.Thread.Sleep(rnd.Next(5000, 10000));
                             }

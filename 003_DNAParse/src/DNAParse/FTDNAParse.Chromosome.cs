@@ -30,7 +30,7 @@ namespace DNAParse
 					{
 						try
 						{
-							json = doRequest(chromoURL.Replace("XKITIDS", "\"" + tmp.kitEncrypted + "\""), true);
+							json = doRequest(chromoURL.Replace("XKITIDS", "\"" + System.Web.HttpUtility.UrlEncode(tmp.kitEncrypted) + "\""), true);
 							// An empty reply becomes null so that deserialization fails and counts
 							// as a failed attempt.
 							if(json.Equals(string.Empty))
@@ -83,7 +83,7 @@ namespace DNAParse
 				{
 					using (StreamWriter sw = new StreamWriter(Path.Combine(this.ExportDir, "FTDNAError.txt"), true))
 					{
-						sw.Write("Couldn't get Match / " + ex.Message);
+						sw.WriteLine("Couldn't get Match / " + ex.Message);
 					}
 					// Any other error is logged, and processing moves on to the next match.
 					if (ex.Message.StartsWith("Error gathering data"))

@@ -161,6 +161,8 @@ namespace RalvoVo.Views
                 });
                 var token = cancellationTokenSource.Token;
                 await Task.Run(() => DoTreeWork(token, progressReport), token);
+                gridStatus.IsVisible = true;
+                labelStatus.Text = "Gathering Trees completed.";
             }
             catch (System.Exception)
             {
@@ -168,8 +170,6 @@ namespace RalvoVo.Views
                 gridStatus.IsVisible = true;
                 labelStatus.Text = "Gathering Trees in error.";
             }
-            gridStatus.IsVisible = true;
-            labelStatus.Text = "Gathering Trees completed.";
             buttonGatherMatches.IsEnabled = true;
             buttonGatherTrees.IsEnabled = true;
             buttonCancel.IsEnabled = false;
