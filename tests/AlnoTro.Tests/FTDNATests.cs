@@ -58,6 +58,15 @@ namespace AlnoTro.Tests
             g.Reset(ekit, "Tree");
             Assert.Equal(0, Count(dir, "select count(*) from FTDNA_Chromo2") + Count(dir, "select count(*) from DGTree"));
             Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches2 where icw_date is null"));
+
+            // Session over: shared matches answered by the sign-in page log that a new log-in is
+            // needed, and a match list answered so stops the gather with an error to its caller.
+            string api = Path.Combine(dir, "site", "www.familytreedna.com", "api", "family-finder");
+            File.WriteAllText(Path.Combine(api, "in-common@ekit=M1E&page=0&pageSize=100"), "<!doctype html><html><title>Sign In</title></html>");
+            g.GatherMatches(ekit, CancellationToken.None, Sites.NoProgress);
+            Assert.Contains("Need to login again", File.ReadAllText(Path.Combine(dir, "FTDNAError.txt")));
+            File.WriteAllText(Path.Combine(api, "matches@ekit=KTE1&page=0&pageSize=100"), "<html><title>Family Tree DNA - Sign In</title></html>");
+            Assert.Equal("Please login again", Assert.Throws<Exception>(() => g.GatherMatches(ekit, CancellationToken.None, Sites.NoProgress)).Message);
         }
     }
 

@@ -25,7 +25,7 @@ namespace DNAParse
         /// <param name="guid">sample guid</param>
         /// <param name="token">cancellationtoken</param>
         /// <param name="progressReport"> progress reporting</param>
-        public async void GatherMatches(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
+        public void GatherMatches(string guid, CancellationToken token, IProgress<ProgressClass> progressReport)
         {
             float totalCMf = 0;
             int pageSize = 100;
