@@ -11,7 +11,8 @@ namespace AlnoTro.Tests
 {
     /// <summary>
     /// GatherFTDNA against SiteStandIn serving Fixtures/FTDNA/Gather: kit B12345 (encrypted KTE1) with
-    /// three matches, shared matches, one segment each and one shared tree.
+    /// three matches (one kit with a '+', asked for URL-encoded), shared matches, one segment each
+    /// and one shared tree.
     /// </summary>
     [Collection("Sites")]
     public class FTDNATests
@@ -45,6 +46,7 @@ namespace AlnoTro.Tests
             Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Matches2 where eKit1='KTE1'"));
             Assert.Equal(3, Count(dir, "select count(*) from FTDNA_Chromo2"));
             Assert.Equal(4, Count(dir, "select count(*) from FTDNA_ICW2"));
+            Assert.Equal(0, Count(dir, "select count(*) from FTDNA_Matches2 where icw_date is null"));
             Assert.Equal(3, Count(dir, "select count(*) from DGIndividual"));
 
             g.RunReports(ekit, CancellationToken.None, Sites.NoProgress, "Jane Tester", 0, 99999);

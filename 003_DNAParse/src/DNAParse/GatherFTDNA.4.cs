@@ -142,7 +142,7 @@ namespace DNAParse
                 {
                     try
                     {
-                        sJson = doRequest(sUrl.Replace("XKITIDS", "\"" + rl.eKit2 + "\""), true);
+                        sJson = doRequest(sUrl.Replace("XKITIDS", "\"" + System.Web.HttpUtility.UrlEncode(rl.eKit2) + "\""), true);
                         // A "404" reply waits a full minute, then still falls through to parsing,
                         // which fails and triggers the retry.
                         if (sJson.Equals("404"))

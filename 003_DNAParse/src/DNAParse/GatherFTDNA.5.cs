@@ -37,7 +37,7 @@ namespace DNAParse
                     {
                         try
                         {
-                            content = doRequest(url.Replace("DGPAGE", icwTotal.ToString()).Replace("DGSIZE", take.ToString()).Replace( "DGEKIT", rl.eKit2 ), true);
+                            content = doRequest(url.Replace("DGPAGE", icwTotal.ToString()).Replace("DGSIZE", take.ToString()).Replace( "DGEKIT", System.Web.HttpUtility.UrlEncode(rl.eKit2) ), true);
                         }
                         catch { content = null; }
 
