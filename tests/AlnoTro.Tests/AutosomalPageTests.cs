@@ -122,13 +122,15 @@ namespace AlnoTro.Tests
                 Assert.Equal(new[] { "Jones line", "Smith line" }, page.FullTags.Select(t => t.Name));
 
                 // Each choice reaches the report; forced tag clustering puts Jones line (M2, tagged
-                // in the bridge and the database, and M3) in a cluster of its own.
+                // in the bridge and the database, and M3) in a cluster of its own. The shared
+                // matches are listed one way only (Alice lists Bob and Eve, Bob lists Carol), and
+                // no one is put with members none of whom shares a match with them.
                 string[] expected =
                 {
-                    "ByInclusion Standard BySize None / 1:Jones 1:White 1:Black",
+                    "ByInclusion Standard BySize None / 1:Smith 1:Black 1:Jones",
                     "BycM Strict BycM ClusterWeight / 1:Smith 1:Black 2:Jones 2:White",
-                    "ByInclusion Standard BySizeMulti ClusterFull / 1:Jones 1:White 2:Smith 2:Black",
-                    "BycM Strict BycMMulti SuperCluster / 1:Smith 1:Jones 2:White 2:Black",
+                    "ByInclusion Standard BySizeMulti ClusterFull / 1:White 1:Jones 2:Smith 2:Black",
+                    "BycM Strict BycMMulti SuperCluster / 1:Smith 1:Black 2:Jones 2:White",
                 };
                 for (int i = 0; i < 4; i++)
                 {

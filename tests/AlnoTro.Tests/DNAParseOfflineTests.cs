@@ -33,11 +33,23 @@ namespace AlnoTro.Tests
             Assert.Single(Directory.GetFiles(dir, "clm3d_Jane_Doe_*.html"));
             var rows = File.ReadAllLines(Directory.GetFiles(dir, "*_clusters.csv").Single()).Skip(1).Select(l => l.Split(',')).ToList();
             // The Smiths and the Browns form one cluster each; the unlinked and the over-range
-            // matches are left out.
+            // matches are left out, and so is Hal Green, in the shared lists of one Brown and one
+            // Smith only (when a match leaves, the partners it listed lose the point).
             var clusters = rows.GroupBy(r => r[2]).Select(g => string.Join(" ", g.Select(r => r[0].Trim('"').Split(' ')[1]).Distinct())).OrderBy(x => x);
             Assert.Equal(new[] { "Brown", "Smith" }, clusters);
             Assert.Equal(6, rows.Count);
             Assert.All(rows, r => Assert.Equal("0", r[3]));
+
+            // Forced tag clustering seeds only tagged kits among the matches (X9 is over the range).
+            tool.ReadMatches(Sites.Fixture("Offline/m_Jane_Doe.csv"), "Ancestry");
+            tool.ReadICWs(Sites.Fixture("Offline/i_Jane_Doe.csv"), "Ancestry");
+            tool.TagKits.Add("Brown line", new List<string> { "X9", "A1", "A2", "A3" });
+            tool.Options.TagWeight = TagWeightOption.ClusterFull;
+            tool.FindClusters();
+            dir = Ui.NewFolder("alnotro-offline");
+            tool.WriteData("Jane Doe", dir, out _);
+            Assert.Equal(new[] { "1 Brown", "1 Brown", "1 Brown", "2 Smith", "2 Smith", "2 Smith" },
+                File.ReadAllLines(Directory.GetFiles(dir, "*_clusters.csv").Single()).Skip(1).Select(l => l.Split(',')).Select(r => r[2] + " " + r[0].Trim('"').Split(' ')[1]));
         }
 
         // The cookie file binder used to refuse a type the container holds, so nothing was read.

@@ -1248,11 +1248,13 @@ body {
             // equal to the number of unclustered matches, above what a match scored on shared
             // matches alone reaches, and the others are scored only on shared matches with those
             // members. The tag is removed from TagKits, so each later call seeds from the next
-            // largest tag and clustering uses TagKits up.
+            // largest tag and clustering uses TagKits up. Only tagged kits still among the
+            // unclustered matches are seeded; kits out of range, pared away or placed in an
+            // earlier cluster are not.
             if (Options.TagWeight == TagWeightOption.ClusterFull && TagKits.Count > 0)
             {
                 KeyValuePair<string, List<string>> BiggestCluster = TagKits.OrderByDescending(x => x.Value.Count).First();
-                foreach (String s in BiggestCluster.Value)
+                foreach (String s in BiggestCluster.Value.Where(x => localClusterList.Contains(x)))
                 {
                     ClusteredIn.Add(s, localClusterList.Count);
                     TagWeightedIn.Add(s);
@@ -1310,14 +1312,14 @@ body {
                     FoundCluster = true;
                     SmallestCluster.Add(firstKey);
                     ClusteredIn.Remove(firstKey);
-                    // Each pair that names the removed match as ICWID takes one point off its
-                    // partner's score, so partners lose credit for a link that has left the group.
-                    // Only pairs in that direction are walked.
-                    foreach (DatabaseCore.CL_ICW entry in ICWs.Where(x => x.ICWID == firstKey))
+                    // Each pair that names the removed match as MatchID takes one point off its
+                    // ICWID partner, the direction the scores above were counted in, so partners
+                    // lose credit for a link that has left the group.
+                    foreach (DatabaseCore.CL_ICW entry in ICWs.Where(x => x.MatchID == firstKey))
                     {
-                        if (ClusteredIn.ContainsKey(entry.MatchID))
+                        if (ClusteredIn.ContainsKey(entry.ICWID))
                         {
-                            ClusteredIn[entry.MatchID] = ClusteredIn[entry.MatchID] - 1;
+                            ClusteredIn[entry.ICWID] = ClusteredIn[entry.ICWID] - 1;
                         }
                     }
                     if (Options.TagWeight == TagWeightOption.ClusterWeight)
