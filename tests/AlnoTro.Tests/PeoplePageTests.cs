@@ -106,9 +106,15 @@ namespace AlnoTro.Tests
                 Assert.Equal("Error loading file", page.FindByName<Label>("Status").Text);
 
                 Ui.Type(page, "WikiTreeID", "Jones-12");
-                ((IButtonController)gather).SendClicked();
+                // On a German system too the full dates are read (Mary born in June, Tom died in March).
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try { ((IButtonController)gather).SendClicked(); }
+                finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
                 Assert.Equal("File saved at " + Path.Combine(folder, "Jones-12.ged"), page.FindByName<Label>("Status").Text);
                 Assert.Contains("1 NAME Bob /Jones/", File.ReadAllText(Path.Combine(folder, "Jones-12.ged")));
+                Assert.Contains("2 DATE 30 JUN 1925", File.ReadAllText(Path.Combine(folder, "Jones-12.ged")));
+                Assert.Contains("2 DATE 15 MAR 1990", File.ReadAllText(Path.Combine(folder, "Jones-12.ged")));
                 Assert.Equal(3, GeneGenie.Gedcom.Parser.GedcomRecordReader.CreateReader(Path.Combine(folder, "Jones-12.ged")).Database.Individuals.Count());
 
                 // An id WikiTree does not know is reported and not saved.

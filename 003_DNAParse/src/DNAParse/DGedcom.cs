@@ -71,10 +71,11 @@ namespace DNAParse
                 // A person counts as a duplicate when the XRefID is the same. It also counts when
                 // the first name matches ignoring dots and case, the surname matches ignoring
                 // apostrophes and case, and the first four characters of the birth date match. A
-                // missing name or birth record, or a date shorter than four characters, throws
-                // inside the search. The catch below swallows it, so such input is treated as not
-                // found and the person is added.
-                GedcomIndividualRecord found = gd.Individuals.FirstOrDefault(f => f.XRefID == id || (f.Names[0].Given.Replace(".", "").ToUpper() == given.Replace(".", "").ToUpper() && f.Names[0].Surname.Replace("'", "").ToUpper() == surname.Replace("'", "").ToUpper() && f.Birth.Date.Date1.Substring(0,4) == birthDate.Substring(0,4)));
+                // missing or shorter-than-four-character date on either side is no date match
+                // rather than a throw, so the search goes on to the record with the same id. A
+                // missing name or birth record still throws, and the catch below treats that as
+                // not found.
+                GedcomIndividualRecord found = gd.Individuals.FirstOrDefault(f => f.XRefID == id || (f.Names[0].Given.Replace(".", "").ToUpper() == given.Replace(".", "").ToUpper() && f.Names[0].Surname.Replace("'", "").ToUpper() == surname.Replace("'", "").ToUpper() && birthDate?.Length >= 4 && f.Birth.Date.Date1?.StartsWith(birthDate.Substring(0, 4), StringComparison.Ordinal) == true));
                 if (found != null)
                 {
                     //Reference the ID of the found individual by the given id
@@ -342,9 +343,10 @@ namespace DNAParse
                                 {
                                     DateTime dtz = dtx.Value;
                                     // Full dates are rewritten in "yyyy MMM d" form. For example,
-                                    // "1850-03-07" becomes "1850 Mar 7". The month name follows
-                                    // the current culture.
-                                    string dtf = dtz.ToString("yyyy MMM d");
+                                    // "1850-03-07" becomes "1850 Mar 7". The month name is the
+                                    // English one whatever the current culture, as the date parser
+                                    // reads it.
+                                    string dtf = dtz.ToString("yyyy MMM d", System.Globalization.CultureInfo.InvariantCulture);
                                     birthDt.ParseDateString(dtf);
                                     i.birthdt1 = dtz;
                                     i.birthdate = dtf;
@@ -384,7 +386,7 @@ namespace DNAParse
                                         else
                                         {
                                             DateTime dtz = dtx.Value;
-                                            string dtf = dtz.ToString("yyyy MMM d");
+                                            string dtf = dtz.ToString("yyyy MMM d", System.Globalization.CultureInfo.InvariantCulture);
                                             i.deathdt1 = dtz;
                                             i.deathdate = dtf;
                                             deathDt.ParseDateString(dtf);
@@ -570,7 +572,11 @@ namespace DNAParse
             }
             if (!string.IsNullOrEmpty(person.FatherId) || !string.IsNullOrEmpty(person.MotherId))
             {
-                AddFamily(person.PersonId, person.FatherId, person.MotherId);
+                // Ids go through IdLookup as in AddChildren, so a person or parent that AddIndi
+                // found as a duplicate under another id is linked to the record that exists.
+                AddFamily(pid != null && IdLookup.ContainsKey(pid) ? IdLookup[pid] : pid,
+                    person.FatherId != null && IdLookup.ContainsKey(person.FatherId) ? IdLookup[person.FatherId] : person.FatherId,
+                    person.MotherId != null && IdLookup.ContainsKey(person.MotherId) ? IdLookup[person.MotherId] : person.MotherId);
             }
         }
 
@@ -673,11 +679,6 @@ namespace DNAParse
                 sw.WriteLine(DGHelper.FixCSVField(i.matchid, false));
                 fid = i.fatherId;
                 mid = i.motherId;
-                // When the mother id begins with the father id's text, that prefix is cut off
-                // before the lookup. For example, father "12" and mother "1234" give mother "34".
-                // The comparison is ordinal, and it only runs when both ids are present.
-                if (!string.IsNullOrWhiteSpace(mid) && !string.IsNullOrWhiteSpace(fid) && mid.StartsWith(fid, StringComparison.Ordinal)) 
-                    mid = mid.Substring(fid.Length);
                 if (!string.IsNullOrWhiteSpace(fid)) WritePerson(sw, source, treeid, fid, 2 * relid,testid, matchid, name, admin);
                 if (!string.IsNullOrWhiteSpace(mid)) WritePerson(sw, source, treeid, mid, 2 * relid + 1, testid, matchid, name, admin);
             }
