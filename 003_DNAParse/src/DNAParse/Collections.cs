@@ -28,9 +28,8 @@ namespace DNAParse
         {
             get
             {
-                // The test is inclusive, so with maxSize 1 a task can still be added while one is
-                // already queued.
-                return (Scheduler as LimitedConcurrencyLevelTaskScheduler).InQueue <= maxSize;
+                // With maxSize 1 a task can be added while none waits, and not while one does.
+                return (Scheduler as LimitedConcurrencyLevelTaskScheduler).InQueue < maxSize;
             }
         }
 
