@@ -115,11 +115,21 @@ namespace AlnoTro.Tests
         public void CLM3D_FromDatabaseAndFiles_WithTagsFromDatabaseAndBridge() => WithBridge("clm", (bridge, url) =>
             {
                 MakerServiceFixture.Post(url + "Match/AssociateTag", new { Kit1Identifier = "KA", KitIdentifierList = "[\"M2\",\"M3\"]", TagText = "Jones line" });
-                var page = Card<CLM3D>(Start(CommonFields.Gold), "tpCLM3D");
-                Assert.Equal(new[] { "(FTDNA) Kit A", "Ancestry Match/ICW Files", "FTDNA Match/ICW Files", "GEDmatch Match/ICW Files" }, page.FindByName<Picker>("comboKit").Items);
+                var autosomal = Start(CommonFields.Gold);
+                var db = new DBManager { ExportDir = folder };
+                db.initDB(AppSettings.DBName);
+                db.Add_DNAKit(new DNA_Kits { company = "FTDNA", guid = "KB", name = "Kit B" });
+                var page = Card<CLM3D>(autosomal, "tpCLM3D");
+                Assert.Equal(new[] { "(FTDNA) Kit A", "(FTDNA) Kit B", "Ancestry Match/ICW Files", "FTDNA Match/ICW Files", "GEDmatch Match/ICW Files" }, page.FindByName<Picker>("comboKit").Items);
                 Assert.Equal(new[] { "Jones line" }, page.FullTags.Select(t => t.Name));
                 Ui.Pick(page, "comboKit", 0);
                 Assert.Equal(new[] { "Jones line", "Smith line" }, page.FullTags.Select(t => t.Name));
+                // Kit B has no tags of its own: it lists the bridge's, none marked, not kit A's.
+                page.FullTags[1].Include = true;
+                Ui.Pick(page, "comboKit", 1);
+                Assert.Equal(new[] { "Jones line" }, page.FullTags.Select(t => t.Name));
+                Assert.DoesNotContain(page.FullTags, t => t.Include || t.Exclude);
+                Ui.Pick(page, "comboKit", 0);
 
                 // Each choice reaches the report; forced tag clustering puts Jones line (M2, tagged
                 // in the bridge and the database, and M3) in a cluster of its own. The shared
@@ -141,7 +151,11 @@ namespace AlnoTro.Tests
                     Assert.Equal("Kit A KA " + expected[i] + " / ", RunCLM3D(page));
                 }
 
-                Ui.Pick(page, "comboKit", 2);
+                // So do the files.
+                page.FullTags[1].Include = true;
+                Ui.Pick(page, "comboKit", 3);
+                Assert.Equal(new[] { "Jones line" }, page.FullTags.Select(t => t.Name));
+                Assert.DoesNotContain(page.FullTags, t => t.Include || t.Exclude);
                 Browse(page, "btnBrowseMatch", Fixture("Kit_A_Family_Finder_Matches.csv"));
                 Assert.Equal(Fixture("Kit_A_ICW.csv"), page.FindByName<Entry>("txtICW").Text);
                 Assert.Equal("Kit A  " + expected[3] + " / ", RunCLM3D(page));
