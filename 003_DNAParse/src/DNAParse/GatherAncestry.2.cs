@@ -278,10 +278,13 @@ namespace DNAParse {
 
 
                                 // The mutex serialises database writes with other users of
-                                // dbMutex. If AddGroupItem throws, the mutex is not released.
+                                // dbMutex. It is released even if AddGroupItem throws.
                                 dbMutex.WaitOne();
-                                eh.AddGroupItem(dbItme);
-                                dbMutex.ReleaseMutex();
+                                try {
+                                    eh.AddGroupItem(dbItme);
+                                } finally {
+                                    dbMutex.ReleaseMutex();
+                                }
 
                                 // Extra details are fetched only after the base row is stored, and
                                 // this runs per match inside the page loop.

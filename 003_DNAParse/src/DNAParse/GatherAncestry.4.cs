@@ -85,8 +85,14 @@ namespace DNAParse
                     ae.created_date = DateTime.Now.ToString("yyyy-MM-dd");
                     // The mutex serializes database writes with other gatherers sharing dbMutex.
                     dbMutex.WaitOne();
-                    eh.AddAncestryEthnicity(ae);
-                    dbMutex.ReleaseMutex();
+                    try
+                    {
+                        eh.AddAncestryEthnicity(ae);
+                    }
+                    finally
+                    {
+                        dbMutex.ReleaseMutex();
+                    }
                 }
             }
             catch { }

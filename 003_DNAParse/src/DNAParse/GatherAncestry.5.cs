@@ -107,8 +107,14 @@ namespace DNAParse
                 // The final update runs only after all pages succeed and is serialized with other
                 // database writers through dbMutex.
                 dbMutex.WaitOne();
-                eh.UpdateAncestryICW( testGuid, matchGuid);
-                dbMutex.ReleaseMutex();
+                try
+                {
+                    eh.UpdateAncestryICW( testGuid, matchGuid);
+                }
+                finally
+                {
+                    dbMutex.ReleaseMutex();
+                }
             } catch (Exception ex) {
                 using (StreamWriter sw = new StreamWriter(Path.Combine(ExportDir, "AncestryError.txt"), true)) {
                     sw.WriteLine("Error Gathering Ancestry ICW / " + ex.Message + " : " + ex.InnerException + " - " + ex.StackTrace);

@@ -51,11 +51,17 @@ namespace DNAParse
                         SavePerson(jKit.pedigree.rootPerson, 1, matchGuid);
                     }
                 }
-                // The database update is serialized through the shared mutex; an exception from
-                // the update skips the release.
+                // The database update is serialized through the shared mutex, which is released
+                // even if the update throws.
                 dbMutex.WaitOne();
-                eh.UpdateAncestryTree(matchGuid);
-                dbMutex.ReleaseMutex();
+                try
+                {
+                    eh.UpdateAncestryTree(matchGuid);
+                }
+                finally
+                {
+                    dbMutex.ReleaseMutex();
+                }
             }
             catch (Exception ex)
             {

@@ -117,7 +117,13 @@ public partial class GatherAncestry : GatherBase
         eu.source = "";
         eu.created_date = DateTime.Now.ToString("MM/dd/yyyy");
         dbMutex.WaitOne();
-        eh.AddMatchTreeItem(eu);
-        dbMutex.ReleaseMutex();
+        try
+        {
+            eh.AddMatchTreeItem(eu);
+        }
+        finally
+        {
+            dbMutex.ReleaseMutex();
+        }
     }
 }
