@@ -56,7 +56,8 @@ namespace AlnoTro.Tests
             string site = Ui.NewFolder("AncestrySite");
             using var server = Sites.Serve(site, "Ancestry");
             string authenticate = Path.Combine(site, "site/www.ancestry.com/account/signin/frame/authenticate");
-            File.WriteAllText(Path.Combine(site, "site/www.ancestry.com/account/signin/frame/mfa"), "{\"status\":\"ok\"}");
+            string mfaReply = Path.Combine(site, "site/www.ancestry.com/account/signin/frame/mfa");
+            File.WriteAllText(mfaReply, "{\"status\":\"attCreated\"}");
             try
             {
                 string folder = Ui.NewFolder("AncestryPage");
@@ -74,15 +75,32 @@ namespace AlnoTro.Tests
                 Ui.Tap(page, "Login");
                 Assert.Equal("Password is incorrect", status.Text);
                 Assert.Contains(server.Requests, r => r.Method == "POST" && r.Body.Contains("\"password\":\"secret\""));
+                // A quote and a backslash in the password stay part of it in the JSON sent.
+                Ui.Type(page, "Password", "se\"c\\ret");
+                Ui.Tap(page, "Login");
+                Assert.Equal("Password is incorrect", status.Text);
+                Assert.Contains(server.Requests, r => r.Body == "{\"username\":\"jane@example.com\",\"password\":\"se\\\"c\\\\ret\"}");
+                Ui.Type(page, "Password", "secret");
                 File.WriteAllText(authenticate, "{\"status\":\"mfa\",\"sms\":\"S1\"}");
                 Ui.Tap(page, "Login");
                 Assert.True(page.FindByName<Entry>("mfaInfo").IsVisible);
+                // A code the site refuses is not a login.
+                File.WriteAllText(mfaReply, "HTTP/1.1 401 Unauthorized\n\n");
+                Ui.Type(page, "mfaInfo", "135790");
+                Ui.Tap(page, "Login");
+                Assert.Equal("MFA code not accepted.  Please retry or use Web Login.", status.Text);
+                Assert.Null(page.profileList);
+                File.WriteAllText(mfaReply, "{\"status\":\"attCreated\"}");
                 Ui.Type(page, "mfaInfo", "246810");
                 Ui.Tap(page, "Login");
                 Assert.Contains(server.Requests, r => r.Path.EndsWith("/frame/mfa") && r.Body.Contains("246810"));
 
                 Assert.Equal("K1 Jane Doe|K2 J.D.", string.Join("|", page.profileList.OrderBy(p => p.guid).Select(p => p.guid + " " + p.name)));
                 Assert.Equal("K1 Jane Doe|K2 J.D.", Rows(folder, "select guid || ' ' || name from Ancestry_Profiles order by guid"));
+                // Switching on to K2 (no stats) before K1's stats are in: K1's rows do not turn up.
+                Ui.Pick(page, "comboProfile", page.FindByName<Picker>("comboProfile").Items.IndexOf("Jane Doe"));
+                Ui.Pick(page, "comboProfile", page.FindByName<Picker>("comboProfile").Items.IndexOf("J.D."));
+                Assert.False(SpinWait.SpinUntil(() => page.ks.Count > 0, 3000));
                 Ui.Pick(page, "comboProfile", page.FindByName<Picker>("comboProfile").Items.IndexOf("Jane Doe"));
                 Assert.Equal("K1", page.FindByName<Entry>("textGMP").Text);
                 Ui.WaitFor(() => page.ks.Count, n => n == 17);
@@ -119,6 +137,13 @@ namespace AlnoTro.Tests
                     var upload = Ui.WaitFor(() => maker.Service.Uploads.LastOrDefault(), u => maker.Service.Uploads.Count > uploads && u.Ended);
                     return upload.KitIdentifier + " " + string.Join("|", upload.Rows.Select(r => (string)r["matchGuid"] ?? r["matchid"] + ">" + r["icwid"]));
                 }
+                // A cancelled sync says so in red and gives the buttons back; it has marked nothing sent.
+                Ui.WaitFor(() => page.FindByName<Button>("buttonSyncToGF").IsEnabled, on => on);
+                Console.SetIn(new StringReader("Yes\n"));
+                Ui.Tap(page, "buttonSyncToGF");
+                Ui.Tap(page, "buttonCancel");
+                Ui.WaitFor(() => page.FindByName<Button>("buttonSyncToGF").IsEnabled, on => on);
+                Assert.Equal(RalvoVo.Utilities.CommonFields.RedColor, status.TextColor);
                 Assert.Equal("K1 M1|M2|M1>M2|M2>M1", Sync());
                 // What was sent is not sent again.
                 Assert.Equal("K1 ", Sync());
@@ -137,6 +162,24 @@ namespace AlnoTro.Tests
                 Ui.WaitFor(() => page.FindByName<Button>("buttonResetEthnicity").IsEnabled, on => on);
                 Ui.Tap(page, "buttonResetEthnicity");
                 Assert.Equal("4 3 0", Rows(folder, stored));
+
+                // The report that follows a gather starts once the gather has said it is done.
+                Ui.WaitFor(() => page.FindByName<Button>("buttonGatherMatches").IsEnabled, on => on);
+                string[] said = Said(status, () => Ui.Tap(page, "buttonGatherMatches"), s => s.Contains("Creating Ancestry Reports Completed"));
+                Assert.Equal("Gathering Ancestry Data Completed", said.TakeWhile(t => t != "Starting to create reports").Last());
+                // A match list the gatherer cannot read: its error stays, and no report follows.
+                string matches = Path.Combine(server.Folder, "www.ancestry.com/discoveryui-matchesservice/api/samples/K1/matches");
+                File.WriteAllText(matches, "{\"matchGroups\":[]}");
+                Ui.WaitFor(() => page.FindByName<Button>("buttonGatherMatches").IsEnabled, on => on);
+                string unread = new NullReferenceException().Message;
+                said = Said(status, () => Ui.Tap(page, "buttonGatherMatches"), s => s.Contains("Gathering Ancestry Data Completed") || s.Contains(unread));
+                Assert.DoesNotContain("Gathering Ancestry Data Completed", said);
+                Assert.Equal(unread, status.Text);
+                // A report file held open by another program: the report says so, not that it completed.
+                using (File.Open(Path.Combine(folder, "m_Jane_Doe.csv"), FileMode.Open, FileAccess.Read, FileShare.None))
+                    said = Said(status, () => page.ReportCommand.Execute(page.ks.First(k => k.name == "all")), s => s.Any(t => t.Contains("Completed") || t.Contains("m_Jane_Doe.csv")));
+                Assert.DoesNotContain("Creating Ancestry Reports Completed", said);
+                Assert.Contains("m_Jane_Doe.csv", status.Text);
             }
             finally
             {

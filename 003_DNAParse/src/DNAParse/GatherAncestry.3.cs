@@ -8,7 +8,7 @@ namespace DNAParse
 	{
 		/// <summary>
 		/// Has no await, so the whole gather runs synchronously on the caller's thread and any
-		/// exception is swallowed inside GatherAdditional.
+		/// exception is written to AncestryError.txt inside GatherAdditional.
 		/// </summary>
 		public async Task GatherAdditionalAsync(string testGuid, string matchGuid)
 		{
@@ -25,8 +25,12 @@ namespace DNAParse
 				if (RunICW && eh.AncestryNeedICW(testGuid, matchGuid)) GatherICW(testGuid, matchGuid);
 				if (RunTree && eh.AncestryNeedTree(matchGuid)) GatherTree(testGuid, matchGuid);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				using (StreamWriter sw = new StreamWriter(Path.Combine(ExportDir, "AncestryError.txt"), true))
+				{
+					sw.WriteLine("Error Gathering Ancestry Additional / " + ex.Message + " : " + ex.InnerException + " - " + ex.StackTrace);
+				}
 			}
 		}
 

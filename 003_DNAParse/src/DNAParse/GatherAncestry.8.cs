@@ -41,7 +41,7 @@ namespace DNAParse
         /// Writes m_&lt;name&gt;.csv (matches with their ethnicity), then icw_&lt;name&gt;.csv when
         /// RunICW and a_&lt;name&gt;.csv (tree people) when RunTree, for the kit's matches from mincM
         /// to maxcM. A filter (a group or tag name; empty or "all" for every match) limits the
-        /// matches. Errors are appended to AncestryError.txt.
+        /// matches. Errors are appended to AncestryError.txt and rethrown.
         /// </summary>
         public void RunReports(string guid, CancellationToken token, IProgress<ProgressClass> progressReport, string fileName, float mincM, float maxcM, string filter = null)
         {
@@ -102,6 +102,7 @@ namespace DNAParse
                 {
                     sw.WriteLine("Error Running Ancestry Reports / " + ex.Message + " : " + ex.InnerException + " - " + ex.StackTrace);
                 }
+                throw;
             }
         }
     }

@@ -60,13 +60,14 @@ namespace DNAParse
             try
             {
                 // A non-null code means a previous call already posted the credentials and got the
-                // mfa status; only the code and the saved SMS value are sent, and the reply is not
-                // checked.
+                // mfa status; only the code and the saved SMS value are sent, and the reply must
+                // give the logged-in status that the credential post gives.
                 if(mfa!=null)
                 {
                     string data2 = doRequest(AncestryResource.LoginMFA.Replace("DGCODE", mfa).Replace("DGSMS", SMS), true);
                     // If we called the method without mfa code previously, we don't need to double call the login.
-                    return true;
+                    ErrorMsg = "MFA code not accepted.  Please retry or use Web Login.";
+                    return JObject.Parse(data2)["status"].ToString().Equals("attCreated");
                 }
 
                 try
@@ -137,7 +138,8 @@ namespace DNAParse
 
                 try
                 {
-                    string jsonPOST = AncestryResource.LoginJSON.Replace("LOGINUSER", userName).Replace("LOGINPASS", passWord.Trim());
+                    // The values go in as JSON strings, so a quote or backslash in them stays part of the value.
+                    string jsonPOST = AncestryResource.LoginJSON.Replace("\"LOGINUSER\"", JsonConvert.ToString(userName)).Replace("\"LOGINPASS\"", JsonConvert.ToString(passWord.Trim()));
                     JObject job = null;
 
                     // Starting at 1 keeps every timeout and sleep in this loop above zero: the

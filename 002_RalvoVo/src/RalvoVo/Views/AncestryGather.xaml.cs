@@ -193,13 +193,19 @@ namespace RalvoVo.Views
             {
 
                 var ksl = dc.GatherStats(guid);
-                foreach (KitStat ksi in ksl)
-                {
-                    ks.Add(ksi);
-                }
-
                 //this is the secret sauce to getting the grid to load without displaying left over rows
-                Device.BeginInvokeOnMainThread(() => lstStats.ItemsSource = ks);
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    // The rows go in on the UI thread, and only while this kit is still the selected
+                    // one: a late task of an earlier selection adds nothing.
+                    if (textGMP.Text != guid) return;
+                    ks.Clear();
+                    foreach (KitStat ksi in ksl)
+                    {
+                        ks.Add(ksi);
+                    }
+                    lstStats.ItemsSource = ks;
+                });
             }
             catch (Exception ex)
             {
@@ -562,30 +568,31 @@ namespace RalvoVo.Views
                     gridStatus.IsVisible = true;
                     labelStatus.Text = ex.Message;
                     labelStatus.TextColor = CommonFields.RedColor;
-                    Thread.Sleep(15000);
-
+                    await Task.Delay(15000);
+                    Buttons_On();
+                    return;
                 }
                 this.labelRemaining.IsVisible = false;
-                // Reports are built straight after every gather, using the same switches and cM
-                // range.
-                Report_Clicked(sender, args);
             }
             catch (Exception ex)
             {
                 gridStatus.IsVisible = true;
                 labelStatus.Text = ex.Message;
                 labelStatus.TextColor = CommonFields.RedColor;
-                Thread.Sleep(15000);
+                await Task.Delay(15000);
                 Buttons_On();
-
+                return;
                
             }
-            // Runs after the catch as well, so the page always returns to the idle state.
+            // Reached only when the gather did not fail, so an error stays on the page.
             _cancelWork = null;
             gridStatus.IsVisible = true;
             labelStatus.Text = "Gathering Ancestry Data Completed";
             DNAProgressBar.IsVisible = false;
             Buttons_On();
+            // Reports are built straight after every gather, using the same switches and cM
+            // range, once the gather has ended.
+            Report_Clicked(sender, args);
 
         }
         private async void GFSync_Clicked(object sender, EventArgs args)
@@ -624,7 +631,16 @@ namespace RalvoVo.Views
             if (maxcM == 0) maxcM = 99999;
             // The parsed minimum and maximum are passed straight to the sync, with 0 as maximum
             // again meaning 99999.
-            await Task.Run(() => DoGFSyncWork(pi.guid, AppSettings.Token, token, progressReportGF, mincM, maxcM, SwitchICW.IsToggled), token);
+            try
+            {
+                await Task.Run(() => DoGFSyncWork(pi.guid, AppSettings.Token, token, progressReportGF, mincM, maxcM, SwitchICW.IsToggled), token);
+            }
+            catch (Exception ex)
+            {
+                gridStatus.IsVisible = true;
+                labelStatus.Text = ex.Message;
+                labelStatus.TextColor = CommonFields.RedColor;
+            }
             Buttons_On();
 
         }
@@ -689,11 +705,12 @@ namespace RalvoVo.Views
                 gridStatus.IsVisible = true;
                 labelStatus.Text = ex.Message;
                 labelStatus.TextColor = CommonFields.RedColor;
-                Thread.Sleep(15000);
+                await Task.Delay(15000);
                 gridStatus.IsVisible = true;
 
                 DNAProgressBar.IsVisible = false;
                 Buttons_On();
+                return;
             }
             _cancelWork = null;
             gridStatus.IsVisible = true;
@@ -707,7 +724,7 @@ namespace RalvoVo.Views
             {
                 await dc.GatherMatches(guid, token, progressReport);
             }
-            catch (Exception)
+            catch (OperationCanceledException)
             {
             }
 
@@ -718,7 +735,7 @@ namespace RalvoVo.Views
             {
                 dc.RunReports(guid, token, progressReport, name, mincM, maxcM, filter);
             }
-            catch (Exception)
+            catch (OperationCanceledException)
             {
             }
 
