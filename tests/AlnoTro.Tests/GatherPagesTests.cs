@@ -179,6 +179,8 @@ namespace AlnoTro.Tests
                 using (File.Open(Path.Combine(folder, "m_Jane_Doe.csv"), FileMode.Open, FileAccess.Read, FileShare.None))
                     said = Said(status, () => page.ReportCommand.Execute(page.ks.First(k => k.name == "all")), s => s.Any(t => t.Contains("Completed") || t.Contains("m_Jane_Doe.csv")));
                 Assert.DoesNotContain("Creating Ancestry Reports Completed", said);
+                // Neither error gives way to a "Completed" once the page's pause after it is over.
+                Assert.Empty(Said(status, () => { Ui.WaitFor(() => page.FindByName<Button>("buttonRunReport").IsEnabled, on => on); Thread.Sleep(2000); }, _ => true));
                 Assert.Contains("m_Jane_Doe.csv", status.Text);
             }
             finally
