@@ -241,8 +241,9 @@ namespace DNAParse
             List<KitStat> kitstats = new List<KitStat>();
 
             // Tags is rebuilt per kit and ends up holding only the custom groups that the counts
-            // reply returns.
-            Tags = new Dictionary<string, string>();
+            // reply returns. Each call fills the map it made, so a late call for a kit selected
+            // earlier adds nothing to the map of the kit selected since.
+            Dictionary<string, string> tags = Tags = new Dictionary<string, string>();
 
             try
             {
@@ -321,7 +322,7 @@ namespace DNAParse
                             kitstats.Add(new KitStat() { name = groupName, size = j["count"].ToString() });
                             // A repeated groupId throws and skips the rest of the groups, but the
                             // stat already added for it stays.
-                            Tags.Add(groupID, groupName);
+                            tags.Add(groupID, groupName);
                         }
                     }
                 }
