@@ -67,32 +67,41 @@ namespace AlnoTro.Tests
                 var page = Ui.Open(window, new AncestryGather());
                 var status = page.FindByName<Label>("labelStatus");
 
+                // The log-on runs off the UI thread: what it says once it is done.
+                string LogIn(string done = null)
+                {
+                    Ui.Tap(page, "Login");
+                    return Ui.WaitFor(() => status.Text, t => done == null ? !t.StartsWith("Starting to Login") : t == done);
+                }
                 Ui.Pick(page, "comboCredential", 0);
                 // Nothing else is said: under a UI loop a status queued before the check lands after it.
                 Assert.Equal(new[] { "Please enter username and password" }, Said(status, () => Ui.Tap(page, "Login"), _ => true));
                 Ui.Pick(page, "comboCredential", page.FindByName<Picker>("comboCredential").Items.IndexOf("jane@example.com"));
                 File.WriteAllText(authenticate, "{\"status\":\"invalidCredentials\"}");
+                // While the page's context is held, the page still shows its status.
+                var held = new ManualResetEventSlim();
+                SynchronizationContext.Current.Post(_ => held.Wait(), null);
                 Ui.Tap(page, "Login");
-                Assert.Equal("Password is incorrect", status.Text);
+                Assert.Equal("Starting to Login.  Please be patient", status.Text);
+                held.Set();
+                Assert.Equal("Password is incorrect", Ui.WaitFor(() => status.Text, t => !t.StartsWith("Starting to Login")));
                 Assert.Contains(server.Requests, r => r.Method == "POST" && r.Body.Contains("\"password\":\"secret\""));
                 // A quote and a backslash in the password stay part of it in the JSON sent.
                 Ui.Type(page, "Password", "se\"c\\ret");
-                Ui.Tap(page, "Login");
-                Assert.Equal("Password is incorrect", status.Text);
+                Assert.Equal("Password is incorrect", LogIn());
                 Assert.Contains(server.Requests, r => r.Body == "{\"username\":\"jane@example.com\",\"password\":\"se\\\"c\\\\ret\"}");
                 Ui.Type(page, "Password", "secret");
                 File.WriteAllText(authenticate, "{\"status\":\"mfa\",\"sms\":\"S1\"}");
-                Ui.Tap(page, "Login");
+                LogIn();
                 Assert.True(page.FindByName<Entry>("mfaInfo").IsVisible);
                 // A code the site refuses is not a login.
                 File.WriteAllText(mfaReply, "HTTP/1.1 401 Unauthorized\n\n");
                 Ui.Type(page, "mfaInfo", "135790");
-                Ui.Tap(page, "Login");
-                Assert.Equal("MFA code not accepted.  Please retry or use Web Login.", status.Text);
+                Assert.Equal("MFA code not accepted.  Please retry or use Web Login.", LogIn());
                 Assert.Null(page.profileList);
                 File.WriteAllText(mfaReply, "{\"status\":\"attCreated\"}");
                 Ui.Type(page, "mfaInfo", "246810");
-                Ui.Tap(page, "Login");
+                Assert.Equal("You are logged into Ancestry", LogIn("You are logged into Ancestry"));
                 Assert.Contains(server.Requests, r => r.Path.EndsWith("/frame/mfa") && r.Body.Contains("246810"));
 
                 Assert.Equal("K1 Jane Doe|K2 J.D.", string.Join("|", page.profileList.OrderBy(p => p.guid).Select(p => p.guid + " " + p.name)));

@@ -316,7 +316,7 @@ namespace RalvoVo.Views
                     dc = new GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
 
                 }
-                valid = dc.Login(username, password, mfa);
+                valid = await Task.Run(() => dc.Login(username, password, mfa));
                 if (!valid)
                 {
                     // Any error text mentioning "mfa", in any case, switches the page into MFA
@@ -338,7 +338,7 @@ namespace RalvoVo.Views
                 else
                 {
 
-                    if (dc.GatherProfiles())
+                    if (await Task.Run(() => dc.GatherProfiles()))
                     {
                         Device.BeginInvokeOnMainThread(() => labelStatus.Text = "Logged into Ancestry");
                         AppSettings.ARememberMe = SwitchRemember.IsToggled;
