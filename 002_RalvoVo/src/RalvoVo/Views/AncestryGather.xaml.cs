@@ -169,7 +169,7 @@ namespace RalvoVo.Views
 
 
                 // The UI waits at most 2 seconds for the stats. After a timeout the task keeps
-                // running and fills ks later.
+                // running and fills ks later, if its kit is still the selected one.
                 int timeout = 2000;  //2 seconds
 
                 Task t = Task.Run(() => GatherStats(piv.guid));
