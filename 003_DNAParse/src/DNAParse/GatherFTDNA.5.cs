@@ -51,7 +51,8 @@ namespace DNAParse
                         {
                             // An HTML page is kept for the expired-session check below.
                             if (content != null && content.Contains("<!doctype html>")) break;
-                            content = null; Thread.Sleep( rdm.Next ( 5000,10000));}
+                            content = null; Thread.Sleep( rdm.Next ( 5000,10000));
+                        }
                     } while (content == null && gtries++ < 5);
 
                     // A page that could not be read after every try ends this match without
