@@ -79,11 +79,7 @@ namespace AlnoTro.Tests
                 Ui.Pick(page, "comboCredential", page.FindByName<Picker>("comboCredential").Items.IndexOf("jane@example.com"));
                 File.WriteAllText(authenticate, "{\"status\":\"invalidCredentials\"}");
                 // While the page's context is held, the page still shows its status.
-                var held = new ManualResetEventSlim();
-                SynchronizationContext.Current.Post(_ => held.Wait(), null);
-                Ui.Tap(page, "Login");
-                Assert.Equal("Starting to Login.  Please be patient", status.Text);
-                held.Set();
+                Assert.Equal("Starting to Login.  Please be patient", Ui.WhileHeld(() => Ui.Tap(page, "Login"), () => status.Text));
                 Assert.Equal("Password is incorrect", Ui.WaitFor(() => status.Text, t => !t.StartsWith("Starting to Login")));
                 Assert.Contains(server.Requests, r => r.Method == "POST" && r.Body.Contains("\"password\":\"secret\""));
                 // A quote and a backslash in the password stay part of it in the JSON sent.
@@ -221,20 +217,16 @@ namespace AlnoTro.Tests
                 Ui.Type(page, "textUsername", "jane@example.com");
                 // The log-on runs off the UI thread: while the page's context is held, the page
                 // still shows its status, and the rest follows once it is free.
-                var held = new ManualResetEventSlim();
-                SynchronizationContext.Current.Post(_ => held.Wait(), null);
-                Ui.Tap(page, "Login");
-                Assert.Equal("Attempting to login to 23andMe.  Please be patient while we connect", status.Text);
-                held.Set();
+                Assert.Equal("Attempting to login to 23andMe.  Please be patient while we connect", Ui.WhileHeld(() => Ui.Tap(page, "Login"), () => status.Text));
                 Assert.Equal("Invalid login.  Please retry Invalid email or password.", Ui.WaitFor(() => status.Text, t => !t.StartsWith("Attempting")));
                 Assert.Contains(server.Requests, r => r.Body == "username=jane%40example.com&password=wrong");
                 File.WriteAllText(login, good);
                 Ui.Type(page, "textPassword", "secret");
                 Ui.Tap(page, "Login");
                 Ui.WaitFor(() => page.FindByName<Picker>("comboProfile").Items.Count, n => n > 0);
-                held.Reset(); // and the rest of the log-on, in the same piece, has run
-                SynchronizationContext.Current.Post(_ => held.Set(), null);
-                held.Wait();
+                var drained = new ManualResetEventSlim(); // and the rest of the log-on, in the same piece, has run
+                SynchronizationContext.Current.Post(_ => drained.Set(), null);
+                drained.Wait();
                 Assert.Equal("Logged into 23andMe", status.Text);
                 Assert.Equal(Jane, page.FindByName<Entry>("textGMP").Text);
                 Assert.Equal(new[] { "Jane Doe", "John Doe" }, page.FindByName<Picker>("comboProfile").Items);

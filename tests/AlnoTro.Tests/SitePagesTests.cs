@@ -131,11 +131,7 @@ namespace AlnoTro.Tests
             Ui.Type(page, "Password", "");
             // The log-on runs off the UI thread: while the page's context is held, the page still
             // shows its status.
-            var held = new System.Threading.ManualResetEventSlim();
-            System.Threading.SynchronizationContext.Current.Post(_ => held.Wait(), null);
-            Ui.Tap(page, "Logon");
-            Assert.StartsWith("Attempting to login to GEDmatch.", Status(page));
-            held.Set();
+            Assert.StartsWith("Attempting to login to GEDmatch.", Ui.WhileHeld(() => Ui.Tap(page, "Logon"), () => Status(page)));
             Assert.Equal("Invalid login.  Please retry", Ui.WaitFor(() => Status(page), t => !t.StartsWith("Attempting")));
 
             File.WriteAllText(check, good);

@@ -89,6 +89,18 @@ namespace AlnoTro.Tests
         public static void Pick(Element page, string picker, int index) => page.FindByName<Picker>(picker).SelectedIndex = index;
 
         /// <summary>
+        /// Does tap while the page's context is held (nothing posted to it runs), reads what the
+        /// page shows then, and frees the context.
+        /// </summary>
+        public static T WhileHeld<T>(Action tap, Func<T> read)
+        {
+            var held = new ManualResetEventSlim();
+            SynchronizationContext.Current.Post(_ => held.Wait(), null);
+            try { tap(); return read(); }
+            finally { held.Set(); }
+        }
+
+        /// <summary>
         /// The UI thread's order where no loop runs: what a page posts to its context (progress
         /// reports, the rest of a handler after an await) runs one piece at a time, in order, as
         /// the WPF dispatcher would run it.
