@@ -34,8 +34,8 @@ namespace DatabaseCore
         /// </summary>
         static void AllowQuotedStrings(SQLite.SQLiteConnection conn)
         {
-            SQLitePCL.raw.sqlite3_db_config(conn.Handle, 1013, 1, out _);
-            SQLitePCL.raw.sqlite3_db_config(conn.Handle, 1014, 1, out _);
+            SQLitePCL.raw.sqlite3_db_config(conn.Handle, SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DML, 1, out _);
+            SQLitePCL.raw.sqlite3_db_config(conn.Handle, SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DDL, 1, out _);
         }
 
         public void StartTransaction()
