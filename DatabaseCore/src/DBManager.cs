@@ -1065,9 +1065,9 @@ namespace DatabaseCore
                 "union select null as id, 'ANCESTRY' as company, testguid, matchguid, 'AncestryPaternal', null as created_date from Ancestry_matchGroups where testguid =\"" + guid + "\" and paternal=true " +
                 "union select null as id, 'ANCESTRY' as company, testguid, matchguid, 'AncestryMaternal', null as created_date from Ancestry_matchGroups where testguid =\"" + guid + "\" and maternal=true";
 
-            List<DNA_Tag> lkits = sqlCmd.ExecuteQuery<DNA_Tag>();
+            List<DNA_Tag> lTags = sqlCmd.ExecuteQuery<DNA_Tag>();
 
-            return lkits;
+            return lTags;
         }
 
         public int Add_DNAKit(DNA_Kits dk)
@@ -1356,9 +1356,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from MH_Match where testid = '" + guid + "' and GF_Sync is null order by totalCM desc";
 
-            List<MH_Match> lAncestry_matchGroups = sqlCmd.ExecuteQuery<MH_Match>();
+            List<MH_Match> lMH_Match = sqlCmd.ExecuteQuery<MH_Match>();
 
-            return lAncestry_matchGroups;
+            return lMH_Match;
         }
         public void MHMatchGF_Sync(int id)
         {
@@ -1373,9 +1373,9 @@ namespace DatabaseCore
                                                join MH_Match m2 on m2.matchid = i.id2
                                                where m1.testid = '" + guid + $@"' and m2.testid = '{guid}' and i.GF_Sync is null ";
 
-            List<MH_ICW> lAncestry_matchGroups = sqlCmd.ExecuteQuery<MH_ICW>();
+            List<MH_ICW> lMH_ICW = sqlCmd.ExecuteQuery<MH_ICW>();
 
-            return lAncestry_matchGroups;
+            return lMH_ICW;
         }
         public void MHICWGF_Sync(int id)
         {
@@ -1419,9 +1419,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from Ancestry_matchGroups";
 
-            List<Ancestry_matchGroups> lkits = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
+            List<Ancestry_matchGroups> lGroups = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
 
-            return lkits;
+            return lGroups;
         }
         public List<Ancestry_matchGroups> getAncestryMatchDataForGuid(string guid)
         {
@@ -1492,9 +1492,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from Ancestry_matchGroups mg where testGuid = '" + guid + "' and (treeRunDate is null) and not exists (select * from Ancestry_matchTrees mt where mt.matchid=mg.matchguid) and ifnull(matchTreeId,'') <> ''  and matchtreeisprivate<>'True' and sharedCentimorgans >= " + mincM.ToString() + " and sharedCentimorgans <= " + maxcM.ToString() + " order by sharedCentimorgans desc";
 
-            List<Ancestry_matchGroups> lkits = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
+            List<Ancestry_matchGroups> lGroups = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
 
-            return lkits;
+            return lGroups;
         }
 
         public bool AncestryNeedTree(string matchGuid)
@@ -1647,9 +1647,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from Ancestry_matchTrees";
 
-            List<Ancestry_matchTrees> lkits = sqlCmd.ExecuteQuery<Ancestry_matchTrees>();
+            List<Ancestry_matchTrees> lTrees = sqlCmd.ExecuteQuery<Ancestry_matchTrees>();
 
-            return lkits;
+            return lTrees;
         }
 
         public void AddAncestryProfile(Ancestry_Profiles obj)
@@ -1717,9 +1717,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from Ancestry_matchGroups mg where testGuid = '" + guid + "' and ifnull(icwRunDate,'2018-01-01') <= '2018-01-01' and sharedCentimorgans >= " + mincM.ToString() + " and sharedCentimorgans <= " + maxcM.ToString() + " order by sharedCentimorgans desc";
 
-            List<Ancestry_matchGroups> lkits = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
+            List<Ancestry_matchGroups> lGroups = sqlCmd.ExecuteQuery<Ancestry_matchGroups>();
 
-            return lkits;
+            return lGroups;
         }
 
         public void UpdateAncestryICW(int id)
@@ -2339,9 +2339,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from MeAnd23W_Relatives";
 
-            List<MeAnd23W_Relatives> lkits = sqlCmd.ExecuteQuery<MeAnd23W_Relatives>();
+            List<MeAnd23W_Relatives> lRelatives = sqlCmd.ExecuteQuery<MeAnd23W_Relatives>();
 
-            return lkits;
+            return lRelatives;
         }
 
         public void ClearFIAErrors()
@@ -2442,9 +2442,9 @@ namespace DatabaseCore
         {
             sqlCmd.CommandText = "select * from MeAnd23W_Matches";
 
-            List<MeAnd23W_Matches> lkits = sqlCmd.ExecuteQuery<MeAnd23W_Matches>();
+            List<MeAnd23W_Matches> lMatches = sqlCmd.ExecuteQuery<MeAnd23W_Matches>();
 
-            return lkits;
+            return lMatches;
         }
 
         public void AddMatchItem(MeAnd23W_Matches obj)
