@@ -1033,16 +1033,16 @@ namespace DatabaseCore
         {
             try
             {
-                DNA_Tag obj = dbConnection.Table<DNA_Tag>().Where(x => x.company == dk.company && x.matchguid == dk.matchguid && x.testguid == dk.testguid && x.name == dk.name).FirstOrDefault();
+                DNA_Tag stored = dbConnection.Table<DNA_Tag>().Where(x => x.company == dk.company && x.matchguid == dk.matchguid && x.testguid == dk.testguid && x.name == dk.name).FirstOrDefault();
 
-                if (obj is null)
+                if (stored is null)
                 {
                     dbConnection.Insert(dk);
 
                 }
                 else
                 {
-                    dk.created_date = obj.created_date;
+                    dk.created_date = stored.created_date;
                     dbConnection.Update(dk);
                 }
                     
