@@ -11,7 +11,7 @@ namespace DatabaseCore
 
         public string ExportDir { get; set; }
         private SQLiteConnection dbConnection;
-        private SQLiteCommand sqlCmd2;
+        private SQLiteCommand sqlCmd;
 
         public ExportCSV(string exportdir, string dbName)
         {
@@ -31,7 +31,7 @@ namespace DatabaseCore
                 // open failures only surface later in Open.
                 if (dbConnection == null) throw new Exception("Database won't open");
                 // Open sqlCmd in this scope (for multiple queries)
-                sqlCmd2 = new SQLiteCommand(dbConnection);
+                sqlCmd = new SQLiteCommand(dbConnection);
             }
             catch (Exception ex)
             {
@@ -55,8 +55,8 @@ namespace DatabaseCore
                 // The connection opens per export and closes in the finally block, so the same
                 // instance can run several exports in turn.
                 dbConnection.Open();
-                sqlCmd2.CommandText = sqlQuery;
-                SQLiteDataReader sqlReader = sqlCmd2.ExecuteReader();
+                sqlCmd.CommandText = sqlQuery;
+                SQLiteDataReader sqlReader = sqlCmd.ExecuteReader();
 
                 DataTable schemaTable = sqlReader.GetSchemaTable();
 
