@@ -20,8 +20,7 @@ namespace RalvoVo
             // an Item.
             MessagingCenter.Subscribe<NewItemPage, Item>(this, "AddItem", async (obj, item) =>
             {
-                var _item = item as Item;
-                Items.Add(_item);
+                Items.Add(item);
             });
         }
 
