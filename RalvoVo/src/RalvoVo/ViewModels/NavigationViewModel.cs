@@ -155,13 +155,13 @@ namespace RalvoVo.ViewModels
         }
 
         Color ftDNABackColor;
-        public Color FtaDNABackGroundColor
+        public Color FTDNABackGroundColor
         {
             get { return ftDNABackColor; }
             set
             {
                 ftDNABackColor = value;
-                OnPropertyChanged("FtaDNABackGroundColor");
+                OnPropertyChanged("FTDNABackGroundColor");
             }
         }
 
