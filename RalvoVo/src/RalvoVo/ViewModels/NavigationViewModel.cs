@@ -357,30 +357,30 @@ namespace RalvoVo.ViewModels
             {
                 // The checks are separate ifs, but the constants are distinct, so at most one
                 // entry is highlighted. A value matching none of them leaves all entries idle.
-                Color convertStringToColor = CommonUtility.ConvertStringToColor(CommonFields.BlueColorString);
+                Color activeBackColor = CommonUtility.ConvertStringToColor(CommonFields.BlueColorString);
                 if (CommonFields.ActiveMenu == CommonFields.Home)
                 {
-                    HomeBackGroundColor = convertStringToColor;
+                    HomeBackGroundColor = activeBackColor;
                     HomeNavTextColor = Color.White;
                 }
                 if (CommonFields.ActiveMenu == CommonFields.Gather)
                 {
-                    GatherBackGroundColor = convertStringToColor;
+                    GatherBackGroundColor = activeBackColor;
                     GatherNavTextColor = Color.White;
                 }
                 if (CommonFields.ActiveMenu == CommonFields.Autosomal)
                 {
-                    AutosomalBackGroundColor = convertStringToColor;
+                    AutosomalBackGroundColor = activeBackColor;
                     AutosomalNavTextColor = Color.White;
                 }
                 if (CommonFields.ActiveMenu == CommonFields.People)
                 {
-                    PeopleBackGroundColor = convertStringToColor;
+                    PeopleBackGroundColor = activeBackColor;
                     PeopleNavTextColor = Color.White;
                 }
                 if (CommonFields.ActiveMenu == CommonFields.Data)
                 {
-                    DataBackGroundColor = convertStringToColor;
+                    DataBackGroundColor = activeBackColor;
                     DataNavTextColor = Color.White;
                 }
             }
