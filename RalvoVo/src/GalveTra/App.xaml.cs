@@ -198,9 +198,7 @@ namespace GalveTra
             var rawResponse = response.Content.ReadAsStringAsync().Result;
 
             // The result is a dynamic JSON object. Callers read its Data member by name.
-            var resultall = JsonConvert.DeserializeObject<dynamic>(rawResponse);
-
-            return resultall;
+            return JsonConvert.DeserializeObject<dynamic>(rawResponse);
 
 
         }
