@@ -26,14 +26,14 @@ namespace GalveTra.Renderer
                     // When no native control exists yet, a centred FormsTextBox is made. The
                     // padding, font and placeholder below apply only when a control already
                     // existed.
-                    var void_Entry = new FormsTextBox
+                    var textBox = new FormsTextBox
                     {
                         VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
                     };
 
 
 
-                    SetNativeControl(void_Entry);
+                    SetNativeControl(textBox);
                         
                 }
                 else
