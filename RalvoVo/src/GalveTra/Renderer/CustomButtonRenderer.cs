@@ -71,8 +71,8 @@ namespace GalveTra.Renderer
         {
             // The cast expects the sender to be a CustomButton. Any other sender throws.
             var button = (CustomButton)sender;
-            var gradient = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
-            Control.Background = gradient;
+            var transparentBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
+            Control.Background = transparentBrush;
             Control.Style = System.Windows.Application.Current.Resources["RoundCornerButton"] as System.Windows.Style;
            
             // The handler detaches itself, so restyling happens once per registration.
