@@ -303,9 +303,8 @@ namespace DNAParse
                                     if (!dbAdmin.GM_HasSegment(gm))
                                         GatherMatchSegment(token, progressReport, gm.kita, gk.kit_num);
                                 }
-                                catch (Exception wex2)
+                                catch (Exception)
                                 {
-                                    Exception lex2 = wex2;
                                 }
                             }
                             if (RunTree)
@@ -319,9 +318,8 @@ namespace DNAParse
                                         GatherWikiTree(gk.WTNameID);
                                     }
                                 }
-                                catch (Exception wex2)
+                                catch (Exception)
                                 {
-                                    Exception lex2 = wex2;
                                 }
                             }
                             if (RunICW)
@@ -331,8 +329,7 @@ namespace DNAParse
                                     // the pair as done so that later runs skip it.
                                     if (!dbAdmin.GM_HasICW(gm))
                                         GatherMatchICW(token, progressReport, gk.kit_num);
-                                } catch (Exception wex2) {
-                                    Exception lex2 = wex2;
+                                } catch (Exception) {
                                 }
                             }
                             // The progress position is the number of rows on earlier pages plus
@@ -353,14 +350,13 @@ namespace DNAParse
                 // runs on whatever was stored.
                 FinishProgress(progressReport, "Canceling Gathering Matches");
             }
-            catch (Exception wex)
+            catch (Exception ex)
             {
-                Exception lex = wex;
                 // Errors are appended to GEDmatchError.txt in the export folder. The constructor
                 // deletes this file at startup.
                 using (var sw = new StreamWriter(Path.Combine(ExportDir, "GEDmatchError.txt"), true))
                 {
-                    sw.WriteLine("Error gathering matches – " + lex.Message + " / " + lex.InnerException?.Message + " / " + lex.StackTrace);
+                    sw.WriteLine("Error gathering matches – " + ex.Message + " / " + ex.InnerException?.Message + " / " + ex.StackTrace);
                 }
             }
             try
@@ -384,13 +380,12 @@ namespace DNAParse
                 // main kit.
                 dbAdmin.exportToCSVfile<FTDNAICW>(Path.Combine(ExportDir, kitNumber + "_ICW.csv"), "select distinct ifnull(k2.name,i.kita) as Profile_Name, ifnull(k.name, i.kitb) as Full_Name, 0 as Total_cM, 0 as Max_cM, k.email, i.kita as Profile_KitID, trim(i.kitb) as Match_KitID from GM_ICW i INNER join gm_kit k on trim(i.kitb) = k.kit_num INNER JOIN gm_kit k2 on trim(i.kita) = k2.kit_num INNER JOIN gm_match m on i.kita = m.kitb and m.kita='" + sqlKit + "' INNER JOIN gm_match m2 on i.kitb = m2.kitb and m2.kita='" + sqlKit + "'");
             }
-            catch (Exception wex)
+            catch (Exception ex)
             {
-                Exception lex = wex;
                 // The page shows the last progress message, so the failure is reported there
                 // before the caller logs the exception.
                 FinishProgress(progressReport, "Error Writing Files to " + ExportDir);
-                throw lex;
+                throw ex;
             }
             FinishProgress(progressReport, "Finished Gathering Matches / Chromosomes / ICW and Writing Files to " + ExportDir);
             return System.Threading.Tasks.Task.CompletedTask;
@@ -575,9 +570,8 @@ namespace DNAParse
                 dg.LoadWikiTree(id, "", "");
                 dg.DGSaveToDB();
             }
-            catch (Exception blex)
+            catch (Exception)
             {
-                Exception lex = blex;
             }
         }
 
@@ -652,9 +646,8 @@ namespace DNAParse
                     cntICW++;
                 }
             }
-            catch (Exception blex2)
+            catch (Exception ex)
             {
-                Exception lex2 = blex2;
                 PCValues["ICW"].cnt = 0;
                 // On failure, tot is set to 2 with cnt at 0, which matches the placeholder values
                 // set at the start.
@@ -662,7 +655,7 @@ namespace DNAParse
                 PCValues["ICW"].message = "Failure Getting ICW.  Please try again.";
                 using (var sw = new StreamWriter(Path.Combine(ExportDir, "GEDmatchError.txt"), true))
                 {
-                    sw.Write("Error Gathering GEDmatch ICW / " + lex2.Message + lex2.InnerException?.ToString() + " - " + lex2.StackTrace);
+                    sw.Write("Error Gathering GEDmatch ICW / " + ex.Message + ex.InnerException?.ToString() + " - " + ex.StackTrace);
                 }
             }
         }
@@ -752,21 +745,21 @@ namespace DNAParse
                         PCValues["Chromosome"].cnt = cntSeg;
                         PCValues["Chromosome"].message = "Processing Segments from GEDmatch (" + cntSeg.ToString() + " of " + totSeg.ToString() + ")";
                     }
-                    catch (Exception wex3)
+                    catch (Exception)
                     {
                         PCValues["Chromosome"].message = "Failed getting Segments.  Please retry again.";
                     }
                 }
                 PCValues["Chromosome"].message = "Finished Segments from GEDmatch";
             }
-            catch (Exception wex2)
+            catch (Exception ex)
             {
                 using (var sw = new StreamWriter(Path.Combine(ExportDir, "GEDmatchError.txt"), true))
                 {
                     PCValues["Chromosome"].cnt = 0;
                     PCValues["Chromosome"].tot = 2;
                     PCValues["Chromosome"].message = "Failed getting Segments.  Please retry again.";
-                    sw.Write("Error Gathering GEDmatch Segment / " + wex2.Message + wex2.InnerException?.ToString() + " - " + wex2.StackTrace);
+                    sw.Write("Error Gathering GEDmatch Segment / " + ex.Message + ex.InnerException?.ToString() + " - " + ex.StackTrace);
                 }
             }
         }
