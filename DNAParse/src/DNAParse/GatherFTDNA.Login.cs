@@ -29,11 +29,11 @@ namespace DNAParse
                 // The database is reset on every sign-in attempt, even one that later fails.
                 eh.ResetDB();
 
-                string str;
+                string page;
                 string nonce;
                 string login;
-                string str1;
-                int b;
+                string loginReply;
+                int tokenStart;
 
 
 
@@ -51,16 +51,16 @@ namespace DNAParse
                     string logout = doRequest(FTDNAResource.Logout.Replace("FRVT", strRVT), true);
                 }
 
-                str = doRequest(FTDNAResource.Start, true);
-                str = doRequest(FTDNAResource.LoginStart, true);
+                page = doRequest(FTDNAResource.Start, true);
+                page = doRequest(FTDNAResource.LoginStart, true);
                 // One random value serves as both nonce and state, and the same value is used
                 // again for the bearer token request.
                 nonce = System.Guid.NewGuid().ToString().Replace("-", "");
-                str = doRequest(FTDNAResource.LoginOpenid.Replace("VNONCE", nonce).Replace("VSTATE", nonce), true);
+                page = doRequest(FTDNAResource.LoginOpenid.Replace("VNONCE", nonce).Replace("VSTATE", nonce), true);
                 
                 try
                 {
-                    strRVT = ExtractFormData("__RequestVerificationToken", str);
+                    strRVT = ExtractFormData("__RequestVerificationToken", page);
                 }
                 catch
                 {
@@ -70,22 +70,22 @@ namespace DNAParse
                 // Double quotes in the password are escaped before it is put into the login
                 // request template.
                 login = FTDNAResource.LoginNonce.Replace("LOGINUSER", userName).Replace("LOGINPASS", passWord.Replace("\"", "\\\"")).Replace("VNONCE", nonce).Replace("VSTATE", nonce);
-                str1 = doRequest(login, true);
+                loginReply = doRequest(login, true);
                 // A wrong password is detected by this text in the response and ends the sign-in
                 // early.
-                if (str1.Contains("entered was incorrect"))
+                if (loginReply.Contains("entered was incorrect"))
                     return false;
                  
-                dynamic obj;
+                dynamic loginJson;
                 try
                 {
                     // Redirects are turned off while the returned URL is fetched and turned back
                     // on in finally, even when parsing throws.
                     doRedirect = false;
-                    obj = JsonConvert.DeserializeObject(str1);
-                    if (obj.returnUrl != null)
+                    loginJson = JsonConvert.DeserializeObject(loginReply);
+                    if (loginJson.returnUrl != null)
                     {
-                        login = DGHelper.GetHttp("https://www.familytreedna.com" + obj.returnUrl.ToString(), eg);
+                        login = DGHelper.GetHttp("https://www.familytreedna.com" + loginJson.returnUrl.ToString(), eg);
                     }
                 }
                 catch (Exception)
@@ -95,9 +95,9 @@ namespace DNAParse
                 {
                     doRedirect = true;
                 }    
-                // If "id_token=" is absent, IndexOf gives -1 and b becomes 8; b is not read after
+                // If "id_token=" is absent, IndexOf gives -1 and tokenStart becomes 8; tokenStart is not read after
                 // this line.
-                b = login.IndexOf("id_token=") + 9;
+                tokenStart = login.IndexOf("id_token=") + 9;
 
 
                 m_kitNumber = userName;
@@ -145,7 +145,7 @@ namespace DNAParse
 
                 // This check runs after the profile has been added to pil, so a rejected sign-in
                 // can still leave a profile in the list.
-                if (str.Contains("Invalid credentials") || str1.Contains(Company + " Sign In"))
+                if (page.Contains("Invalid credentials") || loginReply.Contains(Company + " Sign In"))
                 {
                     return false;
                 }
