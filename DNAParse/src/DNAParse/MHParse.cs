@@ -1055,8 +1055,7 @@ namespace DNAParse
         }
         private void BugFix_CookieDomain(CookieContainer cookieContainer)
         {
-            Type t = typeof(CookieContainer);
-            var cookieContainerType = t;
+            var cookieContainerType = typeof(CookieContainer);
             Hashtable table = (Hashtable)cookieContainerType.InvokeMember("m_domainTable",
                                                                           BindingFlags.NonPublic |
                                                                           BindingFlags.GetField |
@@ -1065,13 +1064,12 @@ namespace DNAParse
                                                                           cookieContainer,
                                                                           new object[] { });
             var keys = new ArrayList(table.Keys);
-            foreach (string keyObj in keys)
+            foreach (string key in keys)
             {
-                string key = keyObj;
                 if (key[0] == '.')
                 {
                     string newKey = key.Remove(0, 1);
-                    table[newKey] = table[keyObj];
+                    table[newKey] = table[key];
                 }
             }
         }
@@ -1169,11 +1167,11 @@ namespace DNAParse
             return rtn;
         }
        
-        public static CookieContainer ReadCookiesFromDisk(string file__1)
+        public static CookieContainer ReadCookiesFromDisk(string file)
         {
             try
             {
-                using (Stream stream = File.Open(file__1, FileMode.Open))
+                using (Stream stream = File.Open(file, FileMode.Open))
                 {
                     Console.Out.Write("Reading cookies from disk... ");
                     BinaryFormatter formatter = new BinaryFormatter();
@@ -1188,9 +1186,9 @@ namespace DNAParse
             }
         }
 
-        public static void WriteCookiesToDisk(string file__1, CookieContainer cookieJar)
+        public static void WriteCookiesToDisk(string file, CookieContainer cookieJar)
         {
-            using (Stream stream = File.Create(file__1))
+            using (Stream stream = File.Create(file))
             {
                 try
                 {
