@@ -11,7 +11,7 @@ namespace DNAParse
 		public void GatherMatchesChromo(CancellationToken token, IProgress<ProgressClass> progressReport)
 		{
 			Random rand = new Random();
-			string chromoURL = FTDNAResource.ChromoNew.ToString().Replace("FTDNA_EKIT", ekit);
+			string chromoURL = FTDNAResource.ChromoNew.Replace("FTDNA_EKIT", ekit);
 			int jj = 0;
 			List<DatabaseCore.FTDNA_Matches> matches = dbAdmin.Todo_Chromo(m_resultId1);
 			int total = matches.Count;

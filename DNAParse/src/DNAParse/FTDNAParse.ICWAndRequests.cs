@@ -451,7 +451,6 @@ namespace DNAParse
             byte[] utf8Bytes = new byte[utf8String.Length];
             for (int i = 0; i < utf8String.Length; ++i)
             {
-                byte bg = (byte)utf8String[i];
                 utf8Bytes[i] = (byte)utf8String[i];
             }
 
