@@ -132,7 +132,7 @@ namespace DNAParse
             try
             {
                 // The request id is a fixed string; only the kit placeholders change per call.
-                string sUrl = FTDNAResource.ChromoNew.ToString().Replace("FTDNA_EKIT", testGuid).Replace("XREQUESTID",
+                string sUrl = FTDNAResource.ChromoNew.Replace("FTDNA_EKIT", testGuid).Replace("XREQUESTID",
                     "|J6L4j.z3aRa");
                 PCValues["Chromosome"].message = "Chromosome Running";
                 int loop = 0;

@@ -42,7 +42,7 @@ namespace DNAParse
                 // only the final report sends 100.
                 ProgressClass pc = new ProgressClass()
                 {
-                    percent = ((float)p / (float)pages) * 100f,
+                    percent = (float)p / pages * 100f,
                     message = " Match Pages ",
                     cnt = p+1,
                     tot = pages
@@ -84,7 +84,7 @@ namespace DNAParse
                     token.ThrowIfCancellationRequested();
                     ProgressClass pc = new ProgressClass()
                     {
-                        percent = ((float)p / (float)pages) * 100f,
+                        percent = (float)p / pages * 100f,
                         message = " ICW Pages ",
                         cnt = p + 1,
                         tot = pages
@@ -124,7 +124,7 @@ namespace DNAParse
                     token.ThrowIfCancellationRequested();
                     ProgressClass pc = new ProgressClass()
                     {
-                        percent = ((float)p / (float)pages) * 100f,
+                        percent = (float)p / pages * 100f,
                         message = " Chromo Pages ",
                         cnt = p + 1,
                         tot = pages
