@@ -263,7 +263,7 @@ namespace DNAParse {
                                         string tx = t.ToString();
                                         // TryGetValue overwrites tx with the mapped tag name. Tags
                                         // missing from the Tags map are dropped.
-                                        if (Tags.TryGetValue(tx.ToString(), out tx)) {
+                                        if (Tags.TryGetValue(tx, out tx)) {
                                             DNA_Tag dt = new DNA_Tag();
                                             dt.name = tx;
                                             dt.matchguid = dbItme.matchGuid;
