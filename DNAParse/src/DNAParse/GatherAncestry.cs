@@ -64,10 +64,10 @@ namespace DNAParse
                 // give the logged-in status that the credential post gives.
                 if(mfa!=null)
                 {
-                    string data2 = doRequest(AncestryResource.LoginMFA.Replace("DGCODE", mfa).Replace("DGSMS", SMS), true);
+                    string mfaReply = doRequest(AncestryResource.LoginMFA.Replace("DGCODE", mfa).Replace("DGSMS", SMS), true);
                     // If we called the method without mfa code previously, we don't need to double call the login.
                     ErrorMsg = "MFA code not accepted.  Please retry or use Web Login.";
-                    return JObject.Parse(data2)["status"].ToString().Equals("attCreated");
+                    return JObject.Parse(mfaReply)["status"].ToString().Equals("attCreated");
                 }
 
                 try
@@ -391,7 +391,7 @@ namespace DNAParse
 
                 for (int i = 0; i <= arraysize; i++)
                 {
-                    string ck = jp["data"]["completeTests"][i]["guid"].ToString();
+                    string testGuid = jp["data"]["completeTests"][i]["guid"].ToString();
 
                     string firstname =jp["data"]["completeTests"][i]["testSubject"]["givenNames"].ToString();
                     string lastname = jp["data"]["completeTests"][i]["testSubject"]["surname"].ToString();
@@ -404,16 +404,14 @@ namespace DNAParse
                         pName = jp["data"]["completeTests"][i]["testSubject"]["privateName"].ToString();
                     }
 
-                    string dataPro = pName;
-
                     // Duplicate kit guids from the reply are added to the list only once.
-                    if (!pil.Exists(pi => pi.guid == ck))
-                        pil.Add(new ProfileItem() { guid = ck,  name = dataPro });
+                    if (!pil.Exists(pi => pi.guid == testGuid))
+                        pil.Add(new ProfileItem() { guid = testGuid,  name = pName });
 
                     try
                     {
                         Ancestry_Profiles ap = new Ancestry_Profiles();
-                        ap.guid = ck;
+                        ap.guid = testGuid;
                         ap.name = pName;
                         // A database failure is ignored so that one bad row doesn't stop the
                         // remaining kits.
