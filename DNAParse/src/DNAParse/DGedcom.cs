@@ -290,23 +290,23 @@ namespace DNAParse
                     i.source = t.source;
                     try
                     {
-                        GedcomName gn0 = ind.Names[0];
-                        gn0.Given = indi["RealName"].ToString();
+                        GedcomName indName = ind.Names[0];
+                        indName.Given = indi["RealName"].ToString();
                         try
                         {
-                            gn0.Surname = indi["LastNameAtBirth"].ToString();
+                            indName.Surname = indi["LastNameAtBirth"].ToString();
                         }
                         catch (Exception ee) { }
-                        ind.Names.Add(gn0);
-                        i.given = gn0.Given;
-                        i.surname = gn0.Surname;
+                        ind.Names.Add(indName);
+                        i.given = indName.Given;
+                        i.surname = indName.Surname;
                     }
                     catch (Exception ase) { }
                     try
                     {
-                        string x = indi["Gender"].ToString();
-                        if (x.Equals("Male")) ind.Sex = GedcomSex.Male;
-                        else if (x.Equals("Female")) ind.Sex = GedcomSex.Female;
+                        string gender = indi["Gender"].ToString();
+                        if (gender.Equals("Male")) ind.Sex = GedcomSex.Male;
+                        else if (gender.Equals("Female")) ind.Sex = GedcomSex.Female;
                         else ind.Sex = GedcomSex.Undetermined;
                         i.sex = ind.Sex.ToString().Substring(0, 1);
                     }
@@ -473,7 +473,6 @@ namespace DNAParse
         }
         private DateTime? GetWikiDate(string dts)
         {
-            DateTime dtx;
             try
             {
                 // Only the exact form "yyyy-MM-dd" is turned into a DateTime. Impossible values
@@ -482,8 +481,7 @@ namespace DNAParse
                 if (dts.Length == 10)
                 {
                     if (dts.Substring(4,1).Equals("-") && dts.Substring(7,1).Equals("-")) {
-                        dtx = new DateTime(int.Parse(dts.Substring(0, 4)), int.Parse(dts.Substring(5, 2)), int.Parse(dts.Substring(8, 2)));
-                        return dtx;
+                        return new DateTime(int.Parse(dts.Substring(0, 4)), int.Parse(dts.Substring(5, 2)), int.Parse(dts.Substring(8, 2)));
                     }
                 }
             }
@@ -496,14 +494,14 @@ namespace DNAParse
             List<CL_Ancestor> ancestors)
         {
             // Create Account
-            GedcomHeader x = new GedcomHeader();
-            x.Filename = fileName;
-            x.ApplicationName = "AlnoTro";
-            x.ApplicationVersion = "3.0";
-            x.SourceName = "AlnoTro CLM";
+            GedcomHeader header = new GedcomHeader();
+            header.Filename = fileName;
+            header.ApplicationName = "AlnoTro";
+            header.ApplicationVersion = "3.0";
+            header.SourceName = "AlnoTro CLM";
 
             // Create and populate the database   
-            gd.Header = x;
+            gd.Header = header;
 
             // Create ID lookups for the personIds contained within a 
             //  common ancestor group.
@@ -719,7 +717,6 @@ namespace DNAParse
             //Make our GEDCOM date helper.
             GedcomDate gDate = new GedcomDate();
             gDate.ParseDateString(dtStr);
-            DateTime? tDate = gDate.DateTime1;
             if (gDate.DateTime1.HasValue)
             {
                 dtOut = gDate.DateTime1;
