@@ -71,7 +71,7 @@ namespace DNAParse
                         throw new Exception("Need to login again.  Please click your login information");
                     }
 
-                    dynamic match1 = results.matches;
+                    dynamic matches = results.matches;
                     // totalCount covers all pages, not just this one, and bounds the outer loop.
                     icw = results.totalCount;
                     PCValues["ICW"].cnt = 0;
@@ -79,7 +79,7 @@ namespace DNAParse
 
                     string dt = DateTime.Now.ToString("yyyy-MM-dd");
 
-                    foreach (var item in match1)
+                    foreach (var item in matches)
                     {
                         // Each shared tester is stored twice, once in each match slot, so the
                         // pairing can be looked up from either side.

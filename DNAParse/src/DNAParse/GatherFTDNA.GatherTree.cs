@@ -36,7 +36,7 @@ namespace DNAParse
          if (url == null || url.Length < 1) return;
 
          dynamic jsonObj;
-         int requestTike = 1;
+         int requestTry = 1;
          string shareViewId = url.Replace("https://tree.familytreedna.com/?sharedView=","");
          try
          {
@@ -66,12 +66,12 @@ namespace DNAParse
 
 
                // Backoff grows with each attempt: 1-2 s on the first, 2-4 s on the second.
-               if (jsonObj == null) System.Threading.Thread.Sleep(rdm.Next(1000 * requestTike, 2000 * requestTike));
+               if (jsonObj == null) System.Threading.Thread.Sleep(rdm.Next(1000 * requestTry, 2000 * requestTry));
 
 
                // Retries while the response could not be parsed; the counter is read before it
                // increments, so at most three requests are made.
-               if (jsonObj == null && requestTike++ < 3) ;
+               if (jsonObj == null && requestTry++ < 3) ;
                else
                {
                   break;
