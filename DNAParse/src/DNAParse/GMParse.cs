@@ -203,8 +203,8 @@ namespace DNAParse
                     cntRequest = 0;
                     // This estimates the total for the progress bar before the real count is
                     // known. It assumes at least one more full page and never goes below 2000. For
-                    // example, page 1 gives 10000 and page 2 gives 15000. Line 239 replaces it
-                    // with the exact figure once a short page arrives.
+                    // example, page 1 gives 10000 and page 2 gives 15000. The short-page check below puts the exact
+                    // figure in its place once a short page arrives.
                     fullTot = limit * (page +1);
                     if (fullTot < 2000) fullTot = 2000;
                     // The offset is zero-based. Page 1 starts at 0 and page 2 starts at 5000.
@@ -277,7 +277,7 @@ namespace DNAParse
                                dbAdmin.AddGM_Kit(gk);
                             GM_Match gm = new GM_Match();
                             // The kit number is stored with spaces removed. The trimmed
-                            // m_kitNumber is used as the ICW owner at line 463.
+                            // m_kitNumber is used as the ICW owner in GatherMatchICW.
                             gm.kita = kitNumber.Replace(" ", "");
                             gm.kitb = jm["kit_num"].ToString();
                             gm.shared = float.Parse(jm["shared_cm"].ToString());
@@ -325,7 +325,7 @@ namespace DNAParse
                             if (RunICW)
                             {
                                 try {
-                                    // In-common matches are fetched once per match. Line 465 marks
+                                    // In-common matches are fetched once per match. GatherMatchICW marks
                                     // the pair as done so that later runs skip it.
                                     if (!dbAdmin.GM_HasICW(gm))
                                         GatherMatchICW(token, progressReport, gk.kit_num);
