@@ -150,7 +150,7 @@ namespace RalvoVo.Views
                             labelStatus.Text = $"{i.message} {percent.ToString()}% Complete {i.cnt.ToString()} of {i.tot.ToString()} Pages Processed";
                             DNAProgressBar.IsVisible = true;
                             DNAProgressBar.ProgressColor = CommonUtility.ConvertStringToColor(Green);
-                            DNAProgressBar.Progress = Convert.ToDouble(percent / (float)100);
+                            DNAProgressBar.Progress = Convert.ToDouble(percent / 100);
                             if (percent == 100)
                             {
                                 DNAProgressBar.IsVisible = false;
@@ -216,7 +216,7 @@ namespace RalvoVo.Views
                 gridStatus.IsVisible = true;
                 labelStatus.Text = "Gathering Trees 0 % Complete";
                 labelStatus.TextColor = GreenColor;
-                DNAProgressBar.Progress = (double)0;
+                DNAProgressBar.Progress = 0;
 
                 CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
                 _cancelWork = () => cancellationTokenSource.Cancel();
@@ -225,12 +225,12 @@ namespace RalvoVo.Views
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            float percent = ((float)i.percent / (float)10);
+                            float percent = i.percent / 10;
                             gridStatus.IsVisible = true;
                             labelStatus.Text = $"{i.message} {percent.ToString()}% Complete {i.cnt.ToString()} of {i.tot.ToString()}";
                             DNAProgressBar.IsVisible = true;
                             DNAProgressBar.ProgressColor = CommonUtility.ConvertStringToColor(Green);
-                            DNAProgressBar.Progress = Convert.ToDouble(percent / (float)100);
+                            DNAProgressBar.Progress = Convert.ToDouble(percent / 100);
                             if (percent == 100)
                             {
                                 DNAProgressBar.IsVisible = false;
@@ -296,7 +296,7 @@ namespace RalvoVo.Views
                 gridStatus.IsVisible = true;
                 labelStatus.Text = "Gathering ICW 0 % Complete";
                 labelStatus.TextColor = GreenColor;
-                DNAProgressBar.Progress = (double)0;
+                DNAProgressBar.Progress = 0;
 
                 CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
                 _cancelWork = () => cancellationTokenSource.Cancel();
@@ -305,12 +305,12 @@ namespace RalvoVo.Views
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            float percent = ((float)i.percent / (float)10);
+                            float percent = i.percent / 10;
                             gridStatus.IsVisible = true;
                             labelStatus.Text = $"{i.message} {percent.ToString()}% Complete {i.cnt.ToString()} of {i.tot.ToString()}";
                             DNAProgressBar.IsVisible = true;
                             DNAProgressBar.ProgressColor = CommonUtility.ConvertStringToColor(Green);
-                            DNAProgressBar.Progress = Convert.ToDouble(percent / (float)100);
+                            DNAProgressBar.Progress = Convert.ToDouble(percent / 100);
                             if (percent == 100)
                             {
                                 DNAProgressBar.IsVisible = false;

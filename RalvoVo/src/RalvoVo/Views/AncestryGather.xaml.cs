@@ -467,7 +467,7 @@ namespace RalvoVo.Views
                 //This is the secret sauce to updating the window (and variables) while a task is running
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                        float percentage = (float)i.percent;
+                        float percentage = i.percent;
 
                         labelStatus.Text = i.message + " " + percentage.ToString("N1") + "% Complete " + i.cnt.ToString() + " of " +
                             i.tot.ToString();
@@ -607,7 +607,7 @@ namespace RalvoVo.Views
             var progressReportGF = new Progress<ProgressClass>(i =>
             {
 
-                float percentage = (float)i.percent;
+                float percentage = i.percent;
 
                 //usually do not update UI controls directly from a task, BeginInvokeOnMainThread is the way to go
                 //but we need pi.guid too.  So this will keep  the user from changing the profile while running the task.
@@ -684,7 +684,7 @@ namespace RalvoVo.Views
                 var progressReport2 = new Progress<ProgressClass>(i =>
                 {
 
-                    float percentage = (float)i.percent;
+                    float percentage = i.percent;
 
                     //usually do not update UI controls directly from a task, BeginInvokeOnMainThread is the way to go
                     //but we need pi.guid too.  So this will keep  the user from changing the profile while running the task.

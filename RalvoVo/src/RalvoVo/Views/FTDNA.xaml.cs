@@ -107,7 +107,7 @@ namespace RalvoVo.Views
                 DNAProgressBar.IsVisible = true;
                 DNAProgressBar.ProgressColor = CommonFields.GreenColor;
                 var progressReport = new Progress<ProgressClass>(i => {
-                    float percent = (float)i.percent / 10;
+                    float percent = i.percent / 10;
                     gridStatus.IsVisible = true;
                     labelStatus.Text =  i.message + " " + percent + "% Complete " + i.cnt + " of " + i.tot;
                     DNAProgressBar.Progress = Convert.ToDouble(percent / 100);
@@ -151,7 +151,7 @@ namespace RalvoVo.Views
                 DNAProgressBar.IsVisible = true;
                 DNAProgressBar.ProgressColor = CommonFields.GreenColor;
                 var progressReport = new Progress<ProgressClass>(i => {
-                    float percent = (float)i.percent / 10;
+                    float percent = i.percent / 10;
                     gridStatus.IsVisible = true;
                     labelStatus.Text = i.message + " " + percent + "% Complete " + i.cnt + " of " + i.tot;
                     DNAProgressBar.Progress = Convert.ToDouble(percent / 100);

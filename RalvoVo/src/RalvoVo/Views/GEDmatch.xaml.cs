@@ -104,7 +104,7 @@ namespace RalvoVo.Views
                 {
                     // ProgressClass.percent is scaled by 10, so a reported 455 shows as 45.5% and
                     // 1000 as 100%; the bar takes the 0-1 fraction, here 0.455.
-                    float per = Convert.ToSingle(i.percent) / 10;
+                    float per = i.percent / 10;
                     labelStatus.Text = i.message + " " + per.ToString() + "% Complete " + i.cnt.ToString() +
                        " of " + i.tot.ToString();
                     DNAProgressBar.IsVisible = true;
@@ -169,7 +169,7 @@ namespace RalvoVo.Views
 
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float per = Convert.ToSingle(i.percent) / 10;
+                    float per = i.percent / 10;
                     labelStatus.Text = i.message + per.ToString() + "% Complete " + i.cnt.ToString() +
                        " of " + i.tot.ToString();
                 });

@@ -139,7 +139,7 @@ namespace RalvoVo.Views
             DNAProgressBar.IsVisible = true;
             var progressReport = new Progress<ProgressClass>(i =>
             {
-                float percent = (float)i.percent / 10;
+                float percent = i.percent / 10;
                 labelStatus.Text = i.message + " " + percent + "% Complete " + i.cnt + " of " + i.tot;
                 DNAProgressBar.Progress = Convert.ToDouble(percent / 100);
             });
