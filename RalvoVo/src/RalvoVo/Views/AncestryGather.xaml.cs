@@ -81,13 +81,13 @@ namespace RalvoVo.Views
         }
         public async void Credentials_Clicked(object sender, System.EventArgs args)
         {
-            var viewModel = new CredentialPage("Ancestry");
+            var credentialPage = new CredentialPage("Ancestry");
 
-            viewModel.Disappearing += (sender2, e2) =>
+            credentialPage.Disappearing += (sender2, e2) =>
             {
                 LoadCredentialList();
             };
-            await Navigation.PushModalAsync(viewModel);
+            await Navigation.PushModalAsync(credentialPage);
 
 
 
@@ -141,13 +141,13 @@ namespace RalvoVo.Views
             {
                 // The lookup is by exact username, as listed in the picker. If nothing is found,
                 // the fields keep their current text.
-                DNA_Credential cy = AppSettings.Credentials.Where(x => x.Company == "Ancestry" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
-                if (cy != null)
+                DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == "Ancestry" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
+                if (cred != null)
                 {
-                    UserName.Text = cy.Username;
-                    Password.Text = cy.Password;
+                    UserName.Text = cred.Username;
+                    Password.Text = cred.Password;
                 }
-                cy = null;
+                cred = null;
             }
             return;
         }
@@ -223,7 +223,7 @@ namespace RalvoVo.Views
             if (string.IsNullOrEmpty(e.NewTextValue))
             {
 
-                ((Entry)sender).Text = (0).ToString();
+                ((Entry)sender).Text = "0";
                 return;
             }
             double number;
@@ -756,7 +756,7 @@ namespace RalvoVo.Views
             ProfileItem pi = profileList[comboProfile.SelectedIndex];
             // The button's ClassId ("ICW", "Tree" or "Ethnicity" in the XAML) selects which
             // gathered data is reset for the selected kit.
-            dc.Reset(pi.guid, ((Element)b).ClassId);
+            dc.Reset(pi.guid, b.ClassId);
         }
 
         private void TPSwitchICW(object sender, EventArgs e)
