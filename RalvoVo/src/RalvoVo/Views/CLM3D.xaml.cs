@@ -686,13 +686,13 @@ namespace RalvoVo.Views
 
 		}
 
-		private string GetAsset(string v)
+		private string GetAsset(string assetName)
 		{
 			var assembly = IntrospectionExtensions.GetTypeInfo(typeof(CLM3D)).Assembly;
 
 			// Single throws unless exactly one embedded resource ends with the name plus ".txt".
-			var deviceCssResourceStrId = assembly.GetManifestResourceNames().Single(x => x.EndsWith(v + ".txt"));
-			using (var sr = new StreamReader(assembly.GetManifestResourceStream(deviceCssResourceStrId)))
+			var resourceName = assembly.GetManifestResourceNames().Single(x => x.EndsWith(assetName + ".txt"));
+			using (var sr = new StreamReader(assembly.GetManifestResourceStream(resourceName)))
 			{
 				return sr.ReadToEnd();
 			}

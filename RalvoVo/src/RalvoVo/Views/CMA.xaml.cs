@@ -554,21 +554,18 @@ namespace RalvoVo.Views
         }
 
         /// <summary>
-        /// Reads an embedded text resource whose name ends in v + ".txt". Single throws if there is
-        /// no match or more than one match.
+        /// Reads an embedded text resource whose name ends in assetName + ".txt". Single throws if
+        /// there is no match or more than one match.
         /// </summary>
-        private string GetAsset(string v)
+        private string GetAsset(string assetName)
         {
             var assembly = typeof(CMA).GetTypeInfo().Assembly;
-            var readPath = assembly.GetManifestResourceNames().Single(x => x.EndsWith(v + ".txt"));
+            var resourceName = assembly.GetManifestResourceNames().Single(x => x.EndsWith(assetName + ".txt"));
 
-            string text = "";
-            using (var reader = new StreamReader(assembly.GetManifestResourceStream(readPath)))
+            using (var reader = new StreamReader(assembly.GetManifestResourceStream(resourceName)))
             {
-                text = reader.ReadToEnd();
+                return reader.ReadToEnd();
             }
-
-            return text;
         }
 
         private async void Cancel_Clicked(object sender, EventArgs args)
