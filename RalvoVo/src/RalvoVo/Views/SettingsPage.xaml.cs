@@ -68,8 +68,6 @@ namespace RalvoVo.Views
             catch (Exception ex)
             {
             }
-
-            var e = string.Empty;
         }
         /// <summary>
         /// Blocks the calling thread on Wait and .Result, so a slow or unreachable url stalls the
@@ -86,8 +84,7 @@ namespace RalvoVo.Views
             task.Wait();
             using var response = task.Result;
             string jsonMessage = response.Content.ReadAsStringAsync().Result;
-            dynamic obj = JsonConvert.DeserializeObject(jsonMessage);
-            return obj;
+            return JsonConvert.DeserializeObject(jsonMessage);
         }
 
         private async void Folder_Changed(object sender, TextChangedEventArgs e)
@@ -178,7 +175,7 @@ namespace RalvoVo.Views
                 if (!errorText.Trim().Equals(String.Empty))
                 {
                     labelStatus.IsVisible = true;
-                    labelStatus.Text = errorText.ToString();
+                    labelStatus.Text = errorText;
                 }
                 else
                 {
