@@ -98,23 +98,20 @@ namespace RalvoVo.Views
             switch (sortBy)
             {
                 case "cM":
-                    List<KSTree> listGChainsTemp = Trees;
                     if (curOrder == sortBy && newClick)
-                        TreeCollection = new ObservableCollection<KSTree>(listGChainsTemp.OrderByDescending(x => x.cM));
+                        TreeCollection = new ObservableCollection<KSTree>(Trees.OrderByDescending(x => x.cM));
                     else
-                        TreeCollection = new ObservableCollection<KSTree>(listGChainsTemp.OrderBy(x => x.cM));
+                        TreeCollection = new ObservableCollection<KSTree>(Trees.OrderBy(x => x.cM));
                     break;
                 case "# People":
-                    List<KSTree> listGMembersTemp = Trees;
                     if (curOrder == sortBy && newClick)
-                        TreeCollection = new ObservableCollection<KSTree>(listGMembersTemp.OrderByDescending(x => x.NodeCount));
+                        TreeCollection = new ObservableCollection<KSTree>(Trees.OrderByDescending(x => x.NodeCount));
                     else
-                        TreeCollection = new ObservableCollection<KSTree>(listGMembersTemp.OrderBy(x => x.NodeCount));
+                        TreeCollection = new ObservableCollection<KSTree>(Trees.OrderBy(x => x.NodeCount));
                     break;
 
                 default:
-                    List<KSTree> listGrpTemp = Trees;
-                    TreeCollection = new ObservableCollection<KSTree>(listGrpTemp);
+                    TreeCollection = new ObservableCollection<KSTree>(Trees);
                     break;
             }
             // Each sort builds a new collection, so the list must be pointed at it again; clearing
