@@ -287,7 +287,7 @@ namespace RalvoVo.Views
         /// Refills the detail list with runs whose company and kitIdentifier both equal the tapped
         /// summary's.
         /// </summary>
-        private void DisplayDetail(Gather_History_Summary obj)
+        private void DisplayDetail(Gather_History_Summary kitSummary)
         {
             try
             {
@@ -298,7 +298,7 @@ namespace RalvoVo.Views
             {
                 // Adds to the same collection instance that is bound to listDetail, so no
                 // rebinding is needed here.
-                if (hist.company == obj.company && hist.kitIdentifier == obj.kitIdentifier)
+                if (hist.company == kitSummary.company && hist.kitIdentifier == kitSummary.kitIdentifier)
                     DetailCollection.Add(hist);
             }
             // The detail list and labels only show when more than one run matches; a kit with zero
@@ -307,10 +307,10 @@ namespace RalvoVo.Views
             {
                 listDetail.IsVisible = true;
                 listDetailHeader.IsVisible = true;
-                lblCompany.Text = obj.company;
-                lblKitDescription.Text = obj.kitDescription;
+                lblCompany.Text = kitSummary.company;
+                lblKitDescription.Text = kitSummary.kitDescription;
                 // "GMP ID: " is shown as a prefix in front of the kit identifier.
-                lblKitIdentifier.Text = "GMP ID: " + obj.kitIdentifier;
+                lblKitIdentifier.Text = "GMP ID: " + kitSummary.kitIdentifier;
             }
             else
             {

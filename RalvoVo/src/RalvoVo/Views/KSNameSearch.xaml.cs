@@ -25,9 +25,9 @@ namespace RalvoVo.Views {
             KitIdentifier = kitIdentifier;
             Company = company;
             Surname = surname;
-            string assemblyFolder = AppSettings.DBFolder;
+            string dbFolder = AppSettings.DBFolder;
             string DBName = AppSettings.DBName;
-            dbM.ExportDir = assemblyFolder;
+            dbM.ExportDir = dbFolder;
             dbM.initDB(DBName, false);
             Names = dbM.KSLoadNames(Company, KitIdentifier, Surname);
             this.NameCollection = new ObservableCollection<KSName>(Names);

@@ -177,16 +177,16 @@ namespace RalvoVo.Views
         /// Loads the people for the tapped surname. Both detail lists are shown only when at least
         /// one person comes back. Any failure leaves the page as it was.
         /// </summary>
-        private void LoadSurname(GWDSurname obj)
+        private void LoadSurname(GWDSurname surname)
         {
             //load details
             try
             {
 
-                detail = this.dbM.LoadSurnamePeople(obj.LastName);
+                detail = this.dbM.LoadSurnamePeople(surname.LastName);
                 // A surname whose Files is 0 keeps the detail list hidden, even though its people
                 // were already loaded into detail.
-                if (obj.Files == 0)
+                if (surname.Files == 0)
                 {
                     this.listDetail.IsVisible = false;
                     return;
