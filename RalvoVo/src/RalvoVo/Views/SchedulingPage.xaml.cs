@@ -74,11 +74,11 @@ namespace RalvoVo.Views
             // database name.
             dbM.initDB(dbName, false);
 
-            List<DNA_Schedule>  l = dbM.LoadSchedules();
+            List<DNA_Schedule>  schedules = dbM.LoadSchedules();
             // A fresh collection is created rather than cleared, so it must be reassigned to
             // ItemsSource below.
             ScheduleList = new ObservableCollection<SchedulingEntry>();
-            foreach (DNA_Schedule item in l)
+            foreach (DNA_Schedule item in schedules)
             {
                 SchedulingEntry se = new SchedulingEntry()
                 {
@@ -211,8 +211,8 @@ namespace RalvoVo.Views
 
         public async void Credentials_Clicked(object sender, EventArgs args)
         {
-            var CredentialSelection = comboCompany.SelectedIndex;
-            if (CredentialSelection != -1)
+            var companyIndex = comboCompany.SelectedIndex;
+            if (companyIndex != -1)
             {
                 CredentialPage page = new CredentialPage(comboCompany.SelectedItem.ToString());
                 // The credential page may add or remove logins, so the list is reloaded once the
