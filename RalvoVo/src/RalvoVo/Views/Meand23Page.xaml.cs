@@ -180,12 +180,12 @@ namespace RalvoVo.Views
             {
                 if (sharedList == null) sharedList = new List<ProfileItem>();
                 sharedList.Clear();
-                ProfileItem pI1 = new ProfileItem();
-                pI1.name = "Gather Matches that Overlap each other";
-                sharedList.Add(pI1);
-                ProfileItem pI2 = new ProfileItem();
-                pI2.name = "Gather ALL Matches";
-                sharedList.Add(pI2);
+                ProfileItem overlapItem = new ProfileItem();
+                overlapItem.name = "Gather Matches that Overlap each other";
+                sharedList.Add(overlapItem);
+                ProfileItem allItem = new ProfileItem();
+                allItem.name = "Gather ALL Matches";
+                sharedList.Add(allItem);
                 List<String> data = new List<String>();
                 foreach (ProfileItem pi in mel.sil)
                 {
