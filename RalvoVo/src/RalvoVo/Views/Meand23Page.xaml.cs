@@ -269,18 +269,18 @@ namespace RalvoVo.Views
         /// </summary>
         private void GetStatus(object sender, ElapsedEventArgs e)
         {
-            MeAnd23Loader mel1 = mel;
+            MeAnd23Loader loader = mel;
             try
             {
-                if(mel1.PCValues["ICW"].tot >= 0)
+                if(loader.PCValues["ICW"].tot >= 0)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        if (mel1.PCValues["ICW"].tot > 0)
+                        if (loader.PCValues["ICW"].tot > 0)
                         {
                             DNAProgressICW.IsVisible = true;
-                            DNAProgressICW.Progress = 1.0 * mel1.PCValues["ICW"].cnt / mel1.PCValues["ICW"].tot;
-                            labelStatusICW.Text = mel1.PCValues["ICW"].message;
+                            DNAProgressICW.Progress = 1.0 * loader.PCValues["ICW"].cnt / loader.PCValues["ICW"].tot;
+                            labelStatusICW.Text = loader.PCValues["ICW"].message;
                             labelStatusICW.IsVisible = true;
                         }
                         else
@@ -296,11 +296,11 @@ namespace RalvoVo.Views
                 {
                     try
                     {
-                        if (mel1.RunChromo)
+                        if (loader.RunChromo)
                         {
-                            if (mel1.PCValues["Chromosome"].message.Length > 0)
+                            if (loader.PCValues["Chromosome"].message.Length > 0)
                             {
-                                labelStatusChromo.Text = mel1.PCValues["Chromosome"].message;
+                                labelStatusChromo.Text = loader.PCValues["Chromosome"].message;
                                 labelStatusChromo.IsVisible = true;
 
                             }
