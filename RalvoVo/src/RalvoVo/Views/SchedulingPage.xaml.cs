@@ -277,12 +277,12 @@ namespace RalvoVo.Views
                                 profileList = gaAncestry.pil.OrderBy(x => x.name).ToList();
 
                                 List<string> profileNames = new List<string>();
-                                int index1 = 0;
+                                int position = 0;
                                 foreach (var item in profileList)
                                 {
                                     profileNames.Add(item.name);
-                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = index1;
-                                    index1++;
+                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = position;
+                                    position++;
                                 }
                                 comboProfile.ItemsSource = profileNames;
                             }
@@ -307,12 +307,12 @@ namespace RalvoVo.Views
                                 profileList.Sort((x, y) => x.name.CompareTo(y.name));
 
                                 List<string> profileNames = new List<string>();
-                                int index1 = 0;
+                                int position = 0;
                                 foreach (var item in profileList)
                                 {
                                     profileNames.Add(item.name);
-                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = index1;
-                                    index1++;
+                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = position;
+                                    position++;
                                 }
                                 comboProfile.ItemsSource = profileNames;
                             }
