@@ -681,7 +681,7 @@ namespace RalvoVo.Views
                 labelStatus.Text = "Starting to create reports";
                 Thread.Sleep(100);
 
-                var progressReport2 = new Progress<ProgressClass>(i =>
+                var progressReport = new Progress<ProgressClass>(i =>
                 {
 
                     float percentage = i.percent;
@@ -698,7 +698,7 @@ namespace RalvoVo.Views
                 // filter is empty for a full run. ReportCommand sets it to a statistic's name to
                 // limit the reports to that entry.
                 string reportFilter = filter;
-                await Task.Run(() => DoReportWork(pi.guid, token, progressReport2, pi.name, mincM, maxcM, reportFilter), token);
+                await Task.Run(() => DoReportWork(pi.guid, token, progressReport, pi.name, mincM, maxcM, reportFilter), token);
             }
             catch (Exception ex)
             {
