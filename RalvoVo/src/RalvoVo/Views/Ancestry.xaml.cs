@@ -145,7 +145,7 @@ namespace RalvoVo.Views
                             buttonGatherICW.IsEnabled = false;
                             buttonCancel.IsEnabled = true;
 
-                            float percent = (float)((i.percent) / (double)10);
+                            float percent = i.percent / 10;
                             gridStatus.IsVisible = true;
                             labelStatus.Text = $"{i.message} {percent.ToString()}% Complete {i.cnt.ToString()} of {i.tot.ToString()} Pages Processed";
                             DNAProgressBar.IsVisible = true;
