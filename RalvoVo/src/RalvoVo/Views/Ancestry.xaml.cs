@@ -83,7 +83,7 @@ namespace RalvoVo.Views
                             comboProfile.IsEnabled = true;
                             buttonCancel.IsEnabled = false;
                         }
-                        catch (Exception s)
+                        catch (Exception ex)
                         {
                             gridStatus.IsVisible = true;
                             labelStatus.Text = "Client had problems accessing Ancestry.  Please try again later.";
@@ -101,10 +101,10 @@ namespace RalvoVo.Views
                     }
                 }
             }
-            catch (Exception s)
+            catch (Exception ex)
             {
                 gridStatus.IsVisible = true;
-                labelStatus.Text = s.Message;
+                labelStatus.Text = ex.Message;
                 labelStatus.TextColor = RedColor;
             }
         }
