@@ -25,10 +25,10 @@ namespace RalvoVo.Views {
             this.company = company;
 
             string folder = AppSettings.DBFolder;
-            string dB = AppSettings.DBName;
+            string dbName = AppSettings.DBName;
             dbM.ExportDir = folder;
             // The database must be initialised before the surnames are loaded below.
-            dbM.initDB(dB, false);
+            dbM.initDB(dbName, false);
 
             // load surname data
             Surnames = dbM.KSLoadSurnames(company, kitIdentifier);

@@ -27,10 +27,10 @@ namespace RalvoVo.Views
 			InitializeComponent ();
 
 
-            string exp = AppSettings.DBFolder;
+            string dbFolder = AppSettings.DBFolder;
             string dbName = AppSettings.DBName;
 
-            this.dbM.ExportDir = exp;
+            this.dbM.ExportDir = dbFolder;
             this.dbM.initDB(dbName, false);
 
             summary = dbM.LoadSurname("", 0, 9000);
