@@ -81,13 +81,13 @@ namespace RalvoVo.Views
         }
         public async void Credentials_Clicked(object sender, System.EventArgs args)
         {
-            var viewModel = new CredentialPage("Ancestry");
+            var credentialPage = new CredentialPage("Ancestry");
 
-            viewModel.Disappearing += (sender2, e2) =>
+            credentialPage.Disappearing += (sender2, e2) =>
             {
                 LoadCredentialList();
             };
-            await Navigation.PushModalAsync(viewModel);
+            await Navigation.PushModalAsync(credentialPage);
 
 
 
@@ -141,13 +141,13 @@ namespace RalvoVo.Views
             {
                 // The lookup is by exact username, as listed in the picker. If nothing is found,
                 // the fields keep their current text.
-                DNA_Credential cy = AppSettings.Credentials.Where(x => x.Company == "Ancestry" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
-                if (cy != null)
+                DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == "Ancestry" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
+                if (cred != null)
                 {
-                    UserName.Text = cy.Username;
-                    Password.Text = cy.Password;
+                    UserName.Text = cred.Username;
+                    Password.Text = cred.Password;
                 }
-                cy = null;
+                cred = null;
             }
             return;
         }
@@ -223,7 +223,7 @@ namespace RalvoVo.Views
             if (string.IsNullOrEmpty(e.NewTextValue))
             {
 
-                ((Entry)sender).Text = (0).ToString();
+                ((Entry)sender).Text = "0";
                 return;
             }
             double number;
@@ -467,7 +467,7 @@ namespace RalvoVo.Views
                 //This is the secret sauce to updating the window (and variables) while a task is running
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                        float percentage = (float)i.percent;
+                        float percentage = i.percent;
 
                         labelStatus.Text = i.message + " " + percentage.ToString("N1") + "% Complete " + i.cnt.ToString() + " of " +
                             i.tot.ToString();
@@ -607,7 +607,7 @@ namespace RalvoVo.Views
             var progressReportGF = new Progress<ProgressClass>(i =>
             {
 
-                float percentage = (float)i.percent;
+                float percentage = i.percent;
 
                 //usually do not update UI controls directly from a task, BeginInvokeOnMainThread is the way to go
                 //but we need pi.guid too.  So this will keep  the user from changing the profile while running the task.
@@ -681,10 +681,10 @@ namespace RalvoVo.Views
                 labelStatus.Text = "Starting to create reports";
                 Thread.Sleep(100);
 
-                var progressReport2 = new Progress<ProgressClass>(i =>
+                var progressReport = new Progress<ProgressClass>(i =>
                 {
 
-                    float percentage = (float)i.percent;
+                    float percentage = i.percent;
 
                     //usually do not update UI controls directly from a task, BeginInvokeOnMainThread is the way to go
                     //but we need pi.guid too.  So this will keep  the user from changing the profile while running the task.
@@ -698,7 +698,7 @@ namespace RalvoVo.Views
                 // filter is empty for a full run. ReportCommand sets it to a statistic's name to
                 // limit the reports to that entry.
                 string reportFilter = filter;
-                await Task.Run(() => DoReportWork(pi.guid, token, progressReport2, pi.name, mincM, maxcM, reportFilter), token);
+                await Task.Run(() => DoReportWork(pi.guid, token, progressReport, pi.name, mincM, maxcM, reportFilter), token);
             }
             catch (Exception ex)
             {
@@ -756,7 +756,7 @@ namespace RalvoVo.Views
             ProfileItem pi = profileList[comboProfile.SelectedIndex];
             // The button's ClassId ("ICW", "Tree" or "Ethnicity" in the XAML) selects which
             // gathered data is reset for the selected kit.
-            dc.Reset(pi.guid, ((Element)b).ClassId);
+            dc.Reset(pi.guid, b.ClassId);
         }
 
         private void TPSwitchICW(object sender, EventArgs e)

@@ -180,12 +180,12 @@ namespace RalvoVo.Views
             {
                 if (sharedList == null) sharedList = new List<ProfileItem>();
                 sharedList.Clear();
-                ProfileItem pI1 = new ProfileItem();
-                pI1.name = "Gather Matches that Overlap each other";
-                sharedList.Add(pI1);
-                ProfileItem pI2 = new ProfileItem();
-                pI2.name = "Gather ALL Matches";
-                sharedList.Add(pI2);
+                ProfileItem overlapItem = new ProfileItem();
+                overlapItem.name = "Gather Matches that Overlap each other";
+                sharedList.Add(overlapItem);
+                ProfileItem allItem = new ProfileItem();
+                allItem.name = "Gather ALL Matches";
+                sharedList.Add(allItem);
                 List<String> data = new List<String>();
                 foreach (ProfileItem pi in mel.sil)
                 {
@@ -269,18 +269,18 @@ namespace RalvoVo.Views
         /// </summary>
         private void GetStatus(object sender, ElapsedEventArgs e)
         {
-            MeAnd23Loader mel1 = mel;
+            MeAnd23Loader loader = mel;
             try
             {
-                if(mel1.PCValues["ICW"].tot >= 0)
+                if(loader.PCValues["ICW"].tot >= 0)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        if (mel1.PCValues["ICW"].tot > 0)
+                        if (loader.PCValues["ICW"].tot > 0)
                         {
                             DNAProgressICW.IsVisible = true;
-                            DNAProgressICW.Progress = 1.0 * mel1.PCValues["ICW"].cnt / mel1.PCValues["ICW"].tot;
-                            labelStatusICW.Text = mel1.PCValues["ICW"].message;
+                            DNAProgressICW.Progress = 1.0 * loader.PCValues["ICW"].cnt / loader.PCValues["ICW"].tot;
+                            labelStatusICW.Text = loader.PCValues["ICW"].message;
                             labelStatusICW.IsVisible = true;
                         }
                         else
@@ -296,11 +296,11 @@ namespace RalvoVo.Views
                 {
                     try
                     {
-                        if (mel1.RunChromo)
+                        if (loader.RunChromo)
                         {
-                            if (mel1.PCValues["Chromosome"].message.Length > 0)
+                            if (loader.PCValues["Chromosome"].message.Length > 0)
                             {
-                                labelStatusChromo.Text = mel1.PCValues["Chromosome"].message;
+                                labelStatusChromo.Text = loader.PCValues["Chromosome"].message;
                                 labelStatusChromo.IsVisible = true;
 
                             }

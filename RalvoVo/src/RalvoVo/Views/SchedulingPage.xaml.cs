@@ -74,11 +74,11 @@ namespace RalvoVo.Views
             // database name.
             dbM.initDB(dbName, false);
 
-            List<DNA_Schedule>  l = dbM.LoadSchedules();
+            List<DNA_Schedule>  schedules = dbM.LoadSchedules();
             // A fresh collection is created rather than cleared, so it must be reassigned to
             // ItemsSource below.
             ScheduleList = new ObservableCollection<SchedulingEntry>();
-            foreach (DNA_Schedule item in l)
+            foreach (DNA_Schedule item in schedules)
             {
                 SchedulingEntry se = new SchedulingEntry()
                 {
@@ -211,8 +211,8 @@ namespace RalvoVo.Views
 
         public async void Credentials_Clicked(object sender, EventArgs args)
         {
-            var CredentialSelection = comboCompany.SelectedIndex;
-            if (CredentialSelection != -1)
+            var companyIndex = comboCompany.SelectedIndex;
+            if (companyIndex != -1)
             {
                 CredentialPage page = new CredentialPage(comboCompany.SelectedItem.ToString());
                 // The credential page may add or remove logins, so the list is reloaded once the
@@ -277,12 +277,12 @@ namespace RalvoVo.Views
                                 profileList = gaAncestry.pil.OrderBy(x => x.name).ToList();
 
                                 List<string> profileNames = new List<string>();
-                                int index1 = 0;
+                                int position = 0;
                                 foreach (var item in profileList)
                                 {
                                     profileNames.Add(item.name);
-                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = index1;
-                                    index1++;
+                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = position;
+                                    position++;
                                 }
                                 comboProfile.ItemsSource = profileNames;
                             }
@@ -307,12 +307,12 @@ namespace RalvoVo.Views
                                 profileList.Sort((x, y) => x.name.CompareTo(y.name));
 
                                 List<string> profileNames = new List<string>();
-                                int index1 = 0;
+                                int position = 0;
                                 foreach (var item in profileList)
                                 {
                                     profileNames.Add(item.name);
-                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = index1;
-                                    index1++;
+                                    if (item.guid == currentSchedulingEntry.Schedule.kitIdentifier) index = position;
+                                    position++;
                                 }
                                 comboProfile.ItemsSource = profileNames;
                             }
