@@ -85,11 +85,11 @@ namespace ElvoNo.CLM3D
             try
             {
                 HttpClient client = new HttpClient();
-                dynamic bb = new ExpandoObject();
+                dynamic body = new ExpandoObject();
                 // NameList goes out as a JSON string inside the JSON body, so the list is encoded
                 // twice.
-                bb.NameList = JsonConvert.SerializeObject(Names);
-                StringContent content = new StringContent(JsonConvert.SerializeObject(bb));
+                body.NameList = JsonConvert.SerializeObject(Names);
+                StringContent content = new StringContent(JsonConvert.SerializeObject(body));
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                 Task<HttpResponseMessage> response = client.PostAsync(this.baseUrl + "Person/AnonNames", content);
                 response.Wait();
@@ -110,11 +110,11 @@ namespace ElvoNo.CLM3D
             try
             {
                 HttpClient client = new HttpClient();
-                dynamic bb = new ExpandoObject();
-                bb.KitIdentifier = KitIdentifier;
+                dynamic body = new ExpandoObject();
+                body.KitIdentifier = KitIdentifier;
                 // The match keys are likewise sent as a JSON-encoded string, not as an array.
-                bb.MatchKitIdentifierList = JsonConvert.SerializeObject(MatchKeys);
-                StringContent content = new StringContent(JsonConvert.SerializeObject(bb));
+                body.MatchKitIdentifierList = JsonConvert.SerializeObject(MatchKeys);
+                StringContent content = new StringContent(JsonConvert.SerializeObject(body));
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                 Task<HttpResponseMessage> response = client.PostAsync(this.baseUrl + "Kit/TagInfo", content);
                 response.Wait();

@@ -13,13 +13,13 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                dynamic d1 = new ExpandoObject();
-                d1.KitIdentifier = KitIdentifier;
-                d1.MatchKitIdentifierList = MatchKitIdentifierList;
-                d1.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
-                dynamic d2 = PostAsJsonAsync($"{baseUrl}Kit/FullInfo", d1);
-                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", d2.Token.Value.ToString());
-                return Json(d2);
+                dynamic data = new ExpandoObject();
+                data.KitIdentifier = KitIdentifier;
+                data.MatchKitIdentifierList = MatchKitIdentifierList;
+                data.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
+                dynamic result = PostAsJsonAsync($"{baseUrl}Kit/FullInfo", data);
+                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", result.Token.Value.ToString());
+                return Json(result);
             }
             catch (Exception ex)
             {
@@ -32,13 +32,13 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                dynamic d1 = new ExpandoObject();
-                d1.KitIdentifier = m.KitIdentifier;
-                d1.MatchKitIdentifierList = m.MatchKitIdentifierList.ToString();
-                d1.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
-                dynamic d2 = PostAsJsonAsync($"{baseUrl}Kit/TagInfo", d1);
-                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", d2.Token.Value.ToString());
-                return Json(d2);
+                dynamic data = new ExpandoObject();
+                data.KitIdentifier = m.KitIdentifier;
+                data.MatchKitIdentifierList = m.MatchKitIdentifierList.ToString();
+                data.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
+                dynamic result = PostAsJsonAsync($"{baseUrl}Kit/TagInfo", data);
+                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", result.Token.Value.ToString());
+                return Json(result);
             }
             catch (Exception ex)
             {
