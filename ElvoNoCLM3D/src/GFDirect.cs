@@ -72,7 +72,7 @@ namespace ElvoNo.CLM3D
 
                 // The call takes a dynamic argument, so data is dynamic and Data is looked up at
                 // run time; a reply with no Data member throws here and the method returns null.
-                return (string)(data.Data.ToString());
+                return data.Data.ToString();
             }
             catch (Exception e)
             {
@@ -94,7 +94,7 @@ namespace ElvoNo.CLM3D
 
                 var data = PostAsJsonAsync("https://matchservice.example/UserUpload/End", body);
 
-                return (string)(data.Data.ToString());
+                return data.Data.ToString();
             }
             catch (Exception e)
             {

@@ -119,9 +119,7 @@ namespace ElvoNo.CLM3D
                 Task<HttpResponseMessage> response = client.PostAsync(this.baseUrl + "Kit/TagInfo", content);
                 response.Wait();
                 string js = response.Result.Content.ReadAsStringAsync().Result;
-                dynamic json = JsonConvert.DeserializeObject<dynamic>(js);
-
-                return json;
+                return JsonConvert.DeserializeObject<dynamic>(js);
 
             }
             catch
@@ -142,7 +140,7 @@ namespace ElvoNo.CLM3D
                 string js = response.Result.Content.ReadAsStringAsync().Result;
                 // Only an exact "Okay" body counts as active; the kit and match arguments are not
                 // sent.
-                returnVal = (js == "Okay") ? true : false;
+                returnVal = js == "Okay";
             } catch
             {
                 returnVal = false;
