@@ -930,7 +930,7 @@ body {
                                             ,
                                                 TreeURL = nextLine.GetValue(headers["treeurl"]).ToString()
                                             ,
-                                                TreePrivate = nextLine.GetValue(headers["private"]).ToString().ToString()
+                                                TreePrivate = nextLine.GetValue(headers["private"]).ToString()
                                             ,
                                                 MatchURL = nextLine.GetValue(headers["matchurl"]).ToString()
                                             ,
@@ -1771,7 +1771,7 @@ body {
                                 if (MatchKeys[x].ToUpper() == i.MatchID.ToUpper() && !ClusterNumbersDone.Contains(ClusterNumbers[x].ToString())
                                     && ClusterNumbers[x].ToString() != ClusterString)
                                     ClusterNumbersDone.Add(ClusterNumbers[x].ToString());
-                                if (MatchKeys[x].ToUpper() == i.MatchID.ToUpper() && !MatchesDone.Contains(MatchKeys[x].ToString()))
+                                if (MatchKeys[x].ToUpper() == i.MatchID.ToUpper() && !MatchesDone.Contains(MatchKeys[x]))
                                 {
                                     // The name list is stored under both orders of the two IDs, so
                                     // a matrix cell can look it up from either side. The IDs are
@@ -2388,7 +2388,6 @@ body {
                 }
             }
             int currRow = 0;
-            currRow = 0;
             // addedClusters is still empty here, so the total is the number of singles.
             int totalRow = AddList.Count - addedClusters.Count;
             foreach (String m in AddList.Where(x => !addedClusters.Contains(x)))
@@ -2397,8 +2396,7 @@ body {
                 UpdateStatus(currRow, totalRow, "Cross-combining Clusters");
                 foreach (List<String> cluster in ClusterList)
                 {
-                    int score = 1;
-                    score = ICWs.Where(x => x.ICWID == m && cluster.Contains(x.MatchID)).Count() + 1;
+                    int score = ICWs.Where(x => x.ICWID == m && cluster.Contains(x.MatchID)).Count() + 1;
                     // A single joins any cluster where its shared matches reach the threshold
                     // share of that cluster's size. With Standard and a cluster of 8, it needs at
                     // least 4 shared matches in that cluster. It is tested against every cluster,
@@ -2532,7 +2530,7 @@ body {
                         // member pairs. With a seed of 10 and a candidate of 4 there are 40 pairs:
                         // 6 links give 0.15, which is not enough, and 7 give 0.175. Under
                         // SuperCluster tag weighting each tag pair counts as two links.
-                        if (((double)relatedScore / (double)cluster.Count() / (double)relatedCluster.Count) > 0.15)
+                        if (((double)relatedScore / cluster.Count() / relatedCluster.Count) > 0.15)
                             ClusterList.Add(cluster);
                     }
                     break;
@@ -2545,7 +2543,7 @@ body {
                             int tRelatedScore = TagICWs.Where(x => relatedCluster.Contains(x.ICWID) && cluster.Contains(x.MatchID)).Count() * 2;
                             relatedScore = relatedScore + tRelatedScore;
                         }
-                        if (((double)relatedScore / (double)cluster.Count() / (double)relatedCluster.Count) > 0.15)
+                        if (((double)relatedScore / cluster.Count() / relatedCluster.Count) > 0.15)
                             ClusterList.Add(cluster);
                     }
                     break;
