@@ -1227,13 +1227,13 @@ body {
             // out of what earlier calls left.
             foreach (KeyValuePair<string, CL_Match> me in Matches)
             { // we have the match   
-                bool ex = false;
+                bool inCluster = false;
                 foreach (List<string> x in ClusterList)
                 {
                     if (x.Contains(me.Key))
-                        ex = true;
+                        inCluster = true;
                 }
-                if (!ex)
+                if (!inCluster)
                     localClusterList.Add(me.Key);
             }
 
@@ -1764,14 +1764,14 @@ body {
                         // For each record equal to this ancestor, every written match it belongs
                         // to is found. Clusters other than this one are gathered, and each pair of
                         // matches gets this name added to its list.
-                        foreach (DatabaseCore.CL_Ancestor i in Ancestors.Where(x => x == Ancestor))
+                        foreach (DatabaseCore.CL_Ancestor record in Ancestors.Where(x => x == Ancestor))
                         {
                             for (int x = 0; x < MatchKeys.Count; x++)
                             { //Who else has these ancestors?
-                                if (MatchKeys[x].ToUpper() == i.MatchID.ToUpper() && !ClusterNumbersDone.Contains(ClusterNumbers[x].ToString())
+                                if (MatchKeys[x].ToUpper() == record.MatchID.ToUpper() && !ClusterNumbersDone.Contains(ClusterNumbers[x].ToString())
                                     && ClusterNumbers[x].ToString() != ClusterString)
                                     ClusterNumbersDone.Add(ClusterNumbers[x].ToString());
-                                if (MatchKeys[x].ToUpper() == i.MatchID.ToUpper() && !MatchesDone.Contains(MatchKeys[x]))
+                                if (MatchKeys[x].ToUpper() == record.MatchID.ToUpper() && !MatchesDone.Contains(MatchKeys[x]))
                                 {
                                     // The name list is stored under both orders of the two IDs, so
                                     // a matrix cell can look it up from either side. The IDs are
@@ -1819,19 +1819,19 @@ body {
                     foreach (KeyValuePair<DatabaseCore.CL_Ancestor, AncestorStats> ancestor in CompactAncestors.OrderByDescending(x => x.Value.MatchNames.Count))
                     {
                         UpdateStatus(count++, CompactAncestors.Count(), "Writing Common Ancestor");
-                        foreach (String o in ancestor.Value.MatchIDs)
+                        foreach (String matchID in ancestor.Value.MatchIDs)
                         {
                             String ClusterNumberText = "";
                             // ClusterNumberText is the cluster of the last position with this ID.
                             // Unlike the loop above, the comparison here is exact.
                             for (int x = 0; x < MatchKeys.Count; x++)
                             {
-                                if (MatchKeys[x] == o)
+                                if (MatchKeys[x] == matchID)
                                 {
                                     ClusterNumberText = ClusterNumbers[x].ToString();
                                 }
                             }
-                            CommonAncestorsJavascript = CommonAncestorsJavascript + "{\"MatchID\":\"" + HttpUtility.JavaScriptStringEncode(o) + "\", \"Surname\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(ancestor.Key.Surname)) + "\",\"Given\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(ancestor.Key.Given ?? " ")) + "\",\"ClusterList\":\"" + HttpUtility.JavaScriptStringEncode(ancestor.Value.ClusterList) + "\",\"Matches\":\"" + HttpUtility.JavaScriptStringEncode(ancestor.Value.MatchNameList(ClusterNumberText)) + "\"}, ";
+                            CommonAncestorsJavascript = CommonAncestorsJavascript + "{\"MatchID\":\"" + HttpUtility.JavaScriptStringEncode(matchID) + "\", \"Surname\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(ancestor.Key.Surname)) + "\",\"Given\":\"" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(ancestor.Key.Given ?? " ")) + "\",\"ClusterList\":\"" + HttpUtility.JavaScriptStringEncode(ancestor.Value.ClusterList) + "\",\"Matches\":\"" + HttpUtility.JavaScriptStringEncode(ancestor.Value.MatchNameList(ClusterNumberText)) + "\"}, ";
                         }
 
                         dwsAncestors.Cells[rCAnnum, 1].Value = ancestor.Key.Surname;
@@ -1955,12 +1955,12 @@ body {
                             int bordercount = 20;
                             // get some color going
                             String rowMatch = MatchKeys[y];
-                            string shamString = "";
-                            string shamString2 = "";
+                            string ancestorMark = "";
+                            string ancestorNames = "";
                             if (SurnameWriteups.ContainsKey(rowMatch + colMatch))
                             {
-                                shamString = "&#127811;";
-                                shamString2 = " [" + HttpUtility.HtmlEncode(SurnameWriteups[rowMatch + colMatch]) + "]";
+                                ancestorMark = "&#127811;";
+                                ancestorNames = " [" + HttpUtility.HtmlEncode(SurnameWriteups[rowMatch + colMatch]) + "]";
                             }
                             CL_Match rowmatch = Matches[rowMatch];
                             // Supercluster borders are drawn only when supercluster numbers exist,
@@ -2130,7 +2130,7 @@ body {
                                 ws.Cells[x + 2, y + 3].Style.Fill.PatternType = ExcelFillStyle.Solid;
                                 if (ClusterNumbers[x] == ClusterNumbers[y])
                                 {
-                                    writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "' class='gf-relation-inside-cluster-" + ((ClusterNumbers[y] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + shamString2 + "'>" + shamString + "</div>");
+                                    writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "' class='gf-relation-inside-cluster-" + ((ClusterNumbers[y] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'>" + ancestorMark + "</div>");
                                     ws.Cells[x + 2, y + 3].Style.Fill.BackgroundColor.SetColor(ColorList[x]);
                                 }
                                 else
@@ -2140,7 +2140,7 @@ body {
                                     // list, the bottom from the later one. Because cluster numbers
                                     // grow along the list, these are the lower and the higher
                                     // number.
-                                    writer.Write("<div class='gf-relation-outside gf-relation-outside-top-cluster-" + ((ClusterNumbers[Math.Min(y, x)] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + shamString2 + "'><div class='gf-relation-outside-bottom-cluster-" + ((ClusterNumbers[Math.Max(y, x)] - 1) % 10 + 1).ToString() + "'>" + shamString + "</div></div>");
+                                    writer.Write("<div class='gf-relation-outside gf-relation-outside-top-cluster-" + ((ClusterNumbers[Math.Min(y, x)] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'><div class='gf-relation-outside-bottom-cluster-" + ((ClusterNumbers[Math.Max(y, x)] - 1) % 10 + 1).ToString() + "'>" + ancestorMark + "</div></div>");
                                     ws.Cells[x + 2, y + 3].Style.Fill.BackgroundColor.SetColor(oColor);
                                 }
                             }
@@ -2151,18 +2151,18 @@ body {
                                 if (y == x) // Good grief, this is silly
                                 {
                                     if (Options.HightlightMidline)
-                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-self " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + shamString2 + "'>" + ClusterNumbers[x].ToString() + "</div>");
+                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-self " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
                                     else
-                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-relation-inside-cluster-" + ((ClusterNumbers[x] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + shamString2 + "'>" + ClusterNumbers[x].ToString() + "</div>");
+                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-relation-inside-cluster-" + ((ClusterNumbers[x] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
                                 }
                                 else
                                 {
                                     // " [" plus "]" is three characters, so only a non-empty
                                     // writeup adds a title.
-                                    if (shamString2.Length > 3)
-                                        writer.Write("<div class='" + superborders + "gf-relation-none' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + shamString2 + "'>" + shamString + " </div>");
+                                    if (ancestorNames.Length > 3)
+                                        writer.Write("<div class='" + superborders + "gf-relation-none' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ancestorMark + " </div>");
                                     else
-                                        writer.Write("<div class='" + superborders + "gf-relation-none'>" + shamString + "</div>");
+                                        writer.Write("<div class='" + superborders + "gf-relation-none'>" + ancestorMark + "</div>");
                                 }
                             }
                         }
@@ -2358,13 +2358,13 @@ body {
                     { // if you have a single member, drop to solo clusters
                         foreach (KeyValuePair<string, DatabaseCore.CL_Match> me in Matches)
                         {
-                            bool ex = false;
+                            bool inCluster = false;
                             foreach (List<string> x in ClusterList)
                             {
                                 if (x.Contains(me.Key))
-                                    ex = true;
+                                    inCluster = true;
                             }
-                            if (!ex)
+                            if (!inCluster)
                                 ClusterList.Add(new List<string>() { me.Key });
                         }
                         current = null;
