@@ -154,17 +154,16 @@ namespace ElvoNo.CLM3D
             // example "Included Tags:xExcluded Tags:y".
             if (IncludeTags.Count > 0)
             {
-                // Despite its name, first is false until the label is written; it turns true after
-                // the first tag, so later tags get ", ".
-                bool first = false;
+                // labelWritten turns true after the first tag, so later tags get ", ".
+                bool labelWritten = false;
                 foreach (string t in IncludeTags)
                 {
-                    if (!first)
+                    if (!labelWritten)
                         sb.Append("Included Tags:");
                     else
                         sb.Append(", ");
 
-                    first = true;
+                    labelWritten = true;
 
                     sb.Append(t);
                 }
@@ -172,15 +171,15 @@ namespace ElvoNo.CLM3D
 
             if (ExcludeTags.Count > 0)
             {
-                bool first = false;
+                bool labelWritten = false;
                 foreach (string s in ExcludeTags)
                 {
-                    if (!first)
+                    if (!labelWritten)
                         sb.Append("Excluded Tags:");
                     else
                         sb.Append(", ");
 
-                    first = true;
+                    labelWritten = true;
 
                     sb.Append(s);
                 }
@@ -188,15 +187,15 @@ namespace ElvoNo.CLM3D
 
             if (Surname.Count > 0)
             {
-                bool first = false;
+                bool labelWritten = false;
                 foreach (string s in Surname)
                 {
-                    if (!first)
+                    if (!labelWritten)
                         sb.Append("Surname:");
                     else
                         sb.Append(", ");
 
-                    first = true;
+                    labelWritten = true;
 
                     sb.Append(s);
                 }
