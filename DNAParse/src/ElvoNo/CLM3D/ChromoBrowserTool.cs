@@ -327,9 +327,7 @@ namespace ElvoNo.CLM3D
         /// </summary>
         public string BuildFileText()
         {
-            var fileContents = BodyTemplate;
-            fileContents = fileContents.Replace("%JSON%", SerializeMatches());
-            return fileContents;
+            return BodyTemplate.Replace("%JSON%", SerializeMatches());
         }
         private string SerializeMatches()
         {
