@@ -2380,9 +2380,9 @@ body {
             List<String> AddList = new List<string>();
             List<String> addedClusters = new List<string>();
             // Single-member clusters are the candidates for joining a larger cluster afterwards.
-            foreach (List<string> lo in ClusterList.Where((x => x.Count() == 1)))
+            foreach (List<string> single in ClusterList.Where((x => x.Count() == 1)))
             { // ok, we get you now
-                foreach (String s in lo)
+                foreach (String s in single)
                 {
                     AddList.Add(s);
                 }
