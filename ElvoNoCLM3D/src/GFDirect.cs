@@ -15,8 +15,6 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                var client = new HttpClient();
-
                 dynamic body = new System.Dynamic.ExpandoObject();
                 body.Token = Token;
                 body.KitIdentifier = KitIdentifier;
@@ -30,9 +28,8 @@ namespace ElvoNo.CLM3D
 
                 return PostAsJsonAsync("https://matchservice.example/Kit/TagInfo", body);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var message = e.Message;
             }
 
             return null;
@@ -42,16 +39,13 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                var client = new HttpClient();
-
                 dynamic body = new System.Dynamic.ExpandoObject();
                 body.Token = Token;
 
                 return PostAsJsonAsync("https://matchservice.example/UserTag/Mine", body);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var message = e.Message;
             }
 
             return null;
@@ -61,8 +55,6 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                var client = new HttpClient();
-
                 dynamic body = new System.Dynamic.ExpandoObject();
                 body.Token = Token;
                 body.UploadType = UploadType;
@@ -74,9 +66,8 @@ namespace ElvoNo.CLM3D
                 // run time; a reply with no Data member throws here and the method returns null.
                 return data.Data.ToString();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var message = e.Message;
             }
 
             return null;
@@ -86,8 +77,6 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                var client = new HttpClient();
-
                 dynamic body = new System.Dynamic.ExpandoObject();
                 body.Token = Token;
                 body.UserUploadID = UserUploadID;
@@ -96,9 +85,8 @@ namespace ElvoNo.CLM3D
 
                 return data.Data.ToString();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var message = e.Message;
             }
 
             return null;
@@ -108,8 +96,6 @@ namespace ElvoNo.CLM3D
         {
             try
             {
-                var client = new HttpClient();
-
                 dynamic body = new System.Dynamic.ExpandoObject();
                 body.Token = Token;
                 body.UserUploadID = UserUploadID;
@@ -125,9 +111,8 @@ namespace ElvoNo.CLM3D
 
                 return PostAsJsonAsync("https://matchservice.example/UserUpload/Insert", body);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var message = e.Message;
             }
 
             return null;
