@@ -741,7 +741,6 @@ body {
                     // such as an empty tag list, does not match and its field keeps the MetaData
                     // default.
                     Regex regex = new Regex(@"<meta\s?name='(.+?)'\s?content='(.+?)'\s?>", RegexOptions.IgnoreCase);
-                    Dictionary<string, string> metaTags = new Dictionary<string, string>();
                     foreach (Match match in regex.Matches(html))
                     {
                         myMeta.MetaExists = true;
@@ -1383,8 +1382,7 @@ body {
 
                 UpdateStatus(0, Clusters.Count, "Clusters Ordered");
 
-                String srow;
-                srow = "";
+                String srow = "";
                 using (ExcelPackage pck = new ExcelPackage())
                 {
                     pck.Compatibility.IsWorksheets1Based = true;
@@ -1398,11 +1396,9 @@ body {
                     // in row i + 2 and column i + 3, so the matrix cell for rows x and y is (x +
                     // 2, y + 3).
                     int rownum = 2;
-                    Random r = new Random(DateTime.Now.Millisecond);
 
                     List<String> MatchKeys = new List<string>();
 
-                    Color iColor; // Inside Cluster
                     List<int> ClusterNumbers = new List<int>();
                     List<int> SuperClusterNumbers = new List<int>();
                     List<System.Drawing.Color> ColorList = new List<System.Drawing.Color>();
@@ -1712,7 +1708,6 @@ body {
                     UpdateStatus(0, 0, "Preparing Common Ancestors");
                     String CommonAncestorsJavascript = "";
 
-                    String SurnameWriteup = "";
                     String ClusterList = "";
                     Dictionary<String, String> SurnameWriteups = new Dictionary<string, string>();
 
@@ -1740,7 +1735,6 @@ body {
                         AncestorStats compactAncestor = CompactAncestors.Where(x => x.Key == Ancestor).First().Value;
                         String ClusterString = "";
                         String MatchString = "";
-                        String sWriteupString = "";
                         List<String> ClusterNumbersDone = new List<string>();
                         List<String> MatchesDone = new List<string>();
                         // ClusterString ends as the cluster of the last position in MatchKeys with
@@ -1902,8 +1896,8 @@ body {
                     {
                         // get some color going
                         UpdateStatus(x, MatchKeys.Count, "Colors Painted");
-                        String colMatch = MatchKeys[x];
-                        CL_Match match = Matches[colMatch];
+                        String rowMatch = MatchKeys[x];
+                        CL_Match match = Matches[rowMatch];
                         // This is the diagonal cell of the matrix: black when HightlightMidline is
                         // set, otherwise the cluster colour.
                         ws.Cells[x + 2, x + 3].Style.Fill.PatternType = ExcelFillStyle.Solid;
@@ -1913,7 +1907,7 @@ body {
                             ws.Cells[x + 2, x + 3].Style.Fill.BackgroundColor.SetColor(Color.FromArgb(ColorList[x].R, ColorList[x].G, ColorList[x].B));
 
                         // keep building the shell
-                        writer.Write("<div class='gf-row' data-kit-id='" + HttpUtility.HtmlEncode(colMatch) + "'><div class='gf-row-tree'>");
+                        writer.Write("<div class='gf-row' data-kit-id='" + HttpUtility.HtmlEncode(rowMatch) + "'><div class='gf-row-tree'>");
 
                         // Links are written only for absolute http or https addresses; anything
                         // else shows as a blank cell.
@@ -1954,15 +1948,15 @@ body {
                             string superborders = "";
                             int bordercount = 20;
                             // get some color going
-                            String rowMatch = MatchKeys[y];
+                            String colMatch = MatchKeys[y];
                             string ancestorMark = "";
                             string ancestorNames = "";
-                            if (SurnameWriteups.ContainsKey(rowMatch + colMatch))
+                            if (SurnameWriteups.ContainsKey(colMatch + rowMatch))
                             {
                                 ancestorMark = "&#127811;";
-                                ancestorNames = " [" + HttpUtility.HtmlEncode(SurnameWriteups[rowMatch + colMatch]) + "]";
+                                ancestorNames = " [" + HttpUtility.HtmlEncode(SurnameWriteups[colMatch + rowMatch]) + "]";
                             }
-                            CL_Match rowmatch = Matches[rowMatch];
+                            CL_Match colmatch = Matches[colMatch];
                             // Supercluster borders are drawn only when supercluster numbers exist,
                             // and only the multi sorts provide them. A cell lies in a supercluster
                             // block when its row and column matches share a number. It gets a left
@@ -2122,15 +2116,15 @@ body {
                             }
 
                             //    Are these two matches in a cluster together?
-                            if (ICWs.Where(x2 => x2.ICWID == colMatch && x2.MatchID == rowMatch).Count() > 0)
+                            if (ICWs.Where(x2 => x2.ICWID == rowMatch && x2.MatchID == colMatch).Count() > 0)
                             { // PLOT mine is in your
-                                // A shared match is plotted when colMatch is listed as the ICWID
-                                // of rowMatch. The test is directional, so a pair listed only one
+                                // A shared match is plotted when rowMatch is listed as the ICWID
+                                // of colMatch. The test is directional, so a pair listed only one
                                 // way fills only one of the two mirrored cells.
                                 ws.Cells[x + 2, y + 3].Style.Fill.PatternType = ExcelFillStyle.Solid;
                                 if (ClusterNumbers[x] == ClusterNumbers[y])
                                 {
-                                    writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "' class='gf-relation-inside-cluster-" + ((ClusterNumbers[y] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'>" + ancestorMark + "</div>");
+                                    writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(colMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(rowMatch) + "' class='gf-relation-inside-cluster-" + ((ClusterNumbers[y] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(colmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'>" + ancestorMark + "</div>");
                                     ws.Cells[x + 2, y + 3].Style.Fill.BackgroundColor.SetColor(ColorList[x]);
                                 }
                                 else
@@ -2140,7 +2134,7 @@ body {
                                     // list, the bottom from the later one. Because cluster numbers
                                     // grow along the list, these are the lower and the higher
                                     // number.
-                                    writer.Write("<div class='gf-relation-outside gf-relation-outside-top-cluster-" + ((ClusterNumbers[Math.Min(y, x)] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'><div class='gf-relation-outside-bottom-cluster-" + ((ClusterNumbers[Math.Max(y, x)] - 1) % 10 + 1).ToString() + "'>" + ancestorMark + "</div></div>");
+                                    writer.Write("<div class='gf-relation-outside gf-relation-outside-top-cluster-" + ((ClusterNumbers[Math.Min(y, x)] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(colmatch.AdminName) + " : " + HttpUtility.HtmlEncode(match.AdminName) + ancestorNames + "'><div class='gf-relation-outside-bottom-cluster-" + ((ClusterNumbers[Math.Max(y, x)] - 1) % 10 + 1).ToString() + "'>" + ancestorMark + "</div></div>");
                                     ws.Cells[x + 2, y + 3].Style.Fill.BackgroundColor.SetColor(oColor);
                                 }
                             }
@@ -2151,16 +2145,16 @@ body {
                                 if (y == x) // Good grief, this is silly
                                 {
                                     if (Options.HightlightMidline)
-                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-self " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
+                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(colMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(rowMatch) + "'  class='gf-self " + superborders + "' title='" + HttpUtility.HtmlEncode(colmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
                                     else
-                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(rowMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(colMatch) + "'  class='gf-relation-inside-cluster-" + ((ClusterNumbers[x] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
+                                        writer.Write("<div data-cluster-id='" + ClusterNumbers[x].ToString() + "' data-kit-one-id='" + HttpUtility.HtmlEncode(colMatch) + "' data-kit-two-id='" + HttpUtility.HtmlEncode(rowMatch) + "'  class='gf-relation-inside-cluster-" + ((ClusterNumbers[x] - 1) % 10 + 1).ToString() + " " + superborders + "' title='" + HttpUtility.HtmlEncode(colmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ClusterNumbers[x].ToString() + "</div>");
                                 }
                                 else
                                 {
                                     // " [" plus "]" is three characters, so only a non-empty
                                     // writeup adds a title.
                                     if (ancestorNames.Length > 3)
-                                        writer.Write("<div class='" + superborders + "gf-relation-none' title='" + HttpUtility.HtmlEncode(rowmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ancestorMark + " </div>");
+                                        writer.Write("<div class='" + superborders + "gf-relation-none' title='" + HttpUtility.HtmlEncode(colmatch.AdminName + " x " + match.AdminName) + ancestorNames + "'>" + ancestorMark + " </div>");
                                     else
                                         writer.Write("<div class='" + superborders + "gf-relation-none'>" + ancestorMark + "</div>");
                                 }
@@ -2229,7 +2223,7 @@ body {
                             filename = Path.Combine(Folder, "clm3d_" + DateTime.Now.ToString("yyyyMMddhh24mm_") + Options.mincM.ToString() + "_" + Options.maxcM.ToString() + ".xlsx");
                             pck.SaveAs(new FileInfo(filename));
                         }
-                        catch (Exception e2)
+                        catch (Exception)
                         {
                             UpdateStatus(0, 0, "Unable to save file: " + filename + ".  Is it open in another program?");
                         }
