@@ -75,14 +75,8 @@ namespace RalvoVo.Views
 				gridShow.RowDefinitions[2].Height = GridLength.Auto;
 				gridShow.RowDefinitions[3].Height = GridLength.Auto;
 
-				// The files hold no kit's tags: like a kit without tags they list the bridge's tags,
-				// none marked, or no list, so the last kit's marks are not applied to the files.
-				var fileTags = AppSettings.GFLocal != null && AppSettings.GFLocal.Running ? AppSettings.GFLocal.MyTags() : null;
-				FullTags = fileTags != null && fileTags.Count > 0 ? new ObservableCollection<TagSelection>(fileTags.Select(x => new TagSelection() { Name = x, Exclude = false, Include = false })) : null;
-				listFullTags.ItemsSource = FullTags;
-				labelAdvanced.IsVisible = listFullTags.IsVisible = FullTags != null;
-				gridShow.RowDefinitions[13].Height = gridShow.RowDefinitions[14].Height = gridShow.RowDefinitions[16].Height = FullTags != null ? GridLength.Auto : new GridLength(0);
-				gridShow.RowDefinitions[15].Height = new GridLength(FullTags != null ? 150 : 0);
+				// The files hold no kit's tags: like a kit without tags they list the bridge's tags.
+				ShowUnmarkedTags(BridgeTags());
 			}
 			else
 			{
@@ -117,8 +111,8 @@ namespace RalvoVo.Views
 					}
 					// A kit without tags of its own lists the bridge's tags, as the page does when
 					// it appears.
-					if (tagsFiltered.Count == 0 && AppSettings.GFLocal != null && AppSettings.GFLocal.Running)
-						tagsFiltered.AddRange(AppSettings.GFLocal.MyTags() ?? new List<string>());
+					if (tagsFiltered.Count == 0)
+						tagsFiltered.AddRange(BridgeTags() ?? new List<string>());
 					if (tagsFiltered != null && tagsFiltered.Count() > 0)
 					{
 						gridShow.RowDefinitions[2].Height = new GridLength(0);
@@ -145,20 +139,31 @@ namespace RalvoVo.Views
 
 					}
 					else
-					{
-						// With no tags at all the last kit's list is dropped and the area collapsed,
-						// so its marks are not applied to this kit's run.
-						FullTags = null;
-						listFullTags.ItemsSource = null;
-						labelAdvanced.IsVisible = listFullTags.IsVisible = false;
-						gridShow.RowDefinitions[13].Height = gridShow.RowDefinitions[14].Height = gridShow.RowDefinitions[15].Height = gridShow.RowDefinitions[16].Height = new GridLength(0);
-					}
+						ShowUnmarkedTags(null);
 				}
 				catch (Exception err)
 				{
 
 				}
 			}
+		}
+
+		/// <summary>
+		/// The bridge's own tags, or null when the bridge is not running.
+		/// </summary>
+		private static List<string> BridgeTags() => AppSettings.GFLocal != null && AppSettings.GFLocal.Running ? AppSettings.GFLocal.MyTags() : null;
+
+		/// <summary>
+		/// Lists the given tags in the tag area with none marked, or, with no tags, drops the list
+		/// and collapses the area, so the last kit's list and marks are not applied to this run.
+		/// </summary>
+		private void ShowUnmarkedTags(List<string> names)
+		{
+			FullTags = names != null && names.Count > 0 ? new ObservableCollection<TagSelection>(names.Select(x => new TagSelection() { Name = x, Exclude = false, Include = false })) : null;
+			listFullTags.ItemsSource = FullTags;
+			labelAdvanced.IsVisible = listFullTags.IsVisible = FullTags != null;
+			gridShow.RowDefinitions[13].Height = gridShow.RowDefinitions[14].Height = gridShow.RowDefinitions[16].Height = FullTags != null ? GridLength.Auto : new GridLength(0);
+			gridShow.RowDefinitions[15].Height = new GridLength(FullTags != null ? 150 : 0);
 		}
 
 		void txtKitSearch_TextChanged(object sender, TextChangedEventArgs e)
