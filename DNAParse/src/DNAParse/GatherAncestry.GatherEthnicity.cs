@@ -84,15 +84,7 @@ namespace DNAParse
                     ae.ethnictraceregions = ed2;
                     ae.created_date = DateTime.Now.ToString("yyyy-MM-dd");
                     // The mutex serializes database writes with other gatherers sharing dbMutex.
-                    dbMutex.WaitOne();
-                    try
-                    {
-                        eh.AddAncestryEthnicity(ae);
-                    }
-                    finally
-                    {
-                        dbMutex.ReleaseMutex();
-                    }
+                    WithDbMutex(() => eh.AddAncestryEthnicity(ae));
                 }
             }
             catch { }

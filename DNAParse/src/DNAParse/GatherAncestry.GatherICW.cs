@@ -106,15 +106,7 @@ namespace DNAParse
                 }
                 // The final update runs only after all pages succeed and is serialized with other
                 // database writers through dbMutex.
-                dbMutex.WaitOne();
-                try
-                {
-                    eh.UpdateAncestryICW( testGuid, matchGuid);
-                }
-                finally
-                {
-                    dbMutex.ReleaseMutex();
-                }
+                WithDbMutex(() => eh.UpdateAncestryICW( testGuid, matchGuid));
             } catch (Exception ex) {
                 using (StreamWriter sw = new StreamWriter(Path.Combine(ExportDir, "AncestryError.txt"), true)) {
                     sw.WriteLine("Error Gathering Ancestry ICW / " + ex.Message + " : " + ex.InnerException + " - " + ex.StackTrace);

@@ -278,13 +278,8 @@ namespace DNAParse {
 
 
                                 // The mutex serialises database writes with other users of
-                                // dbMutex. It is released even if AddGroupItem throws.
-                                dbMutex.WaitOne();
-                                try {
-                                    eh.AddGroupItem(dbItme);
-                                } finally {
-                                    dbMutex.ReleaseMutex();
-                                }
+                                // dbMutex.
+                                WithDbMutex(() => eh.AddGroupItem(dbItme));
 
                                 // Extra details are fetched only after the base row is stored, and
                                 // this runs per match inside the page loop.

@@ -51,17 +51,8 @@ namespace DNAParse
                         SavePerson(jKit.pedigree.rootPerson, 1, matchGuid);
                     }
                 }
-                // The database update is serialized through the shared mutex, which is released
-                // even if the update throws.
-                dbMutex.WaitOne();
-                try
-                {
-                    eh.UpdateAncestryTree(matchGuid);
-                }
-                finally
-                {
-                    dbMutex.ReleaseMutex();
-                }
+                // The database update is serialized through the shared mutex.
+                WithDbMutex(() => eh.UpdateAncestryTree(matchGuid));
             }
             catch (Exception ex)
             {

@@ -116,14 +116,6 @@ public partial class GatherAncestry : GatherBase
         eu.relid = af.ToString();
         eu.source = "";
         eu.created_date = DateTime.Now.ToString("MM/dd/yyyy");
-        dbMutex.WaitOne();
-        try
-        {
-            eh.AddMatchTreeItem(eu);
-        }
-        finally
-        {
-            dbMutex.ReleaseMutex();
-        }
+        WithDbMutex(() => eh.AddMatchTreeItem(eu));
     }
 }

@@ -28,6 +28,22 @@ namespace DNAParse
         /// Shared by all gatherers so their database writes do not overlap.
         /// </summary>
         protected static Mutex dbMutex = new Mutex();
+
+        /// <summary>
+        /// Runs a database write while holding dbMutex, and releases it even if the write throws.
+        /// </summary>
+        protected static void WithDbMutex(Action write)
+        {
+            dbMutex.WaitOne();
+            try
+            {
+                write();
+            }
+            finally
+            {
+                dbMutex.ReleaseMutex();
+            }
+        }
         public string ErrorMsg = string.Empty;
         public List<ProfileItem> pil = new List<ProfileItem>();
         public bool RunICW { get; set; }
